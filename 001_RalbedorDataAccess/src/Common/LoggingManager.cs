@@ -1,0 +1,12 @@
+using log4net;
+
+namespace Ralbedor.Common
+{
+    /// <summary>
+    /// The one logger of the add-in and its libraries; configured from the host's config file when present.
+    /// </summary>
+    public static class LoggingManager
+    {
+        public static ILog Log { get; } = LogManager.GetLogger("Ralbedor");
+    }
+}
