@@ -6,7 +6,6 @@ using System.IO;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using System.Text;
-using Ralbedor.DataAccess.Data;
 using Ralbedor.DataAccess.Domain;
 using Ralbedor.Services;
 using FenreNia.ViewModel;

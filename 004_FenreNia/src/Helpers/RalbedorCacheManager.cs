@@ -3,14 +3,12 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using FenreNia.ViewModel;
-using Ralbedor.Common.ViewModel;
 using Ralbedor.Services;
 using FenreNia.Helpers;
 using Ralbedor.DataAccess;
 using Ralbedor.DataAccess.Domain;
 using Project = Ralbedor.DataAccess.Domain.Project;
 using Ralbedor.Common;
-using Ralbedor.DataAccess.QueryModifiers;
 
 namespace FenreNia.Helpers
 {

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Ralbedor.Common;
 using Ralbedor.DataAccess.Domain;
-using FenreNia.DataAccess;
 
 namespace FenreNia.Helpers
 {

@@ -1,6 +1,5 @@
 using Microsoft.Office.Interop.Word;
 using Newtonsoft.Json;
-using FenreNia.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,7 +10,6 @@ using Ralbedor.Common;
 using System.Diagnostics;
 using System.Windows.Forms;
 using FenreNia.Helpers;
-using FenreNia.Forms;
 using FenreNia.ViewModel;
 
 namespace FenreNia.Helpers

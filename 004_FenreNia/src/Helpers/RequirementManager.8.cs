@@ -3,7 +3,6 @@ using System.Linq;
 using System.Collections.Generic;
 using Ralbedor.DataAccess;
 using Ralbedor.DataAccess.Domain;
-using Ralbedor.DataAccess.Util;
 
 namespace FenreNia.Helpers
 {

@@ -2,7 +2,6 @@ using Microsoft.Office.Interop.Word;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using FenreNia.UI;
 using FenreNia.ViewModel;
 using Ralbedor.DataAccess.Domain;
 using Ralbedor.DataAccess;
@@ -10,9 +9,6 @@ using System.Windows.Controls;
 using System.Windows;
 using SWF = System.Windows.Forms;
 using System.Windows.Media.Effects;
-using FenreNia.Core;
-using FenreNia.Core.Enums;
-using FenreNia.Helpers.Custom;
 using System.Resources;
 
 namespace FenreNia.Helpers

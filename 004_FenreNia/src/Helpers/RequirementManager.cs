@@ -8,11 +8,8 @@ using System.Windows.Forms;
 using Newtonsoft.Json;
 using FenreNia.ViewModel;
 using Ralbedor.Common;
-using Ralbedor.DataAccess.Types;
 using FenreNia.UserControls;
 using Ralbedor.DataAccess.Domain;
-using Ralbedor.Common.Requirements;
-using FenreNia.Forms;
 
 namespace FenreNia.Helpers
 {

@@ -5,9 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Ralbedor.DataAccess;
 using Ralbedor.DataAccess.Domain;
-using Ralbedor.DataAccess.Mapper;
-using Ralbedor.DataAccess.RepositoryFactory;
-using Ralbedor.Helpers;
 
 namespace FenreNia.Helpers
 {

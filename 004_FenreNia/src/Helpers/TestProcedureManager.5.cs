@@ -12,7 +12,6 @@ using WpfMath;
 using User = Ralbedor.DataAccess.Domain.User;
 using Window = System.Windows.Window;
 using AddinWord = Microsoft.Office.Tools.Word;
-using RalbedorWord.WPF;
 
 namespace FenreNia.Helpers
 {

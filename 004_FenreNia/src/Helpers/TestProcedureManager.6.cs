@@ -6,8 +6,6 @@ using System.Linq;
 using Microsoft.Office.Interop.Word;
 using Ralbedor.Common;
 using Ralbedor.DataAccess.Domain;
-using Ralbedor.DataAccess.Service;
-using Ralbedor.Services.ServiceHelper;
 using Application = Microsoft.Office.Interop.Word.Application;
 using Document = Microsoft.Office.Interop.Word.Document;
 using Range = Microsoft.Office.Interop.Word.Range;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Ralbedor.Common;
 using Ralbedor.DataAccess.Domain;
 using Ralbedor.Services;
-using Ralbedor.Services.Interfaces;
 
 namespace FenreNia.Helpers
 {

@@ -8,7 +8,6 @@ using Ralbedor.DataAccess.Domain;
 using Document = Microsoft.Office.Interop.Word.Document;
 using Task = System.Threading.Tasks.Task;
 using Word = Microsoft.Office.Interop.Word;
-using FenreNia.Helpers.Controls;
 using Range = Microsoft.Office.Interop.Word.Range;
 using FenreNia.Helpers;
 

@@ -11,7 +11,6 @@ using Ralbedor.Common;
 using Ralbedor.DataAccess;
 using Ralbedor.DataAccess.Domain;
 using Ralbedor.Services;
-using FenreNia.Core.Exceptions;
 using FenreNia.Helpers;
 using FenreNia.ViewModel;
 using Word = Microsoft.Office.Interop.Word;
