@@ -608,6 +608,175 @@ namespace FenreNia.Helpers
                 LoggingManager.Log.Fatal(ex.Message, ex);
             }
         }
+
+        /// <summary>
+        /// Brings a specification or section control in line with its current requirements, in
+        /// the layout its tag names. A list drops the fields of requirements no longer listed and
+        /// is built again when requirements were added; a table deletes, rewrites and appends rows
+        /// as its Descr segments say; a template is inserted again. Content that is already there
+        /// is rewritten only when stale (Refresh with newer data, or TimeStamp).
+        /// </summary>
+        private static void UpdateSectionOrSpecification(ContentControl control, Microsoft.Office.Interop.Word.Document currentDocument, List<int> reqIds)
+        {
+            string tag = control.Tag;
+            List<ContentControl> childCCs = GetChildContentControls(control);
+            reqIds = reqIds.Where(id => RalbedorCacheManager.GetRequirement(id)?.id > 0).ToList();
+            Func<int, long, bool> isStale = (id, ticks) => RalbedorHelper.TimeStamp_clicked || (RalbedorHelper.Refresh_clicked && RalbedorCacheManager.GetRequirement(id).updated.Ticks > ticks);
+            if (IsTemplate(tag))
+            {
+                // Template tables hold "ticks+id" segments, or only the ticks for a single
+                // uploaded row.
+                var known = new Dictionary<int, long>();
+                long singleTicks = -1;
+                foreach (Word.Table table in control.Range.Tables)
+                {
+                    if (GetTableName(table) == templateKW)
+                    {
+                        foreach (string segment in table.Descr.Split(':').Skip(1))
+                        {
+                            if (segment.Contains('+'))
+                            {
+                                known[GetReqIdFromID(segment)] = GetTickFromID(segment);
+                            }
+                            else if (singleTicks < 0 && long.TryParse(segment, out long ticks))
+                            {
+                                singleTicks = ticks;
+                            }
+                        }
+                    }
+                }
+                bool changed = known.Count > 0
+                    ? !known.Keys.OrderBy(k => k).SequenceEqual(reqIds.Distinct().OrderBy(k => k)) || known.Any(k => isStale(k.Key, k.Value))
+                    : singleTicks < 0 || reqIds.Any(id => isStale(id, singleTicks));
+                if (changed)
+                {
+                    SpecificationTemplateChange(control, currentDocument, reqIds);
+                }
+            }
+            else if (IsTable(tag))
+            {
+                Word.Table table = null;
+                Word.Table verificationTable = null;
+                foreach (Word.Table t in control.Range.Tables)
+                {
+                    if (GetTableName(t) == tableKW)
+                    {
+                        table = t;
+                    }
+                    if (GetTableName(t) == verification)
+                    {
+                        verificationTable = t;
+                    }
+                }
+                if (table == null)
+                {
+                    SpecificationTableChecked(control, currentDocument, reqIds);
+                }
+                else
+                {
+                    // update() leaves the section and image cells, so they are written here.
+                    Action<Requirements, Word.Row, bool> fillRow = (req, row, isNew) =>
+                    {
+                        update(table, req, row);
+                        if (req.verification_methods != null && req.verification_methods.Count > 0)
+                        {
+                            updateVeriColumns(table, req, row, tag);
+                        }
+                        if (TableInclude(section, table))
+                        {
+                            table.Cell(row.Index, FindColumn(section, table)).Range.Text = GetSectionValue(req, true);
+                        }
+                        if (isNew && TableInclude(image, table))
+                        {
+                            Word.Range cellRange = table.Cell(row.Index, FindColumn(image, table)).Range;
+                            foreach (ImageData imageData in RalbedorCacheManager.GetFilesData(GetProjectId(tag)).Where(i => i.object_id == req.id))
+                            {
+                                ImageManager.InsertImages(imageData, cellRange, appDataRequirementsFolder);
+                            }
+                        }
+                    };
+                    var rowIds = new List<int>();
+                    // Bottom-up, so a deleted row leaves the segments of the rows above in place.
+                    for (int index = table.Rows.Count; index >= 2; index--)
+                    {
+                        Word.Row row = table.Rows[index];
+                        List<string> segments = table.Descr.Split(':').ToList();
+                        if (index >= segments.Count || !segments[index].Contains('+'))
+                        {
+                            continue;
+                        }
+                        int id = GetReqIdFromID(segments[index]);
+                        if (!reqIds.Contains(id))
+                        {
+                            segments.RemoveAt(index);
+                            table.Descr = string.Join(":", segments);
+                            row.Delete();
+                            continue;
+                        }
+                        rowIds.Add(id);
+                        if (isStale(id, GetTickFromID(segments[index])))
+                        {
+                            Requirements req = RalbedorCacheManager.GetRequirement(id);
+                            fillRow(req, row, false);
+                            segments[index] = GetIdAssignment(req.updated.Ticks.ToString(), id);
+                            table.Descr = string.Join(":", segments);
+                        }
+                    }
+                    // Requirements without a row are appended, with their segment at the end.
+                    foreach (int id in reqIds.Where(r => !rowIds.Contains(r)).Distinct())
+                    {
+                        Requirements req = RalbedorCacheManager.GetRequirement(id);
+                        fillRow(req, table.Rows.Add(), true);
+                        table.Descr += ":" + GetIdAssignment(req.updated.Ticks.ToString(), id);
+                    }
+                }
+                // Documents from older builds keep the verification data in a table of its own.
+                if (verificationTable != null)
+                {
+                    VerificationsTableHandlerSpecification(verificationTable, currentDocument, reqIds, "\t", tag);
+                }
+            }
+            else if (IsList(tag))
+            {
+                List<int> wanted = reqIds.Distinct().ToList();
+                List<int> present = childCCs.Where(c => IsChildContentControl(c.Tag)).Select(c => GetReqIdFromChildTag(c.Tag)).Distinct().ToList();
+                bool added = wanted.Any(id => !present.Contains(id));
+                bool removed = present.Any(id => !wanted.Contains(id));
+                if (added)
+                {
+                    // Only a list built afresh gives the new requirements every field the tag
+                    // shows, so all requirements are inserted again after the heading line.
+                    int start = control.Range.Paragraphs[1].Range.End;
+                    childCCs.ForEach(c => c.Delete(true));
+                    if (start < control.Range.End)
+                    {
+                        currentDocument.Range(start, control.Range.End).Text = "";
+                    }
+                    Word.Range range = currentDocument.Range(start, start);
+                    try
+                    {
+                        foreach (int id in wanted)
+                        {
+                            range = InsertRequirementForSpecOrSectionAtCurrenLocation(id, range);
+                            firstRequirementOnward = true;
+                        }
+                    }
+                    finally
+                    {
+                        firstRequirementOnward = false;
+                    }
+                }
+                else if (removed)
+                {
+                    childCCs.Where(c => (IsChildContentControl(c.Tag) && !wanted.Contains(GetReqIdFromChildTag(c.Tag)))
+                        || (IsSeparatorCC(c.Tag) && !wanted.Contains(GetReqIdFromSeparatorTag(c.Tag)))).ToList().ForEach(c => c.Delete(true));
+                }
+                if (wanted.Count > 0 && (added || removed || childCCs.Any(c => IsChildContentControl(c.Tag) && isStale(GetReqIdFromChildTag(c.Tag), GetLastUpdateFromTag(c.Tag)))))
+                {
+                    SpecificationListChecked(control, currentDocument, wanted);
+                }
+            }
+        }
         #endregion
 
 

@@ -120,13 +120,13 @@ namespace FenreNia.Helpers
         {
             var imagesCCs = GetAllSameChildCC(childCCs, RequirementManager.image);
             // The image list is fetched once per project id taken from the tag and is then
-            // filtered per requirement, so each field receives every image whose requirement list
-            // contains its id.
+            // filtered per requirement, so each field receives every image whose object_id is its
+            // requirement id.
             List<ImageData> images = RalbedorCacheManager.GetFilesData(GetProjectId(tag));
             foreach (ContentControl item in imagesCCs)
             {
                int reqId = GetReqIdFromChildTag(item.Tag);
-                foreach (ImageData image in images.Where(img => img.requirements.Contains(reqId)).ToList())
+                foreach (ImageData image in images.Where(img => img.object_id == reqId).ToList())
                 {
                     // Images are inserted into the control's own range in list order.
                     ImageManager.InsertImages(image, item.Range, appDataRequirementsFolder);
@@ -406,7 +406,7 @@ namespace FenreNia.Helpers
 
             if (specTable == null) 
             { 
-                if (GetTableHeads(tagParts, true).Split('\t').ToList().Find(x => x == null) != null)
+                if (GetTableHeads(tagParts, true).Split('\t').ToList().Find(x => x != "") != null)
                 {
                     RemoveAllSpecificationSectionField(childCCs);
                     string tableHeadersVer = GetTableHeads(tagParts, true);
@@ -436,7 +436,7 @@ namespace FenreNia.Helpers
                                     int reqId = reqIds[cellRowIndex - 1];
                                     var cellRange = cell.Range;
 
-                                    foreach (ImageData image in images.Where(img => img.requirements.Contains(reqId)).ToList())
+                                    foreach (ImageData image in images.Where(img => img.object_id == reqId).ToList())
                                     {
                                         ImageManager.InsertImages(image, cellRange, appDataRequirementsFolder);
                                     }
@@ -483,6 +483,47 @@ namespace FenreNia.Helpers
                 // text stays after the table.
                 currentDocument.Range(specTable.Range.End, contentControl.Range.End).Text = "";
             }
+        }
+
+        /// <summary>
+        /// Builds the field table of a specification or section right after its last child
+        /// control, one row per requirement in the order of reqIds, with the columns of headers.
+        /// Descr is "table:0:" and then one "ticks+id" segment per row, so segment N belongs to
+        /// row N and a refresh can match each row to its requirement.
+        /// </summary>
+        private static Table InsertSpecificationSectionTable(ContentControl contentControl, Document currentDocument, string headers,
+            List<int> reqIds, string[] tagParts, string separator)
+        {
+            List<ContentControl> childCCs = GetChildContentControls(contentControl);
+            if (childCCs.Count == 0)
+            {
+                return null;
+            }
+            string values = GenerateRequirementValues(reqIds, tagParts, separator);
+            // Every cell ends with the separator, and a final one would add an empty cell.
+            if (values.EndsWith(separator))
+            {
+                values = values.Remove(values.LastIndexOf(separator));
+            }
+            int end = childCCs.Last().Range.End;
+            Table table = InsertRequirementsTableInRange(currentDocument.Range(end, end), currentDocument, headers + values, headers);
+            if (table != null)
+            {
+                FormatTable(table);
+                List<Requirements> requirements = reqIds.Select(id => RalbedorCacheManager.GetRequirement(id)).ToList();
+                table.Descr = tableKW + ":0:" + string.Join(":", requirements.Select(r => GetIdAssignment(r.updated.Ticks.ToString(), r.id)));
+                // GenerateRequirementValues only reserves the methods cells, so the verification
+                // cells are written row by row here.
+                string tag = string.Join(":", tagParts);
+                for (int i = 0; i < requirements.Count && i + 2 <= table.Rows.Count; i++)
+                {
+                    if (requirements[i].verification_methods != null && requirements[i].verification_methods.Count > 0)
+                    {
+                        updateVeriColumns(table, requirements[i], table.Rows[i + 2], tag);
+                    }
+                }
+            }
+            return table;
         }
 
         /// <summary>

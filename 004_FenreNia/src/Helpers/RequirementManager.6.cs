@@ -613,9 +613,9 @@ namespace FenreNia.Helpers
                         {
                             id = reqIds[row - 2];
                             var range = currentCell.Range;
-                            // Every file whose data_relation equals the requirement id is inserted
+                            // Every file whose object_id equals the requirement id is inserted
                             // into that cell.
-                            var imageCell = imagesList.Where(a => a.data_relation == id).ToList();
+                            var imageCell = imagesList.Where(a => a.object_id == id).ToList();
                             foreach (var img in imageCell)
                             {
                                 ImageManager.InsertImages(img, range, appDataRequirementsFolder);

@@ -391,6 +391,65 @@ namespace FenreNia.Helpers
             return "verification" + ':' + 0 + ':' + string.Join(":", verification);
         }
 
+        /// <summary>
+        /// Replaces the layout of a specification or section with the template its tag names at
+        /// position 29: the fields are cleared, every table inside is removed and the template is
+        /// inserted after the last child control. A design template with a table gives one table
+        /// per requirement, each with Descr "template:ticks+id"; plain text gives one paragraph per
+        /// requirement; an uploaded template gives one table with a row per requirement.
+        /// </summary>
+        public static void SpecificationTemplateChange(ContentControl contentControl, Document currentDocument, List<int> reqIds)
+        {
+            string tag = contentControl.Tag;
+            int templateId = Convert.ToInt32(tag.Split(':')[29]);
+            TemplatePreferences template = RalbedorCacheManager.GetCachedTemplatePreferences()?.FirstOrDefault(t => t.TemplateID == templateId);
+            List<ContentControl> childCCs = GetChildContentControls(contentControl);
+            if (template == null || string.IsNullOrEmpty(template.TemplateText) || childCCs.Count == 0)
+            {
+                return;
+            }
+            RalbedorHelper.Template_changed = true;
+            try
+            {
+                RemoveAllSpecificationSectionField(childCCs);
+                foreach (Word.Table table in contentControl.Range.Tables.OfType<Word.Table>().ToList())
+                {
+                    table.Range.Delete();
+                    table.Delete();
+                }
+                Word.Range anchor = childCCs.Last().Range;
+                if (anchor.End + 1 < contentControl.Range.End)
+                {
+                    currentDocument.Range(anchor.End + 1, contentControl.Range.End).Text = "";
+                }
+                List<Requirements> requirements = reqIds.Select(id => RalbedorCacheManager.GetRequirement(id)).Where(r => r != null && r.id > 0).ToList();
+                if (template.isUploaded)
+                {
+                    InsertUploadedTemplateSpecification(template, requirements, anchor, currentDocument, tag);
+                }
+                else if (!template.TemplateText.Contains("-- | --"))
+                {
+                    HandleTemplateTextInsertion(anchor, currentDocument, string.Join("\r", requirements.Select(r => ModifyText(r, template.TemplateText))));
+                }
+                else
+                {
+                    // Each table goes right after the anchor, so the last requirement comes first.
+                    for (int i = requirements.Count - 1; i >= 0; i--)
+                    {
+                        Word.Table table = HandleTemplateTextInsertion(anchor, currentDocument, ModifyText(requirements[i], template.TemplateText));
+                        if (table != null)
+                        {
+                            table.Descr = templateKW + ":" + GetIdAssignment(requirements[i].updated.Ticks.ToString(), requirements[i].id);
+                        }
+                    }
+                }
+            }
+            finally
+            {
+                RalbedorHelper.Template_changed = false;
+            }
+        }
+
         private static string GenerateRequirementTemplateText(Requirements requirement, string[] tagtokens)
         {
             string templateText = string.Empty;

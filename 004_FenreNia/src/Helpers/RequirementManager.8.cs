@@ -218,7 +218,10 @@ namespace FenreNia.Helpers
         {
             string data = "";
 
-            if (requirement.verification_methods == null || requirement.verification_methods.Count <= 0) return null;
+            // Without verification methods the row still gets one empty cell per verification
+            // column, so the cells of later rows stay under their headers.
+            if (requirement.verification_methods == null || requirement.verification_methods.Count <= 0)
+                return string.Concat(Enumerable.Repeat(seprator, GetHeadersForVerificationTable(null, tagtokens, true).Count(c => c == '\t')));
 
             List<VerificationMethod> verification = requirement.verification_methods.OrderBy(v => v.id).ToList();
             string[] tagsString = tagtokens;
@@ -631,7 +634,7 @@ namespace FenreNia.Helpers
         {
         }
 
-        static string GetParentsValue(Ralbedor.DataAccess.Domain.Requirements requirement, bool isTable, string separator)
+        static string GetParentsValue(Ralbedor.DataAccess.Domain.Requirements requirement, bool isTable, string separator = "")
         {
             string result = "";
             string data = string.Empty;
@@ -660,7 +663,7 @@ namespace FenreNia.Helpers
             return result;
         }
 
-        static string GetChildrenValue(Ralbedor.DataAccess.Domain.Requirements requirement, bool isTable, string separator)
+        static string GetChildrenValue(Ralbedor.DataAccess.Domain.Requirements requirement, bool isTable, string separator = "")
         {
             string result = "";
             string data = string.Empty;
@@ -686,7 +689,7 @@ namespace FenreNia.Helpers
             return result;
         }
 
-        static string GetCreatedValue(Ralbedor.DataAccess.Domain.Requirements requirement, bool isTable, string separator)
+        static string GetCreatedValue(Ralbedor.DataAccess.Domain.Requirements requirement, bool isTable, string separator = "")
         {
             string result = "";
             if (!isTable) result += "Created: ";
@@ -697,7 +700,7 @@ namespace FenreNia.Helpers
             return result;
         }
 
-        static string GetSectionValue(Ralbedor.DataAccess.Domain.Requirements requirement, bool isTable, string separator)
+        static string GetSectionValue(Ralbedor.DataAccess.Domain.Requirements requirement, bool isTable, string separator = "")
         {
             string result = "";
             // A null or non-positive group gives an empty string even in table mode, which leaves
@@ -711,7 +714,7 @@ namespace FenreNia.Helpers
             return result;
         }
 
-        static string GetLastUpdatedValue(Ralbedor.DataAccess.Domain.Requirements requirement, bool isTable, string separator)
+        static string GetLastUpdatedValue(Ralbedor.DataAccess.Domain.Requirements requirement, bool isTable, string separator = "")
         {
             string result = "";
             if (!isTable) result += "Last updated: ";

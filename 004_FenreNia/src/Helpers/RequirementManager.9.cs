@@ -20,7 +20,7 @@ namespace FenreNia.Helpers
         /// first. When there are no tags, a table still gets a single space plus the separator so
         /// the cell count stays the same. Outside a table nothing is written.
         /// </summary>
-        private static string GetTagsValue(Requirements requirement, bool isTable, string separator)
+        private static string GetTagsValue(Requirements requirement, bool isTable, string separator = "")
         {
             string tagValue = "";
             string tag = string.Empty;

@@ -325,7 +325,7 @@ namespace FenreNia.Helpers
         /// returns the separator's range, or the field's own range for the last field of a single
         /// insertion.
         /// </summary>
-        private static Word.Range InsertFieldWithContentControls(Word.Document doc, Word.Range startRange, string text, DateTime updated, int reqID, string keyword, string fieldSeparator, bool isSingleRequirementClicked = true, int format = 1)
+        private static Word.Range InsertFieldWithContentControls(Word.Document doc, Word.Range startRange, string text, DateTime updated, int reqID, string keyword, string separator, bool isSingleRequirementClicked = true, int format = 1)
         {
             // Collapses the incoming range to its end, so the new field starts after whatever was
             // passed in.
@@ -633,6 +633,396 @@ namespace FenreNia.Helpers
                         UpdateSection(contentConrol, group, doc);
                     }
                 }
+            }
+        }
+
+        /// <summary>
+        /// Re-renders one requirement control as its tag says: fields in a list or inline, one
+        /// table, or a template. Fields and tables are rewritten only when missing, stale (see
+        /// UpdateAvailableFields) or forced. With apply-to-all (position 27) set, every other
+        /// requirement control of this user takes the same settings with its own id and is
+        /// re-rendered as well.
+        /// </summary>
+        public static void UpdateRequirement(Word.ContentControl cc, Requirements req, Word.Document doc, bool force = false)
+        {
+            string tag = cc.Tag;
+            string[] tagParts = tag.Split(':');
+            List<Word.ContentControl> childCCs = GetChildContentControls(cc);
+            bool hasMethods = req.verification_methods != null && req.verification_methods.Count > 0;
+            if (IsTemplate(tag))
+            {
+                Word.Table templateTable = null;
+                foreach (Word.Table t in cc.Range.Tables)
+                {
+                    if (GetTableName(t) == templateKW)
+                    {
+                        templateTable = t;
+                    }
+                }
+                bool stale = RalbedorHelper.TimeStamp_clicked || (RalbedorHelper.Refresh_clicked && req.updated.Ticks > GetTicksFromTable(templateTable));
+                int templateId = Convert.ToInt32(tagParts[29]);
+                var template = RalbedorCacheManager.GetCachedTemplatePreferences()?.FirstOrDefault(t => t.TemplateID == templateId);
+                if (template != null && childCCs.Count > 0 && (force || stale || templateTable == null))
+                {
+                    RemoveFieldsForTable(childCCs, req, tag, "\t", 2, true);
+                    RemoveTableForTemplate(cc);
+                    // The template goes after the last field, the verification compliance comment.
+                    Word.Range anchor = childCCs.Last().Range;
+                    if (template.isUploaded)
+                    {
+                        InsertUploadedTemplateSpecification(template, new List<Requirements> { req }, anchor, doc, tag);
+                    }
+                    else
+                    {
+                        Word.Table table = HandleTemplateTextInsertion(anchor, doc, GenerateRequirementTemplateText(req, tagParts));
+                        if (table != null)
+                        {
+                            table.Descr = string.Format("{0}:{1}", templateKW, req.updated.Ticks);
+                        }
+                    }
+                }
+            }
+            else if (IsTable(tag))
+            {
+                string separator = '\t'.ToString();
+                Word.Table table = null;
+                Word.Table verificationTable = null;
+                foreach (Word.Table t in cc.Range.Tables.OfType<Word.Table>().ToList())
+                {
+                    if (GetTableName(t) == tableKW)
+                    {
+                        table = t;
+                    }
+                    else if (GetTableName(t) == verification)
+                    {
+                        verificationTable = t;
+                    }
+                    else if (GetTableName(t) == templateKW)
+                    {
+                        t.Range.Delete();
+                        t.Delete();
+                    }
+                }
+                // The image cell of a requirement table is left empty by InsertTable.
+                Action<Word.Table> fillImage = t =>
+                {
+                    int column = t == null ? 0 : FindColumn(image, t);
+                    if (column > 0)
+                    {
+                        Word.Cell cell = t.Cell(2, column);
+                        cell.Range.Text = "";
+                        foreach (ImageData img in RalbedorCacheManager.GetFilesData(GetProjectId(tag)).Where(i => i.object_id == req.id))
+                        {
+                            ImageManager.InsertImages(img, cell.Range, appDataRequirementsFolder);
+                        }
+                    }
+                };
+                if (table == null)
+                {
+                    RemoveFieldsForTable(childCCs, req, tag, separator, 2, true);
+                    table = InsertTable(childCCs, doc, req, tag, separator);
+                    fillImage(table);
+                }
+                else
+                {
+                    // Column headers as written by GetTableHeads and GetHeadersForVerificationTable.
+                    // Verification columns exist only for a requirement with verification methods.
+                    var columns = new List<Tuple<bool, string>>
+                    {
+                        Tuple.Create(IncludeIdentifier(tag), "Identifier"), Tuple.Create(IncludeTitle(tag), "Title"),
+                        Tuple.Create(IncludeText(tag), "Text"), Tuple.Create(IncludeRationale(tag), "Rationale"),
+                        Tuple.Create(IncludeImage(tag), "Image"), Tuple.Create(IncludeParents(tag), "Parents"),
+                        Tuple.Create(IncludeChildren(tag), "Children"), Tuple.Create(IncludeTags(tag), "Tags"),
+                        Tuple.Create(IncludeCreated(tag), "Created"), Tuple.Create(IncludeUpdate(tag), "Updated"),
+                        Tuple.Create(hasMethods && (IncludeMethods(tag) || IncludeMethodsAbb(tag)), methodsKW),
+                        Tuple.Create(hasMethods && IncludeComponents(tag), cmptKW), Tuple.Create(hasMethods && IncludeStatus(tag), statusKW),
+                        Tuple.Create(hasMethods && IncludeCloseOut(tag), closeoutKW), Tuple.Create(hasMethods && IncludeVeriComment(tag), veri_commentKW),
+                        Tuple.Create(hasMethods && IncludeCompliance(tag), complianceKW), Tuple.Create(hasMethods && IncludeComplianceCmnt(tag), compliance_commentKW),
+                    };
+                    bool added = false;
+                    foreach (var column in columns.Where(c => c.Item1 && !TableInclude(c.Item2, table)))
+                    {
+                        AddColumnToTable(table, doc, req.updated, tag, column.Item2, "", column.Item2);
+                        added = true;
+                    }
+                    // Columns are removed after the new ones are in, so the last-column prompt of
+                    // DeleteTableColumn only shows when no field is left at all.
+                    foreach (var column in columns.Where(c => !c.Item1 && TableInclude(c.Item2, table)))
+                    {
+                        DeleteTableColumn(table, column.Item2);
+                    }
+                    bool stale = RalbedorHelper.TimeStamp_clicked || (RalbedorHelper.Refresh_clicked && req.updated.Ticks > GetTicksFromTable(table));
+                    if (added || force || stale)
+                    {
+                        Word.Row row = table.Rows[2];
+                        update(table, req, row);
+                        if (hasMethods)
+                        {
+                            updateVeriColumns(table, req, row, tag);
+                        }
+                        if (added || TableInclude(image, table) && ImageUpdateAvailable(req.id, tag, table.Cell(2, FindColumn(image, table)).Range.InlineShapes.Count))
+                        {
+                            fillImage(table);
+                        }
+                        table.Descr = string.Format("{0}:{1}", tableKW, req.updated.Ticks);
+                    }
+                }
+                // Tables of older documents keep the verification data in a table of their own.
+                if (verificationTable != null)
+                {
+                    verificationsTableHandler(verificationTable, doc, req, separator, tag);
+                }
+            }
+            else
+            {
+                // List wins over inline when both are set, as in InsertImage.
+                bool isList = IsList(tag) || !IsInline(tag);
+                string separator = isList ? "\v" : " | ";
+                int format = isList ? 1 : 0;
+                RemoveTableForList(cc);
+                Action<bool, string, Func<string>> field = (include, keyWord, value) =>
+                {
+                    if (include && (force || !AlreadyHasContent(childCCs, keyWord) || UpdateAvailableFields(childCCs, req, keyWord)))
+                    {
+                        string data = value();
+                        InsertField(childCCs, string.IsNullOrEmpty(data) ? "\u200B" : data, req, keyWord, separator, tag, format);
+                    }
+                    else if (!include && AlreadyHasContent(childCCs, keyWord))
+                    {
+                        RemoveField(childCCs, req, keyWord, tag, separator, format);
+                    }
+                    else if (include && FormatDiffer(childCCs, keyWord, format, tag))
+                    {
+                        ChangeSeparator(childCCs, keyWord, separator, format);
+                    }
+                };
+                field(IncludeSpecification(tag), specification, () => RalbedorCacheManager.GetSpecification(req.specification)?.Name);
+                field(IncludeSection(tag), section, () => GetSectionValue(req, false));
+                field(IncludeIdentifier(tag), identifier, () => req.identifier);
+                field(IncludeTitle(tag), title, () => req.title);
+                field(IncludeText(tag), textKW, () => req.text);
+                field(IncludeRationale(tag), rationale, () => string.IsNullOrEmpty(req.comment) ? "" : "Rationale: " + req.comment);
+                field(IncludeParents(tag), parents, () => GetParentsValue(req, false));
+                field(IncludeChildren(tag), children, () => GetChildrenValue(req, false));
+                field(IncludeTags(tag), tags, () => GetTagsValue(req, false));
+                field(IncludeCreated(tag), created, () => GetCreatedValue(req, false));
+                field(IncludeUpdate(tag), last_updated, () => GetLastUpdatedValue(req, false));
+                if (req.verification_methods != null)
+                {
+                    UpdateRequirementCC(t => IncludeMethods(t) || IncludeMethodsAbb(t), GetMethodsValue, childCCs, req, true, separator, tag, format, veriMethodsKw, methodsKW);
+                    UpdateRequirementCC(IncludeComponents, GetComponentsValue, childCCs, req, true, separator, tag, format, veriCompKw, cmptKW);
+                    UpdateRequirementCC(IncludeCloseOut, GetCloseoutValue, childCCs, req, true, separator, tag, format, veriClosetKw, closeoutKW);
+                    UpdateRequirementCC(IncludeStatus, GetStatusValue, childCCs, req, true, separator, tag, format, veriStatusKw, statusKW);
+                    UpdateRequirementCC(IncludeVeriComment, GetVeriCommentValue, childCCs, req, true, separator, tag, format, veriCommentsKw, veri_commentKW);
+                    UpdateRequirementCC(IncludeCompliance, GetComplianceValue, childCCs, req, true, separator, tag, format, veriComplianceKw, complianceKW);
+                    UpdateRequirementCC(IncludeComplianceCmnt, GetComplianceCmntValue, childCCs, req, true, separator, tag, format, veriComplianceCmtKw, compliance_commentKW);
+                }
+                Word.ContentControl imageCC = FindChildCC(childCCs, image);
+                if (imageCC != null && IncludeImage(tag))
+                {
+                    int shapes = imageCC.Range.InlineShapes.Count;
+                    if (shapes == 0 || ImageUpdateAvailable(req.id, tag, shapes))
+                    {
+                        RemoveField(childCCs, req, image, tag, separator, format);
+                        Requirement_Image_Checked(cc, req.id);
+                    }
+                }
+                else if (imageCC != null && (imageCC.Range.InlineShapes.Count > 0 || ContentControlHasText(imageCC)))
+                {
+                    RemoveField(childCCs, req, image, tag, separator, format);
+                }
+                if (IncludeIdentifier(tag) && IncludeTitle(tag) && !string.IsNullOrEmpty(req.title))
+                {
+                    CheckIdentifierTitle(childCCs, req.identifier, req.id);
+                }
+                // Every shown field but the last ends in the separator; an identifier followed by
+                // its title keeps the " - " that joins them.
+                var shown = childCCs.Where(c => IsChildContentControl(c.Tag) && (ContentControlHasText(c) || c.Range.InlineShapes.Count > 0)).ToList();
+                for (int i = 0; i < shown.Count; i++)
+                {
+                    string keyWord = GetFieldFromTag(shown[i].Tag);
+                    if (keyWord == identifier && i + 1 < shown.Count && GetFieldFromTag(shown[i + 1].Tag) == title)
+                    {
+                        continue;
+                    }
+                    Word.ContentControl separatorCC = FindChildSepratorCC(childCCs, keyWord);
+                    string separatorText = i < shown.Count - 1 ? "\u200B" + separator : "\u200B";
+                    if (separatorCC != null && separatorCC.Range.Text != separatorText)
+                    {
+                        separatorCC.Range.Text = separatorText;
+                    }
+                }
+            }
+
+            if (ConvertToBool(tagParts[27]))
+            {
+                // Tags are all written first, so the controls re-rendered below find nothing
+                // left to hand on.
+                var others = new List<Word.ContentControl>();
+                foreach (Word.ContentControl other in doc.Content.ContentControls.OfType<Word.ContentControl>().ToList())
+                {
+                    if (string.IsNullOrWhiteSpace(other.Tag) || !other.Tag.StartsWith("requirementralbedor") || !other.Tag.EndsWith(ThisAddIn.UserIdentifier))
+                    {
+                        continue;
+                    }
+                    string[] parts = (string[])tagParts.Clone();
+                    parts[1] = other.Tag.Split(':')[1];
+                    string otherTag = string.Join(":", parts);
+                    if (other.Tag != otherTag)
+                    {
+                        other.Tag = otherTag;
+                        others.Add(other);
+                    }
+                }
+                foreach (Word.ContentControl other in others)
+                {
+                    var otherReq = RalbedorCacheManager.GetRequirement(other.Tag.Split(':')[1]);
+                    if (otherReq != null && otherReq.id > 0)
+                    {
+                        UpdateRequirement(other, otherReq, doc, force);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Re-renders every requirement, specification and section control of this user that
+        /// shows the given template, after that template's text was changed.
+        /// </summary>
+        public static void RefreshAllRequirementContent(Word.Document doc, int templateId)
+        {
+            foreach (Word.ContentControl control in doc.Content.ContentControls.OfType<Word.ContentControl>().ToList())
+            {
+                try
+                {
+                    string tag = control.Tag;
+                    bool isOwnControl = !string.IsNullOrWhiteSpace(tag) && tag.EndsWith(ThisAddIn.UserIdentifier)
+                        && (tag.StartsWith("requirementralbedor") || tag.StartsWith("specificationralbedor") || tag.StartsWith("sectionralbedor"));
+                    if (!isOwnControl || !IsTemplate(tag) || Convert.ToInt32(tag.Split(':')[29]) != templateId)
+                    {
+                        continue;
+                    }
+                    string[] parts = tag.Split(':');
+                    int id = Convert.ToInt32(parts[1]);
+                    if (tag.StartsWith("requirementralbedor"))
+                    {
+                        var req = RalbedorCacheManager.GetRequirement(id);
+                        if (req != null && req.id > 0)
+                        {
+                            UpdateRequirement(control, req, doc, true);
+                        }
+                    }
+                    else if (tag.StartsWith("specificationralbedor"))
+                    {
+                        var spec = RalbedorCacheManager.GetSpecification(id);
+                        if (spec != null)
+                        {
+                            SpecificationTemplateChange(control, doc, GetRequirementIdsSpecification(spec));
+                        }
+                    }
+                    else if (tag.StartsWith("sectionralbedor"))
+                    {
+                        var group = getSpecificationFromGroup(Convert.ToInt32(parts[30]), id);
+                        if (group.ID > 0)
+                        {
+                            SpecificationTemplateChange(control, doc, GetRequirementIdsSection(group));
+                        }
+                    }
+                }
+                catch (Exception e)
+                {
+                    LoggingManager.Log.Fatal(e.Message, e);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Renders every requirement, specification and section control of this user with the
+        /// values valid at the chosen time. The value builders read the cache, so the historical
+        /// requirements stand in for the cached ones until the end, and TimeStamp_clicked makes
+        /// every field count as stale. A specification or section shows the requirements that
+        /// belonged to it then; a requirement that did not exist then is left as it is.
+        /// </summary>
+        public static void RefreshAllRequirementContentForTimeStampedValue(Word.Document doc, List<Requirements> reqs, List<Specifications> specs)
+        {
+            reqs = reqs ?? new List<Requirements>();
+            var replaced = new Dictionary<string, Requirements>();
+            RalbedorHelper.TimeStamp_clicked = true;
+            try
+            {
+                foreach (Requirements record in reqs.Where(r => r != null))
+                {
+                    string key = record.id.ToString();
+                    if (!replaced.ContainsKey(key))
+                    {
+                        replaced[key] = Ralbedor.Services.RalbedorCacheStore.Get<Requirements>(key);
+                        if (replaced[key] != null)
+                        {
+                            Ralbedor.Services.RalbedorCacheStore.Remove<Requirements>(key);
+                        }
+                        Ralbedor.Services.RalbedorCacheStore.Add(record, key);
+                    }
+                }
+                // The current tree gives the order; requirements that have left it since follow.
+                Func<List<int>, IEnumerable<int>, List<int>> asOfThen = (current, thenIds) =>
+                {
+                    var ids = thenIds.Where(i => replaced.ContainsKey(i.ToString())).Distinct().ToList();
+                    return current.Where(ids.Contains).Concat(ids.Where(i => !current.Contains(i))).ToList();
+                };
+                foreach (Word.ContentControl control in doc.Content.ContentControls.OfType<Word.ContentControl>().ToList())
+                {
+                    try
+                    {
+                        string tag = control.Tag;
+                        if (string.IsNullOrWhiteSpace(tag) || !tag.EndsWith(ThisAddIn.UserIdentifier))
+                        {
+                            continue;
+                        }
+                        string[] parts = tag.Split(':');
+                        if (tag.StartsWith("requirementralbedor") && replaced.ContainsKey(parts[1]))
+                        {
+                            UpdateRequirement(control, RalbedorCacheManager.GetRequirement(parts[1]), doc, true);
+                        }
+                        else if (tag.StartsWith("specificationralbedor"))
+                        {
+                            int specId = Convert.ToInt32(parts[1]);
+                            var spec = RalbedorCacheManager.GetSpecification(specId);
+                            var thenIds = reqs.Where(r => r != null && r.specification == specId).Select(r => r.id)
+                                .Concat(specs?.FirstOrDefault(s => s != null && s.id == specId)?.requirements ?? new List<int>());
+                            UpdateSectionOrSpecification(control, doc, asOfThen(spec != null ? GetRequirementIdsSpecification(spec) : new List<int>(), thenIds));
+                        }
+                        else if (tag.StartsWith("sectionralbedor"))
+                        {
+                            var group = getSpecificationFromGroup(Convert.ToInt32(parts[30]), Convert.ToInt32(parts[1]));
+                            var groupIds = new List<int>();
+                            Action<GroupDetail> collect = null;
+                            collect = g =>
+                            {
+                                groupIds.Add(g.ID);
+                                g.ChildGroups?.ForEach(collect);
+                            };
+                            collect(group);
+                            var thenIds = reqs.Where(r => r != null && r.group.HasValue && groupIds.Contains(r.group.Value)).Select(r => r.id);
+                            UpdateSectionOrSpecification(control, doc, asOfThen(GetRequirementIdsSection(group), thenIds));
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        LoggingManager.Log.Fatal(e.Message, e);
+                    }
+                }
+            }
+            finally
+            {
+                foreach (var entry in replaced)
+                {
+                    Ralbedor.Services.RalbedorCacheStore.Remove<Requirements>(entry.Key);
+                    if (entry.Value != null)
+                    {
+                        Ralbedor.Services.RalbedorCacheStore.Add(entry.Value, entry.Key);
+                    }
+                }
+                RalbedorHelper.TimeStamp_clicked = false;
             }
         }
 

@@ -983,6 +983,20 @@ namespace FenreNia.UserControls
         }
 
         /// <summary>
+        /// A specification or section has no specification field and no apply-to-all setting
+        /// (both boxes are hidden in this mode), so these only keep the Tag in step with the boxes.
+        /// </summary>
+        private void Specification_Checked(object sender, System.Windows.RoutedEventArgs e)
+        {
+            AssignTag();
+        }
+
+        private void ApplyAll_Checked(object sender, System.Windows.RoutedEventArgs e)
+        {
+            AssignTag();
+        }
+
+        /// <summary>
         /// Specification is outside the at-least-one rule, so it can always be turned off.
         /// </summary>
         private void Specification_UnChecked(object sender, System.Windows.RoutedEventArgs e)
@@ -1609,7 +1623,7 @@ namespace FenreNia.UserControls
         {
             if (handleSelection)
             {
-                UpdateRequirement(true);
+                UpdateRequirement(CurrentContentControl, CurrentRequirement, true);
             }
         }
 
@@ -1686,7 +1700,7 @@ namespace FenreNia.UserControls
 
         private void Inclusions_Changed(object sender, System.Windows.RoutedEventArgs e)
         {
-            UpdateRequirement(false);
+            UpdateRequirement(CurrentContentControl, CurrentRequirement);
         }
 
         private void OpenRequirementLink(object sender, System.Windows.RoutedEventArgs e)
