@@ -1,5 +1,6 @@
 using Microsoft.Office.Tools.Ribbon;
 using System;
+using System.Runtime.InteropServices;
 using Ralbedor.DataAccess;
 using Ralbedor.Services;
 using FenreNia.Helpers;
@@ -9,6 +10,14 @@ namespace FenreNia
 {
     public partial class RalbedorRibbon
     {   
+        // Set once the automatic update check has run in this session.
+        private bool versionChecked;
+        // The open update dialog; static because the dialog closes itself through it.
+        internal static VersionUpdate versionUpdate;
+
+        [DllImport("user32.dll")]
+        private static extern IntPtr GetForegroundWindow();
+
         private void RalbedorRibbon_Load(object sender, RibbonUIEventArgs e)
         {
             // The add-in keeps this ribbon instance so pane code can call back into it, for

@@ -93,7 +93,7 @@ namespace FenreNia.Helpers
                     }
                     // Zero values count as no data. If every point is zero the chart is dropped
                     // and the content control just added is deleted again.
-                    if (!ChartData.Any(x => x.value != 0))
+                    if (!ChartData.Any(x => Convert.ToDouble(x.value, System.Globalization.CultureInfo.InvariantCulture) != 0))
                     {
                         RalbedorHelper.ShowPromptMessage("There is no data in chart to display");
                         chartControl.Delete();

@@ -280,7 +280,7 @@ namespace FenreNia.Helpers
             {
                 // The prompt and the cancel happen only while the manager's status is at or below
                 // OnGoing. In a later status the error is only logged.
-                if (RalbedorCacheManager.CacheLoadStatus <= LoadStatus.OnGoing)
+                if (RalbedorCacheManager.CacheLoadStatus <= CacheLoadStatus.OnGoing)
                 {
                     RalbedorHelper.ShowPromptMessage("Try Relaoding cache again in sometime, failed to Load Cacahe with Error => " + getInnerException(ex));
                     // Called on the worker thread, so this sleeps the worker for one second before

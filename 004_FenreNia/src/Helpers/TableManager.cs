@@ -563,7 +563,7 @@ namespace FenreNia.Helpers
             fnvalue = RalbedorHelper.GetValues(tableblock.content_object.function.value)[0];
             if (tableblock.content_object.function != null && tableblock.content_object.function.value != null && fnvalue.headers != null)
             {
-                List<object> headerlist = fnvalue.headers.Cast<object>().ToList();
+                List<object> headerlist = ((Newtonsoft.Json.Linq.JArray)fnvalue.headers).Cast<object>().ToList();
                 if (headerlist[0] is Newtonsoft.Json.Linq.JArray)
                 {
                     foreach (var item in headerlist)
@@ -980,7 +980,7 @@ namespace FenreNia.Helpers
            int tableLevel
         )
         {
-            if (block.block_type != (int)Ralbedor.DataAccess.Domain.BlockType.Table ||
+            if (block.block_type != (int)Ralbedor.DataAccess.Domain.BLOCK_TYPES.TABLE ||
                 block.content_object == null || block.content_object.function == null ||
                 block.content_object.function.value == null || blockControl.Tag == null)
             {

@@ -222,7 +222,7 @@ namespace FenreNia.UserControls
                     NLines = CurrentContentControl.Range.End - application.Selection.End;
                     NLines = (NLines > 0 ? NLines + 1 : 1);
                     //this is an extra line to ensure that we get the snapshot divided from the next control.
-                    if (CurrentBlock.block_type == Convert.ToInt32(BLOCK_TYPES.Snapshot))
+                    if (CurrentBlock.block_type == Convert.ToInt32(BLOCK_TYPES.TABLE))
                     {
                         NLines += 1;
                     }

@@ -1200,7 +1200,7 @@ namespace FenreNia.UserControls
                 RalbedorHelper.RefreshProject = true;
                 RalbedorHelper.loadingProjects = true;
                 var cacheLoader = new RalbedorCacheLoader(null, null, false);
-                cacheLoader.ReloadProject(projectId, forceRefreshAll: false);
+                cacheLoader.ReloadProject(projectId, reload: false);
             }
             catch (Exception ex)
             {

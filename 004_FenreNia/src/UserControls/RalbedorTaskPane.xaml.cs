@@ -609,7 +609,7 @@ namespace FenreNia.UserControls
                     tebp1 = rng;
                     contentControl = doc.ContentControls.Add(Word.WdContentControlType.wdContentControlRichText, ref tebp1);
                     contentControl.Tag = RequirementManager.GetSectionTag(
-                        selectedGroup.ID, true, false, true, false, true, false,
+                        selectedGroup.ID, true, false, true, false, true, false, false, false, false, false, false, false, false, false, false, false, false, false, false, false, false, false, false, false, false, 0,
                         selectedGroup.Specification.Value);
 
                     // This moves the caret past the new control. For example, a control ending at
@@ -763,9 +763,9 @@ namespace FenreNia.UserControls
             tbWorstCases.Visibility = Visibility.Collapsed;
             blockValiName.Visibility = Visibility.Collapsed;
 
-            // Only image, table and timeline blocks can be inserted. For other types the button is
+            // Only image, table and chart blocks can be inserted. For other types the button is
             // disabled, and the preview is hidden but keeps its layout space.
-            if (selectedItem.BlockType != BLOCK_TYPES.IMAGE && selectedItem.BlockType != BLOCK_TYPES.TABLE && selectedItem.BlockType != BLOCK_TYPES.TIMELINE)
+            if (selectedItem.BlockType != BLOCK_TYPES.IMAGE && selectedItem.BlockType != BLOCK_TYPES.TABLE && selectedItem.BlockType != BLOCK_TYPES.CHART)
             {
                 AddAnalysis.IsEnabled = false;
                 AddAnalysis.Content = "Not possible to add to document yet";
@@ -785,7 +785,7 @@ namespace FenreNia.UserControls
                         // display margins and worstcase
                         ShowAnalysisDetailForTable(block, selectedItem);
                         break;
-                    case BLOCK_TYPES.TIMELINE:
+                    case BLOCK_TYPES.CHART:
                         ShowAnalysisDetailForChart(block, selectedItem);
                         break;
                 }
@@ -952,7 +952,7 @@ namespace FenreNia.UserControls
                     }
                     else
                     {
-                        RalbedorCacheManager.ReloadCache();
+                        RalbedorCacheManager.ReloadCache(null);
                         ThreadPool.QueueUserWorkItem(BackgroundWorker_DoWork);
                     }
                 }
@@ -1308,7 +1308,7 @@ namespace FenreNia.UserControls
         private void BackgroundWorkerReloadAndRefreshVali_DoWork(object state)
         {
             RalbedorHelper.loadingProjects = true;
-            RalbedorCacheLoader loader = new RalbedorCacheLoader();
+            RalbedorCacheLoader loader = new RalbedorCacheLoader(null, null, false);
             if (RalbedorHelper.RefreshProject && RalbedorHelper.CurrentProject != null)
             {
                 loader.ReloadProject(RalbedorHelper.CurrentProject.ProjectID, true);

@@ -152,7 +152,7 @@ namespace FenreNia.UserControls
                         parentLabel.Children.Add(newProcedure);
 
                     }
-                    ParentPanel.ParentPanel.ShowValiDetails(false);
+                    ParentPanel.ParentPanel.ShowValiDetails(false, false, -1);
                     _tree = new TestProceduresTreeViewModel(tree.ToArray());
                     DataContext = _tree;
                     // Only a Completed cache marks the procedures as loaded; after a partial load,

@@ -680,7 +680,7 @@ namespace FenreNia.UserControls
                         this.CurrentTextVali = RalbedorCacheManager.GetTextVali(Tag[1]);
                     }
 
-                    ValiManager.UpdateVali(CurrentDocument, this.CurrentContentControl, this.CurrentVali, CurrentTextVali, "valivalue", checks, level);
+                    ValiManager.UpdateVali(CurrentDocument, this.CurrentContentControl, this.CurrentVali, CurrentTextVali, "valivalue", checks, level, Convert.ToInt32(Tag[5]));
                 }
             }
             catch (Exception ex)
@@ -1117,7 +1117,7 @@ namespace FenreNia.UserControls
             CurrentContentControl.Tag = string.Join(":",Tag);
             // An empty field name changes no field list and only re-renders with the new separator
             // and format.
-            UpdateVali("");
+            UpdateVali("", true);
         }
 
         private string GetFormatCode()
