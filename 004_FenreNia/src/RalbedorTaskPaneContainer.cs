@@ -38,6 +38,20 @@ namespace FenreNia
         public Microsoft.Office.Interop.Word.Document RalbedorTaskPaneDoc => _ralbedorTaskPaneDoc;
 
         /// <summary>
+        /// Hosts the WPF pane of one document. The WinForms control exists before the WPF pane is
+        /// made, so the synchronization context that the pane captures is already in place.
+        /// </summary>
+        public RalbedorTaskPaneContainer(Microsoft.Office.Interop.Word.Document doc)
+        {
+            InitializeComponent();
+            _ralbedorTaskPaneDoc = doc;
+            ralbedorTaskPane = new RalbedorTaskPane();
+            ralbedorTaskPane.ParentPanel = this;
+            Controls.Add(new ElementHost { Dock = DockStyle.Fill, Child = ralbedorTaskPane });
+            SizeChanged += OnSizeChanged;
+        }
+
+        /// <summary>
         /// Set from outside, and not read within this class.
         /// </summary>
         public bool IsHighlightChecked { get; set; }

@@ -1,4 +1,5 @@
 using log4net;
+using log4net.Config;
 
 namespace Ralbedor.Common
 {
@@ -8,5 +9,10 @@ namespace Ralbedor.Common
     public static class LoggingManager
     {
         public static ILog Log { get; } = LogManager.GetLogger("Ralbedor");
+
+        static LoggingManager()
+        {
+            XmlConfigurator.Configure();
+        }
     }
 }

@@ -315,6 +315,8 @@ namespace FenreNia.Helpers
 
             }
 
+            // The document's projects are loaded with the others, so its fields can be refreshed.
+            docProjectsIds.ForEach(id => AddLoadedProjectId(id));
             return docProjectsIds;
         }
 

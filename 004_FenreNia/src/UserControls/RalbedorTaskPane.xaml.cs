@@ -1367,6 +1367,41 @@ namespace FenreNia.UserControls
             }
         }
 
+        /// <summary>
+        /// The end step of every refresh worker, on the UI thread: the refresh flags are cleared,
+        /// the content-control events removed before the refresh are joined again and the loader
+        /// is hidden.
+        /// </summary>
+        private void RefreshValiCompleted(object state)
+        {
+            RefreshingDocumentValis = false;
+            RalbedorHelper.Refresh_clicked = false;
+            RalbedorHelper.RefreshProject = false;
+            AddContentControlEvents(ParentPanel.RalbedorTaskPaneDoc);
+            ShowLoader(false);
+        }
+
+        /// <summary>
+        /// Joins the document's content-control enter and exit events to the pane's editors. The
+        /// handlers are removed first, so repeated calls never join them twice.
+        /// </summary>
+        public void AddContentControlEvents(Word.Document doc)
+        {
+            if (doc == null || ParentPanel == null)
+                return;
+            RemoveContentControlEvents(doc);
+            doc.ContentControlOnEnter += ParentPanel.vali_OnEnter;
+            doc.ContentControlOnExit += ParentPanel.vali_OnExit;
+        }
+
+        public void RemoveContentControlEvents(Word.Document doc)
+        {
+            if (doc == null || ParentPanel == null)
+                return;
+            doc.ContentControlOnEnter -= ParentPanel.vali_OnEnter;
+            doc.ContentControlOnExit -= ParentPanel.vali_OnExit;
+        }
+
         #region Events
 
         private void AddVali_Click(object sender, RoutedEventArgs e)
