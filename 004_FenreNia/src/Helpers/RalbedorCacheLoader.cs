@@ -241,6 +241,9 @@ namespace FenreNia.Helpers
                 }
                 // File data is loaded even when cancellation is pending.
                 LoadFilesData();
+                // Users and tags as in ReloadAll, for creator and tag names.
+                LoadUsers();
+                LoadTags();
                 if (!backgroundWorker.CancellationPending)
                 {
                     groups = LoadGroupDetails();
