@@ -30,14 +30,6 @@ namespace FenreNia
             this.InternalStartup();
             this.OnStartup();
         }
-
-        /// <summary>
-        /// The ribbons the host loads: the collection of this add-in builds them.
-        /// </summary>
-        protected override Microsoft.Office.Tools.Ribbon.IRibbonExtension[] CreateRibbonObjects()
-        {
-            return new Microsoft.Office.Tools.Ribbon.IRibbonExtension[] { Globals.Ribbons.RalbedorRibbon };
-        }
     }
 
     internal sealed partial class Globals
