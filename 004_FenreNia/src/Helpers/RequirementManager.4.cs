@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Ralbedor.DataAccess.Domain;
 using Range = Microsoft.Office.Interop.Word.Range;
+using Row = Microsoft.Office.Interop.Word.Row;
 
 namespace FenreNia.Helpers
 {

@@ -11,6 +11,7 @@ using System.Diagnostics;
 using System.Windows.Forms;
 using FenreNia.Helpers;
 using FenreNia.ViewModel;
+using Row = Microsoft.Office.Interop.Word.Row;
 
 namespace FenreNia.Helpers
 {

@@ -1,0 +1,164 @@
+// Stand-in for the Office host: the shared Office object library (Microsoft.Office.Core) as the add-in
+// calls it. Office is a host program and is not rebuilt here; these classes keep what is put in them.
+// DocumentProperties is left out on purpose: the add-in declares that interface itself.
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Xml;
+
+namespace Microsoft.Office.Core
+{
+    public enum MsoDocProperties
+    {
+        msoPropertyTypeNumber = 1,
+        msoPropertyTypeBoolean = 2,
+        msoPropertyTypeDate = 3,
+        msoPropertyTypeString = 4,
+        msoPropertyTypeFloat = 5
+    }
+
+    public enum RibbonControlSize
+    {
+        RibbonControlSizeRegular = 0,
+        RibbonControlSizeLarge = 1
+    }
+
+    public enum MsoCTPDockPosition
+    {
+        msoCTPDockPositionLeft = 0,
+        msoCTPDockPositionTop = 1,
+        msoCTPDockPositionRight = 2,
+        msoCTPDockPositionBottom = 3,
+        msoCTPDockPositionFloating = 4
+    }
+
+    /// <summary>Chart types; names and values match Excel's enumeration of the same name.</summary>
+    public enum XlChartType
+    {
+        xlArea = 1,
+        xlLine = 4,
+        xlPie = 5,
+        xlBubble = 15,
+        xlColumnClustered = 51,
+        xlBarClustered = 57,
+        xlPieExploded = 69,
+        xlDoughnutExploded = 80,
+        xlDoughnut = -4120,
+        xlRadar = -4151
+    }
+
+    /// <summary>One custom property of a document.</summary>
+    public class DocumentProperty
+    {
+        internal DocumentPropertyList Owner;
+
+        public string Name { get; set; }
+        public object Value { get; set; }
+        public MsoDocProperties Type { get; set; }
+        public bool LinkToContent { get; set; }
+        public string LinkSource { get; set; }
+
+        public void Delete()
+        {
+            Owner?.Items.Remove(this);
+            Owner = null;
+        }
+    }
+
+    /// <summary>
+    /// The collection behind Document.CustomDocumentProperties: an indexer by name or 1-based
+    /// position, Add and enumeration, as the add-in's own DocumentProperties declaration lists them.
+    /// </summary>
+    public class DocumentPropertyList : IEnumerable
+    {
+        internal readonly List<DocumentProperty> Items = new List<DocumentProperty>();
+
+        public int Count => Items.Count;
+
+        public DocumentProperty this[object Index] =>
+            Index is string name ? Items.FirstOrDefault(p => p.Name == name) : Items[System.Convert.ToInt32(Index) - 1];
+
+        public DocumentProperty Add(string Name, bool LinkToContent, object Type = null, object Value = null, object LinkSource = null)
+        {
+            if (Items.Any(p => p.Name == Name))
+            {
+                throw new System.ArgumentException("A property named '" + Name + "' already exists.", nameof(Name));
+            }
+            var property = new DocumentProperty
+            {
+                Owner = this,
+                Name = Name,
+                LinkToContent = LinkToContent,
+                Type = Type is MsoDocProperties t ? t : MsoDocProperties.msoPropertyTypeString,
+                Value = Value,
+                LinkSource = LinkSource as string
+            };
+            Items.Add(property);
+            return property;
+        }
+
+        public IEnumerator GetEnumerator() => Items.ToList().GetEnumerator();
+    }
+
+    /// <summary>An XML part stored in a document.</summary>
+    public class CustomXMLPart
+    {
+        internal List<CustomXMLPart> Store;
+
+        internal CustomXMLPart(List<CustomXMLPart> store, string xml)
+        {
+            Store = store;
+            XML = xml ?? string.Empty;
+            if (XML.Length > 0)
+            {
+                var document = new XmlDocument();
+                document.LoadXml(XML);
+                NamespaceURI = document.DocumentElement.NamespaceURI;
+            }
+        }
+
+        public string XML { get; private set; }
+        public string NamespaceURI { get; private set; } = string.Empty;
+
+        public void Delete()
+        {
+            Store?.Remove(this);
+            Store = null;
+        }
+    }
+
+    /// <summary>The XML parts of a document, or the ones a query selected from them.</summary>
+    public class CustomXMLParts : IEnumerable
+    {
+        private readonly List<CustomXMLPart> store;
+        private readonly string namespaceUri;
+
+        public CustomXMLParts() : this(new List<CustomXMLPart>(), null)
+        {
+        }
+
+        private CustomXMLParts(List<CustomXMLPart> store, string namespaceUri)
+        {
+            this.store = store;
+            this.namespaceUri = namespaceUri;
+        }
+
+        private IEnumerable<CustomXMLPart> Selected =>
+            namespaceUri == null ? store : store.Where(p => p.NamespaceURI == namespaceUri);
+
+        public int Count => Selected.Count();
+
+        public CustomXMLPart this[object Index] => Selected.ElementAt(System.Convert.ToInt32(Index) - 1);
+
+        public CustomXMLPart Add(string XML = "", object SchemaCollection = null)
+        {
+            var part = new CustomXMLPart(store, XML);
+            store.Add(part);
+            return part;
+        }
+
+        public CustomXMLParts SelectByNamespace(string NamespaceURI) => new CustomXMLParts(store, NamespaceURI ?? string.Empty);
+
+        public IEnumerator GetEnumerator() => Selected.ToList().GetEnumerator();
+    }
+}
