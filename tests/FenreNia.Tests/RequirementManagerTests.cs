@@ -1,0 +1,132 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using FenreNia.Helpers;
+using FenreNia.ViewModel;
+using Xunit;
+using Word = Microsoft.Office.Interop.Word;
+
+namespace FenreNia.Tests
+{
+    /// <summary>
+    /// The rules the requirement, specification and section updates rest on. The updates
+    /// themselves reach RalbedorHelper, which Mono cannot load, so they are not run here.
+    /// </summary>
+    public class RequirementManagerTests
+    {
+        private static T Call<T>(string name, params object[] args)
+        {
+            MethodInfo method = typeof(RequirementManager).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static);
+            if (method.IsGenericMethodDefinition)
+            {
+                method = method.MakeGenericMethod(args[1].GetType());
+            }
+            return (T)method.Invoke(null, args);
+        }
+
+        private static readonly string[] FieldReaders =
+        {
+            "IncludeSpecification", "IncludeSection", "IncludeIdentifier", "IncludeTitle", "IncludeText", "IncludeRationale",
+            "IncludeImage", "IncludeParents", "IncludeChildren", "IncludeTags", "IncludeCreated", "IncludeUpdate", "IncludeMethods",
+            "IncludeMethodsAbb", "IncludeComponents", "IncludeCloseOut", "IncludeStatus", "IncludeVeriComment", "IncludeCompliance",
+            "IncludeComplianceCmnt",
+        };
+
+        [Fact]
+        public void TagsAreReadBackByTheLayoutAndFieldReaders()
+        {
+            ThisAddIn.UserIdentifier = "ann@example";
+            // Table layout; identifier, text, specification, updated and status shown; apply to
+            // all; template 3.
+            string tag = RequirementManager.GetRequirementTag(7, false, false, true, true, false, true, false, false, true, false,
+                false, false, false, false, true, false, false, false, false, true, false, false, false, false, false, true, true, 3);
+            string[] parts = tag.Split(':');
+
+            Assert.Equal(31, parts.Length);
+            Assert.Equal(new[] { "7", "1", "3", "ann@example" }, new[] { parts[1], parts[27], parts[29], parts[30] });
+            Assert.Equal(new[] { true, true, false, false },
+                new[] { "IsTable", "IsTemplate", "IsList", "IsInline" }.Select(r => Call<bool>(r, tag)));
+            Assert.Equal(new[] { "IncludeSpecification", "IncludeIdentifier", "IncludeText", "IncludeUpdate", "IncludeStatus" },
+                FieldReaders.Where(r => Call<bool>(r, tag)));
+
+            // Specifications and sections never write inline or apply-to-all; a section carries
+            // its specification before the user identifier.
+            string section = RequirementManager.GetSectionTag(4, true, false, true, false, false, false, false, false, false, false,
+                false, false, false, false, false, false, false, false, false, false, false, false, false, false, false, 0, 9);
+            string[] sectionParts = section.Split(':');
+            Assert.Equal(new[] { "0", "1", "0", "9", "ann@example" },
+                new[] { sectionParts[2], sectionParts[3], sectionParts[27], sectionParts[30], sectionParts[31] });
+            Assert.Equal(new[] { "IncludeIdentifier" }, FieldReaders.Where(r => Call<bool>(r, section)));
+        }
+
+        [Fact]
+        public void ChildAndSeparatorTagsNameTheirRequirementAndField()
+        {
+            string child = RequirementManager.GetChildCCTag(new System.DateTime(2020, 1, 1), "title", 1, 12);
+            string separator = RequirementManager.GetSeperatorCCTag("\u200B", "title", 12);
+            string outer = RequirementManager.GetRequirementTag(12, false, true, false, true, false, true, false, false, false, false,
+                false, false, false, false, false, false, false, false, false, false, false, false, false, false, false, false, false, 0);
+
+            Assert.True(RequirementManager.IsChildContentControl(child) && !RequirementManager.IsSeparatorCC(child));
+            Assert.True(RequirementManager.IsSeparatorCC(separator) && !RequirementManager.IsChildContentControl(separator));
+            Assert.False(RequirementManager.IsChildContentControl(outer) || RequirementManager.IsSeparatorCC(outer));
+            Assert.Equal(new[] { 12, 12 }, new[] { RequirementManager.GetReqIdFromChildTag(child), RequirementManager.GetReqIdFromSeparatorTag(separator) });
+            Assert.Equal(new[] { "title", "title" }, new[] { Call<string>("GetFieldFromTag", child), Call<string>("GetFieldFromTag", separator) });
+            Assert.False(RequirementManager.SeparatorParentFieldHasText(separator));
+        }
+
+        [Fact]
+        public void RequirementIdsComeDirectFirstThenGroupsDeepestFirst()
+        {
+            var inner = new GroupDetail { ID = 2, Requirements = new List<RequirementDetail> { new RequirementDetail { ID = 5 } } };
+            var outer = new GroupDetail
+            {
+                ID = 1,
+                ChildGroups = new List<GroupDetail> { inner },
+                Requirements = new List<RequirementDetail> { new RequirementDetail { ID = 3 } },
+            };
+            var specification = new SpecificationDetail
+            {
+                Requirements = new List<RequirementDetail> { new RequirementDetail { ID = 1 }, new RequirementDetail { ID = 2 } },
+                RequirementGroups = new List<GroupDetail> { outer },
+            };
+
+            Assert.Equal(new[] { 1, 2, 5, 3 }, RequirementManager.GetRequirementIdsSpecification(specification));
+            Assert.Equal(new[] { 3, 5 }, RequirementManager.GetRequirementIdsSection(outer));
+            Assert.Empty(RequirementManager.GetRequirementIdsSection(new GroupDetail()));
+        }
+
+        [Fact]
+        public void SpecificationTableColumnsAndDescrAreFoundByTheRefresh()
+        {
+            ThisAddIn.UserIdentifier = "ann@example";
+            // Section, identifier, text, updated; methods, status and closeout reference.
+            string[] tag = RequirementManager.GetSpecificationTag(3, false, true, true, false, true, false, false, false, true, false,
+                false, false, false, true, true, false, false, true, true, false, false, false, false, false, false, 0).Split(':');
+            string headers = Call<string>("GetTableHeads", tag, true) + Call<string>("GetHeadersForVerificationTable", null, tag, true);
+            Assert.Equal("Section\tIdentifier\tText\tUpdated\tMethods\tStatus\tCloseout Reference\t", headers);
+            Assert.Equal("Identifier\tText\tUpdated\t", Call<string>("GetTableHeads", tag, false));
+
+            var document = new Word.Document();
+            Word.Table table = Call<Word.Table>("InsertRequirementsTableInRange", document.Range(0, 0), document,
+                headers + "S\tR-1\tText\t01/01/2020\t\t[open]\tref", headers);
+            Assert.Equal(2, table.Rows.Count);
+            // The keywords update() and updateVeriColumns() look columns up by.
+            Assert.All(new[] { "section", "identifier", "text", "Updated", "Methods", "Status", "Closeout reference" },
+                keyword => Assert.True(Call<bool>("TableInclude", keyword, table), keyword));
+            Assert.False(Call<bool>("TableInclude", "title", table));
+
+            // Segment N of a specification table's Descr belongs to row N.
+            table.Descr = "table:0:" + Call<string>("GetIdAssignment", "637000000000000000", 12) + ":" + Call<string>("GetIdAssignment", "5", 40);
+            string[] segments = table.Descr.Split(':');
+            Assert.Equal("table", Call<string>("GetTableName", table));
+            Assert.Equal(new[] { 637000000000000000L, 5L }, new[] { Call<long>("GetTickFromID", segments[2]), Call<long>("GetTickFromID", segments[3]) });
+            Assert.Equal(new[] { 12, 40 }, new[] { Call<int>("GetReqIdFromID", segments[2]), Call<int>("GetReqIdFromID", segments[3]) });
+            Assert.Equal(0L, Call<long>("GetTicksFromTable", table));
+
+            // A requirement's own table and template keep the ticks in segment 1.
+            table.Descr = "template:637000000000000001:|{{identifier}}|";
+            Assert.Equal(637000000000000001L, Call<long>("GetTicksFromTable", table));
+        }
+    }
+}
