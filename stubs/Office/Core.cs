@@ -54,9 +54,6 @@ namespace Microsoft.Office.Core
 
         public string Name { get; set; }
         public object Value { get; set; }
-        public MsoDocProperties Type { get; set; }
-        public bool LinkToContent { get; set; }
-        public string LinkSource { get; set; }
 
         public void Delete()
         {
@@ -84,15 +81,7 @@ namespace Microsoft.Office.Core
             {
                 throw new System.ArgumentException("A property named '" + Name + "' already exists.", nameof(Name));
             }
-            var property = new DocumentProperty
-            {
-                Owner = this,
-                Name = Name,
-                LinkToContent = LinkToContent,
-                Type = Type is MsoDocProperties t ? t : MsoDocProperties.msoPropertyTypeString,
-                Value = Value,
-                LinkSource = LinkSource as string
-            };
+            var property = new DocumentProperty { Owner = this, Name = Name, Value = Value };
             Items.Add(property);
             return property;
         }
@@ -118,7 +107,7 @@ namespace Microsoft.Office.Core
         }
 
         public string XML { get; private set; }
-        public string NamespaceURI { get; private set; } = string.Empty;
+        internal string NamespaceURI { get; } = string.Empty;
 
         public void Delete()
         {
@@ -133,7 +122,7 @@ namespace Microsoft.Office.Core
         private readonly List<CustomXMLPart> store;
         private readonly string namespaceUri;
 
-        public CustomXMLParts() : this(new List<CustomXMLPart>(), null)
+        internal CustomXMLParts() : this(new List<CustomXMLPart>(), null)
         {
         }
 
@@ -145,10 +134,6 @@ namespace Microsoft.Office.Core
 
         private IEnumerable<CustomXMLPart> Selected =>
             namespaceUri == null ? store : store.Where(p => p.NamespaceURI == namespaceUri);
-
-        public int Count => Selected.Count();
-
-        public CustomXMLPart this[object Index] => Selected.ElementAt(System.Convert.ToInt32(Index) - 1);
 
         public CustomXMLPart Add(string XML = "", object SchemaCollection = null)
         {

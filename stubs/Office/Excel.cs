@@ -2,6 +2,7 @@
 // the add-in uses to draw a chart from a worksheet and copy it into Word. Excel is a host program and
 // is not rebuilt here: cells keep their values, a chart keeps its settings and the data it was made
 // from, and Shape.Copy puts the chart where Word's Range.Paste picks it up.
+using System;
 using System.Collections.Generic;
 
 namespace Microsoft.Office.Interop.Excel
@@ -28,6 +29,19 @@ namespace Microsoft.Office.Interop.Excel
         xlDataLabelsShowLabel = 4
     }
 
+    public enum XlAxisType
+    {
+        xlCategory = 1,
+        xlValue = 2,
+        xlSeriesAxis = 3
+    }
+
+    public enum XlAxisGroup
+    {
+        xlPrimary = 1,
+        xlSecondary = 2
+    }
+
     public class Application
     {
         public Application()
@@ -36,7 +50,6 @@ namespace Microsoft.Office.Interop.Excel
         }
 
         public Workbooks Workbooks { get; }
-        public bool Visible { get; set; }
 
         public void Quit() => Workbooks.Items.Clear();
     }
@@ -50,8 +63,6 @@ namespace Microsoft.Office.Interop.Excel
         {
             this.application = application;
         }
-
-        public int Count => Items.Count;
 
         public Workbook Add(object Template = null)
         {
@@ -67,7 +78,7 @@ namespace Microsoft.Office.Interop.Excel
         {
             Application = application;
             Sheets = new Sheets();
-            Sheets.Items.Add(new Worksheet { Name = "Sheet1" });
+            Sheets.Items.Add(new Worksheet());
         }
 
         public Application Application { get; }
@@ -81,11 +92,7 @@ namespace Microsoft.Office.Interop.Excel
     {
         internal readonly List<Worksheet> Items = new List<Worksheet>();
 
-        public int Count => Items.Count;
-
-        public object this[object Index] => Index is string name
-            ? Items.Find(s => s.Name == name)
-            : Items[System.Convert.ToInt32(Index) - 1];
+        public object this[object Index] => Items[Convert.ToInt32(Index) - 1];
     }
 
     public class Worksheet
@@ -98,7 +105,6 @@ namespace Microsoft.Office.Interop.Excel
             Shapes = new Shapes(this);
         }
 
-        public string Name { get; set; }
         public Range Cells { get; }
         public Shapes Shapes { get; }
     }
@@ -124,7 +130,7 @@ namespace Microsoft.Office.Interop.Excel
             set => ((Range)this[RowIndex, ColumnIndex]).Value2 = value is Range cell ? cell.Value2 : value;
         }
 
-        public object Value2
+        internal object Value2
         {
             get => sheet.Values.TryGetValue((row, column), out var value) ? value : null;
             set => sheet.Values[(row, column)] = value;
@@ -140,8 +146,6 @@ namespace Microsoft.Office.Interop.Excel
         {
             this.sheet = sheet;
         }
-
-        public int Count => items.Count;
 
         public Shape AddChart(XlChartType XlChartType, object Left = null, object Top = null, object Width = null, object Height = null)
         {
@@ -168,8 +172,21 @@ namespace Microsoft.Office.Interop.Excel
         public string Text { get; set; }
     }
 
+    public class AxisTitle
+    {
+        public string Text { get; set; }
+    }
+
+    public class Axis
+    {
+        public bool HasTitle { get; set; }
+        public AxisTitle AxisTitle { get; } = new AxisTitle();
+    }
+
     public class Chart
     {
+        internal readonly Dictionary<(XlAxisType, XlAxisGroup), Axis> axes = new Dictionary<(XlAxisType, XlAxisGroup), Axis>();
+
         internal Chart(Worksheet sheet)
         {
             Sheet = sheet;
@@ -181,13 +198,22 @@ namespace Microsoft.Office.Interop.Excel
         public bool HasLegend { get; set; }
         public bool HasTitle { get; set; }
         public ChartTitle ChartTitle { get; } = new ChartTitle();
-        public XlDataLabelsType DataLabelsType { get; private set; } = XlDataLabelsType.xlDataLabelsShowNone;
+        internal XlDataLabelsType DataLabelsType { get; private set; } = XlDataLabelsType.xlDataLabelsShowNone;
 
         public void ApplyDataLabels(XlDataLabelsType Type = XlDataLabelsType.xlDataLabelsShowValue, object LegendKey = null,
             object AutoText = null, object HasLeaderLines = null, object ShowSeriesName = null, object ShowCategoryName = null,
             object ShowValue = null, object ShowPercentage = null, object ShowBubbleSize = null, object Separator = null)
         {
             DataLabelsType = Type;
+        }
+
+        /// <summary>One axis of the chart, the same object each time it is asked for.</summary>
+        public object Axes(object Type = null, object AxisGroup = null)
+        {
+            var key = (Type == null ? XlAxisType.xlValue : (XlAxisType)Convert.ToInt32(Type),
+                AxisGroup == null ? XlAxisGroup.xlPrimary : (XlAxisGroup)Convert.ToInt32(AxisGroup));
+            if (!axes.TryGetValue(key, out var axis)) axes[key] = axis = new Axis();
+            return axis;
         }
     }
 }

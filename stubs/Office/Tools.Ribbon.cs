@@ -22,7 +22,6 @@ namespace Microsoft.Office.Tools.Ribbon
     public class RibbonControlId
     {
         public RibbonControlIdType ControlIdType { get; set; }
-        public string OfficeId { get; set; }
     }
 
     public class RibbonUIEventArgs : EventArgs
@@ -61,8 +60,6 @@ namespace Microsoft.Office.Tools.Ribbon
         public string Name { get; set; }
         public string Label { get; set; }
         public bool Visible { get; set; } = true;
-        public bool Enabled { get; set; } = true;
-        public object Tag { get; set; }
 
         public void SuspendLayout()
         {
@@ -97,7 +94,6 @@ namespace Microsoft.Office.Tools.Ribbon
         public RibbonControlSize ControlSize { get; set; } = RibbonControlSize.RibbonControlSizeRegular;
         public System.Drawing.Image Image { get; set; }
         public bool ShowImage { get; set; }
-        public bool ShowLabel { get; set; } = true;
 
         public event RibbonControlEventHandler Click;
 

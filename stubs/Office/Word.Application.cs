@@ -39,7 +39,6 @@ namespace Microsoft.Office.Interop.Word
 
         public Documents Documents { get; }
         public string Version { get; set; } = "16.0";
-        public bool Visible { get; set; }
         public OMathAutoCorrect OMathAutoCorrect { get; } = new OMathAutoCorrect();
 
         /// <summary>The document last added, opened or activated; null once none is open.</summary>
@@ -123,10 +122,6 @@ namespace Microsoft.Office.Interop.Word
 
         public int Count => Items.Count;
 
-        public Document this[object Index] => Index is string name
-            ? Items.FirstOrDefault(d => d.Name == name || d.FullName == name)
-            : Items[Convert.ToInt32(Index) - 1];
-
         public IEnumerator GetEnumerator() => Items.ToList().GetEnumerator();
 
         /// <summary>A new blank document, made active; raises NewDocument.</summary>
@@ -170,10 +165,7 @@ namespace Microsoft.Office.Interop.Word
         }
 
         public Document Document { get; }
-        public Selection Selection { get; }
-        public string Caption => Document.Name;
-
-        public void Activate() => Document.Activate();
+        internal Selection Selection { get; }
     }
 
     /// <summary>The insertion point or highlighted text of a window.</summary>
@@ -186,14 +178,11 @@ namespace Microsoft.Office.Interop.Word
             span = new Range(document, 0, 0);
         }
 
-        public Document Document => span.Document;
         public Range Range => new Range(span.Document, span.Start, span.End);
         public int Start { get => span.Start; set => span.Start = value; }
         public int End { get => span.End; set => span.End = value; }
         public string Text { get => span.Text; set => span.Text = value; }
         public ContentControl ParentContentControl => span.ParentContentControl;
-
-        public void SetRange(int Start, int End) => span.SetRange(Start, End);
 
         public int Move(ref object Unit, ref object Count) => Move(Unit, Count);
 
@@ -248,12 +237,6 @@ namespace Microsoft.Office.Interop.Word
             {
                 span.Document.Replace(span.Start, span.End, string.Empty);
             }
-        }
-
-        public void TypeText(string Text)
-        {
-            span.Document.Replace(span.Start, span.End, Text);
-            span.SetRange(span.End, span.End);
         }
     }
 

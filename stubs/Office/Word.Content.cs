@@ -124,11 +124,9 @@ namespace Microsoft.Office.Interop.Word
         public string ID { get; } = (++lastId).ToString();
         public WdContentControlType Type { get; set; }
         public string Tag { get; set; }
-        public string Title { get; set; }
         public bool LockContents { get; set; }
-        public bool LockContentControl { get; set; }
         public WdContentControlAppearance Appearance { get; set; }
-        public string PlaceholderText { get; private set; }
+        internal string PlaceholderText { get; private set; }
 
         /// <summary>The contents, without the control's marks.</summary>
         public Range Range => new Range(document, Span.Start, Span.End);
@@ -272,7 +270,7 @@ namespace Microsoft.Office.Interop.Word
         int IAnchored.Marks => 0;
 
         public Range Range => new Range(document, Span.Start, Span.End);
-        public bool BuiltUp { get; private set; }
+        internal bool BuiltUp { get; private set; }
 
         public void BuildUp() => BuiltUp = true;
 
@@ -333,6 +331,12 @@ namespace Microsoft.Office.Interop.Word
             HasTitle = copied.HasTitle;
             ChartTitle.Text = copied.ChartTitle.Text;
             DataLabelsType = (XlDataLabelsType)(int)copied.DataLabelsType;
+            foreach (var pair in copied.axes)
+            {
+                var axis = (Axis)Axes(pair.Key.Item1, pair.Key.Item2);
+                axis.HasTitle = pair.Value.HasTitle;
+                axis.AxisTitle.Text = pair.Value.AxisTitle.Text;
+            }
         }
 
         public Core.XlChartType ChartType { get; set; }
@@ -376,8 +380,6 @@ namespace Microsoft.Office.Interop.Word
 
         internal string FileName { get; }
         public Chart Chart { get; }
-        public bool HasChart => Chart != null;
-        public Range Range => new Range(document, Span.Start, Span.End);
 
         public void Delete()
         {
@@ -414,6 +416,57 @@ namespace Microsoft.Office.Interop.Word
             var shape = new InlineShape(document, start, fileName, chart);
             document.Items.Add(shape);
             return shape;
+        }
+    }
+
+    /// <summary>A footnote: its reference mark stands in the text as one mark, its text is kept apart.</summary>
+    public class Footnote : IAnchored
+    {
+        private readonly Document document;
+        internal readonly Range Span;
+        private readonly Document noteStory;
+
+        internal Footnote(Document document, int position, string text)
+        {
+            this.document = document;
+            Span = new Range(document, position, position + 1);
+            noteStory = new Document(document.Application, false);
+            noteStory.Content.Text = text;
+        }
+
+        Range IAnchored.Span => Span;
+        int IAnchored.Marks => 0;
+
+        /// <summary>The footnote's text.</summary>
+        internal string Text => noteStory.Content.Text;
+    }
+
+    public class Footnotes : IEnumerable
+    {
+        private readonly Range scope;
+
+        internal Footnotes(Range scope)
+        {
+            this.scope = scope;
+        }
+
+        private List<Footnote> Selected => scope.Document.ItemsWithin<Footnote>(scope.Start, scope.End).ToList();
+
+        public int Count => Selected.Count;
+
+        public Footnote this[int Index] => Selected[Index - 1];
+
+        public IEnumerator GetEnumerator() => Selected.GetEnumerator();
+
+        /// <summary>Puts a footnote's reference mark in place of the range, with the text given.</summary>
+        public Footnote Add(Range Range, ref object Reference, ref object Text)
+        {
+            var document = Range.Document;
+            int start = Range.Start;
+            document.Replace(start, Range.End, Document.Mark.ToString());
+            var note = new Footnote(document, start, Text == null || Text is System.Reflection.Missing ? string.Empty : Text.ToString());
+            document.Items.Add(note);
+            return note;
         }
     }
 }

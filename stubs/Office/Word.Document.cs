@@ -63,13 +63,13 @@ namespace Microsoft.Office.Interop.Word
 
         public Application Application { get; }
         public Window ActiveWindow { get; }
-        public string Name { get; private set; }
+        internal string Name { get; private set; }
 
         /// <summary>The file the document was opened from or last saved to.</summary>
-        public string FullName
+        internal string FullName
         {
             get => fullName ?? Name;
-            internal set
+            set
             {
                 fullName = value;
                 Name = System.IO.Path.GetFileName(value);
@@ -77,8 +77,6 @@ namespace Microsoft.Office.Interop.Word
         }
         private string fullName;
 
-        public string Path => fullName == null ? string.Empty : System.IO.Path.GetDirectoryName(fullName);
-        public bool Saved { get; set; } = true;
         public int CompatibilityMode { get; set; } = 15;
         public Range Content => new Range(this, 0, Chars.Length);
         public ContentControls ContentControls => new ContentControls(this, null);
@@ -123,7 +121,6 @@ namespace Microsoft.Office.Interop.Word
         {
             if (Application.RaiseDocumentBeforeSave(this, fullName == null)) return;
             File.WriteAllText(FullName, ToFileText());
-            Saved = true;
         }
 
         public void SaveAs2(ref object FileName) => SaveAs2(FileName);
@@ -139,7 +136,6 @@ namespace Microsoft.Office.Interop.Word
             if (Application.RaiseDocumentBeforeSave(this, true)) return;
             FullName = System.IO.Path.GetFullPath(FileName as string ?? FullName);
             File.WriteAllText(FullName, ToFileText());
-            Saved = true;
         }
 
         public void Close(ref object SaveChanges, ref object OriginalFormat, ref object RouteDocument) => Close();
@@ -188,7 +184,6 @@ namespace Microsoft.Office.Interop.Word
                     range.Move(Map(range.Start, false), Map(range.End, true));
                 }
             }
-            Saved = false;
         }
 
         /// <summary>The items of a kind lying between two positions, marks included, in document order.</summary>
@@ -204,15 +199,11 @@ namespace Microsoft.Office.Interop.Word
     public class Font
     {
         public int Bold { get; set; }
-        public int Italic { get; set; }
-        public float Size { get; set; }
-        public string Name { get; set; }
         public Shading Shading { get; } = new Shading();
 
         public void Reset()
         {
             Bold = 0;
-            Italic = 0;
             Shading.BackgroundPatternColor = WdColor.wdColorAutomatic;
         }
     }
@@ -238,8 +229,7 @@ namespace Microsoft.Office.Interop.Word
         /// <summary>Set on a cell's range: its last two characters are the cell's end mark, which setting Text keeps.</summary>
         internal bool EndsWithCellMark;
 
-        public Document Document { get; }
-        public Application Application => Document.Application;
+        internal Document Document { get; }
 
         public int Start
         {
@@ -285,6 +275,7 @@ namespace Microsoft.Office.Interop.Word
         public Fields Fields => new Fields(this);
         public OMaths OMaths => new OMaths(this);
         public InlineShapes InlineShapes => new InlineShapes(this);
+        public Footnotes Footnotes => new Footnotes(this);
         public Paragraphs Paragraphs => new Paragraphs(this);
         public ContentControl ParentContentControl => Document.ContentControlAround(start, end);
 
@@ -302,12 +293,8 @@ namespace Microsoft.Office.Interop.Word
             end = Math.Max(start, Clamp(End));
         }
 
-        public void Select() => Document.ActiveWindow.Selection.SetRange(start, end);
-
         /// <summary>Adds a paragraph mark at the end and takes it into the range.</summary>
         public void InsertParagraphAfter() => Document.Replace(end, end, "\r");
-
-        public void InsertAfter(string Text) => Document.Replace(end, end, Text);
 
         public int Delete(ref object Unit, ref object Count) => Delete(Unit, Count);
 
@@ -362,10 +349,7 @@ namespace Microsoft.Office.Interop.Word
         {
             string text = Text ?? string.Empty;
             if (text.EndsWith("\r")) text = text.Substring(0, text.Length - 1);
-            char separator = Separator is string s && s.Length > 0 ? s[0]
-                : Separator is WdTableFieldSeparator || Separator is int
-                    ? "\r\t,,"[Math.Max(0, Math.Min(3, Convert.ToInt32(Separator)))]
-                    : '\t';
+            char separator = Table.SeparatorChar(Separator);
             int columns = NumColumns is int givenColumns ? givenColumns : 0;
             var rows = new List<string[]>();
             if (columns > 0)
@@ -434,7 +418,6 @@ namespace Microsoft.Office.Interop.Word
 
         public int Count => items.Count;
         public Paragraph First => items[0];
-        public Paragraph Last => items[items.Count - 1];
         public Paragraph this[int Index] => items[Index - 1];
 
         public IEnumerator GetEnumerator() => items.GetEnumerator();

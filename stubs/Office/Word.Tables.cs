@@ -33,11 +33,10 @@ namespace Microsoft.Office.Interop.Word
         public Columns Columns => new Columns(this);
         public Borders Borders { get; } = new Borders();
         public string Descr { get; set; }
-        public string Title { get; set; }
         public WdPreferredWidthType PreferredWidthType { get; set; } = WdPreferredWidthType.wdPreferredWidthAuto;
         public float PreferredWidth { get; set; }
         public float LeftPadding { get; set; }
-        public WdAutoFitBehavior AutoFit { get; private set; } = WdAutoFitBehavior.wdAutoFitFixed;
+        internal WdAutoFitBehavior AutoFit { get; private set; } = WdAutoFitBehavior.wdAutoFitFixed;
 
         public Cell Cell(int Row, int Column) => new Cell(RowList[Row - 1], ColumnList[Column - 1]);
 
@@ -59,6 +58,11 @@ namespace Microsoft.Office.Interop.Word
             }
             return bounds;
         }
+
+        /// <summary>The character a separator argument stands for: a string's first one, or a WdTableFieldSeparator's; a tab by default.</summary>
+        internal static char SeparatorChar(object separator) => separator is string s && s.Length > 0 ? s[0]
+            : separator is WdTableFieldSeparator || separator is int ? "\r\t,,"[Math.Max(0, Math.Min(3, Convert.ToInt32(separator)))]
+            : '\t';
 
         /// <summary>The number of the piece for a cell, counting from 0; the column after the last is the row's close.</summary>
         internal int Piece(int row, int column) => row * (ColumnList.Count + 1) + column;
@@ -93,7 +97,7 @@ namespace Microsoft.Office.Interop.Word
 
     public class Row
     {
-        private readonly Table table;
+        private Table table;
 
         internal Row(Table table)
         {
@@ -119,6 +123,36 @@ namespace Microsoft.Office.Interop.Word
             var range = Range;
             table.RowList.Remove(this);
             table.Document.Replace(range.Start, range.End, string.Empty);
+        }
+
+        /// <summary>
+        /// Turns the row into a paragraph of its cells' text joined by the separator. The rows after it,
+        /// if any, become a table of their own.
+        /// </summary>
+        public Range ConvertToText(object Separator = null, object NestedTables = null)
+        {
+            var document = table.Document;
+            var bounds = table.Bounds();
+            int row = Index - 1;
+            int start = bounds[table.Piece(row, 0)], end = bounds[table.Piece(row + 1, 0)];
+            var cells = Enumerable.Range(table.Piece(row, 0), table.ColumnList.Count)
+                .Select(k => document.Chars.ToString(bounds[k], bounds[k + 1] - 2 - bounds[k]));
+            string text = string.Join(Table.SeparatorChar(Separator).ToString(), cells) + "\r";
+            var later = table.RowList.Skip(row + 1).ToList();
+            table.RowList.RemoveRange(row, table.RowList.Count - row);
+            int laterEnd = table.Span.End - (end - start) + text.Length;
+            table.Span.End = start;
+            document.Replace(start, end, text);
+            if (later.Count > 0)
+            {
+                var rest = new Table(document, start + text.Length, 0, table.ColumnList.Count);
+                rest.Span.SetRange(start + text.Length, laterEnd);
+                later.ForEach(r => r.table = rest);
+                rest.RowList.AddRange(later);
+                document.Items.Add(rest);
+            }
+            if (table.RowList.Count == 0) document.Items.Remove(table);
+            return new Range(document, start, start + text.Length);
         }
 
         /// <summary>The cell of this row in a column: its text and the cell's end mark.</summary>
@@ -238,8 +272,8 @@ namespace Microsoft.Office.Interop.Word
             Column = column;
         }
 
-        public Row Row { get; }
-        public Column Column { get; }
+        internal Row Row { get; }
+        internal Column Column { get; }
         public int RowIndex => Row.Index;
         public int ColumnIndex => Column.Index;
 

@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using Ralbedor.Common;
 using Ralbedor.DataAccess.Domain;
 using Ralbedor.Services;
+using Row = Microsoft.Office.Interop.Word.Row;
 
 namespace FenreNia.Helpers
 {

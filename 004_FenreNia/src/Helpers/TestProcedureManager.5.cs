@@ -12,6 +12,7 @@ using WpfMath;
 using User = Ralbedor.DataAccess.Domain.User;
 using Window = System.Windows.Window;
 using AddinWord = Microsoft.Office.Tools.Word;
+using Row = Microsoft.Office.Interop.Word.Row;
 
 namespace FenreNia.Helpers
 {

@@ -19,6 +19,10 @@ using DataTable = System.Data.DataTable;
 using Image = System.Drawing.Image;
 using Point = System.Windows.Point;
 using Selection = Microsoft.Office.Interop.Word.Selection;
+using XlChartType = Microsoft.Office.Interop.Excel.XlChartType;
+using XlDataLabelsType = Microsoft.Office.Interop.Excel.XlDataLabelsType;
+using XlAxisType = Microsoft.Office.Interop.Excel.XlAxisType;
+using XlAxisGroup = Microsoft.Office.Interop.Excel.XlAxisGroup;
 
 namespace FenreNia.Helpers
 {
