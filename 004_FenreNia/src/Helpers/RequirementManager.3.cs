@@ -753,6 +753,7 @@ namespace FenreNia.Helpers
                         currentDocument.Range(start, control.Range.End).Text = "";
                     }
                     Word.Range range = currentDocument.Range(start, start);
+                    firstRequirementOnward = false;
                     try
                     {
                         foreach (int id in wanted)

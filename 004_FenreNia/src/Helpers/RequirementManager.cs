@@ -649,6 +649,28 @@ namespace FenreNia.Helpers
             string[] tagParts = tag.Split(':');
             List<Word.ContentControl> childCCs = GetChildContentControls(cc);
             bool hasMethods = req.verification_methods != null && req.verification_methods.Count > 0;
+            // Fields shown as lines: all of them in a list (or inline), the specification and
+            // section above a table or template. List wins over inline when both are set, as in
+            // InsertImage.
+            bool isList = IsList(tag) || IsTable(tag) || IsTemplate(tag) || !IsInline(tag);
+            string separator = isList ? "\v" : " | ";
+            int format = isList ? 1 : 0;
+            Action<bool, string, Func<string>> field = (include, keyWord, value) =>
+            {
+                if (include && (force || !AlreadyHasContent(childCCs, keyWord) || UpdateAvailableFields(childCCs, req, keyWord)))
+                {
+                    string data = value();
+                    InsertField(childCCs, string.IsNullOrEmpty(data) ? "\u200B" : data, req, keyWord, separator, tag, format);
+                }
+                else if (!include && AlreadyHasContent(childCCs, keyWord))
+                {
+                    RemoveField(childCCs, req, keyWord, tag, separator, format);
+                }
+                else if (include && FormatDiffer(childCCs, keyWord, format, tag))
+                {
+                    ChangeSeparator(childCCs, keyWord, separator, format);
+                }
+            };
             if (IsTemplate(tag))
             {
                 Word.Table templateTable = null;
@@ -684,7 +706,7 @@ namespace FenreNia.Helpers
             }
             else if (IsTable(tag))
             {
-                string separator = '\t'.ToString();
+                string cellSeparator = '\t'.ToString();
                 Word.Table table = null;
                 Word.Table verificationTable = null;
                 foreach (Word.Table t in cc.Range.Tables.OfType<Word.Table>().ToList())
@@ -719,8 +741,8 @@ namespace FenreNia.Helpers
                 };
                 if (table == null)
                 {
-                    RemoveFieldsForTable(childCCs, req, tag, separator, 2, true);
-                    table = InsertTable(childCCs, doc, req, tag, separator);
+                    RemoveFieldsForTable(childCCs, req, tag, cellSeparator, 2, true);
+                    table = InsertTable(childCCs, doc, req, tag, cellSeparator);
                     fillImage(table);
                 }
                 else
@@ -770,34 +792,12 @@ namespace FenreNia.Helpers
                 // Tables of older documents keep the verification data in a table of their own.
                 if (verificationTable != null)
                 {
-                    verificationsTableHandler(verificationTable, doc, req, separator, tag);
+                    verificationsTableHandler(verificationTable, doc, req, cellSeparator, tag);
                 }
             }
             else
             {
-                // List wins over inline when both are set, as in InsertImage.
-                bool isList = IsList(tag) || !IsInline(tag);
-                string separator = isList ? "\v" : " | ";
-                int format = isList ? 1 : 0;
                 RemoveTableForList(cc);
-                Action<bool, string, Func<string>> field = (include, keyWord, value) =>
-                {
-                    if (include && (force || !AlreadyHasContent(childCCs, keyWord) || UpdateAvailableFields(childCCs, req, keyWord)))
-                    {
-                        string data = value();
-                        InsertField(childCCs, string.IsNullOrEmpty(data) ? "\u200B" : data, req, keyWord, separator, tag, format);
-                    }
-                    else if (!include && AlreadyHasContent(childCCs, keyWord))
-                    {
-                        RemoveField(childCCs, req, keyWord, tag, separator, format);
-                    }
-                    else if (include && FormatDiffer(childCCs, keyWord, format, tag))
-                    {
-                        ChangeSeparator(childCCs, keyWord, separator, format);
-                    }
-                };
-                field(IncludeSpecification(tag), specification, () => RalbedorCacheManager.GetSpecification(req.specification)?.Name);
-                field(IncludeSection(tag), section, () => GetSectionValue(req, false));
                 field(IncludeIdentifier(tag), identifier, () => req.identifier);
                 field(IncludeTitle(tag), title, () => req.title);
                 field(IncludeText(tag), textKW, () => req.text);
@@ -835,22 +835,26 @@ namespace FenreNia.Helpers
                 {
                     CheckIdentifierTitle(childCCs, req.identifier, req.id);
                 }
-                // Every shown field but the last ends in the separator; an identifier followed by
-                // its title keeps the " - " that joins them.
-                var shown = childCCs.Where(c => IsChildContentControl(c.Tag) && (ContentControlHasText(c) || c.Range.InlineShapes.Count > 0)).ToList();
-                for (int i = 0; i < shown.Count; i++)
+            }
+            field(IncludeSpecification(tag), specification, () => RalbedorCacheManager.GetSpecification(req.specification)?.Name);
+            field(IncludeSection(tag), section, () => GetSectionValue(req, false));
+            // Every shown field but the last ends in the separator, an empty one in none; an
+            // identifier followed by its title keeps the " - " that joins them.
+            var fieldCCs = childCCs.Where(c => IsChildContentControl(c.Tag)).ToList();
+            var shown = fieldCCs.Where(c => ContentControlHasText(c) || c.Range.InlineShapes.Count > 0).ToList();
+            foreach (Word.ContentControl fieldCC in fieldCCs)
+            {
+                string keyWord = GetFieldFromTag(fieldCC.Tag);
+                int i = shown.IndexOf(fieldCC);
+                if (keyWord == identifier && i >= 0 && i + 1 < shown.Count && GetFieldFromTag(shown[i + 1].Tag) == title)
                 {
-                    string keyWord = GetFieldFromTag(shown[i].Tag);
-                    if (keyWord == identifier && i + 1 < shown.Count && GetFieldFromTag(shown[i + 1].Tag) == title)
-                    {
-                        continue;
-                    }
-                    Word.ContentControl separatorCC = FindChildSepratorCC(childCCs, keyWord);
-                    string separatorText = i < shown.Count - 1 ? "\u200B" + separator : "\u200B";
-                    if (separatorCC != null && separatorCC.Range.Text != separatorText)
-                    {
-                        separatorCC.Range.Text = separatorText;
-                    }
+                    continue;
+                }
+                Word.ContentControl separatorCC = FindChildSepratorCC(childCCs, keyWord);
+                string separatorText = i >= 0 && i < shown.Count - 1 ? "\u200B" + separator : "\u200B";
+                if (separatorCC != null && separatorCC.Range.Text != separatorText)
+                {
+                    separatorCC.Range.Text = separatorText;
                 }
             }
 
