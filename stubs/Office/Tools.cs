@@ -6,6 +6,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.Office.Core;
 using Microsoft.Office.Tools.Ribbon;
@@ -57,12 +58,23 @@ namespace Microsoft.Office.Tools
         /// <summary>The host's object of the given type, asked from the service provider the host passed in.</summary>
         protected T GetHostItem<T>(Type type, string primaryCookie) => (T)serviceProvider?.GetService(type);
 
-        /// <summary>By default, one of each ribbon class the add-in's assembly declares.</summary>
-        protected virtual IRibbonExtension[] CreateRibbonObjects() => GetType().Assembly.GetTypes()
-            .Where(t => typeof(RibbonBase).IsAssignableFrom(t) && !t.IsAbstract && t.GetConstructor(
-                System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic,
-                null, Type.EmptyTypes, null) != null)
-            .Select(t => (IRibbonExtension)Activator.CreateInstance(t, true)).ToArray();
+        /// <summary>By default, one of each ribbon class the add-in's assembly declares (of the types that load).</summary>
+        protected virtual IRibbonExtension[] CreateRibbonObjects()
+        {
+            Type[] types;
+            try
+            {
+                types = GetType().Assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException e)
+            {
+                types = e.Types.Where(t => t != null).ToArray();
+            }
+            return types
+                .Where(t => typeof(RibbonBase).IsAssignableFrom(t) && !t.IsAbstract
+                    && t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null)
+                .Select(t => (IRibbonExtension)Activator.CreateInstance(t, true)).ToArray();
+        }
 
         /// <summary>What the runtime does when the host loads the add-in: initialise, make the ribbons, start, load the ribbons.</summary>
         public void RunStartup()

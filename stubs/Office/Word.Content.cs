@@ -115,7 +115,7 @@ namespace Microsoft.Office.Interop.Word
         {
             this.document = document;
             Type = type;
-            Span = new Range(document, start, end);
+            Span = new Range(document, start, end) { Inclusive = true };
         }
 
         Range IAnchored.Span => Span;
@@ -182,12 +182,20 @@ namespace Microsoft.Office.Interop.Word
         /// </summary>
         public ContentControl Add(WdContentControlType Type = WdContentControlType.wdContentControlRichText, object Range = null)
         {
-            var at = Range as Range ?? scope ?? document.ActiveWindow.Selection.Range;
+            var selection = document.ActiveWindow.Selection;
+            var at = Range as Range ?? scope ?? selection.Range;
             int start = at.Start, end = at.End;
+            int selectionStart = selection.Start, selectionEnd = selection.End;
             document.Replace(end, end, Document.Mark.ToString());
             document.Replace(start, start, Document.Mark.ToString());
             var control = new ContentControl(document, Type, start + 1, end + 1);
             document.Items.Add(control);
+            if (start <= selectionStart && selectionEnd <= end)
+            {
+                // A selection in the wrapped text stays on it, now inside the control.
+                selection.Start = selectionStart + 1;
+                selection.End = selectionEnd + 1;
+            }
             return control;
         }
     }
@@ -202,7 +210,7 @@ namespace Microsoft.Office.Interop.Word
         internal Field(Document document, int start, int end, string code)
         {
             this.document = document;
-            Span = new Range(document, start, end);
+            Span = new Range(document, start, end) { Inclusive = true };
             codeStory = new Document(document.Application, false);
             codeStory.Content.Text = code;
         }
@@ -239,16 +247,18 @@ namespace Microsoft.Office.Interop.Word
 
         /// <summary>
         /// Puts a field in place of the range. Its code is the field type's keyword and the text;
-        /// its result shows the text, as a TITLE field does with the title it is given.
+        /// its result shows the text's first argument, as a TITLE field shows the title it is given:
+        /// the text in quotes, or else its first word.
         /// </summary>
         public Field Add(Range Range, ref object Type, ref object Text)
         {
             var document = Range.Document;
             string text = Text == null || Text is System.Reflection.Missing ? string.Empty : Text.ToString();
             string keyword = Type is WdFieldType type && type != WdFieldType.wdFieldEmpty ? type.ToString().Substring(7).ToUpperInvariant() + " " : string.Empty;
+            string result = text.StartsWith("\"") ? text.Substring(1).Split('"')[0] : text.Split(' ')[0];
             int start = Range.Start;
-            document.Replace(start, Range.End, Document.Mark + text + Document.Mark);
-            var field = new Field(document, start + 1, start + 1 + text.Length, keyword + text);
+            document.Replace(start, Range.End, Document.Mark + result + Document.Mark);
+            var field = new Field(document, start + 1, start + 1 + result.Length, keyword + text);
             document.Items.Add(field);
             return field;
         }

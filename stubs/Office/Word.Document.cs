@@ -160,11 +160,16 @@ namespace Microsoft.Office.Interop.Word
 
         /// <summary>
         /// Puts text in place of the characters between two positions, the one edit every other one
-        /// goes through. What lay wholly in the replaced characters, marks included, is gone. Ranges
-        /// move with the text after them; one that ends where text is inserted takes it in.
+        /// goes through; the paragraph mark that closes the document stays. What lay wholly in the
+        /// replaced characters, marks included, is gone. Ranges move with the text after them. Text
+        /// inserted where a range begins or ends stays out of it, and a collapsed range ends up after
+        /// it, as the insertion point does; only the contents of a content control or field, held
+        /// between its marks, take in text inserted at either end.
         /// </summary>
         internal void Replace(int start, int end, string text)
         {
+            end = Math.Min(end, Chars.Length - 1);
+            start = Math.Min(start, end);
             text = text ?? string.Empty;
             if (start < end)
             {
@@ -172,16 +177,20 @@ namespace Microsoft.Office.Interop.Word
             }
             Chars.Remove(start, end - start).Insert(start, text);
             int delta = text.Length - (end - start);
-            int Map(int p, bool isEnd) =>
-                p < start || (p == start && (start < end || !isEnd)) ? p
-                : p >= end ? p + delta
+            int Map(int p, bool isEnd, bool inclusive, bool collapsed) =>
+                p < start ? p
+                : p > end ? p + delta
+                : start == end ? (inclusive ? (isEnd ? p + delta : p) : (isEnd && !collapsed ? p : p + delta))
+                : p == start ? p
+                : p == end ? p + delta
                 : isEnd ? start + text.Length : start;
             ranges.RemoveAll(w => !w.TryGetTarget(out _));
             foreach (var weak in ranges)
             {
                 if (weak.TryGetTarget(out var range))
                 {
-                    range.Move(Map(range.Start, false), Map(range.End, true));
+                    bool collapsed = range.Start == range.End;
+                    range.Move(Map(range.Start, false, range.Inclusive, collapsed), Map(range.End, true, range.Inclusive, collapsed));
                 }
             }
         }
@@ -229,6 +238,9 @@ namespace Microsoft.Office.Interop.Word
         /// <summary>Set on a cell's range: its last two characters are the cell's end mark, which setting Text keeps.</summary>
         internal bool EndsWithCellMark;
 
+        /// <summary>Set on what lies between two marks: text inserted at either end goes in.</summary>
+        internal bool Inclusive;
+
         internal Document Document { get; }
 
         public int Start
@@ -262,7 +274,9 @@ namespace Microsoft.Office.Interop.Word
                     // A cell keeps its one end mark: one given with the text is dropped.
                     value = (value.EndsWith(Table.EndMark) ? value.Substring(0, value.Length - 2) : value).Replace(Table.EndMark, "\r");
                 }
+                int first = start;
                 Document.Replace(start, EndsWithCellMark ? Math.Max(start, end - 2) : end, value);
+                SetRange(first, first + (value ?? string.Empty).Length + (EndsWithCellMark ? 2 : 0));
             }
         }
 
@@ -294,7 +308,12 @@ namespace Microsoft.Office.Interop.Word
         }
 
         /// <summary>Adds a paragraph mark at the end and takes it into the range.</summary>
-        public void InsertParagraphAfter() => Document.Replace(end, end, "\r");
+        public void InsertParagraphAfter()
+        {
+            int first = start, last = end;
+            Document.Replace(last, last, "\r");
+            SetRange(first, last + 1);
+        }
 
         public int Delete(ref object Unit, ref object Count) => Delete(Unit, Count);
 

@@ -215,7 +215,10 @@ namespace Microsoft.Office.Interop.Word
         {
             int index = BeforeRow is Row before && table.RowList.Contains(before) ? before.Index - 1 : Count;
             int at = table.Bounds()[table.Piece(index, 0)];
-            table.Document.Replace(at, at, string.Concat(Enumerable.Repeat(Table.EndMark, table.ColumnList.Count + 1)));
+            int first = table.Span.Start, last = table.Span.End;
+            string cells = string.Concat(Enumerable.Repeat(Table.EndMark, table.ColumnList.Count + 1));
+            table.Document.Replace(at, at, cells);
+            table.Span.SetRange(first, last + cells.Length);
             var row = new Row(table);
             table.RowList.Insert(index, row);
             return row;
@@ -244,11 +247,13 @@ namespace Microsoft.Office.Interop.Word
         {
             int index = BeforeColumn is Column before && table.ColumnList.Contains(before) ? before.Index - 1 : Count;
             var bounds = table.Bounds();
+            int first = table.Span.Start, last = table.Span.End;
             for (int row = table.RowList.Count - 1; row >= 0; row--)
             {
                 int at = bounds[table.Piece(row, index)];
                 table.Document.Replace(at, at, Table.EndMark);
             }
+            table.Span.SetRange(first, last + Table.EndMark.Length * table.RowList.Count);
             var column = new Column(table);
             table.ColumnList.Insert(index, column);
             return column;
