@@ -10,11 +10,7 @@ namespace Microsoft.Office.Core
 {
     public enum MsoDocProperties
     {
-        msoPropertyTypeNumber = 1,
-        msoPropertyTypeBoolean = 2,
-        msoPropertyTypeDate = 3,
-        msoPropertyTypeString = 4,
-        msoPropertyTypeFloat = 5
+        msoPropertyTypeString = 4
     }
 
     public enum RibbonControlSize
@@ -25,11 +21,7 @@ namespace Microsoft.Office.Core
 
     public enum MsoCTPDockPosition
     {
-        msoCTPDockPositionLeft = 0,
-        msoCTPDockPositionTop = 1,
-        msoCTPDockPositionRight = 2,
-        msoCTPDockPositionBottom = 3,
-        msoCTPDockPositionFloating = 4
+        msoCTPDockPositionRight = 2
     }
 
     /// <summary>Chart types; names and values match Excel's enumeration of the same name.</summary>

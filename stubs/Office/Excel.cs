@@ -7,39 +7,28 @@ using System.Collections.Generic;
 
 namespace Microsoft.Office.Interop.Excel
 {
+    /// <summary>Chart types; names and values match the Office enumeration of the same name.</summary>
     public enum XlChartType
     {
-        xlArea = 1,
         xlLine = 4,
         xlPie = 5,
-        xlBubble = 15,
-        xlColumnClustered = 51,
-        xlBarClustered = 57,
-        xlPieExploded = 69,
-        xlDoughnutExploded = 80,
-        xlDoughnut = -4120,
-        xlRadar = -4151
+        xlColumnClustered = 51
     }
 
     public enum XlDataLabelsType
     {
         xlDataLabelsShowNone = -4142,
-        xlDataLabelsShowValue = 2,
-        xlDataLabelsShowPercent = 3,
         xlDataLabelsShowLabel = 4
     }
 
     public enum XlAxisType
     {
-        xlCategory = 1,
-        xlValue = 2,
-        xlSeriesAxis = 3
+        xlValue = 2
     }
 
     public enum XlAxisGroup
     {
-        xlPrimary = 1,
-        xlSecondary = 2
+        xlPrimary = 1
     }
 
     public class Application
@@ -200,7 +189,7 @@ namespace Microsoft.Office.Interop.Excel
         public ChartTitle ChartTitle { get; } = new ChartTitle();
         internal XlDataLabelsType DataLabelsType { get; private set; } = XlDataLabelsType.xlDataLabelsShowNone;
 
-        public void ApplyDataLabels(XlDataLabelsType Type = XlDataLabelsType.xlDataLabelsShowValue, object LegendKey = null,
+        public void ApplyDataLabels(XlDataLabelsType Type, object LegendKey = null,
             object AutoText = null, object HasLeaderLines = null, object ShowSeriesName = null, object ShowCategoryName = null,
             object ShowValue = null, object ShowPercentage = null, object ShowBubbleSize = null, object Separator = null)
         {
@@ -208,10 +197,9 @@ namespace Microsoft.Office.Interop.Excel
         }
 
         /// <summary>One axis of the chart, the same object each time it is asked for.</summary>
-        public object Axes(object Type = null, object AxisGroup = null)
+        public object Axes(object Type, object AxisGroup)
         {
-            var key = (Type == null ? XlAxisType.xlValue : (XlAxisType)Convert.ToInt32(Type),
-                AxisGroup == null ? XlAxisGroup.xlPrimary : (XlAxisGroup)Convert.ToInt32(AxisGroup));
+            var key = ((XlAxisType)Convert.ToInt32(Type), (XlAxisGroup)Convert.ToInt32(AxisGroup));
             if (!axes.TryGetValue(key, out var axis)) axes[key] = axis = new Axis();
             return axis;
         }

@@ -188,8 +188,8 @@ namespace Microsoft.Office.Interop.Word
 
         /// <summary>
         /// Collapses the selection (to its end when moving forward, its start when moving back) and
-        /// moves it by Count characters, or by paragraphs for wdLine and wdParagraph; wdStory goes to
-        /// either end. Returns the number of units moved.
+        /// moves it by Count characters, or by Count lines, each taken as a paragraph. Returns the
+        /// number of units moved.
         /// </summary>
         public int Move(object Unit = null, object Count = null)
         {
@@ -199,12 +199,7 @@ namespace Microsoft.Office.Interop.Word
             int last = text.Length - 1;
             int position = count >= 0 ? span.End : span.Start;
             int moved = 0;
-            if (unit == WdUnits.wdStory)
-            {
-                position = count >= 0 ? last : 0;
-                moved = count == 0 ? 0 : 1;
-            }
-            else if (unit == WdUnits.wdLine || unit == WdUnits.wdParagraph)
+            if (unit == WdUnits.wdLine)
             {
                 for (; moved < Math.Abs(count); moved++)
                 {
@@ -229,14 +224,8 @@ namespace Microsoft.Office.Interop.Word
         /// <summary>Deletes the selected text, or the character before the insertion point.</summary>
         public void TypeBackspace()
         {
-            if (span.Start == span.End && span.Start > 0)
-            {
-                span.Document.Replace(span.Start - 1, span.Start, string.Empty);
-            }
-            else
-            {
-                span.Document.Replace(span.Start, span.End, string.Empty);
-            }
+            int start = span.Start == span.End ? Math.Max(0, span.Start - 1) : span.Start;
+            span.Document.Replace(start, span.End, string.Empty);
         }
     }
 

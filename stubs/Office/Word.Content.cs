@@ -12,31 +12,21 @@ namespace Microsoft.Office.Interop.Word
     public enum WdContentControlType
     {
         wdContentControlRichText = 0,
-        wdContentControlText = 1,
         wdContentControlPicture = 2,
-        wdContentControlComboBox = 3,
-        wdContentControlDropdownList = 4,
         wdContentControlBuildingBlockGallery = 5,
-        wdContentControlDate = 6,
-        wdContentControlGroup = 7,
-        wdContentControlCheckBox = 8,
         wdContentControlRepeatingSection = 9
     }
 
     public enum WdContentControlAppearance
     {
         wdContentControlBoundingBox = 0,
-        wdContentControlTags = 1,
         wdContentControlHidden = 2
     }
 
     public enum WdUnits
     {
         wdCharacter = 1,
-        wdWord = 2,
-        wdParagraph = 4,
-        wdLine = 5,
-        wdStory = 6
+        wdLine = 5
     }
 
     public enum WdColor
@@ -46,16 +36,12 @@ namespace Microsoft.Office.Interop.Word
 
     public enum WdFieldType
     {
-        wdFieldEmpty = -1,
         wdFieldTitle = 15
     }
 
     public enum WdTableFieldSeparator
     {
-        wdSeparateByParagraphs = 0,
-        wdSeparateByTabs = 1,
-        wdSeparateByCommas = 2,
-        wdSeparateByDefaultListSeparator = 3
+        wdSeparateByTabs = 1
     }
 
     public enum WdLineStyle
@@ -67,36 +53,29 @@ namespace Microsoft.Office.Interop.Word
     public enum WdAutoFitBehavior
     {
         wdAutoFitFixed = 0,
-        wdAutoFitContent = 1,
-        wdAutoFitWindow = 2
+        wdAutoFitContent = 1
     }
 
     public enum WdPreferredWidthType
     {
         wdPreferredWidthAuto = 1,
-        wdPreferredWidthPercent = 2,
-        wdPreferredWidthPoints = 3
+        wdPreferredWidthPercent = 2
     }
 
     public enum XlDataLabelsType
     {
         xlDataLabelsShowNone = -4142,
-        xlDataLabelsShowValue = 2,
-        xlDataLabelsShowPercent = 3,
         xlDataLabelsShowLabel = 4
     }
 
     public enum XlAxisType
     {
-        xlCategory = 1,
-        xlValue = 2,
-        xlSeriesAxis = 3
+        xlValue = 2
     }
 
     public enum XlAxisGroup
     {
-        xlPrimary = 1,
-        xlSecondary = 2
+        xlPrimary = 1
     }
 
     /// <summary>A named place in a document; the add-in names the type and uses none of its members.</summary>
@@ -254,7 +233,7 @@ namespace Microsoft.Office.Interop.Word
         {
             var document = Range.Document;
             string text = Text == null || Text is System.Reflection.Missing ? string.Empty : Text.ToString();
-            string keyword = Type is WdFieldType type && type != WdFieldType.wdFieldEmpty ? type.ToString().Substring(7).ToUpperInvariant() + " " : string.Empty;
+            string keyword = Type is WdFieldType type ? type.ToString().Substring(7).ToUpperInvariant() + " " : string.Empty;
             string result = text.StartsWith("\"") ? text.Substring(1).Split('"')[0] : text.Split(' ')[0];
             int start = Range.Start;
             document.Replace(start, Range.End, Document.Mark + result + Document.Mark);
@@ -355,7 +334,7 @@ namespace Microsoft.Office.Interop.Word
         public ChartTitle ChartTitle { get; } = new ChartTitle();
         internal XlDataLabelsType DataLabelsType { get; private set; }
 
-        public void ApplyDataLabels(XlDataLabelsType Type = XlDataLabelsType.xlDataLabelsShowValue, object LegendKey = null,
+        public void ApplyDataLabels(XlDataLabelsType Type, object LegendKey = null,
             object AutoText = null, object HasLeaderLines = null, object ShowSeriesName = null, object ShowCategoryName = null,
             object ShowValue = null, object ShowPercentage = null, object ShowBubbleSize = null, object Separator = null)
         {
@@ -363,9 +342,9 @@ namespace Microsoft.Office.Interop.Word
         }
 
         /// <summary>One axis of the chart, the same object each time it is asked for.</summary>
-        public object Axes(object Type = null, object AxisGroup = null)
+        public object Axes(object Type, object AxisGroup)
         {
-            var key = (Type == null ? (int)XlAxisType.xlValue : Convert.ToInt32(Type), AxisGroup == null ? (int)XlAxisGroup.xlPrimary : Convert.ToInt32(AxisGroup));
+            var key = (Convert.ToInt32(Type), Convert.ToInt32(AxisGroup));
             if (!axes.TryGetValue(key, out var axis)) axes[key] = axis = new Axis();
             return axis;
         }
