@@ -83,8 +83,6 @@ namespace Microsoft.Office.Interop.Word
         public Tables Tables => new Tables(Content);
         public Fields Fields => new Fields(Content);
         public OMaths OMaths => new OMaths(Content);
-        public InlineShapes InlineShapes => new InlineShapes(Content);
-        public Paragraphs Paragraphs => new Paragraphs(Content);
 
         /// <summary>Read through dynamic as in the interop assembly, where the property is typed object.</summary>
         public dynamic CustomDocumentProperties { get; } = new DocumentPropertyList();
@@ -199,9 +197,9 @@ namespace Microsoft.Office.Interop.Word
         internal IEnumerable<T> ItemsWithin<T>(int start, int end) where T : IAnchored =>
             Items.OfType<T>().Where(i => start <= i.Span.Start - i.Marks && i.Span.End + i.Marks <= end).OrderBy(i => i.Span.Start);
 
-        /// <summary>The innermost content control whose contents hold the positions, other than the one given.</summary>
-        internal ContentControl ContentControlAround(int start, int end, ContentControl except = null) =>
-            Items.OfType<ContentControl>().Where(c => c != except && c.Span.Start <= start && end <= c.Span.End)
+        /// <summary>The innermost content control whose contents hold the positions.</summary>
+        internal ContentControl ContentControlAround(int start, int end) =>
+            Items.OfType<ContentControl>().Where(c => c.Span.Start <= start && end <= c.Span.End)
                 .OrderByDescending(c => c.Span.Start).ThenBy(c => c.Span.End).FirstOrDefault();
     }
 
@@ -338,16 +336,12 @@ namespace Microsoft.Office.Interop.Word
         public void InsertFile(string FileName, object Range = null, object ConfirmConversions = null, object Link = null, object Attachment = null) =>
             Document.Replace(start, end, Document.FromFileText(File.ReadAllText(FileName)));
 
-        /// <summary>Puts what was last copied in place of the range: a chart becomes an inline chart, anything else its text.</summary>
+        /// <summary>Puts the chart last copied in Excel in place of the range, as an inline chart.</summary>
         public void Paste()
         {
             if (Clipboard.Content is Excel.Chart chart)
             {
                 InlineShapes.Insert(this, new Chart(chart));
-            }
-            else if (Clipboard.Content != null)
-            {
-                Text = Clipboard.Content.ToString();
             }
         }
 
