@@ -7,8 +7,6 @@ namespace FenreNia
     /// </summary>
     public sealed partial class ThisAddIn : Microsoft.Office.Tools.AddInBase
     {
-        internal Microsoft.Office.Tools.CustomTaskPaneCollection CustomTaskPanes;
-
         internal Word.Application Application;
 
         public ThisAddIn(global::Microsoft.Office.Tools.Word.ApplicationFactory factory, global::System.IServiceProvider serviceProvider) :
