@@ -12,31 +12,21 @@ namespace Microsoft.Office.Interop.Word
     public enum WdContentControlType
     {
         wdContentControlRichText = 0,
-        wdContentControlText = 1,
         wdContentControlPicture = 2,
-        wdContentControlComboBox = 3,
-        wdContentControlDropdownList = 4,
         wdContentControlBuildingBlockGallery = 5,
-        wdContentControlDate = 6,
-        wdContentControlGroup = 7,
-        wdContentControlCheckBox = 8,
         wdContentControlRepeatingSection = 9
     }
 
     public enum WdContentControlAppearance
     {
         wdContentControlBoundingBox = 0,
-        wdContentControlTags = 1,
         wdContentControlHidden = 2
     }
 
     public enum WdUnits
     {
         wdCharacter = 1,
-        wdWord = 2,
-        wdParagraph = 4,
-        wdLine = 5,
-        wdStory = 6
+        wdLine = 5
     }
 
     public enum WdColor
@@ -46,16 +36,12 @@ namespace Microsoft.Office.Interop.Word
 
     public enum WdFieldType
     {
-        wdFieldEmpty = -1,
         wdFieldTitle = 15
     }
 
     public enum WdTableFieldSeparator
     {
-        wdSeparateByParagraphs = 0,
-        wdSeparateByTabs = 1,
-        wdSeparateByCommas = 2,
-        wdSeparateByDefaultListSeparator = 3
+        wdSeparateByTabs = 1
     }
 
     public enum WdLineStyle
@@ -67,36 +53,29 @@ namespace Microsoft.Office.Interop.Word
     public enum WdAutoFitBehavior
     {
         wdAutoFitFixed = 0,
-        wdAutoFitContent = 1,
-        wdAutoFitWindow = 2
+        wdAutoFitContent = 1
     }
 
     public enum WdPreferredWidthType
     {
         wdPreferredWidthAuto = 1,
-        wdPreferredWidthPercent = 2,
-        wdPreferredWidthPoints = 3
+        wdPreferredWidthPercent = 2
     }
 
     public enum XlDataLabelsType
     {
         xlDataLabelsShowNone = -4142,
-        xlDataLabelsShowValue = 2,
-        xlDataLabelsShowPercent = 3,
         xlDataLabelsShowLabel = 4
     }
 
     public enum XlAxisType
     {
-        xlCategory = 1,
-        xlValue = 2,
-        xlSeriesAxis = 3
+        xlValue = 2
     }
 
     public enum XlAxisGroup
     {
-        xlPrimary = 1,
-        xlSecondary = 2
+        xlPrimary = 1
     }
 
     /// <summary>A named place in a document; the add-in names the type and uses none of its members.</summary>
@@ -115,7 +94,7 @@ namespace Microsoft.Office.Interop.Word
         {
             this.document = document;
             Type = type;
-            Span = new Range(document, start, end);
+            Span = new Range(document, start, end) { Inclusive = true };
         }
 
         Range IAnchored.Span => Span;
@@ -182,12 +161,20 @@ namespace Microsoft.Office.Interop.Word
         /// </summary>
         public ContentControl Add(WdContentControlType Type = WdContentControlType.wdContentControlRichText, object Range = null)
         {
-            var at = Range as Range ?? scope ?? document.ActiveWindow.Selection.Range;
+            var selection = document.ActiveWindow.Selection;
+            var at = Range as Range ?? scope ?? selection.Range;
             int start = at.Start, end = at.End;
+            int selectionStart = selection.Start, selectionEnd = selection.End;
             document.Replace(end, end, Document.Mark.ToString());
             document.Replace(start, start, Document.Mark.ToString());
             var control = new ContentControl(document, Type, start + 1, end + 1);
             document.Items.Add(control);
+            if (start <= selectionStart && selectionEnd <= end)
+            {
+                // A selection in the wrapped text stays on it, now inside the control.
+                selection.Start = selectionStart + 1;
+                selection.End = selectionEnd + 1;
+            }
             return control;
         }
     }
@@ -202,7 +189,7 @@ namespace Microsoft.Office.Interop.Word
         internal Field(Document document, int start, int end, string code)
         {
             this.document = document;
-            Span = new Range(document, start, end);
+            Span = new Range(document, start, end) { Inclusive = true };
             codeStory = new Document(document.Application, false);
             codeStory.Content.Text = code;
         }
@@ -239,16 +226,18 @@ namespace Microsoft.Office.Interop.Word
 
         /// <summary>
         /// Puts a field in place of the range. Its code is the field type's keyword and the text;
-        /// its result shows the text, as a TITLE field does with the title it is given.
+        /// its result shows the text's first argument, as a TITLE field shows the title it is given:
+        /// the text in quotes, or else its first word.
         /// </summary>
         public Field Add(Range Range, ref object Type, ref object Text)
         {
             var document = Range.Document;
             string text = Text == null || Text is System.Reflection.Missing ? string.Empty : Text.ToString();
-            string keyword = Type is WdFieldType type && type != WdFieldType.wdFieldEmpty ? type.ToString().Substring(7).ToUpperInvariant() + " " : string.Empty;
+            string keyword = Type is WdFieldType type ? type.ToString().Substring(7).ToUpperInvariant() + " " : string.Empty;
+            string result = text.StartsWith("\"") ? text.Substring(1).Split('"')[0] : text.Split(' ')[0];
             int start = Range.Start;
-            document.Replace(start, Range.End, Document.Mark + text + Document.Mark);
-            var field = new Field(document, start + 1, start + 1 + text.Length, keyword + text);
+            document.Replace(start, Range.End, Document.Mark + result + Document.Mark);
+            var field = new Field(document, start + 1, start + 1 + result.Length, keyword + text);
             document.Items.Add(field);
             return field;
         }
@@ -345,7 +334,7 @@ namespace Microsoft.Office.Interop.Word
         public ChartTitle ChartTitle { get; } = new ChartTitle();
         internal XlDataLabelsType DataLabelsType { get; private set; }
 
-        public void ApplyDataLabels(XlDataLabelsType Type = XlDataLabelsType.xlDataLabelsShowValue, object LegendKey = null,
+        public void ApplyDataLabels(XlDataLabelsType Type, object LegendKey = null,
             object AutoText = null, object HasLeaderLines = null, object ShowSeriesName = null, object ShowCategoryName = null,
             object ShowValue = null, object ShowPercentage = null, object ShowBubbleSize = null, object Separator = null)
         {
@@ -353,9 +342,9 @@ namespace Microsoft.Office.Interop.Word
         }
 
         /// <summary>One axis of the chart, the same object each time it is asked for.</summary>
-        public object Axes(object Type = null, object AxisGroup = null)
+        public object Axes(object Type, object AxisGroup)
         {
-            var key = (Type == null ? (int)XlAxisType.xlValue : Convert.ToInt32(Type), AxisGroup == null ? (int)XlAxisGroup.xlPrimary : Convert.ToInt32(AxisGroup));
+            var key = (Convert.ToInt32(Type), Convert.ToInt32(AxisGroup));
             if (!axes.TryGetValue(key, out var axis)) axes[key] = axis = new Axis();
             return axis;
         }
