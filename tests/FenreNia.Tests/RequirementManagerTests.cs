@@ -9,9 +9,18 @@ using Word = Microsoft.Office.Interop.Word;
 namespace FenreNia.Tests
 {
     /// <summary>
+    /// Runs alone, as the tags end in the static user identifier that other tests set too.
+    /// </summary>
+    [CollectionDefinition("UserIdentifier", DisableParallelization = true)]
+    public class UserIdentifierCollection
+    {
+    }
+
+    /// <summary>
     /// The rules the requirement, specification and section updates rest on. The updates
     /// themselves reach RalbedorHelper, which Mono cannot load, so they are not run here.
     /// </summary>
+    [Collection("UserIdentifier")]
     public class RequirementManagerTests
     {
         private static T Call<T>(string name, params object[] args)
@@ -108,7 +117,9 @@ namespace FenreNia.Tests
             Assert.Equal("Identifier\tText\tUpdated\t", Call<string>("GetTableHeads", tag, false));
 
             var document = new Word.Document();
-            Word.Table table = Call<Word.Table>("InsertRequirementsTableInRange", document.Range(0, 0), document,
+            // As after a field control: the table text goes one past the range, into an empty line.
+            document.Range(0, 0).Text = "Spec\r\r";
+            Word.Table table = Call<Word.Table>("InsertRequirementsTableInRange", document.Range(4, 4), document,
                 headers + "S\tR-1\tText\t01/01/2020\t\t[open]\tref", headers);
             Assert.Equal(2, table.Rows.Count);
             // The keywords update() and updateVeriColumns() look columns up by.
