@@ -783,7 +783,7 @@ namespace FenreNia.Helpers
             List<VerificationMethod> verificationMethods = req.verification_methods;
             var vIds = verificationMethods.Select(v => v.id).ToList();
 
-            string[] vGroup = info.Values.Split('\t').AsEnumerable().Reverse().Skip(1).Reverse().ToArray();
+            string[] vGroup = info.Values.Split('\t').Reverse().Skip(1).Reverse().ToArray();
             string[] vIdsGroup = ids;
             string[] vUpdatedGroup = info.Updates.Split('\t');
 
@@ -859,7 +859,7 @@ namespace FenreNia.Helpers
 
                 // Values are tab-separated with a trailing tab, so the final empty element is
                 // dropped. Rows beyond the column's cells are skipped.
-                string[] req = info.data.Split('\t').AsEnumerable().Reverse().Skip(1).Reverse().ToArray();
+                string[] req = info.data.Split('\t').Reverse().Skip(1).Reverse().ToArray();
                 string[] viewupdated = info.updates.Split('\t');
                 string[] ids = info.requirementIds.Split('\t');
 
@@ -881,7 +881,7 @@ namespace FenreNia.Helpers
         {
             Word.Column oColumn = AddColumn(table, tag, header, keyWord, true, false);
 
-            string[] req = requirementUpdateInfo.data.Split('\t').AsEnumerable().Reverse().Skip(1).Reverse().ToArray();
+            string[] req = requirementUpdateInfo.data.Split('\t').Reverse().Skip(1).Reverse().ToArray();
             string[] veriupdated = requirementUpdateInfo.updates.Split('\t');
 
             int i = 2;

@@ -100,7 +100,7 @@ namespace FenreNia.Helpers
             // Drops the last element after splitting, because every value the *ValueS builders
             // append ends in a tab, leaving an empty final piece. For example, "a\tb\t" splits to
             // ["a","b",""] and becomes ["a","b"].
-            string[] ary = requirementUpdateInfo.data.Split('\t').AsEnumerable().Reverse().Skip(1).Reverse().ToArray(); //Spliting the string 
+            string[] ary = requirementUpdateInfo.data.Split('\t').Reverse().Skip(1).Reverse().ToArray(); //Spliting the string 
             string[] updates = requirementUpdateInfo.updates.Split('\t'); //Spliting the string 
             var reqIds = requirementUpdateInfo.requirementIds.Split('\t');
             // Row 1 of the table is the header, so the data rows start at index 2. This means
