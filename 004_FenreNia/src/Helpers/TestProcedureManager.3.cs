@@ -245,7 +245,7 @@ namespace FenreNia.Helpers
             // Positions 0 to 12 are read back by index elsewhere, so reordering or inserting
             // fields breaks parsing of existing documents. The user identifier is always the last
             // segment.
-            return $"{(isCollection ? "procedurecollectionralbedor" : "procedureralbedor")}{TagSeprator}{procedureId}{TagSeprator}" +//0,1
+            return $"{(isCollection ? TestProcedureCollectionTag : SingleTestProcedureTag)}{TagSeprator}{procedureId}{TagSeprator}" +//0,1
                 $"{Convert.ToInt32(IsList)}{TagSeprator}{Convert.ToInt32(IsTable)}{TagSeprator}" +//2,3
                 $"{Convert.ToInt32(isTemplate)}{TagSeprator}{templateId}{TagSeprator}" +//4,5
 
@@ -263,7 +263,7 @@ namespace FenreNia.Helpers
         {
             // Same fixed layout as the procedure tag, with flags at 6 to 15 and the user
             // identifier last.
-            return $"{(isCollection ? "stepcollectionralbedor" : "stepralbedor")}{TagSeprator}{id}{TagSeprator}" +//0,1
+            return $"{(isCollection ? TestStepCollectionTag : SingleTestStepTag)}{TagSeprator}{id}{TagSeprator}" +//0,1
                 $"{Convert.ToInt32(IsList)}{TagSeprator}{Convert.ToInt32(IsTable)}{TagSeprator}" +//2,3
                 $"{Convert.ToInt32(isTemplate)}{TagSeprator}{templateId}{TagSeprator}" +//4,5
 
@@ -282,7 +282,7 @@ namespace FenreNia.Helpers
         {
             // Run tag flag positions 6 to 17 are the indexes passed to UpdateCCTag by the run
             // Checked/Unchecked handlers, e.g. Name is 6, Tester is 10 and Tags is 17.
-            return $"{(isCollection ? "runcollectionralbedor" : "runralbedor")}{TagSeprator}{id}{TagSeprator}" +//0,1
+            return $"{(isCollection ? TestRunCollectionTag : SingleTestRunTag)}{TagSeprator}{id}{TagSeprator}" +//0,1
                 $"{Convert.ToInt32(IsList)}{TagSeprator}{Convert.ToInt32(IsTable)}{TagSeprator}" +//2,3
                 $"{Convert.ToInt32(isTemplate)}{TagSeprator}{templateId}{TagSeprator}" +//4,5
 
@@ -429,7 +429,7 @@ namespace FenreNia.Helpers
             {
                 var id = GetTemplateId(tag);
                 //Get cached preferences
-                var pref = RalbedorCacheManager.GetCachedTemplatePreferences()?.First((Ralbedor.DataAccess.Domain.TemplatePreferences template) => { return template.id == id; });
+                var pref = RalbedorCacheManager.GetCachedTemplatePreferences()?.First((Ralbedor.DataAccess.Domain.TemplatePreferences template) => { return template.TemplateID == id; });
                 if (pref != null)
                 {
                     Table tempTable = null;

@@ -132,7 +132,7 @@ namespace FenreNia.Helpers {
                 int templateId = GetTemplateId(ccTag);
                 // The template table is only handled when cached template preferences exist for
                 // the id in the tag. Otherwise the control is left untouched.
-                Ralbedor.DataAccess.Domain.TemplatePreferences temp = RalbedorCacheManager.GetCachedTemplatePreferences().FirstOrDefault(tp => tp.id == templateId);
+                Ralbedor.DataAccess.Domain.TemplatePreferences temp = RalbedorCacheManager.GetCachedTemplatePreferences().FirstOrDefault(tp => tp.TemplateID == templateId);
                 if (temp != null) {
                     Table templateTable = null;
                     // Every table that is not named as the template table is removed. This branch
@@ -474,7 +474,7 @@ namespace FenreNia.Helpers {
                 }
             } else if (IsTemplate(ccTag)) {
                 int templateId = GetTemplateId(ccTag);
-                Ralbedor.DataAccess.Domain.TemplatePreferences temp = RalbedorCacheManager.GetCachedTemplatePreferences().FirstOrDefault(tp => tp.id == templateId);
+                Ralbedor.DataAccess.Domain.TemplatePreferences temp = RalbedorCacheManager.GetCachedTemplatePreferences().FirstOrDefault(tp => tp.TemplateID == templateId);
                 if (temp != null) {
                     Table templateTable = null;
                     foreach (Table table in contentControl.Range.Tables) {

@@ -206,7 +206,7 @@ namespace FenreNia.Helpers
                 InsertProcedureCollection(testProcedureCollection);
         }
 
-        private static Range InsertFieldWithContentControls(Microsoft.Office.Interop.Word.Document doc, Range startRange, string keyword, string startKeyword, string defaultInsertKeyword, string lastKeyword, string text, DateTime updated, int id, bool isSingleItemClicked)
+        private static Range InsertFieldWithContentControls(Microsoft.Office.Interop.Word.Document doc, Range startRange, string keyword, string startKeyword, string defaultInsertKeyword, string lastKeyword, string text, DateTime updated, int id, bool isSingle = false)
         {
             #region dynamic asserter value parameters
             // The range collapses to its end. Later items, or any item after the first once
@@ -233,7 +233,7 @@ namespace FenreNia.Helpers
 
             // For a single item, the last keyword gets no trailing separator, and its own range is
             // returned.
-            if (keyword == lastKeyword && isSingleItemClicked)
+            if (keyword == lastKeyword && isSingle)
                 return newCC.Range;
             
             #endregion
@@ -297,6 +297,169 @@ namespace FenreNia.Helpers
                 object start = table.Range.End;
                 object end = contentControl.Range.End;
                 activeDoc.Range(ref start, ref end).Text = "";
+            }
+        }
+
+        /// <summary>
+        /// Builds the data table of a procedure, step or run block from its tag, right after the
+        /// block's last list field, and names it with a Descr that the refresh and the column
+        /// handlers read back.
+        /// </summary>
+        private static Table InsertTable(ContentControl contentControl, string tag)
+        {
+            List<string> assignIds = new List<string>();
+            string header = GenerateHeader(tag);
+            string body = GenerateTableBody(tag, assignIds);
+            // A single item's row keeps its closing tab, which would open an extra cell; the
+            // collections already drop it from every row.
+            if (IsProcedure(tag) || IsStep(tag) || IsRun(tag))
+                body = body.Remove(body.LastIndexOf(Tab));
+            Table table = InsertTableInRange(GetChildContentControls(contentControl).Last().Range, header + body, header);
+            if (!IsNull(table))
+            {
+                table.Descr = GetTableDescr(assignIds);
+                FormatTable(table, true);
+            }
+            return table;
+        }
+
+        /// <summary>
+        /// Descr of a data table: its name, then what GenerateTableBody records, the kind marker and
+        /// one "ticks+id" assignment per data row. Split on ':', entry n belongs to row n; the
+        /// assignments alone list row n at index n - 2.
+        /// </summary>
+        internal static string GetTableDescr(List<string> assignIds)
+        {
+            return tableKW + TagSeprator + string.Join(TagSeprator, assignIds);
+        }
+
+        /// <summary>
+        /// Switches a block back to the list layout. The list fields stay in the block, blanked,
+        /// under a table or template, so each shown field is refilled in place by its own
+        /// Checked handler, in header order.
+        /// </summary>
+        internal static void rbList_Checked(ContentControl contentControl)
+        {
+            UpdateCCRadioTag(contentControl, 0, 1, 0, 0);
+            string tag = contentControl.Tag;
+            RemoveLayoutTables(contentControl, GetChildContentControls(contentControl));
+            (Func<string, bool> include, Action<ContentControl> check)[] fields;
+            if (IsProcedure(tag) || IsProcedures(tag))
+                fields = new (Func<string, bool>, Action<ContentControl>)[] { (IncludeIdentifierP, Identifier_Checked_P),
+                    (IncludeDescriptionP, Description_Checked_P), (IncludeUUTP, UUT_Checked_P), (IncludeStepsP, Step_Checked_P),
+                    (IncludeRunsP, Run_Checked_P), (IncludeCreatorP, Creator_Checked_P), (IncludeTagsP, Tags_Checked_P) };
+            else if (IsStep(tag) || IsSteps(tag))
+                fields = new (Func<string, bool>, Action<ContentControl>)[] { (IncludeTestIdentifierS, TestIdentifier_Checked_S),
+                    (IncludeStepIdentifierS, StepIdentifier_Checked_S), (IncludeTitleS, Title_Checked_S), (IncludeDetailsS, Details_Checked_S),
+                    (IncludeRequirementsS, Requirements_Checked_S), (IncludeSubStepsS, SubSteps_Checked_S),
+                    (IncludeAttachmentsS, Attachments_Checked_S), (IncludeStepTagsS, Tags_Checked_S),
+                    (IncludeCreatedS, Created_Checked_S), (IncludeUpdatedS, Updated_Checked_S) };
+            else
+                fields = new (Func<string, bool>, Action<ContentControl>)[] { (IncludeNameR, Name_Checked_R), (IncludeUUTR, UUT_Checked_R),
+                    (IncludeTestIdentifierR, TestIdentifier_Checked_R), (IncludeStepIdentifierR, StepIdentifier_Checked_R),
+                    (IncludeTesterR, Tester_Checked_R), (IncludeApproverR, Approver_Checked_R),
+                    (IncludeRequirementsR, Requirements_Checked_R), (IncludeStatusR, Status_Checked_R), (IncludeNotesR, Notes_Checked_R),
+                    (IncludeAttachmentsR, Attachments_Checked_R), (IncludeRunStatusR, ApprovedStatus_Checked_R), (IncludeTagsR, Tags_Checked_R) };
+            foreach (var field in fields)
+            {
+                if (field.include(tag))
+                    field.check(contentControl);
+            }
+        }
+
+        /// <summary>
+        /// Switches a block to the chosen template, filled with the block's item or items. The
+        /// combo's blank first entry (TemplateID 0), which it also falls back to when the user
+        /// leaves the template layout, and no pick at all leave the block as it is.
+        /// </summary>
+        internal static void rbTemplate_Checked(ContentControl contentControl, TemplatePreferences template)
+        {
+            if (IsNull(template) || template.TemplateID == 0)
+                return;
+            UpdateCCRadioTag(contentControl, 0, 0, 1, template.TemplateID);
+            string tag = contentControl.Tag;
+            int id = GetIdFromParentTag(tag);
+            List<ContentControl> childCCs = GetChildContentControls(contentControl);
+            RemoveAllListField(childCCs);
+            RemoveLayoutTables(contentControl, childCCs);
+            Range lastField = childCCs.Last().Range;
+            if (IsProcedure(tag) || IsProcedures(tag))
+            {
+                List<ProcedureDetail> procedures = IsProcedures(tag) ? RalbedorCacheManager.GetTestprocedures(id)
+                    : new List<ProcedureDetail> { RalbedorCacheManager.GetTestprocedure(id) };
+                if (template.isUploaded)
+                    InsertUploadedTemplateP(template, procedures, lastField, activeDoc);
+                else
+                    InsertTemplateText(lastField, template.TemplateText, procedures, ModifyTemplateTextP, p => GetIdAssignment(p.updated.Ticks.ToString(), p.id));
+            }
+            else if (IsStep(tag) || IsSteps(tag))
+            {
+                List<TestSteps> steps = IsSteps(tag) ? RalbedorCacheManager.GetTestprocedure(id)?.steps
+                    : new List<TestSteps> { RalbedorCacheManager.GetTestStep(id) };
+                if (template.isUploaded)
+                    InsertUploadedTemplateS(template, steps, lastField, activeDoc);
+                else
+                    InsertTemplateText(lastField, template.TemplateText, steps, ModifyTemplateTextS, s => GetIdAssignment(s.updated.Ticks.ToString(), s.id));
+            }
+            else if (IsRun(tag) || IsRuns(tag))
+            {
+                List<TestRuns> runs = IsRuns(tag) ? RalbedorCacheManager.GetTestprocedure(id)?.runs
+                    : new List<TestRuns> { RalbedorCacheManager.GetTestRun(id) };
+                if (template.isUploaded)
+                    InsertUploadedTemplateR(template, runs, lastField, activeDoc);
+                else
+                    InsertTemplateText(lastField, template.TemplateText, runs, ModifyTemplateTextR, r => GetIdAssignment(r.updated.Ticks.ToString(), r.id));
+            }
+        }
+
+        /// <summary>
+        /// Removes the data table or template a block shows under its list fields, together with
+        /// any text after the last field.
+        /// </summary>
+        private static void RemoveLayoutTables(ContentControl contentControl, List<ContentControl> childCCs)
+        {
+            foreach (Table tab in contentControl.Range.Tables)
+            {
+                if (GetTableName(tab) == tableKW || GetTableName(tab) == templateKW)
+                {
+                    tab.Range.Delete();
+                    tab.Delete();
+                }
+            }
+            object start = childCCs.Last().Range.End + 1;
+            object end = contentControl.Range.End;
+            activeDoc.Range(ref start, ref end).Text = "";
+        }
+
+        /// <summary>
+        /// Fills a written (not uploaded) template in after the block's last list field. A template
+        /// with a "--- | ---" table becomes one template table with a row per item, row 2 of the
+        /// template being the pattern of every row; its Descr is that of an uploaded template,
+        /// "template:ticks+id:…:pattern row", which the refresh reads. Other templates are written
+        /// as text, once per item.
+        /// </summary>
+        private static void InsertTemplateText<T>(Range lastField, string templateText, List<T> items, Func<T, string, string> modify, Func<T, string> assignId)
+        {
+            if (!templateText.Contains("-- | --"))
+            {
+                object start = lastField.End + 1;
+                activeDoc.Range(ref start, ref start).Text = string.Join(Tab_Vertical, items.Select(i => modify(i, templateText)));
+                return;
+            }
+            Table table = HandleTemplateTextInsertion(lastField, templateText);
+            if (IsNull(table))
+                return;
+            string patternRow = table.Rows[2].Range.Text;
+            List<string> pattern = new List<string>();
+            foreach (Cell cell in table.Rows[2].Cells)
+                pattern.Add(cell.Range.Text.Replace("\r\a", ""));
+            for (int i = 1; i < items.Count; i++)
+                table.Rows.Add();
+            table.Descr = templateKW + TagSeprator + string.Join(TagSeprator, items.Select(assignId)) + TagSeprator + patternRow;
+            for (int i = 0; i < items.Count; i++)
+            {
+                foreach (Cell cell in table.Rows[i + 2].Cells)
+                    cell.Range.Text = modify(items[i], pattern[cell.ColumnIndex - 1]);
             }
         }
 

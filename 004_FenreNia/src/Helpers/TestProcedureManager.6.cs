@@ -22,6 +22,15 @@ namespace FenreNia.Helpers
         private static string templateKW { get; } = "template";
         private static string tableKW { get; } = "table";
 
+        // Field 0 of a block tag: the kind of item the block holds. None is a prefix of another,
+        // so a StartsWith test on them picks exactly one kind.
+        internal static string SingleTestProcedureTag { get; } = "procedureralbedor";
+        internal static string TestProcedureCollectionTag { get; } = "procedurecollectionralbedor";
+        internal static string SingleTestStepTag { get; } = "stepralbedor";
+        internal static string TestStepCollectionTag { get; } = "stepcollectionralbedor";
+        internal static string SingleTestRunTag { get; } = "runralbedor";
+        internal static string TestRunCollectionTag { get; } = "runcollectionralbedor";
+
         private static string stepsNumber = "# steps: ";
         private static string runsNumber = "# runs: ";
         private static string unitUnderTest = "Units Under Test: ";

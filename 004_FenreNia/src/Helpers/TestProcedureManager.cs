@@ -176,6 +176,38 @@ namespace FenreNia.Helpers
             int.TryParse(TagSplit(tag)[3], out int id);
             return id;
         }
+        /// <summary>
+        /// True for the value and separator controls of an item, the pieces a list block is made
+        /// of; false for block controls and any other control.
+        /// </summary>
+        internal static bool IsNonListCC(string tag)
+        {
+            return IsChildContentControl(tag) || IsSeparatorCC(tag);
+        }
+        /// <summary>
+        /// Item id held by a value or separator control; 0 for any other control, whose tag may
+        /// have fewer fields than GetIdFromChildTag reads.
+        /// </summary>
+        internal static int GetIdFromCCTag(string tag)
+        {
+            return IsNonListCC(tag) ? GetIdFromChildTag(tag) : 0;
+        }
+        /// <summary>
+        /// Run id held by a value or separator control of a run field (keywords rName to rTags);
+        /// -1 for any other control.
+        /// </summary>
+        internal static int GetIdFromRun(string tag)
+        {
+            return IsNonListCC(tag) && GetFieldFromTag(tag).StartsWith("r") ? GetIdFromChildTag(tag) : -1;
+        }
+        /// <summary>
+        /// Step id held by a value or separator control of a step field (keywords sPIdentifier to
+        /// sUpdated); -1 for any other control.
+        /// </summary>
+        internal static int GetIdFromStep(string tag)
+        {
+            return IsNonListCC(tag) && GetFieldFromTag(tag).StartsWith("s") ? GetIdFromChildTag(tag) : -1;
+        }
         private static long GetLastUpdateFromChildTag(string tag)
         {
             if (tag == null)
@@ -546,17 +578,16 @@ namespace FenreNia.Helpers
                 else
             if (IsSteps(tag))
             {
-                // The '?.' only guards the procedure lookup. If it is null, the Select below
+                // The '?.' only guards the procedure lookup. If it is null, the sort below
                 // throws.
                 var sCollection = RalbedorCacheManager.GetTestprocedure(GetIdFromParentTag(tag))?.steps;
+                // Sorted before the assignments are recorded, so that assignment n belongs to row n.
+                SortStepIdentifiers(sCollection);
                 if (!IsNull(assignIds))
                 {
                     assignIds.Add("stepcollectionralbedor");
                     sCollection.Select(p => GetIdAssignment((p.updated.Ticks.ToString()), p.id)).ToList().ForEach(e => assignIds.Add(e));
                 }
-                // Assignments are recorded before sorting, so their order follows the cache order,
-                // not the display order.
-                SortStepIdentifiers(sCollection);
                 var allRows = sCollection.Select(p => GetTableBodyS(p, tag)).Select(p => p.Remove(p.LastIndexOf(Tab)));
                 return string.Join(Tab, allRows);
             }
@@ -725,7 +756,7 @@ namespace FenreNia.Helpers
             Word.ContentControl CC_Parent = activeDoc.ContentControls.Add(Word::WdContentControlType.wdContentControlRichText, activeDoc.Range(start, end));
             // A new collection is always tagged as a list with the default procedure fields:
             // identifier, description, step count and run count.
-            CC_Parent.Tag = GetProcedureTag(true, projectID, isList: true, isTable: false, isTemplate: false, templateID: -1, includeIdP: true, includeDescP: true, includeUUTP: false, includeStepNumberP: true, includeRunNumberP: true, includeCreatorP: false, includeTagsP: false);
+            CC_Parent.Tag = GetProcedureTag(true, projectID, true, false, false, -1, true, true, false, true, true, false, false);
         }
         #endregion
     }

@@ -16,6 +16,38 @@ namespace FenreNia.Helpers
 {
     internal partial class TestProcedureManager
     {
+        /// <summary>
+        /// Tag positions of the step field flags, as GetStepsTag writes them and the Include*S
+        /// readers read them; passed to UpdateCCTag by the step field handlers.
+        /// </summary>
+        internal static class CheckedCount
+        {
+            internal const int TestIdentifier = 6;
+            internal const int StepIdentifier = 7;
+            internal const int Title = 8;
+            internal const int Details = 9;
+            internal const int Requirements = 10;
+            internal const int SubStapes = 11;
+            internal const int Attachments = 12;
+            internal const int Tags = 13;
+            internal const int Created = 14;
+            internal const int Updated = 15;
+        }
+
+        /// <summary>
+        /// Tag positions of the run field flags, as GetRunsTag writes them and the Include*R readers
+        /// read them; passed to UpdateCCTag by the run field handlers.
+        /// </summary>
+        internal static class RunCheckedCount
+        {
+            internal const int StepIdentifier = 9;
+            internal const int Status = 13;
+            internal const int Notes = 14;
+            internal const int Attachments = 15;
+            internal const int ApprovedStatus = 16;
+            internal const int Tags = 17;
+        }
+
         #region Test Procedure Functions
 
         private static void AddStep(List<ContentControl> childCCs, StepCallback p, string KW, 
@@ -515,7 +547,7 @@ namespace FenreNia.Helpers
 
         private static void InsertRunCollection(List<TestRuns> testRunCollection)
         {
-            Range startRange = ThisAddIn.selection.Range;
+            Range startRange = selection.Range;
             // The procedure id comes from the first run, so the collection must be non-empty and
             // its runs are assumed to share one procedure.
             int tpIdenId = testRunCollection.FirstOrDefault().test_procedure.id;
@@ -545,7 +577,7 @@ namespace FenreNia.Helpers
 
         private static void InsertRun(TestRuns testRun)
         {
-            Range startRange = ThisAddIn.selection.Range;
+            Range startRange = selection.Range;
             // For a single run the tag stores the run's own id rather than a procedure id.
             int tpIdenId = testRun.id;
             int startLocation = startRange.Start;
