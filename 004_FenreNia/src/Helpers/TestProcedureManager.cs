@@ -261,14 +261,14 @@ namespace FenreNia.Helpers
             return t != null ? t.Descr?.Split(TagSepratorChar)[0] : "";
         }
 
-        private static string GetIdAssignment<T>(string ticks, T id)
+        internal static string GetIdAssignment<T>(string ticks, T id)
         {
             // An assignment string is "<ticks>+<id>", for example "637000000000000000+42". The
             // readers below split on '+' and take index 0 as ticks and index 1 as the id.
             return ticks + "+" + id;
         }
 
-        private static List<int> GetIdsFromTableDesc(string desc)
+        internal static List<int> GetIdsFromTableDesc(string desc)
         {
             if (IsNull(desc))
                 return null;
@@ -289,7 +289,7 @@ namespace FenreNia.Helpers
             return id;
         }
 
-        private static List<long> GetTicksFromTableCollection(string desc)
+        internal static List<long> GetTicksFromTableCollection(string desc)
         {
             if (IsNull(desc))
                 return null;
