@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Ralbedor.DataAccess;
 using Ralbedor.DataAccess.Domain;
+using Row = Microsoft.Office.Interop.Word.Row;
 
 namespace FenreNia.Helpers
 {

@@ -9,6 +9,7 @@ using Ralbedor.DataAccess.Domain;
 using Application = Microsoft.Office.Interop.Word.Application;
 using Document = Microsoft.Office.Interop.Word.Document;
 using Range = Microsoft.Office.Interop.Word.Range;
+using Row = Microsoft.Office.Interop.Word.Row;
 
 namespace FenreNia.Helpers
 {
