@@ -13,6 +13,7 @@ using User = Ralbedor.DataAccess.Domain.User;
 using Row = Microsoft.Office.Interop.Word.Row;
 using Window = System.Windows.Window;
 using AddinWord = Microsoft.Office.Tools.Word;
+using Row = Microsoft.Office.Interop.Word.Row;
 
 namespace FenreNia.Helpers
 {
