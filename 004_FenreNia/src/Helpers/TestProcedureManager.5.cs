@@ -10,7 +10,6 @@ using Ralbedor.Common;
 using Ralbedor.Services;
 using WpfMath;
 using User = Ralbedor.DataAccess.Domain.User;
-using Row = Microsoft.Office.Interop.Word.Row;
 using Window = System.Windows.Window;
 using AddinWord = Microsoft.Office.Tools.Word;
 using Row = Microsoft.Office.Interop.Word.Row;
