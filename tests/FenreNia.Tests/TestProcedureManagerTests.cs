@@ -76,18 +76,18 @@ namespace FenreNia.Tests
         public void StepFieldPositionsAreTheFlagsTheReadersRead()
         {
             string noField = TPM.GetStepsTag(false, 7, true, false, false, -1, false, false, false, false, false, false, false, false, false, false);
-            var readers = new Dictionary<int, Func<string, bool>>
+            var readers = new (int, Func<string, bool>)[]
             {
-                [TPM.CheckedCount.TestIdentifier] = TPM.IncludeTestIdentifierS,
-                [TPM.CheckedCount.StepIdentifier] = TPM.IncludeStepIdentifierS,
-                [TPM.CheckedCount.Title] = TPM.IncludeTitleS,
-                [TPM.CheckedCount.Details] = TPM.IncludeDetailsS,
-                [TPM.CheckedCount.Requirements] = TPM.IncludeRequirementsS,
-                [TPM.CheckedCount.SubStapes] = TPM.IncludeSubStepsS,
-                [TPM.CheckedCount.Attachments] = TPM.IncludeAttachmentsS,
-                [TPM.CheckedCount.Tags] = TPM.IncludeStepTagsS,
-                [TPM.CheckedCount.Created] = TPM.IncludeCreatedS,
-                [TPM.CheckedCount.Updated] = TPM.IncludeUpdatedS,
+                (TPM.CheckedCount.TestIdentifier, TPM.IncludeTestIdentifierS),
+                (TPM.CheckedCount.StepIdentifier, TPM.IncludeStepIdentifierS),
+                (TPM.CheckedCount.Title, TPM.IncludeTitleS),
+                (TPM.CheckedCount.Details, TPM.IncludeDetailsS),
+                (TPM.CheckedCount.Requirements, TPM.IncludeRequirementsS),
+                (TPM.CheckedCount.SubStapes, TPM.IncludeSubStepsS),
+                (TPM.CheckedCount.Attachments, TPM.IncludeAttachmentsS),
+                (TPM.CheckedCount.Tags, TPM.IncludeStepTagsS),
+                (TPM.CheckedCount.Created, TPM.IncludeCreatedS),
+                (TPM.CheckedCount.Updated, TPM.IncludeUpdatedS),
             };
             AssertEachPositionTurnsOnItsReaderOnly(noField, readers);
         }
@@ -96,14 +96,14 @@ namespace FenreNia.Tests
         public void RunFieldPositionsAreTheFlagsTheReadersRead()
         {
             string noField = TPM.GetRunsTag(false, 9, true, false, false, -1, false, false, false, false, false, false, false, false, false, false, false, false);
-            var readers = new Dictionary<int, Func<string, bool>>
+            var readers = new (int, Func<string, bool>)[]
             {
-                [TPM.RunCheckedCount.StepIdentifier] = TPM.IncludeStepIdentifierR,
-                [TPM.RunCheckedCount.Status] = TPM.IncludeStatusR,
-                [TPM.RunCheckedCount.Notes] = TPM.IncludeNotesR,
-                [TPM.RunCheckedCount.Attachments] = TPM.IncludeAttachmentsR,
-                [TPM.RunCheckedCount.ApprovedStatus] = TPM.IncludeRunStatusR,
-                [TPM.RunCheckedCount.Tags] = TPM.IncludeTagsR,
+                (TPM.RunCheckedCount.StepIdentifier, TPM.IncludeStepIdentifierR),
+                (TPM.RunCheckedCount.Status, TPM.IncludeStatusR),
+                (TPM.RunCheckedCount.Notes, TPM.IncludeNotesR),
+                (TPM.RunCheckedCount.Attachments, TPM.IncludeAttachmentsR),
+                (TPM.RunCheckedCount.ApprovedStatus, TPM.IncludeRunStatusR),
+                (TPM.RunCheckedCount.Tags, TPM.IncludeTagsR),
             };
             AssertEachPositionTurnsOnItsReaderOnly(noField, readers);
         }
@@ -111,14 +111,14 @@ namespace FenreNia.Tests
         /// <summary>
         /// Sets one flag the way UpdateCCTag does and checks that exactly its reader sees it.
         /// </summary>
-        private static void AssertEachPositionTurnsOnItsReaderOnly(string noField, Dictionary<int, Func<string, bool>> readers)
+        private static void AssertEachPositionTurnsOnItsReaderOnly(string noField, (int position, Func<string, bool> include)[] readers)
         {
-            foreach (int position in readers.Keys)
+            for (int i = 0; i < readers.Length; i++)
             {
                 string[] fields = noField.Split(':');
-                fields[position] = "1";
+                fields[readers[i].position] = "1";
                 string tag = string.Join(":", fields);
-                Assert.Equal(new[] { position }, readers.Where(r => r.Value(tag)).Select(r => r.Key));
+                Assert.Equal(new[] { i }, Enumerable.Range(0, readers.Length).Where(r => readers[r].include(tag)));
             }
         }
 
