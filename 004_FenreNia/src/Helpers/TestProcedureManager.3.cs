@@ -630,7 +630,7 @@ namespace FenreNia.Helpers
                         // the table's trailing cell and row markers, which turn into empty pieces
                         // after the "|" replacement. What remains is indexed by cell.ColumnIndex -
                         // 1, one entry per column.
-                        updateOptions = updateOptions.AsEnumerable().Reverse().Skip(2).Reverse().ToArray();
+                        updateOptions = updateOptions.Reverse().Skip(2).Reverse().ToArray();
                         //Goes through each cell and looks at the template cell CC
                         foreach (Cell cell in tempTable.Rows[rowIndex].Cells)
                         {

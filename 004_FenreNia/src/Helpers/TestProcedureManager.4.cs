@@ -371,7 +371,7 @@ namespace FenreNia.Helpers {
                     // Cell end markers and line breaks become '|', the string is split into one
                     // part per column, and the last two parts are dropped. For example, "a|b|c||"
                     // becomes ["a","b","c"].
-                    string[] row = templateTable.Descr.Split(':').AsEnumerable().Reverse().FirstOrDefault().Replace("\r\u0007", "|").Replace("\u0007\r", "|").Replace("\n", "|").Split('|').AsEnumerable().Reverse().Skip(2).Reverse().ToArray();
+                    string[] row = templateTable.Descr.Split(':').Reverse().FirstOrDefault().Replace("\r\u0007", "|").Replace("\u0007\r", "|").Replace("\n", "|").Split('|').Reverse().Skip(2).Reverse().ToArray();
                     foreach (Cell cell in templateTable.Rows[rowIndex].Cells) {
                         // Empty pattern parts leave their cell as it is. The pattern needs at
                         // least as many parts as the row has cells, or the index runs past the end
@@ -671,7 +671,7 @@ namespace FenreNia.Helpers {
 
                     // The row pattern is taken from the last Descr entry. Cell separators become
                     // '|' and the trailing two parts are dropped, the same way as for runs.
-                    string[] row = templateTable.Descr.Split(':').AsEnumerable().Reverse().FirstOrDefault().Replace("\r\u0007", "|").Replace("\u0007\r", "|").Replace("\n", "|").Split('|').AsEnumerable().Reverse().Skip(2).Reverse().ToArray();
+                    string[] row = templateTable.Descr.Split(':').Reverse().FirstOrDefault().Replace("\r\u0007", "|").Replace("\u0007\r", "|").Replace("\n", "|").Split('|').Reverse().Skip(2).Reverse().ToArray();
                     foreach (Cell cell in templateTable.Rows[rowIndex].Cells) {
                         if (row[cell.ColumnIndex - 1] != "") {
                             cell.Range.Text = ModifyTemplateTextS(s, row[cell.ColumnIndex - 1]);
