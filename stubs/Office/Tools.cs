@@ -70,10 +70,21 @@ namespace Microsoft.Office.Tools
             {
                 types = e.Types.Where(t => t != null).ToArray();
             }
-            return types
-                .Where(t => typeof(RibbonBase).IsAssignableFrom(t) && !t.IsAbstract
-                    && t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null)
-                .Select(t => (IRibbonExtension)Activator.CreateInstance(t, true)).ToArray();
+            return types.Where(IsRibbonClass).Select(t => (IRibbonExtension)Activator.CreateInstance(t, true)).ToArray();
+        }
+
+        private static bool IsRibbonClass(Type t)
+        {
+            try
+            {
+                return typeof(RibbonBase).IsAssignableFrom(t) && !t.IsAbstract
+                    && t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null;
+            }
+            catch (TypeLoadException)
+            {
+                // A class whose fields need a framework this machine lacks (WPF under Mono) is not made.
+                return false;
+            }
         }
 
         /// <summary>What the runtime does when the host loads the add-in: initialise, make the ribbons, start, load the ribbons.</summary>
