@@ -82,7 +82,7 @@ namespace FenreNia.Helpers
         public static void AddValiAtCurrentLocation(Vali vali, TextVali textvali, Document currentDoc)
         {
             // This flag stays true for the whole insert and is cleared at the end even after a
-            // logged exception. An early return for empty text skips the reset.
+            // logged exception, and before the early return for empty text.
             RalbedorHelper.Adding_Data_To_Doc = true;
             if (textvali != null)
             {
@@ -90,6 +90,7 @@ namespace FenreNia.Helpers
                 if (string.IsNullOrWhiteSpace(textvali.text))
                 {
                     MessageBox.Show("There is no text to display");
+                    RalbedorHelper.Adding_Data_To_Doc = false;
                     return;
                 }
             }
@@ -169,7 +170,7 @@ namespace FenreNia.Helpers
 
                         // A "**" or "^" in the unit means an exponent, so the content is rebuilt
                         // through UpdateVali, which renders the unit as an equation.
-                        if (insertText.ToString().Contains("**") || insertText.ToString().Contains("^"))
+                        if (vali != null && (insertText.ToString().Contains("**") || insertText.ToString().Contains("^")))
                         {
                             UpdateVali(currentDoc, vpControl, vali, textvali, "valivalue", "valueunit", 2, 0);
                         }
@@ -374,7 +375,7 @@ namespace FenreNia.Helpers
                     range.Start = range.Start;
                     range.End = range.End;
                     // Some series may have zero values, some may not
-                    var hasvalues = breakdownChartData.series.Any(x => (double)x.value != 0);
+                    var hasvalues = breakdownChartData.series.Any(x => Convert.ToDouble(x.value) != 0);
                     if (!hasvalues)
                     {
                         RalbedorHelper.ShowPromptMessage("There is no data in chart to display");
@@ -476,11 +477,9 @@ namespace FenreNia.Helpers
 
                     historyChart.HasTitle = true;
                     historyChart.ChartTitle.Text = $"History values of {vali.name}";
+                    historyChart.ApplyDataLabels(XlDataLabelsType.xlDataLabelsShowLabel, true, true, true, false, true, true, Missing.Value, Missing.Value, Missing.Value);
                     excelShape.Copy();
                     valiControl.Range.Paste();
-                    // The data labels are applied after the copy, so the pasted chart does not
-                    // have them.
-                    historyChart.ApplyDataLabels(XlDataLabelsType.xlDataLabelsShowLabel, true, true, true, false, true, true, Missing.Value, Missing.Value, Missing.Value);
                     //Close Excel workbook and release resources
                     workbook.Close(false);
                     excel.Quit();
@@ -549,7 +548,7 @@ namespace FenreNia.Helpers
             Microsoft.Office.Interop.Word.Chart chart = chartControl.Range.InlineShapes[1].Chart;
             var breakdownChartData = RalbedorCacheManager.GetBreakDownChart(vali.id);
             var series = breakdownChartData.series;
-            var hasvalues = series.Any(x => (double)x.value != 0);
+            var hasvalues = series.Any(x => Convert.ToDouble(x.value) != 0);
             if (!hasvalues)
             {
                 return;
@@ -610,12 +609,11 @@ namespace FenreNia.Helpers
             }
             Microsoft.Office.Interop.Excel.Shape excelShape = worksheet.Shapes.AddChart(XlChartType.xlLine, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
             Microsoft.Office.Interop.Excel.Chart historyChart = excelShape.Chart;
+            historyChart.ApplyDataLabels(XlDataLabelsType.xlDataLabelsShowLabel, true, true, true, false, true, true, Missing.Value, Missing.Value, Missing.Value);
 
             chartControl.Range.InlineShapes[1].Delete();
             excelShape.Copy();
             chartControl.Range.Paste();
-            // As in InsertHistoryChart, the labels are applied only after the copy.
-            historyChart.ApplyDataLabels(XlDataLabelsType.xlDataLabelsShowLabel, true, true, true, false, true, true, Missing.Value, Missing.Value, Missing.Value);
             //Close Excel workbook and release resources
             workbook.Close(false);
             excel.Quit();
