@@ -139,6 +139,8 @@ namespace FenreNia.UserControls
 
         public void BindEvents()
         {
+            // The decimals box was filled from the tag while the events were unbound.
+            int.TryParse(this.ValiRoundOff.Text, out this.roundoff);
             this.rdValue.Checked += new System.Windows.RoutedEventHandler(this.ValueOption_Checked);
             this.rdValue.Unchecked += new System.Windows.RoutedEventHandler(this.ValueOption_Unchecked);
 
@@ -717,7 +719,7 @@ namespace FenreNia.UserControls
             }
             if (checks.Contains("margins"))
             {
-                this.chkshowmargins.IsChecked = true;
+                this.chkMargin.IsChecked = true;
             }
             if (checks.Contains("unit"))
             {
@@ -806,6 +808,10 @@ namespace FenreNia.UserControls
             if (this.chkUnit.IsChecked.Value)
             {
                 checks = checks + "unit-";
+            }
+            if (this.chkMargin.IsChecked.Value)
+            {
+                checks = checks + "margins-";
             }
             if (this.chkReference.IsChecked.Value)
             {
@@ -925,7 +931,7 @@ namespace FenreNia.UserControls
                 var Tag = this.CurrentContentControl.Tag.Split(':');
                 // The stored fields at index 3 are kept, and the new level is passed as the last
                 // argument.
-                ValiManager.UpdateVali(CurrentDocument, this.CurrentContentControl, this.CurrentVali, CurrentTextVali, Tag[2], Tag[3], Convert.ToInt32(Tag[5]), this.budgetTableLevel);
+                ValiManager.UpdateVali(CurrentDocument, this.CurrentContentControl, this.CurrentVali, CurrentTextVali, Tag[2], Tag[3], Convert.ToInt32(Tag[4]), this.budgetTableLevel);
             }
             catch (Exception ex)
             {
