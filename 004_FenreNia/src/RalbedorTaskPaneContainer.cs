@@ -137,8 +137,8 @@ namespace FenreNia
             }
             else if (!string.IsNullOrWhiteSpace(tag) && tag.StartsWith("matrixralbedor") && tag.EndsWith(ThisAddIn.UserIdentifier))
             {
-                if (!(ralbedorTaskPane.pnlProjects.valiEditor.Visibility == Visibility.Visible &&
-                      tag == ralbedorTaskPane.pnlProjects.valiEditor.CurrentContentControl.Tag))
+                if (!(ralbedorTaskPane.pnlProjects.matrixEditor.Visibility == Visibility.Visible &&
+                      tag == ralbedorTaskPane.pnlProjects.matrixEditor.CurrentContentControl.Tag))
                 {
                     string[] arrStuff = tag.Split(':');
                     if (arrStuff.Length >= 3)

@@ -425,6 +425,8 @@ namespace FenreNia.Helpers
         internal static void GenerateMatriGrid(Matrix matrix, System.Windows.Controls.Grid matrixGrid)
         {
             matrixGrid.Children.Clear();
+            matrixGrid.RowDefinitions.Clear();
+            matrixGrid.ColumnDefinitions.Clear();
             // Generate Matrix from Ralbedor Object
 
             for (int i = 0; i < matrix.number_of_rows; i++)

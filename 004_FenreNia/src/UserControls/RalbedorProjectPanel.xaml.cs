@@ -1226,7 +1226,7 @@ namespace FenreNia.UserControls
                 ParentPanel.ShowLoader(false, null);
                 LoadProject();
             }
-            RalbedorHelper.AddLoadedProjectId(selectedProjectId);
+            RalbedorHelper.AddLoadedProjectId(projectId);
             RalbedorHelper.RemoveLoadingProjectId(projectId, true);
             // Several GetProject work items can run at once, so RefreshProject is cleared only
             // when no project load is still in flight.

@@ -231,6 +231,10 @@ namespace FenreNia.UserControls
 
                 if (selectedItem.IsMatrix)
                 {
+                    if (_SelectedMatrix != null)
+                    {
+                        RalbedorHelper.AddProjectIdInDocProp(_SelectedMatrix.project);
+                    }
                     MatrixManager.InsertMatrixAtCurrenLocation(_SelectedMatrix);
                 }
             }
@@ -311,6 +315,7 @@ namespace FenreNia.UserControls
             else
             {
                 _SelectedVali = null;
+                _SelectedTextVali = null;
             }
         }
 
@@ -878,7 +883,6 @@ namespace FenreNia.UserControls
             RefreshingDocumentValis = true;
             RemoveContentControlEvents(ralbedorTaskPaneDoc);
             ThreadPool.QueueUserWorkItem(BackgroundWorkerRefreshVali_DoWork);
-            RefreshingDocumentValis = false;
         }
 
         public void ShowSetting()
