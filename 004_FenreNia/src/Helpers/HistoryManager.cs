@@ -88,8 +88,7 @@ namespace FenreNia.Helpers
                 dh.ID = latestDH.ID + 1;
             }
 
-            // Controls are read from the active document, while parts are written to Doc.
-            foreach (ContentControl cc in Globals.ThisAddIn.Application.ActiveDocument.ContentControls)
+            foreach (ContentControl cc in Doc.ContentControls)
             {
                 //Process vali
                 if (!string.IsNullOrWhiteSpace(cc.Tag) && cc.Tag.StartsWith("ralbedor"))
