@@ -114,10 +114,9 @@ namespace FenreNia.Helpers
                         ws.Cells[i, 2] = ChartData[j].value;
                         j++;
                     }
-                    // The chart starts as a line chart. UpdateChart sets the real type after the
-                    // paste, and any type that is not pie or clustered column keeps this line
-                    // type.
-                    Excel.Shape xlshape = ws.Shapes.AddChart(Excel.XlChartType.xlLine);
+                    // The chart starts with the block's type. UpdateChart refines pie and
+                    // clustered column types after the paste.
+                    Excel.Shape xlshape = ws.Shapes.AddChart((Excel.XlChartType)chartType);
                     Excel.Chart tmpchart = xlshape.Chart;
                     bool hasLegend = chartblock.content_object.show_legend;
                     tmpchart.HasLegend = hasLegend;
@@ -327,7 +326,7 @@ namespace FenreNia.Helpers
                     ws.Cells[i, 2] = ChartData[j].value;
                     j++;
                 }
-                Excel.Shape xlshape = ws.Shapes.AddChart(Excel.XlChartType.xlPie);
+                Excel.Shape xlshape = ws.Shapes.AddChart((Excel.XlChartType)(Office.XlChartType)Enum.Parse(typeof(Office.XlChartType), blockTag[6]));
 
                 // The old chart is removed only after the new one has been built, so a failure
                 // while building leaves the old chart in place.
