@@ -213,8 +213,7 @@ namespace FenreNia.Helpers
             WebClient webClient = new WebClient();
             byte[] bytes = webClient.DownloadData(currentData.block.content_object.url);
             Image showPicture = Image.FromStream(new MemoryStream(bytes));
-            // The test here is strictly greater than 15, while the insert methods use 15 or later.
-            if (Globals.ThisAddIn.WordVersion > 15)
+            if (Globals.ThisAddIn.WordVersion >= 15)
             {
                 string appPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
                 if (!Directory.Exists(Path.Combine(appPath, "valiBlocks")))
