@@ -380,7 +380,7 @@ namespace FenreNia.UserControls
             }
             // The stored tag keeps the dt[1] parts and dt[6], so later calls can split it the same
             // way.
-            CurrentContentControl.Tag = BlockManager.GetBlockTag(dt[1].Split('_')[0], dt[1].Split('_')[1], dt[6], pretag);
+            CurrentContentControl.Tag = BlockManager.GetBlockTag(dt[1].Split('_')[0], dt[1].Split('_')[1], dt[6], step1);
         }
 
         private void BarVertical_Checked(object sender, RoutedEventArgs e)
