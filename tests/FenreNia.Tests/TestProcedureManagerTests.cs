@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using FenreNia.Helpers;
 using Xunit;
+using Word = Microsoft.Office.Interop.Word;
 using TPM = FenreNia.Helpers.TestProcedureManager;
 
 namespace FenreNia.Tests
@@ -120,6 +122,50 @@ namespace FenreNia.Tests
                 string tag = string.Join(":", fields);
                 Assert.Equal(new[] { i }, Enumerable.Range(0, readers.Length).Where(r => readers[r].include(tag)));
             }
+        }
+
+        [Fact]
+        public void EveryTableHeaderNamesItsFieldKeyword()
+        {
+            // A checked field is placed beside the fields of its neighbouring header column.
+            var maps = new (string header, string map, string[] keywords)[]
+            {
+                (TPM.GetTableHeaderP(TPM.GetProcedureTag(false, 3, true, false, false, -1, true, true, true, true, true, true, true)), "GetFieldFromHeaderP",
+                    new[] { "pIdentifier", "pDescription", "pUUT", "pSteps", "pRuns", "pCreator", "pTags" }),
+                (TPM.GetTableHeaderS(TPM.GetStepsTag(false, 7, true, false, false, -1, true, true, true, true, true, true, true, true, true, true)), "GetFieldFromHeaderS",
+                    new[] { "sPIdentifier", "sSIdentifier", "sTitle", "sDetails", "sRequirements", "sSubSteps", "sAttachments", "sTags", "sCreated", "sUpdated" }),
+                (TPM.GetTableHeaderR(TPM.GetRunsTag(false, 9, true, false, false, -1, true, true, true, true, true, true, true, true, true, true, true, true)), "GetFieldFromHeaderR",
+                    new[] { "rName", "rUUT", "rPIdentifier", "rSIdentifier", "rTester", "rApprover", "rRequirements", "rStatus", "rNotes", "rAttachments", "rApprovedStatus", "rTags" }),
+            };
+            foreach (var m in maps)
+            {
+                MethodInfo map = typeof(TPM).GetMethod(m.map, BindingFlags.NonPublic | BindingFlags.Static);
+                Assert.Equal(m.keywords, m.header.Split('\t').Where(h => h != "").Select(h => (string)map.Invoke(null, new object[] { h })));
+            }
+        }
+
+        [Fact]
+        public void UncheckingAStepFieldRemovesItsValuesAndSeparatorsFromTheList()
+        {
+            var doc = new Word.Document();
+            int at = 0;
+            foreach (string keyword in new[] { "sSIdentifier", "sTitle" })
+            {
+                foreach (string tag in new[] { TPM.GetChildCCTag(Updated, keyword, 7), TPM.GetSeperatorCCTag("x", keyword, 7) })
+                {
+                    doc.Range(at, at).Text = "x";
+                    Word.ContentControl field = doc.ContentControls.Add(Word.WdContentControlType.wdContentControlRichText, doc.Range(at, at + 1));
+                    field.Tag = tag;
+                    at = field.Range.End + 1;
+                }
+            }
+            Word.ContentControl block = doc.ContentControls.Add(Word.WdContentControlType.wdContentControlRichText, doc.Range(0, at));
+            block.Tag = TPM.GetStepsTag(false, 7, true, false, false, -1, false, true, true, false, false, false, false, false, false, false);
+
+            TPM.StepIdentifier_Unchecked_S(block);
+
+            Assert.False(TPM.IncludeStepIdentifierS(block.Tag));
+            Assert.Equal(new[] { "sTitle", "sTitle" }, block.Range.ContentControls.Cast<Word.ContentControl>().Select(c => c.Tag.Split(':')[2]));
         }
 
         [Fact]

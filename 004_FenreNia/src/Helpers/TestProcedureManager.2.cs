@@ -807,7 +807,7 @@ namespace FenreNia.Helpers
                     return sTagsKW;
                 case "Created":
                     return sCreatedKW;
-                case "Last updated":
+                case "Updated":
                     return sUpdatedKW;
                 default:
                     return null;

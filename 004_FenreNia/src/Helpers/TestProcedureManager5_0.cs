@@ -299,12 +299,12 @@ namespace FenreNia.Helpers
             UpdateCCTag(currentContentControl, 1, CheckedCount.Title);
             Steps_Checked(currentContentControl, GetTitleS, sTitleKW, TitleKW);
 
-            //check if include testIdentifier, then remove the tab space of child content control
-            if (IncludeTestIdentifierS(currentContentControl.Tag))
+            //check if include step identifier, then remove the tab space of child content control
+            if (IncludeStepIdentifierS(currentContentControl.Tag))
             {
                 List<ContentControl> childContentControls = GetChildContentControls(currentContentControl);
                 List<ContentControl> stepIdenSepratorCCs =
-                    GetAllSameSepCC(childContentControls, rSIdentifierKW);
+                    GetAllSameSepCC(childContentControls, sSIdentifierKW);
 
                 foreach (ContentControl cc in stepIdenSepratorCCs) cc.Range.Text = Zero_Width_Char;
 
@@ -328,7 +328,7 @@ namespace FenreNia.Helpers
             {
                 List<ContentControl> childContentControls = GetChildContentControls(currentContentControl);
                 List<ContentControl> stepIdenSepratorCCs =
-                    GetAllSameSepCC(childContentControls, rSIdentifierKW);
+                    GetAllSameSepCC(childContentControls, sSIdentifierKW);
 
                 foreach (ContentControl cc in stepIdenSepratorCCs) cc.Range.Text = Zero_Width_Char;
 
@@ -412,12 +412,12 @@ namespace FenreNia.Helpers
             UpdateCCTag(currentContentControl, 0, CheckedCount.Title);
             StepUnChecked(currentContentControl, sTitleKW, TitleKW);
 
-            //check if include testIdentifier, then add the tab space of child content control
-            if (IncludeTestIdentifierS(currentContentControl.Tag))
+            //check if include step identifier, then add the tab space of child content control
+            if (IncludeStepIdentifierS(currentContentControl.Tag))
             {
                 List<ContentControl> childContentControls = GetChildContentControls(currentContentControl);
                 List<ContentControl> stepIdenSepratorCCs =
-                    GetAllSameSepCC(childContentControls, rSIdentifierKW);
+                    GetAllSameSepCC(childContentControls, sSIdentifierKW);
 
                 foreach (ContentControl cc in stepIdenSepratorCCs) cc.Range.Text = Tab_Vertical;
 
@@ -427,7 +427,7 @@ namespace FenreNia.Helpers
         internal static void StepIdentifier_Unchecked_S(ContentControl currentContentControl)
         {
             UpdateCCTag(currentContentControl, 0, CheckedCount.StepIdentifier);
-            StepUnChecked(currentContentControl, rSIdentifierKW, TSIdentifierKW);
+            StepUnChecked(currentContentControl, sSIdentifierKW, TSIdentifierKW);
         }
 
         internal static void TestIdentifier_Unchecked_S(ContentControl currentContentControl)
