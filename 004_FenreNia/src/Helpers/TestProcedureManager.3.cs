@@ -328,7 +328,7 @@ namespace FenreNia.Helpers
                     }
                 }
                 // Ids left here are in the document but not in the current procedure list, so all
-                // their child content is deleted.
+                // their child controls are deleted with their content.
                 if (idList.Count > 0)
                 {
                     foreach (int id in idList)
@@ -336,7 +336,7 @@ namespace FenreNia.Helpers
                         var tempCCs = FindCCsWithId(ccs, id);
                         if (tempCCs?.Count > 0)
                         {
-                            tempCCs.ForEach((ee) => { ee.Range.Delete(); });
+                            tempCCs.ForEach((ee) => { ee.Delete(true); });
                         }
                     }
                 }
@@ -347,8 +347,7 @@ namespace FenreNia.Helpers
                     // insertion returns the range to continue from, which keeps the sorted order.
                     var lastCC = ccs.FindLast((ContentControl ee) => { return IsNonListCC(ee.Tag); });
                     var tempRange = lastCC.Range;
-                    // Sort relies on ProcedureDetail being comparable. If it is not, this throws.
-                    procedureListField.Sort();
+                    procedureListField.Sort((x, y) => x.id.CompareTo(y.id));
                     foreach (var procedreD in procedureListField)
                     {
                         tempRange = InsertIndividualProcedure(tempRange, procedreD, false);
@@ -430,7 +429,7 @@ namespace FenreNia.Helpers
             {
                 var id = GetTemplateId(tag);
                 //Get cached preferences
-                var pref = RalbedorCacheManager.GetCachedTemplatePreferences()?.First((Ralbedor.DataAccess.Domain.TemplatePreferences template) => { return template.TemplateID == id; });
+                var pref = RalbedorCacheManager.GetCachedTemplatePreferences()?.FirstOrDefault((Ralbedor.DataAccess.Domain.TemplatePreferences template) => { return template.TemplateID == id; });
                 if (pref != null)
                 {
                     Table tempTable = null;

@@ -53,9 +53,9 @@ namespace FenreNia.Helpers {
                     // returns null when no child has an id, so this line needs at least one
                     // existing run entry to work.
                     Range lastRunRange = childContentControls.FindLast(c => GetIdFromRun(c.Tag) != -1).Range;
-                    // Sort relies on the run type's own ordering, so the runs are appended in that
-                    // order. Each insert returns the range to use as the anchor for the next one.
-                    missingRuns.Sort();
+                    // The runs are appended in id order. Each insert returns the range to use as
+                    // the anchor for the next one.
+                    missingRuns.Sort((x, y) => x.id.CompareTo(y.id));
                     foreach (Ralbedor.DataAccess.Domain.TestRuns r in missingRuns) {
                         lastRunRange = InsertIndividualRun(lastRunRange, r, false);
                     }
@@ -135,8 +135,7 @@ namespace FenreNia.Helpers {
                 Ralbedor.DataAccess.Domain.TemplatePreferences temp = RalbedorCacheManager.GetCachedTemplatePreferences().FirstOrDefault(tp => tp.TemplateID == templateId);
                 if (temp != null) {
                     Table templateTable = null;
-                    // Every table that is not named as the template table is removed. This branch
-                    // uses templateKW, while UpdateSingleRun looks for tableKW in templates.
+                    // Every table that is not named as the template table is removed.
                     foreach (Table table in contentControl.Range.Tables) {
                         if (GetTableName(table) != templateKW) {
                             table.Range.Delete();
@@ -191,9 +190,9 @@ namespace FenreNia.Helpers {
 
         /// <summary>
         /// Writes one run's fields into a list, table or template control. rowIndex selects the
-        /// table row for templates, and ccs lets callers reuse child controls they have already
-        /// gathered. Any exception is logged and swallowed, so one failed run does not stop the
-        /// rest of the refresh.
+        /// table row for tables and templates, and ccs lets callers reuse child controls they have
+        /// already gathered. Any exception is logged and swallowed, so one failed run does not stop
+        /// the rest of the refresh.
         /// </summary>
         private static void UpdateSingleRun(Document doc, ContentControl contentControl, Ralbedor.DataAccess.Domain.TestRuns run, int rowIndex = 2, List<ContentControl> ccs = null, Table table = null) {
             try {
@@ -258,10 +257,8 @@ namespace FenreNia.Helpers {
                     }
 
                     if (IncludeRunStatusR(ccTag) && areValuesInserted) {
-                        // The approval status is written under rStatusKW, the same keyword used
-                        // for the plain status above.
                         string value = GetApprovedStatusR(run, false);
-                        areValuesInserted = AddValue(childContentControls, run.updated, value, rStatusKW, runId);
+                        areValuesInserted = AddValue(childContentControls, run.updated, value, rApprovedStatusKW, runId);
                     }
 
                     if (IncludeTagsR(ccTag) && areValuesInserted) {
@@ -284,79 +281,78 @@ namespace FenreNia.Helpers {
                         }
 
                         // Fields are written only when UpdateAvailableTale reports that an update
-                        // is due for the row at index 2. Every field update targets row 2 as well,
-                        // whatever rowIndex was passed.
-                        if (!IsNull(t) && UpdateAvailableTale(t, run.updated, 2)) {
+                        // is due for the row at rowIndex.
+                        if (!IsNull(t) && UpdateAvailableTale(t, run.updated, rowIndex)) {
 
                             if (IncludeNameR(ccTag)) {
-                                string value = GetNameR(run, false);
-                                UpdateTableField(t, run.updated, NameKW, value, 2);
+                                string value = GetNameR(run, true);
+                                UpdateTableField(t, run.updated, NameKW, value, rowIndex);
                             }
 
                             if (IncludeUUTR(ccTag)) {
-                                string value = GetUUTR(run, false);
-                                UpdateTableField(t, run.updated, UUTKW, value, 2);
+                                string value = GetUUTR(run, true);
+                                UpdateTableField(t, run.updated, UUTKW, value, rowIndex);
                             }
 
                             if (IncludeTestIdentifierR(ccTag)) {
-                                string value = GetTestProcedureIdentifierR(run, false);
-                                UpdateTableField(t, run.updated, TPIndetifierKW, value, 2);
+                                string value = GetTestProcedureIdentifierR(run, true);
+                                UpdateTableField(t, run.updated, TPIndetifierKW, value, rowIndex);
                             }
 
                             if (IncludeStepIdentifierR(ccTag)) {
-                                string value = GetStepIdentifierR(run, false);
-                                UpdateTableField(t, run.updated, TSIdentifierKW, value, 2);
+                                string value = GetStepIdentifierR(run, true);
+                                UpdateTableField(t, run.updated, TSIdentifierKW, value, rowIndex);
                             }
 
                             if (IncludeTesterR(ccTag)) {
-                                string value = GetTesterR(run, false);
-                                UpdateTableField(t, run.updated, TesterKW, value, 2);
+                                string value = GetTesterR(run, true);
+                                UpdateTableField(t, run.updated, TesterKW, value, rowIndex);
                             }
 
                             if (IncludeApproverR(ccTag)) {
-                                string value = GetApproverR(run, false);
-                                UpdateTableField(t, run.updated, ApproverKW, value, 2);
+                                string value = GetApproverR(run, true);
+                                UpdateTableField(t, run.updated, ApproverKW, value, rowIndex);
                             }
 
                             if (IncludeRequirementsR(ccTag)) {
-                                string value = GetRequirementsR(run, false);
-                                UpdateTableField(t, run.updated, RequirementsKW, value, 2);
+                                string value = GetRequirementsR(run, true);
+                                UpdateTableField(t, run.updated, RequirementsKW, value, rowIndex);
                             }
 
                             if (IncludeStatusR(ccTag)) {
-                                string value = GetStatusR(run, false);
-                                UpdateTableField(t, run.updated, StatusKW, value, 2);
+                                string value = GetStatusR(run, true);
+                                UpdateTableField(t, run.updated, StatusKW, value, rowIndex);
                             }
 
                             if (IncludeNotesR(ccTag)) {
-                                string value = GetNotesR(run, false);
-                                UpdateTableField(t, run.updated, NotesKW, value, 2);
+                                string value = GetNotesR(run, true);
+                                UpdateTableField(t, run.updated, NotesKW, value, rowIndex);
                             }
 
                             if (IncludeAttachmentsR(ccTag)) {
-                                string value = GetAttachmentsR(run, false);
-                                UpdateTableField(t, run.updated, AttachmentsKW, value, 2);
+                                string value = GetAttachmentsR(run, true);
+                                UpdateTableField(t, run.updated, AttachmentsKW, value, rowIndex);
                             }
 
                             if (IncludeRunStatusR(ccTag)) {
-                                string value = GetApprovedStatusR(run, false);
-                                UpdateTableField(t, run.updated, ApprovedStatusKW, value, 2);
+                                string value = GetApprovedStatusR(run, true);
+                                UpdateTableField(t, run.updated, ApprovedStatusKW, value, rowIndex);
                             }
 
                             if (IncludeTagsR(ccTag)) {
-                                string value = GetTagsR(run, false);
-                                UpdateTableField(t, run.updated, TagsKW, value, 2);
+                                string value = GetTagsR(run, true);
+                                UpdateTableField(t, run.updated, TagsKW, value, rowIndex);
                             }
                         }
                     }
 
                 } else if (isTemplate && contentControl.Range.Tables.Count > 0) {
-                    // When no table is passed in, non-data tables are removed and the one named
-                    // tableKW is used as the template table.
+                    // When no table is passed in, other tables are removed and the one named
+                    // templateKW is used as the template table.
                     Table templateTable = table;
                     if (table == null) {
                         foreach (Table t in contentControl.Range.Tables) {
-                            if (GetTableName(t) != tableKW) {
+                            if (GetTableName(t) != templateKW) {
                                 t.Range.Delete();
                                 t.Delete();
                             } else {
@@ -418,9 +414,9 @@ namespace FenreNia.Helpers {
 
                 if (missingSteps.Count > 0) {
                     Range lastStepRange = childContentControls.FindLast(c => GetIdFromStep(c.Tag) != -1).Range;
-                    // Missing steps are sorted by the step type's own ordering and appended one
-                    // after another, each after the range returned by the previous insert.
-                    missingSteps.Sort();
+                    // Missing steps are sorted by identifier and appended one after another, each
+                    // after the range returned by the previous insert.
+                    SortStepIdentifiers(missingSteps);
                     foreach (Ralbedor.DataAccess.Domain.TestSteps s in missingSteps) {
                         lastStepRange = InsertIndividualStep(lastStepRange, s, false);
                     }
@@ -495,10 +491,7 @@ namespace FenreNia.Helpers {
                                 int index = row.Index - 1;
                                 long rowTick = GetTickFromAssignID(descrs[index]);
                                 int rowId = GetIdFromAssignID(descrs[index]);
-                                // Template rows in the step branch look up a procedure detail by
-                                // row id and refresh through UpdateSingleProcedure, not
-                                // UpdateSingleStep.
-                                Ralbedor.DataAccess.Domain.ProcedureDetail rowProc;
+                                Ralbedor.DataAccess.Domain.TestSteps rowStep;
 
                                 if (!includedSteps.Contains(rowId)) {
                                     List<string> descr = templateTable.Descr.Split(':').ToList();
@@ -506,12 +499,12 @@ namespace FenreNia.Helpers {
                                     templateTable.Descr = string.Join(":", descr);
                                     row.Delete();
                                 } else {
-                                    rowProc = RalbedorCacheManager.GetTestprocedure(rowId);
-                                    long? updated = rowProc?.updated.Ticks;
+                                    rowStep = RalbedorCacheManager.GetTestStep(rowId);
+                                    long? updated = rowStep?.updated.Ticks;
 
                                     tableReqs.Add(rowId);
                                     if ((updated > rowTick && RalbedorHelper.Refresh_clicked) || RalbedorHelper.TimeStamp_clicked) {
-                                        UpdateSingleProcedure(doc, contentControl, rowProc, row.Index, childContentControls, templateTable);
+                                        UpdateSingleStep(doc, contentControl, rowStep, row.Index, childContentControls, templateTable);
                                     }
                                 }
 
@@ -525,8 +518,8 @@ namespace FenreNia.Helpers {
         }
 
         /// <summary>
-        /// Writes one step's fields into a list, table or template control. It has the same row-2
-        /// targeting, keyword fallback and logged-and-swallowed exceptions as UpdateSingleRun.
+        /// Writes one step's fields into a list, table or template control, with the same row
+        /// targeting and logged-and-swallowed exceptions as UpdateSingleRun.
         /// </summary>
         private static void UpdateSingleStep(Document doc, ContentControl contentControl, Ralbedor.DataAccess.Domain.TestSteps s, int rowIndex = 2, List<ContentControl> ccs = null, Table table = null) {
             try {
@@ -601,57 +594,57 @@ namespace FenreNia.Helpers {
                             }
                         }
 
-                        if (!IsNull(t) && UpdateAvailableTale(t, s.updated, 2)) {
+                        if (!IsNull(t) && UpdateAvailableTale(t, s.updated, rowIndex)) {
 
                             if (IncludeTestIdentifierS(ccTag)) {
-                                string value = GetTestIdentifierS(s, false);
-                                UpdateTableField(t, s.updated, TPIndetifierKW, value, 2);
+                                string value = GetTestIdentifierS(s, true);
+                                UpdateTableField(t, s.updated, TPIndetifierKW, value, rowIndex);
                             }
 
                             if (IncludeStepIdentifierS(ccTag)) {
-                                string value = GetStepIdentifierS(s, false);
-                                UpdateTableField(t, s.updated, TSIdentifierKW, value, 2);
+                                string value = GetStepIdentifierS(s, true);
+                                UpdateTableField(t, s.updated, TSIdentifierKW, value, rowIndex);
                             }
 
                             if (IncludeTitleS(ccTag)) {
-                                string value = GetTitleS(s, false);
-                                UpdateTableField(t, s.updated, TitleKW, value, 2);
+                                string value = GetTitleS(s, true);
+                                UpdateTableField(t, s.updated, TitleKW, value, rowIndex);
                             }
 
                             if (IncludeDetailsS(ccTag)) {
-                                string value = GetDetailsS(s, false);
+                                string value = GetDetailsS(s, true);
                                 // The step details go into the column keyed TextKW.
-                                UpdateTableField(t, s.updated, TextKW, value, 2);
+                                UpdateTableField(t, s.updated, TextKW, value, rowIndex);
                             }
 
                             if (IncludeRequirementsS(ccTag)) {
-                                string value = GetRequirementsS(s, false);
-                                UpdateTableField(t, s.updated, RequirementsKW, value, 2);
+                                string value = GetRequirementsS(s, true);
+                                UpdateTableField(t, s.updated, RequirementsKW, value, rowIndex);
                             }
 
                             if (IncludeSubStepsS(ccTag)) {
-                                string value = GetSubStepS(s, false);
-                                UpdateTableField(t, s.updated, SubStepsKW, value, 2);
+                                string value = GetSubStepS(s, true);
+                                UpdateTableField(t, s.updated, SubStepsKW, value, rowIndex);
                             }
 
                             if (IncludeAttachmentsS(ccTag)) {
-                                string value = GetAttachmentsS(s, false);
-                                UpdateTableField(t, s.updated, AttachmentsKW, value, 2);
+                                string value = GetAttachmentsS(s, true);
+                                UpdateTableField(t, s.updated, AttachmentsKW, value, rowIndex);
                             }
 
                             if (IncludeStepTagsS(ccTag)) {
-                                string value = GetTagsS(s, false);
-                                UpdateTableField(t, s.updated, TagsKW, value, 2);
+                                string value = GetTagsS(s, true);
+                                UpdateTableField(t, s.updated, TagsKW, value, rowIndex);
                             }
 
                             if (IncludeCreatedS(ccTag)) {
-                                string value = GetCreatedS(s, false);
-                                UpdateTableField(t, s.updated, CreatedKW, value, 2);
+                                string value = GetCreatedS(s, true);
+                                UpdateTableField(t, s.updated, CreatedKW, value, rowIndex);
                             }
 
                             if (IncludeUpdatedS(ccTag)) {
-                                string value = GetUpdatedS(s, false);
-                                UpdateTableField(t, s.updated, UpdatedKW, value, 2);
+                                string value = GetUpdatedS(s, true);
+                                UpdateTableField(t, s.updated, UpdatedKW, value, rowIndex);
                             }
                         }
                     }
@@ -660,7 +653,7 @@ namespace FenreNia.Helpers {
                     Table templateTable = table;
                     if (table == null) {
                         foreach (Table t in contentControl.Range.Tables) {
-                            if (GetTableName(t) != tableKW) {
+                            if (GetTableName(t) != templateKW) {
                                 t.Range.Delete();
                                 t.Delete();
                             } else {

@@ -79,7 +79,7 @@ namespace FenreNia.Helpers
                 List<TestSteps> testStepCollection = RalbedorCacheManager.GetTestprocedure(projID)?.steps;
                 if (testStepCollection != null && testStepCollection.Count > 0)
                 {
-                    if (RefreshProject && projID != RalbedorHelper.CurrentProject.ProjectID)
+                    if (RefreshProject && RalbedorCacheManager.GetTestprocedure(projID).project != RalbedorHelper.CurrentProject.ProjectID)
                         return;
                     UpdateAllSteps(doc, contentControl, testStepCollection);
                 }
@@ -105,7 +105,7 @@ namespace FenreNia.Helpers
                 List<TestRuns> testRunCollection = RalbedorCacheManager.GetTestprocedure(projID)?.runs;
                 if (testRunCollection != null && testRunCollection.Count > 0)
                 {
-                    if (RefreshProject && projID != RalbedorHelper.CurrentProject.ProjectID)
+                    if (RefreshProject && RalbedorCacheManager.GetTestprocedure(projID).project != RalbedorHelper.CurrentProject.ProjectID)
                         return;
                     UpdateAllRuns(doc, contentControl, testRunCollection);
                 }
