@@ -442,7 +442,7 @@ namespace FenreNia
                 RalbedorTaskPane.pnlProjects.testEditor.Visibility = Visibility.Collapsed;
                 this.RalbedorTaskPane.pnlSection.Visibility = Visibility.Collapsed;
 
-                if (this.RalbedorTaskPane.pnlHistory.Visibility == Visibility.Collapsed && this.RalbedorTaskPane.pnlProjects.pnlRequirement.trvRequirementTree.SelectedItem != null)
+                if (this.RalbedorTaskPane.pnlHistory.Visibility == Visibility.Collapsed && this.RalbedorTaskPane.pnlProjects.pnlTestProcedure.trvProceduresTree.SelectedItem != null)
                 {
                     this.RalbedorTaskPane.pnlTestProcessDetailSection.Visibility = isBlock ? Visibility.Visible : Visibility.Collapsed;
                 }

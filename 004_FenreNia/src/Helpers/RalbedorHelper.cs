@@ -116,8 +116,8 @@ namespace FenreNia.Helpers
         public static List<Value> GetValues(Object json)
         {
             List<Value> values = new List<Value>();
-            // The array check uses the runtime type of the object passed in, not the JSON text.
-            if (json.GetType().IsArray)
+            // A JSON array arrives from the service as a JArray.
+            if (json is Newtonsoft.Json.Linq.JArray || json.GetType().IsArray)
             {
                 values = JsonConvert.DeserializeObject<List<Value>>(json.ToString());
             }

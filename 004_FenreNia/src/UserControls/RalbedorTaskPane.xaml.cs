@@ -129,11 +129,11 @@ namespace FenreNia.UserControls
                     + RalbedorHelper.CurrentProject.ProjectID + "/testing/";
                 if (_testStep != null)
                 {
-                    return url + _testStep.test_procedure + "/details";
+                    return url + _testStep.test_procedure.id + "/details";
                 }
                 if (_testRun != null)
                 {
-                    return url + _testRun.test_procedure + "/runs";
+                    return url + _testRun.test_procedure.id + "/runs";
                 }
                 if (_testProcedure != null)
                 {
@@ -141,11 +141,11 @@ namespace FenreNia.UserControls
                 }
                 if (_testRunCollection != null)
                 {
-                    return url + _testRunCollection.FirstOrDefault().test_procedure + "/runs";
+                    return url + _testRunCollection.FirstOrDefault().test_procedure.id + "/runs";
                 }
                 if (_testStepCollection != null)
                 {
-                    return url + _testStepCollection.FirstOrDefault().test_procedure + "/details";
+                    return url + _testStepCollection.FirstOrDefault().test_procedure.id + "/details";
                 }
                 return string.Empty;
             }
