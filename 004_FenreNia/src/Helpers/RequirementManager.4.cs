@@ -683,14 +683,14 @@ namespace FenreNia.Helpers
             }
             if (IncludeUpdate(tag))
             {
-                if (GetAllSameChildCC(childCCs, last_updated).Count > 0)
+                if (GetAllSameChildCC(childCCs, updated).Count > 0)
                 {
                     AddUpdatedSpecification(childCCs, tag, format, separator);
                 }
                 else
                 {
                     childCCs = GetChildContentControls(contentControl);
-                    AddCCInSpecification(new CallBack(AddUpdatedCCs), childCCs, tag, format, separator, "Updated", last_updated);
+                    AddCCInSpecification(new CallBack(AddUpdatedCCs), childCCs, tag, format, separator, "Updated", updated);
                 }
             }
             if (IncludeMethods(tag) || IncludeMethodsAbb(tag))

@@ -249,14 +249,14 @@ namespace FenreNia.Helpers
         }
         private static void AddUpdatedSpecification(List<ContentControl> childCCs, string tag, int format, string separator)
         {
-            var updatedCCs = GetAllSameChildCC(childCCs, RequirementManager.last_updated);
+            var updatedCCs = GetAllSameChildCC(childCCs, RequirementManager.updated);
 
             foreach (ContentControl item in updatedCCs)
             {
                 var reqId = GetReqIdFromChildTag(item.Tag);
                 var req = RalbedorCacheManager.GetRequirement(reqId);
                 string updatedText = "Last updated: " + req.updated.ToString("dd/MM/yyyy");
-                AddTextToCC(childCCs, item, updatedText, req, last_updated, separator, tag, format);
+                AddTextToCC(childCCs, item, updatedText, req, updated, separator, tag, format);
             }
         }
 
@@ -271,7 +271,7 @@ namespace FenreNia.Helpers
                 // If the value lookup returns null, the ?. yields null and the text ends with the
                 // label and ": " only.
                 string methodsText = methodsKW + ": " + (GetMethodsValue(req, tag, ", "))?.data;
-                AddTextToCC(childCCs, item, methodsText, req, last_updated, separator, tag, format);
+                AddTextToCC(childCCs, item, methodsText, req, RequirementManager.veriMethodsKw, separator, tag, format);
             }
         }
 
@@ -293,7 +293,7 @@ namespace FenreNia.Helpers
 
         private static void AddClouseOutSpecification(List<ContentControl> childCCs, string tag, int format, string separator)
         {
-            var closeOutCCs = GetAllSameChildCC(childCCs, RequirementManager.veriMethodsKw);
+            var closeOutCCs = GetAllSameChildCC(childCCs, RequirementManager.veriClosetKw);
 
             foreach (ContentControl item in closeOutCCs)
             {
@@ -307,7 +307,7 @@ namespace FenreNia.Helpers
 
         private static void AddStatusSpecification(List<ContentControl> childCCs, string tag, int format, string separator)
         {
-            var statusCCs = GetAllSameChildCC(childCCs, RequirementManager.veriMethodsKw);
+            var statusCCs = GetAllSameChildCC(childCCs, RequirementManager.veriStatusKw);
 
             foreach (ContentControl item in statusCCs)
             {
@@ -321,7 +321,7 @@ namespace FenreNia.Helpers
 
         private static void AddCommentSpecification(List<ContentControl> childCCs, string tag, int format, string separator)
         {
-            var commentCCs = GetAllSameChildCC(childCCs, RequirementManager.veriMethodsKw);
+            var commentCCs = GetAllSameChildCC(childCCs, RequirementManager.veriCommentsKw);
 
             foreach (ContentControl item in commentCCs)
             {
@@ -335,7 +335,7 @@ namespace FenreNia.Helpers
 
         private static void AddComplianceSpecification(List<ContentControl> childCCs, string tag, int format, string separator)
         {
-            var complianceCCs = GetAllSameChildCC(childCCs, RequirementManager.veriMethodsKw);
+            var complianceCCs = GetAllSameChildCC(childCCs, RequirementManager.veriComplianceKw);
 
             foreach (ContentControl item in complianceCCs)
             {
@@ -349,7 +349,7 @@ namespace FenreNia.Helpers
 
         private static void AddComplianceCmtSpecification(List<ContentControl> childCCs, string tag, int format, string separator)
         {
-            var complianceCMCCs = GetAllSameChildCC(childCCs, RequirementManager.veriMethodsKw);
+            var complianceCMCCs = GetAllSameChildCC(childCCs, RequirementManager.veriComplianceCmtKw);
 
             foreach (ContentControl item in complianceCMCCs)
             {

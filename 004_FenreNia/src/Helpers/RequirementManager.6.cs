@@ -702,7 +702,7 @@ namespace FenreNia.Helpers
         }
         public static void SpecificationSpecificationUnChecked(ContentControl contentControl, Document currentDocument, List<int> reqIds = null)
         {
-            SpecificationUnChecked(contentControl, last_updated);
+            SpecificationUnChecked(contentControl, specification);
         }
         public static void SpecificationSectionUnChecked(ContentControl contentControl, Document currentDocument, List<int> reqIds = null)
         {
