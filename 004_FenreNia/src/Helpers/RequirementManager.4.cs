@@ -381,7 +381,6 @@ namespace FenreNia.Helpers
                     {
                         rowReqs.Add(rId);
                         var req = RalbedorCacheManager.GetRequirement(rId);
-                        var maxTime = req.verification_methods.Max(z => z.updated.Ticks);
                         // A row is rewritten when the requirement changed after the stored tick
                         // and Refresh was clicked, or always when TimeStamp was clicked. Its Descr
                         // entry is then replaced with the new tick.

@@ -586,10 +586,8 @@ namespace FenreNia.Helpers
             }
             if (isTable)
             {
-                // Rows are matched to requirements by sorted id. Row 1 is the header, so row n
-                // takes reqIds[n-2]. This assumes the table rows are in ascending id order and
-                // equal in count to reqIds.
-                reqIds.Sort();
+                // Rows are matched to requirements in the order of reqIds, the order the table
+                // was built in. Row 1 is the header, so row n takes reqIds[n-2].
                 Table table = null;
                 foreach (Table t in contentControl.Range.Tables)
                 {
