@@ -3,6 +3,7 @@ using System.Linq;
 using System.Reflection;
 using FenreNia.Helpers;
 using FenreNia.ViewModel;
+using Ralbedor.DataAccess.Domain;
 using Xunit;
 using Word = Microsoft.Office.Interop.Word;
 
@@ -103,6 +104,26 @@ namespace FenreNia.Tests
             Assert.Equal(new[] { 1, 2, 5, 3 }, RequirementManager.GetRequirementIdsSpecification(specification));
             Assert.Equal(new[] { 3, 5 }, RequirementManager.GetRequirementIdsSection(outer));
             Assert.Empty(RequirementManager.GetRequirementIdsSection(new GroupDetail()));
+        }
+
+        [Fact]
+        public void MethodsFieldJoinsEachMethodsNameAndAbbreviation()
+        {
+            var requirement = new Requirements
+            {
+                verification_methods = new List<VerificationMethod>
+                {
+                    new VerificationMethod { id = 1, method = new Method { name = "Test", abbr = "T" } },
+                    new VerificationMethod { id = 2, method = new Method { name = "Analysis", abbr = "A" } },
+                },
+            };
+            // Positions 17 and 18 of the outer tag: method names, abbreviations.
+            System.Func<string, string> methods = flags => Call<RequirementUpdateInfo>("GetMethodsValue", requirement,
+                string.Join(":", Enumerable.Repeat("0", 17)) + ":" + flags + ":0", ", ").data;
+
+            Assert.Equal("Test - T, Analysis - A, ", methods("1:1"));
+            Assert.Equal("T, A, ", methods("0:1"));
+            Assert.Equal("Test, Analysis, ", methods("1:0"));
         }
 
         [Fact]

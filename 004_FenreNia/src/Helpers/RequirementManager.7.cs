@@ -454,12 +454,12 @@ namespace FenreNia.Helpers
         private static string GenerateRequirementTemplateText(Requirements requirement, string[] tagtokens)
         {
             string templateText = string.Empty;
-            // Token 29 is the template id, and 0 or less means no template text. First requires a
-            // cached template with that id to exist.
+            // Token 29 is the template id, and 0 or less means no template text, as does an id no
+            // cached template has.
             var templateId = Convert.ToInt32(tagtokens[29]);
             if(templateId > 0)
             {
-                var template = RalbedorCacheManager.GetCachedTemplatePreferences().First(t => t.TemplateID == templateId);
+                var template = RalbedorCacheManager.GetCachedTemplatePreferences().FirstOrDefault(t => t.TemplateID == templateId);
                 if(template != null && !string.IsNullOrEmpty(template.TemplateText))
                 {
                     templateText = ModifyText(requirement, template.TemplateText);
@@ -568,6 +568,12 @@ namespace FenreNia.Helpers
                 var components = RalbedorCacheManager.GetComponent();
                 var methodsText = string.Empty;
                 var methodsAbbreviations = string.Empty;
+                var modifiedComponentList = string.Empty;
+                var modifiedclose_out_refList = string.Empty;
+                var modifiedStatusList = string.Empty;
+                var modifiedCommentList = string.Empty;
+                var modifiedComplianceStmtList = string.Empty;
+                var modifiedComplianceCmtList = string.Empty;
                 foreach (var verification in requirement.verification_methods)
                 {
                     if (templateText.Contains(GetReplacementString(verification_methodsKW)) && verification.method != null)
@@ -588,12 +594,6 @@ namespace FenreNia.Helpers
                         }
                         methodsAbbreviations = methodsAbbreviations + verification.method.abbr;
                     }
-                    var modifiedComponentList = string.Empty;
-                    var modifiedclose_out_refList = string.Empty;
-                    var modifiedStatusList = string.Empty;
-                    var modifiedCommentList = string.Empty;
-                    var modifiedComplianceStmtList = string.Empty;
-                    var modifiedComplianceCmtList = string.Empty;
 
                     foreach (var field in verification.component_vms)
                     {
@@ -605,7 +605,7 @@ namespace FenreNia.Helpers
                             var comp = components.Find(c => c.ID == field.component);
                             if (comp != null)
                             {
-                                if (field != verification.component_vms.First())
+                                if (field != verification.component_vms.First() || verification.id != requirement.verification_methods.First().id)
                                 {
                                     modifiedComponentList = modifiedComponentList + ", "; ;
                                 }
@@ -616,7 +616,7 @@ namespace FenreNia.Helpers
                         #region closeout
                         if (templateText.Contains(GetReplacementString(closeout_referencesKW)))
                         {
-                            if (field != verification.component_vms.First())
+                            if (field != verification.component_vms.First() || verification.id != requirement.verification_methods.First().id)
                             {
                                 modifiedclose_out_refList = modifiedclose_out_refList + ", "; ;
                             }
@@ -626,7 +626,7 @@ namespace FenreNia.Helpers
                         #region status
                         if (templateText.Contains(GetReplacementString(statusKW)))
                         {
-                            if (field != verification.component_vms.First())
+                            if (field != verification.component_vms.First() || verification.id != requirement.verification_methods.First().id)
                             {
                                 modifiedStatusList = modifiedStatusList + ", "; ;
                             }
@@ -636,7 +636,7 @@ namespace FenreNia.Helpers
                         #region comments
                         if (templateText.Contains(GetReplacementString(verification_commentsKW)))
                         {
-                            if (field != verification.component_vms.First())
+                            if (field != verification.component_vms.First() || verification.id != requirement.verification_methods.First().id)
                             {
                                 modifiedCommentList = modifiedCommentList + ", "; ;
                             }
@@ -646,7 +646,7 @@ namespace FenreNia.Helpers
                         #region compliance
                         if (templateText.Contains(GetReplacementString(complianceKW)))
                         {
-                            if (field != verification.component_vms.First())
+                            if (field != verification.component_vms.First() || verification.id != requirement.verification_methods.First().id)
                             {
                                 modifiedComplianceStmtList = modifiedComplianceStmtList + ", "; ;
                             }
@@ -656,7 +656,7 @@ namespace FenreNia.Helpers
                         #region compliance comments
                         if (templateText.Contains(GetReplacementString(compliance_commentKW)))
                         {
-                            if (field != verification.component_vms.First())
+                            if (field != verification.component_vms.First() || verification.id != requirement.verification_methods.First().id)
                             {
                                 modifiedComplianceCmtList = modifiedComplianceCmtList + ", ";
                             }
@@ -664,18 +664,18 @@ namespace FenreNia.Helpers
                         }
                         #endregion
                     }
-
-                    // These replacements run inside the per-method loop, using the lists built for
-                    // the current method.
-                    modifiedText = modifiedText.Replace(GetReplacementString(verification_methodsKW), methodsText);
-                    modifiedText = modifiedText.Replace(GetReplacementString(verification_methods_abbreviationsKW), methodsAbbreviations);
-                    modifiedText = modifiedText.Replace(GetReplacementString(componentKW), modifiedComponentList);
-                    modifiedText = modifiedText.Replace(GetReplacementString(closeout_referencesKW), modifiedclose_out_refList);
-                    modifiedText = modifiedText.Replace(GetReplacementString(statusKW), modifiedStatusList);
-                    modifiedText = modifiedText.Replace(GetReplacementString(verification_commentsKW), modifiedCommentList);
-                    modifiedText = modifiedText.Replace(GetReplacementString(complianceKW), modifiedComplianceStmtList);
-                    modifiedText = modifiedText.Replace(GetReplacementString(compliance_commentKW), modifiedComplianceCmtList);
                 }
+
+                // These replacements run after the per-method loop, so the lists hold the values
+                // of every method, the methods joined by ", ".
+                modifiedText = modifiedText.Replace(GetReplacementString(verification_methodsKW), methodsText);
+                modifiedText = modifiedText.Replace(GetReplacementString(verification_methods_abbreviationsKW), methodsAbbreviations);
+                modifiedText = modifiedText.Replace(GetReplacementString(componentKW), modifiedComponentList);
+                modifiedText = modifiedText.Replace(GetReplacementString(closeout_referencesKW), modifiedclose_out_refList);
+                modifiedText = modifiedText.Replace(GetReplacementString(statusKW), modifiedStatusList);
+                modifiedText = modifiedText.Replace(GetReplacementString(verification_commentsKW), modifiedCommentList);
+                modifiedText = modifiedText.Replace(GetReplacementString(complianceKW), modifiedComplianceStmtList);
+                modifiedText = modifiedText.Replace(GetReplacementString(compliance_commentKW), modifiedComplianceCmtList);
             }
             return modifiedText;
         }

@@ -240,9 +240,9 @@ namespace FenreNia.Helpers
                 }
                 if (IncludeMethodsAbb(tag) && verificationMethod.method != null)
                 {
-                    // methodValue accumulates across methods. After the first method, " - " is
-                    // added before the abbreviation even when this method's name was not included.
-                    if (!string.IsNullOrEmpty(methodValue))
+                    // methodValue accumulates across methods, so " - " goes before the abbreviation
+                    // only when this method's name was written.
+                    if (IncludeMethods(tag) && !string.IsNullOrEmpty(verificationMethod.method.name))
                     {
                         methodValue += " - ";
                     }
