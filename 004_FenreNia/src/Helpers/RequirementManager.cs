@@ -278,6 +278,7 @@ namespace FenreNia.Helpers
                 contentControl.Tag = GetRequirementTag(requirement.id, false, true, false, true, false, true, false, false, false, false,
                       false, false, false, false, false, false, false, false, false, false, false,
                       false, false, false, false, false, false, 0);
+                RalbedorHelper.Adding_Data_To_Doc = false;
                 return contentControl.Range;
             }
             catch (Exception e)
