@@ -870,9 +870,11 @@ namespace FenreNia.UserControls
             }
             else
             {
+                AssignTag();
                 ParentPanel.ParentPanel.ShowLoader(true, "Please do not work\n while updating");
-                // No ids and no Tag refresh here. The manager works from the control and document
-                // alone. Every removal handler below follows this pattern except Methods and Abb.
+                // The Tag is refreshed so a later rebuild leaves the field out, but no ids are
+                // passed: the manager works from the control and document alone. Every removal
+                // handler below follows this pattern except Methods and Abb.
                 ThreadPool.QueueUserWorkItem(new WaitCallback(SpecificationIdentifierUnChecked));
             }
         }
@@ -902,6 +904,7 @@ namespace FenreNia.UserControls
             }
             else
             {
+                AssignTag();
                 ParentPanel.ParentPanel.ShowLoader(true, "Please do not work\n while updating");
                 ThreadPool.QueueUserWorkItem(new WaitCallback(SpecificationTitleUnChecked));
             }
@@ -932,6 +935,7 @@ namespace FenreNia.UserControls
             }
             else
             {
+                AssignTag();
                 ParentPanel.ParentPanel.ShowLoader(true, "Please do not work\n while updating");
                 ThreadPool.QueueUserWorkItem(new WaitCallback(SpecificationTextUnChecked));
             }
@@ -962,6 +966,7 @@ namespace FenreNia.UserControls
             }
             else
             {
+                AssignTag();
                 ParentPanel.ParentPanel.ShowLoader(true, "Please do not work\n while updating");
                 ThreadPool.QueueUserWorkItem(new WaitCallback(SpecificationRationaleUnChecked));
             }
@@ -1001,6 +1006,7 @@ namespace FenreNia.UserControls
         /// </summary>
         private void Specification_UnChecked(object sender, System.Windows.RoutedEventArgs e)
         {
+            AssignTag();
             ParentPanel.ParentPanel.ShowLoader(true, "Please do not work\n while updating");
             ThreadPool.QueueUserWorkItem(new WaitCallback(SpecificationSpecificationUnChecked));
         }
@@ -1031,6 +1037,7 @@ namespace FenreNia.UserControls
             else
             {
 
+                AssignTag();
                 ParentPanel.ParentPanel.ShowLoader(true, "Please do not work\n while updating");
                 ThreadPool.QueueUserWorkItem(new WaitCallback(SpecificationSectionUnChecked));
             }  
@@ -1061,6 +1068,7 @@ namespace FenreNia.UserControls
             }
             else
             {
+                AssignTag();
                 ParentPanel.ParentPanel.ShowLoader(true, "Please do not work\n while updating");
                 ThreadPool.QueueUserWorkItem(new WaitCallback(SpecificationParentsUnChecked));
             }
@@ -1091,6 +1099,7 @@ namespace FenreNia.UserControls
             }
             else
             {
+                AssignTag();
                 ParentPanel.ParentPanel.ShowLoader(true, "Please do not work\n while updating");
                 ThreadPool.QueueUserWorkItem(new WaitCallback(SpecificationChildrenUnChecked));
             }
@@ -1121,6 +1130,7 @@ namespace FenreNia.UserControls
             }
             else
             {
+                AssignTag();
                 ParentPanel.ParentPanel.ShowLoader(true, "Please do not work\n while updating");
                 ThreadPool.QueueUserWorkItem(new WaitCallback(SpecificationTagsUnChecked));
             }
@@ -1151,6 +1161,7 @@ namespace FenreNia.UserControls
             }
             else
             {
+                AssignTag();
                 ParentPanel.ParentPanel.ShowLoader(true, "Please do not work\n while updating");
                 ThreadPool.QueueUserWorkItem(new WaitCallback(SpecificationCreatedUnChecked));
             }
@@ -1181,6 +1192,7 @@ namespace FenreNia.UserControls
             }
             else
             {
+                AssignTag();
                 ParentPanel.ParentPanel.ShowLoader(true, "Please do not work\n while updating");
                 ThreadPool.QueueUserWorkItem(new WaitCallback(SpecificationUpdateUnChecked));
             }
@@ -1202,8 +1214,8 @@ namespace FenreNia.UserControls
         }
 
         /// <summary>
-        /// Unlike the other removal handlers, the verification groups refresh the Tag and pass ids,
-        /// because their removal is done by rebuilding the content.
+        /// Unlike the other removal handlers, the verification groups pass ids, because their
+        /// removal is done by rebuilding the content.
         /// </summary>
         private void Methods_UnChecked(object sender, System.Windows.RoutedEventArgs e)
         {
@@ -1257,6 +1269,7 @@ namespace FenreNia.UserControls
         /// </summary>
         private void Component_UnChecked(object sender, System.Windows.RoutedEventArgs e)
         {
+            AssignTag();
             ParentPanel.ParentPanel.ShowLoader(true, "Please do not work\n while updating");
             ThreadPool.QueueUserWorkItem(new WaitCallback(SpecificationComponentUnChecked));
         }
@@ -1278,6 +1291,7 @@ namespace FenreNia.UserControls
 
         private void Clouseout_UnChecked(object sender, System.Windows.RoutedEventArgs e)
         {
+            AssignTag();
             ParentPanel.ParentPanel.ShowLoader(true, "Please do not work\n while updating");
             ThreadPool.QueueUserWorkItem(new WaitCallback(SpecificationCloseoutUnChecked));
         }
@@ -1299,6 +1313,7 @@ namespace FenreNia.UserControls
 
         private void Status_UnChecked(object sender, System.Windows.RoutedEventArgs e)
         {
+            AssignTag();
             ParentPanel.ParentPanel.ShowLoader(true, "Please do not work\n while updating");
             ThreadPool.QueueUserWorkItem(new WaitCallback(SpecificationStatusUnChecked));
         }
@@ -1320,6 +1335,7 @@ namespace FenreNia.UserControls
 
         private void Comments_UnChecked(object sender, System.Windows.RoutedEventArgs e)
         {
+            AssignTag();
             ParentPanel.ParentPanel.ShowLoader(true, "Please do not work\n while updating");
             ThreadPool.QueueUserWorkItem(new WaitCallback(SpecificationCommentsUnChecked));
         }
@@ -1341,6 +1357,7 @@ namespace FenreNia.UserControls
 
         private void Compliance_UnChecked(object sender, System.Windows.RoutedEventArgs e)
         {
+            AssignTag();
             ParentPanel.ParentPanel.ShowLoader(true, "Please do not work\n while updating");
             ThreadPool.QueueUserWorkItem(new WaitCallback(SpecificationComplianceUnChecked));
         }
@@ -1362,6 +1379,7 @@ namespace FenreNia.UserControls
 
         private void ComplianceCmt_UnChecked(object sender, System.Windows.RoutedEventArgs e)
         {
+            AssignTag();
             ParentPanel.ParentPanel.ShowLoader(true, "Please do not work\n while updating");
             ThreadPool.QueueUserWorkItem(new WaitCallback(SpecificationComplianceCmtUnChecked));
         }
@@ -1469,6 +1487,7 @@ namespace FenreNia.UserControls
         /// </summary>
         private void Image_UnChecked(object sender, System.Windows.RoutedEventArgs e)
         {
+            AssignTag();
 
             if (CurrentContentControl.Tag.StartsWith("requirementralbedor"))
             {
