@@ -605,7 +605,7 @@ namespace FenreNia.Helpers
                             var comp = components.Find(c => c.ID == field.component);
                             if (comp != null)
                             {
-                                if (field != verification.component_vms.First() || verification.id != requirement.verification_methods.First().id)
+                                if (field != verification.component_vms.First() || modifiedComponentList.Length > 0)
                                 {
                                     modifiedComponentList = modifiedComponentList + ", "; ;
                                 }
@@ -616,7 +616,7 @@ namespace FenreNia.Helpers
                         #region closeout
                         if (templateText.Contains(GetReplacementString(closeout_referencesKW)))
                         {
-                            if (field != verification.component_vms.First() || verification.id != requirement.verification_methods.First().id)
+                            if (field != verification.component_vms.First() || modifiedclose_out_refList.Length > 0)
                             {
                                 modifiedclose_out_refList = modifiedclose_out_refList + ", "; ;
                             }
@@ -626,7 +626,7 @@ namespace FenreNia.Helpers
                         #region status
                         if (templateText.Contains(GetReplacementString(statusKW)))
                         {
-                            if (field != verification.component_vms.First() || verification.id != requirement.verification_methods.First().id)
+                            if (field != verification.component_vms.First() || modifiedStatusList.Length > 0)
                             {
                                 modifiedStatusList = modifiedStatusList + ", "; ;
                             }
@@ -636,7 +636,7 @@ namespace FenreNia.Helpers
                         #region comments
                         if (templateText.Contains(GetReplacementString(verification_commentsKW)))
                         {
-                            if (field != verification.component_vms.First() || verification.id != requirement.verification_methods.First().id)
+                            if (field != verification.component_vms.First() || modifiedCommentList.Length > 0)
                             {
                                 modifiedCommentList = modifiedCommentList + ", "; ;
                             }
@@ -646,7 +646,7 @@ namespace FenreNia.Helpers
                         #region compliance
                         if (templateText.Contains(GetReplacementString(complianceKW)))
                         {
-                            if (field != verification.component_vms.First() || verification.id != requirement.verification_methods.First().id)
+                            if (field != verification.component_vms.First() || modifiedComplianceStmtList.Length > 0)
                             {
                                 modifiedComplianceStmtList = modifiedComplianceStmtList + ", "; ;
                             }
@@ -656,7 +656,7 @@ namespace FenreNia.Helpers
                         #region compliance comments
                         if (templateText.Contains(GetReplacementString(compliance_commentKW)))
                         {
-                            if (field != verification.component_vms.First() || verification.id != requirement.verification_methods.First().id)
+                            if (field != verification.component_vms.First() || modifiedComplianceCmtList.Length > 0)
                             {
                                 modifiedComplianceCmtList = modifiedComplianceCmtList + ", ";
                             }
