@@ -381,7 +381,6 @@ namespace FenreNia.Helpers
                     {
                         rowReqs.Add(rId);
                         var req = RalbedorCacheManager.GetRequirement(rId);
-                        var maxTime = req.verification_methods.Max(z => z.updated.Ticks);
                         // A row is rewritten when the requirement changed after the stored tick
                         // and Refresh was clicked, or always when TimeStamp was clicked. Its Descr
                         // entry is then replaced with the new tick.
@@ -683,14 +682,14 @@ namespace FenreNia.Helpers
             }
             if (IncludeUpdate(tag))
             {
-                if (GetAllSameChildCC(childCCs, last_updated).Count > 0)
+                if (GetAllSameChildCC(childCCs, updated).Count > 0)
                 {
                     AddUpdatedSpecification(childCCs, tag, format, separator);
                 }
                 else
                 {
                     childCCs = GetChildContentControls(contentControl);
-                    AddCCInSpecification(new CallBack(AddUpdatedCCs), childCCs, tag, format, separator, "Updated", last_updated);
+                    AddCCInSpecification(new CallBack(AddUpdatedCCs), childCCs, tag, format, separator, "Updated", updated);
                 }
             }
             if (IncludeMethods(tag) || IncludeMethodsAbb(tag))

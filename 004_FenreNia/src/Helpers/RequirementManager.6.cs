@@ -586,10 +586,8 @@ namespace FenreNia.Helpers
             }
             if (isTable)
             {
-                // Rows are matched to requirements by sorted id. Row 1 is the header, so row n
-                // takes reqIds[n-2]. This assumes the table rows are in ascending id order and
-                // equal in count to reqIds.
-                reqIds.Sort();
+                // Rows are matched to requirements in the order of reqIds, the order the table
+                // was built in. Row 1 is the header, so row n takes reqIds[n-2].
                 Table table = null;
                 foreach (Table t in contentControl.Range.Tables)
                 {
@@ -702,7 +700,7 @@ namespace FenreNia.Helpers
         }
         public static void SpecificationSpecificationUnChecked(ContentControl contentControl, Document currentDocument, List<int> reqIds = null)
         {
-            SpecificationUnChecked(contentControl, last_updated);
+            SpecificationUnChecked(contentControl, specification);
         }
         public static void SpecificationSectionUnChecked(ContentControl contentControl, Document currentDocument, List<int> reqIds = null)
         {
