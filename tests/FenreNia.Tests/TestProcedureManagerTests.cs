@@ -75,7 +75,7 @@ namespace FenreNia.Tests
         }
 
         [Fact]
-        public void StepFieldPositionsAreTheFlagsTheReadersRead()
+        public void StepAndRunFieldPositionsAreTheFlagsTheReadersRead()
         {
             string noField = TPM.GetStepsTag(false, 7, true, false, false, -1, false, false, false, false, false, false, false, false, false, false);
             var readers = new (int, Func<string, bool>)[]
@@ -92,13 +92,9 @@ namespace FenreNia.Tests
                 (TPM.CheckedCount.Updated, TPM.IncludeUpdatedS),
             };
             AssertEachPositionTurnsOnItsReaderOnly(noField, readers);
-        }
 
-        [Fact]
-        public void RunFieldPositionsAreTheFlagsTheReadersRead()
-        {
-            string noField = TPM.GetRunsTag(false, 9, true, false, false, -1, false, false, false, false, false, false, false, false, false, false, false, false);
-            var readers = new (int, Func<string, bool>)[]
+            noField = TPM.GetRunsTag(false, 9, true, false, false, -1, false, false, false, false, false, false, false, false, false, false, false, false);
+            readers = new (int, Func<string, bool>)[]
             {
                 (TPM.RunCheckedCount.StepIdentifier, TPM.IncludeStepIdentifierR),
                 (TPM.RunCheckedCount.Status, TPM.IncludeStatusR),
