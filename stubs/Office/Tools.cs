@@ -32,9 +32,9 @@ namespace Microsoft.Office.Tools
         protected AddInBase(Factory factory, IServiceProvider serviceProvider, string primaryCookie, string identifier)
         {
             this.serviceProvider = serviceProvider;
-            CustomTaskPanes = factory?.CreateCustomTaskPaneCollection(serviceProvider, null, "CustomTaskPanes", "CustomTaskPanes", this);
         }
 
+        /// <summary>Made by the add-in's Initialize from its factory.</summary>
         public CustomTaskPaneCollection CustomTaskPanes { get; protected set; }
 
         public event EventHandler Startup;
