@@ -9,6 +9,8 @@ namespace FenreNia
     {
         internal Word.Application Application;
 
+        internal Microsoft.Office.Tools.CustomTaskPaneCollection CustomTaskPanes;
+
         public ThisAddIn(global::Microsoft.Office.Tools.Word.ApplicationFactory factory, global::System.IServiceProvider serviceProvider) :
                 base(factory, serviceProvider, "AddIn", "ThisAddIn")
         {

@@ -1,5 +1,5 @@
 // Plays Word's part for the add-in and nothing more: it makes the stand-in Word application, hands it to the
-// add-in as VSTO's runtime does, starts the add-in (ribbon included), opens a document, activates, saves and
+// add-in as VSTO's runtime does, starts the add-in (ribbon included), makes a new document, activates, saves and
 // closes it, and shuts the add-in down. Under Mono it stops where the first WPF type is needed (the task pane).
 using System;
 using Microsoft.Office.Interop.Word;
@@ -18,7 +18,7 @@ namespace WordHost
                 addIn.RunStartup();
                 Console.WriteLine("Add-in started in Word " + word.Version + ", ribbons: " + addIn.Ribbons.Count);
                 Document document = word.Documents.Add();
-                Console.WriteLine("Document opened, task panes: " + addIn.CustomTaskPanes.Count);
+                Console.WriteLine("Document added, documents: " + word.Documents.Count);
                 word.RaiseWindowActivate(document, document.ActiveWindow);
                 word.RaiseDocumentBeforeSave(document);
                 word.RaiseDocumentBeforeClose(document);

@@ -19,11 +19,6 @@ namespace Microsoft.Office.Core
         RibbonControlSizeLarge = 1
     }
 
-    public enum MsoCTPDockPosition
-    {
-        msoCTPDockPositionRight = 2
-    }
-
     /// <summary>Chart types; names and values match Excel's enumeration of the same name.</summary>
     public enum XlChartType
     {
@@ -42,43 +37,13 @@ namespace Microsoft.Office.Core
     /// <summary>One custom property of a document.</summary>
     public class DocumentProperty
     {
-        internal DocumentPropertyList Owner;
-
         public string Name { get; set; }
         public object Value { get; set; }
 
+        /// <summary>No collection here holds a document's properties (see Document.CustomDocumentProperties): nothing to remove it from.</summary>
         public void Delete()
         {
-            Owner?.Items.Remove(this);
-            Owner = null;
         }
-    }
-
-    /// <summary>
-    /// The collection behind Document.CustomDocumentProperties: an indexer by name or 1-based
-    /// position, Add and enumeration, as the add-in's own DocumentProperties declaration lists them.
-    /// </summary>
-    public class DocumentPropertyList : IEnumerable
-    {
-        internal readonly List<DocumentProperty> Items = new List<DocumentProperty>();
-
-        public int Count => Items.Count;
-
-        public DocumentProperty this[object Index] =>
-            Index is string name ? Items.FirstOrDefault(p => p.Name == name) : Items[System.Convert.ToInt32(Index) - 1];
-
-        public DocumentProperty Add(string Name, bool LinkToContent, object Type = null, object Value = null, object LinkSource = null)
-        {
-            if (Items.Any(p => p.Name == Name))
-            {
-                throw new System.ArgumentException("A property named '" + Name + "' already exists.", nameof(Name));
-            }
-            var property = new DocumentProperty { Owner = this, Name = Name, Value = Value };
-            Items.Add(property);
-            return property;
-        }
-
-        public IEnumerator GetEnumerator() => Items.ToList().GetEnumerator();
     }
 
     /// <summary>An XML part stored in a document.</summary>

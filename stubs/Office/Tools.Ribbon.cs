@@ -1,6 +1,6 @@
 // Stand-in for the Office host: the VSTO ribbon runtime (Microsoft.Office.Tools.Ribbon) that the
 // add-in's ribbon designer code builds on. The runtime belongs to the host and is not rebuilt here.
-// A host program loads a ribbon with RibbonBase.RaiseLoad and presses a button with PerformClick.
+// A host program loads a ribbon with RibbonBase.RaiseLoad.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -30,12 +30,6 @@ namespace Microsoft.Office.Tools.Ribbon
 
     public class RibbonControlEventArgs : EventArgs
     {
-        public RibbonControlEventArgs(RibbonComponent control)
-        {
-            Control = control;
-        }
-
-        public RibbonComponent Control { get; }
     }
 
     public delegate void RibbonUIEventHandler(object sender, RibbonUIEventArgs e);
@@ -96,21 +90,11 @@ namespace Microsoft.Office.Tools.Ribbon
         public bool ShowImage { get; set; }
 
         public event RibbonControlEventHandler Click;
-
-        /// <summary>What Office does when the user presses the button.</summary>
-        public virtual void PerformClick() => Click?.Invoke(this, new RibbonControlEventArgs(this));
     }
 
     public class RibbonToggleButton : RibbonButton
     {
         public bool Checked { get; set; }
-
-        /// <summary>Pressing a toggle button flips it before its Click handlers run.</summary>
-        public override void PerformClick()
-        {
-            Checked = !Checked;
-            base.PerformClick();
-        }
     }
 
     /// <summary>The base of a ribbon designed for the add-in.</summary>

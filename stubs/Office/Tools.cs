@@ -3,12 +3,10 @@
 // the host and is not rebuilt here. A host program drives the add-in with AddInBase.RunStartup and
 // RunShutdown, as the runtime does when Word loads and unloads it.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
-using Microsoft.Office.Core;
 using Microsoft.Office.Tools.Ribbon;
 
 namespace Microsoft.Office.Tools
@@ -33,9 +31,6 @@ namespace Microsoft.Office.Tools
         {
             this.serviceProvider = serviceProvider;
         }
-
-        /// <summary>Made by the add-in's Initialize from its factory.</summary>
-        public CustomTaskPaneCollection CustomTaskPanes { get; protected set; }
 
         public event EventHandler Startup;
         public event EventHandler Shutdown;
@@ -111,19 +106,14 @@ namespace Microsoft.Office.Tools
     {
         private bool visible;
 
-        internal CustomTaskPane(UserControl control, string title, object window)
+        internal CustomTaskPane(UserControl control)
         {
             Control = control;
-            Title = title;
-            Window = window;
             Width = control.Width;
         }
 
         public UserControl Control { get; }
-        public string Title { get; }
-        public object Window { get; }
         public int Width { get; set; }
-        public MsoCTPDockPosition DockPosition { get; set; } = MsoCTPDockPosition.msoCTPDockPositionRight;
 
         public bool Visible
         {
@@ -139,26 +129,20 @@ namespace Microsoft.Office.Tools
         public event EventHandler VisibleChanged;
     }
 
-    public class CustomTaskPaneCollection : IEnumerable<CustomTaskPane>
+    public class CustomTaskPaneCollection
     {
         private readonly List<CustomTaskPane> panes = new List<CustomTaskPane>();
 
         public int Count => panes.Count;
 
-        public CustomTaskPane this[int index] => panes[index];
-
         public CustomTaskPane Add(UserControl control, string title, object window = null)
         {
-            var pane = new CustomTaskPane(control, title, window);
+            var pane = new CustomTaskPane(control);
             panes.Add(pane);
             return pane;
         }
 
         public bool Remove(CustomTaskPane customTaskPane) => panes.Remove(customTaskPane);
-
-        public IEnumerator<CustomTaskPane> GetEnumerator() => panes.ToList().GetEnumerator();
-
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }
 
@@ -180,15 +164,8 @@ namespace Microsoft.Office.Tools.Word.Extensions
 
 namespace Microsoft.VisualStudio.Tools.Applications.Runtime
 {
-    /// <summary>Marks the order in which the runtime builds an add-in's entry objects.</summary>
-    [AttributeUsage(AttributeTargets.Class)]
-    public sealed class StartupObjectAttribute : Attribute
+    /// <summary>Keeps the runtime's namespace, which the add-in imports and calls nothing from.</summary>
+    internal static class NamespaceMarker
     {
-        public StartupObjectAttribute(int index)
-        {
-            Index = index;
-        }
-
-        public int Index { get; }
     }
 }

@@ -15,7 +15,6 @@ namespace Microsoft.Office.Interop.Word
     public delegate void ApplicationEvents4_DocumentBeforeCloseEventHandler(Document Doc, ref bool Cancel);
     public delegate void ApplicationEvents4_DocumentBeforeSaveEventHandler(Document Doc, ref bool SaveAsUI, ref bool Cancel);
     public delegate void ApplicationEvents4_WindowActivateEventHandler(Document Doc, Window Wn);
-    public delegate void ApplicationEvents4_DocumentChangeEventHandler();
 
     public interface _Application
     {
@@ -43,15 +42,13 @@ namespace Microsoft.Office.Interop.Word
 
         /// <summary>The document last added, opened or activated; null once none is open.</summary>
         public Document ActiveDocument => activeDocument;
-        public Window ActiveWindow => activeDocument?.ActiveWindow;
-        public Selection Selection => ActiveWindow?.Selection;
+        public Selection Selection => activeDocument?.ActiveWindow.Selection;
 
         public event ApplicationEvents4_DocumentOpenEventHandler DocumentOpen;
         public event ApplicationEvents4_NewDocumentEventHandler NewDocument;
         public event ApplicationEvents4_DocumentBeforeCloseEventHandler DocumentBeforeClose;
         public event ApplicationEvents4_DocumentBeforeSaveEventHandler DocumentBeforeSave;
         public event ApplicationEvents4_WindowActivateEventHandler WindowActivate;
-        public event ApplicationEvents4_DocumentChangeEventHandler DocumentChange;
 
         public void RaiseDocumentOpen(Document Doc) => DocumentOpen?.Invoke(Doc);
 
@@ -75,9 +72,7 @@ namespace Microsoft.Office.Interop.Word
 
         public void RaiseWindowActivate(Document Doc, Window Wn) => WindowActivate?.Invoke(Doc, Wn);
 
-        public void RaiseDocumentChange() => DocumentChange?.Invoke();
-
-        /// <summary>Makes the document the active one, raising WindowActivate and DocumentChange when it changes.</summary>
+        /// <summary>Makes the document the active one, raising WindowActivate when it changes.</summary>
         internal void Activate(Document document)
         {
             if (activeDocument == document) return;
@@ -86,7 +81,6 @@ namespace Microsoft.Office.Interop.Word
             {
                 RaiseWindowActivate(document, document.ActiveWindow);
             }
-            RaiseDocumentChange();
         }
 
         internal void Closed(Document document)
@@ -160,11 +154,9 @@ namespace Microsoft.Office.Interop.Word
     {
         internal Window(Document document)
         {
-            Document = document;
             Selection = new Selection(document);
         }
 
-        public Document Document { get; }
         internal Selection Selection { get; }
     }
 
@@ -235,7 +227,7 @@ namespace Microsoft.Office.Interop.Word
         public string Value { get; set; }
     }
 
-    /// <summary>Word's math autocorrect list: "\alpha" and its like with the symbol each stands for.</summary>
+    /// <summary>Word's math autocorrect list: "\alpha" and its like with the symbol each stands for; Word fills it, the stand-in's is empty.</summary>
     public class OMathAutoCorrect
     {
         public bool UseOutsideOMath { get; set; }
@@ -245,15 +237,6 @@ namespace Microsoft.Office.Interop.Word
     public class OMathAutoCorrectEntries : IEnumerable
     {
         private readonly List<OMathAutoCorrectEntry> items = new List<OMathAutoCorrectEntry>();
-
-        public int Count => items.Count;
-
-        public OMathAutoCorrectEntry Add(string Name, string Value)
-        {
-            var entry = new OMathAutoCorrectEntry { Name = Name, Value = Value };
-            items.Add(entry);
-            return entry;
-        }
 
         public IEnumerator GetEnumerator() => items.GetEnumerator();
     }

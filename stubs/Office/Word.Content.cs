@@ -90,10 +90,9 @@ namespace Microsoft.Office.Interop.Word
         private readonly Document document;
         internal readonly Range Span;
 
-        internal ContentControl(Document document, WdContentControlType type, int start, int end)
+        internal ContentControl(Document document, int start, int end)
         {
             this.document = document;
-            Type = type;
             Span = new Range(document, start, end) { Inclusive = true };
         }
 
@@ -101,7 +100,6 @@ namespace Microsoft.Office.Interop.Word
         int IAnchored.Marks => 1;
 
         public string ID { get; } = (++lastId).ToString();
-        public WdContentControlType Type { get; set; }
         public string Tag { get; set; }
         public bool LockContents { get; set; }
         public WdContentControlAppearance Appearance { get; set; }
@@ -149,8 +147,6 @@ namespace Microsoft.Office.Interop.Word
 
         public int Count => Selected.Count;
 
-        public ContentControl this[object Index] => Selected[Convert.ToInt32(Index) - 1];
-
         public IEnumerator GetEnumerator() => Selected.GetEnumerator();
 
         public ContentControl Add(WdContentControlType Type, ref object Range) => Add(Type, Range);
@@ -167,7 +163,7 @@ namespace Microsoft.Office.Interop.Word
             int selectionStart = selection.Start, selectionEnd = selection.End;
             document.Replace(end, end, Document.Mark.ToString());
             document.Replace(start, start, Document.Mark.ToString());
-            var control = new ContentControl(document, Type, start + 1, end + 1);
+            var control = new ContentControl(document, start + 1, end + 1);
             document.Items.Add(control);
             if (start <= selectionStart && selectionEnd <= end)
             {
@@ -317,7 +313,6 @@ namespace Microsoft.Office.Interop.Word
         {
             ChartType = (Core.XlChartType)(int)copied.ChartType;
             HasLegend = copied.HasLegend;
-            HasTitle = copied.HasTitle;
             ChartTitle.Text = copied.ChartTitle.Text;
             DataLabelsType = (XlDataLabelsType)(int)copied.DataLabelsType;
             foreach (var pair in copied.axes)
@@ -330,7 +325,6 @@ namespace Microsoft.Office.Interop.Word
 
         public Core.XlChartType ChartType { get; set; }
         public bool HasLegend { get; set; }
-        public bool HasTitle { get; set; }
         public ChartTitle ChartTitle { get; } = new ChartTitle();
         internal XlDataLabelsType DataLabelsType { get; private set; }
 
@@ -430,22 +424,11 @@ namespace Microsoft.Office.Interop.Word
         internal string Text => noteStory.Content.Text;
     }
 
-    public class Footnotes : IEnumerable
+    public class Footnotes
     {
-        private readonly Range scope;
-
-        internal Footnotes(Range scope)
+        internal Footnotes()
         {
-            this.scope = scope;
         }
-
-        private List<Footnote> Selected => scope.Document.ItemsWithin<Footnote>(scope.Start, scope.End).ToList();
-
-        public int Count => Selected.Count;
-
-        public Footnote this[int Index] => Selected[Index - 1];
-
-        public IEnumerator GetEnumerator() => Selected.GetEnumerator();
 
         /// <summary>Puts a footnote's reference mark in place of the range, with the text given.</summary>
         public Footnote Add(Range Range, ref object Reference, ref object Text)

@@ -84,8 +84,11 @@ namespace Microsoft.Office.Interop.Word
         public Fields Fields => new Fields(Content);
         public OMaths OMaths => new OMaths(Content);
 
-        /// <summary>Read through dynamic as in the interop assembly, where the property is typed object.</summary>
-        public dynamic CustomDocumentProperties { get; } = new DocumentPropertyList();
+        /// <summary>
+        /// Read through dynamic as in the interop assembly, where the property is typed object. The add-in takes it as
+        /// its own DocumentProperties interface, which nothing here can implement, so it is null.
+        /// </summary>
+        public dynamic CustomDocumentProperties { get; }
         public CustomXMLParts CustomXMLParts { get; } = new CustomXMLParts();
 
         public event DocumentEvents2_ContentControlOnEnterEventHandler ContentControlOnEnter;
@@ -287,7 +290,7 @@ namespace Microsoft.Office.Interop.Word
         public Fields Fields => new Fields(this);
         public OMaths OMaths => new OMaths(this);
         public InlineShapes InlineShapes => new InlineShapes(this);
-        public Footnotes Footnotes => new Footnotes(this);
+        public Footnotes Footnotes => new Footnotes();
         public Paragraphs Paragraphs => new Paragraphs(this);
         public ContentControl ParentContentControl => Document.ContentControlAround(start, end);
 
@@ -407,7 +410,7 @@ namespace Microsoft.Office.Interop.Word
     }
 
     /// <summary>The paragraphs a range touches, each from its first character through its paragraph mark.</summary>
-    public class Paragraphs : IEnumerable
+    public class Paragraphs
     {
         private readonly List<Paragraph> items = new List<Paragraph>();
 
@@ -429,10 +432,7 @@ namespace Microsoft.Office.Interop.Word
         private static int ParagraphEnd(string text, int markIndex) =>
             markIndex < 0 ? 0 : markIndex + (markIndex + 1 < text.Length && text[markIndex + 1] == '\a' ? 2 : 1);
 
-        public int Count => items.Count;
         public Paragraph First => items[0];
         public Paragraph this[int Index] => items[Index - 1];
-
-        public IEnumerator GetEnumerator() => items.GetEnumerator();
     }
 }

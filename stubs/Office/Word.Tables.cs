@@ -176,7 +176,6 @@ namespace Microsoft.Office.Interop.Word
         public int Index => table.ColumnList.IndexOf(this) + 1;
         public Cells Cells => new Cells(table.RowList.Select(r => new Cell(r, this)));
         public WdPreferredWidthType PreferredWidthType { get; set; } = WdPreferredWidthType.wdPreferredWidthAuto;
-        public float PreferredWidth { get; set; }
 
         /// <summary>Deletes the column's cell from every row; deleting the last column deletes the table.</summary>
         public void Delete()
@@ -264,7 +263,6 @@ namespace Microsoft.Office.Interop.Word
             foreach (var column in table.ColumnList)
             {
                 column.PreferredWidthType = WdPreferredWidthType.wdPreferredWidthPercent;
-                column.PreferredWidth = 100f / table.ColumnList.Count;
             }
         }
     }
