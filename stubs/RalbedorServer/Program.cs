@@ -8,6 +8,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 
 int port = int.Parse(args[0], CultureInfo.InvariantCulture);
 string dataPath = args.Length > 1 ? args[1] : Path.Combine(AppContext.BaseDirectory, "ralbedor-data.json");
@@ -60,8 +61,10 @@ app.MapGet("/mathjaxpng", (HttpRequest req) =>
     return Results.Text("data:image/png;base64," + Convert.ToBase64String(BlankPng(width, 24)));
 });
 
-// Stored files (the "/media/" links of the data file): a blank picture each.
-app.MapGet("/media/{**name}", () => Results.Bytes(BlankPng(64, 48), "image/png"));
+// Stored files: the "/media/" links of the data file, a blank picture each; any other name is not found.
+var media = Regex.Matches(File.ReadAllText(dataPath), "\"(/media/[^\"]+)\"").Select(m => m.Groups[1].Value).ToHashSet();
+app.MapGet("/media/{**name}", (string name) =>
+    media.Contains("/media/" + name) ? Results.Bytes(BlankPng(64, 48), "image/png") : Results.NotFound());
 
 // Each data path the add-in reads, and the data file list that answers it.
 var routes = new (string Path, string List)[]
