@@ -15,11 +15,16 @@ namespace Ralbedor.Tests
         }
 
         [Fact]
-        public void OnlyTheExactTypeAndANewKeyAreTaken()
+        public void StoredEntriesAreGivenBackAndOnlyTheExactTypeAndANewKeyAreTaken()
         {
+            Entry keyed = new Entry(), keyless = new Entry();
             Assert.Throws<ApplicationException>(() => RalbedorCacheStore.Add<Entry>(new SpecialEntry(), "1"));
-            RalbedorCacheStore.Add(new Entry(), "2");
+            RalbedorCacheStore.Add(keyed, "2");
+            RalbedorCacheStore.Add(keyless);
             Assert.Throws<ApplicationException>(() => RalbedorCacheStore.Add(new Entry(), "2"));
+
+            Assert.Same(keyed, RalbedorCacheStore.Get<Entry>("2"));
+            Assert.Same(keyless, RalbedorCacheStore.Get<Entry>());
         }
 
         [Fact]
