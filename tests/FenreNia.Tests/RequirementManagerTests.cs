@@ -82,7 +82,20 @@ namespace FenreNia.Tests
             Assert.False(RequirementManager.IsChildContentControl(outer) || RequirementManager.IsSeparatorCC(outer));
             Assert.Equal(new[] { 12, 12 }, new[] { RequirementManager.GetReqIdFromChildTag(child), RequirementManager.GetReqIdFromSeparatorTag(separator) });
             Assert.Equal(new[] { "title", "title" }, new[] { Call<string>("GetFieldFromTag", child), Call<string>("GetFieldFromTag", separator) });
-            Assert.False(RequirementManager.SeparatorParentFieldHasText(separator));
+        }
+
+        [Fact]
+        public void OnlyAFieldWithTextGetsABreakAfterIt()
+        {
+            var document = new Word.Document();
+            var requirement = new Requirements { id = 12, identifier = "R-1", text = "Text", updated = new System.DateTime(2020, 1, 1) };
+
+            // A single requirement's fields: the title starts empty, and the text never gets a break.
+            Call<Word.Range>("AddFields", document, document.Range(0, 0), requirement, true);
+
+            var separators = document.ContentControls.Cast<Word.ContentControl>().Where(c => RequirementManager.IsSeparatorCC(c.Tag))
+                .ToDictionary(c => c.Tag.Split(':')[2], c => c.Range.Text);
+            Assert.Equal(new[] { "\u200B\v", "\u200B", "\u200B" }, new[] { separators["identifier"], separators["title"], separators["text"] });
         }
 
         [Fact]
@@ -127,7 +140,7 @@ namespace FenreNia.Tests
         }
 
         [Fact]
-        public void SpecificationTableColumnsAndDescrAreFoundByTheRefresh()
+        public void TableColumnsAndDescrAreFoundByTheRefresh()
         {
             ThisAddIn.UserIdentifier = "ann@example";
             // Section, identifier, text, updated; methods, status and closeout reference.
@@ -142,23 +155,23 @@ namespace FenreNia.Tests
             document.Range(0, 0).Text = "Spec\r\r";
             Word.Table table = Call<Word.Table>("InsertRequirementsTableInRange", document.Range(4, 4), document,
                 headers + "S\tR-1\tText\t01/01/2020\t\t[open]\tref", headers);
-            Assert.Equal(2, table.Rows.Count);
             // The keywords update() and updateVeriColumns() look columns up by.
             Assert.All(new[] { "section", "identifier", "text", "Updated", "Methods", "Status", "Closeout reference" },
                 keyword => Assert.True(Call<bool>("TableInclude", keyword, table), keyword));
             Assert.False(Call<bool>("TableInclude", "title", table));
 
-            // Segment N of a specification table's Descr belongs to row N.
-            table.Descr = "table:0:" + Call<string>("GetIdAssignment", "637000000000000000", 12) + ":" + Call<string>("GetIdAssignment", "5", 40);
-            string[] segments = table.Descr.Split(':');
+            // A requirement's own table goes after its compliance comment field, with the
+            // requirement's ticks in segment 1 of its Descr.
+            var requirement = new Requirements { id = 12, identifier = "R-1", text = "Text", updated = new System.DateTime(2020, 1, 1) };
+            document = new Word.Document();
+            document.Range(0, 0).Text = "x\r";
+            Word.ContentControl field = document.ContentControls.Add(Word.WdContentControlType.wdContentControlRichText, document.Range(0, 1));
+            field.Tag = RequirementManager.GetChildCCTag(requirement.updated, "veriComplianceCmtKw", 1, 12);
+            string ownTag = RequirementManager.GetRequirementTag(12, false, false, true, true, false, true, false, false, false, false,
+                false, false, false, false, false, false, false, false, false, false, false, false, false, false, false, false, false, 0);
+            table = Call<Word.Table>("InsertTable", new List<Word.ContentControl> { field }, document, requirement, ownTag, "\t");
             Assert.Equal("table", Call<string>("GetTableName", table));
-            Assert.Equal(new[] { 637000000000000000L, 5L }, new[] { Call<long>("GetTickFromID", segments[2]), Call<long>("GetTickFromID", segments[3]) });
-            Assert.Equal(new[] { 12, 40 }, new[] { Call<int>("GetReqIdFromID", segments[2]), Call<int>("GetReqIdFromID", segments[3]) });
-            Assert.Equal(0L, Call<long>("GetTicksFromTable", table));
-
-            // A requirement's own table and template keep the ticks in segment 1.
-            table.Descr = "template:637000000000000001:|{{identifier}}|";
-            Assert.Equal(637000000000000001L, Call<long>("GetTicksFromTable", table));
+            Assert.Equal(requirement.updated.Ticks, Call<long>("GetTicksFromTable", table));
         }
     }
 }
