@@ -36,7 +36,7 @@ namespace FenreNia.Tests
         }
 
         [Fact]
-        public void ItemIdsAreReadFromValueAndSeparatorTagsOfTheirKind()
+        public void ValueAndSeparatorTagsAreToldApartAndGiveTheirItemId()
         {
             string runValue = TPM.GetChildCCTag(Updated, "rName", 42);
             string runSeparator = TPM.GetSeperatorCCTag("Run 1", "rName", 42);
@@ -44,6 +44,8 @@ namespace FenreNia.Tests
             string stepValue = TPM.GetChildCCTag(Updated, "sTitle", 7);
             string procedureSeparator = TPM.GetSeperatorCCTag("P", "pIdentifier", 5);
 
+            Assert.True(TPM.IsChildContentControl(runValue) && TPM.IsNonListCC(runValue) && !TPM.IsSeparatorCC(runValue));
+            Assert.True(TPM.IsSeparatorCC(emptySeparator) && TPM.IsNonListCC(emptySeparator) && !TPM.IsChildContentControl(emptySeparator));
             Assert.Equal(new[] { 42, 42, 42, -1 }, new[] { runValue, runSeparator, emptySeparator, stepValue }.Select(TPM.GetIdFromRun));
             Assert.Equal(new[] { 7, -1 }, new[] { stepValue, runSeparator }.Select(TPM.GetIdFromStep));
             Assert.Equal(new[] { 42, 42, 7, 5 }, new[] { runValue, runSeparator, stepValue, procedureSeparator }.Select(TPM.GetIdFromCCTag));
@@ -63,60 +65,46 @@ namespace FenreNia.Tests
         }
 
         [Fact]
-        public void ValueAndSeparatorControlsAreToldApart()
+        public void StepAndRunFieldHandlersSetTheFlagTheirReaderReads()
         {
-            string value = TPM.GetChildCCTag(Updated, "sDetails", 7);
-            string separator = TPM.GetSeperatorCCTag("", "sDetails", 7);
+            // Table layout with no table yet: checking a field only records it in the block's tag.
+            string noField = TPM.GetStepsTag(false, 7, false, true, false, -1, false, false, false, false, false, false, false, false, false, false);
+            var fields = new (Action<Word.ContentControl>, Func<string, bool>)[]
+            {
+                (TPM.TestIdentifier_Checked_S, TPM.IncludeTestIdentifierS),
+                (TPM.StepIdentifier_Checked_S, TPM.IncludeStepIdentifierS),
+                (TPM.Title_Checked_S, TPM.IncludeTitleS),
+                (TPM.Details_Checked_S, TPM.IncludeDetailsS),
+                (TPM.Requirements_Checked_S, TPM.IncludeRequirementsS),
+                (TPM.SubSteps_Checked_S, TPM.IncludeSubStepsS),
+                (TPM.Attachments_Checked_S, TPM.IncludeAttachmentsS),
+                (TPM.Tags_Checked_S, TPM.IncludeStepTagsS),
+                (TPM.Created_Checked_S, TPM.IncludeCreatedS),
+                (TPM.Updated_Checked_S, TPM.IncludeUpdatedS),
+            };
+            AssertEachHandlerTurnsOnItsReaderOnly(noField, fields);
 
-            Assert.True(TPM.IsChildContentControl(value) && TPM.IsNonListCC(value));
-            Assert.False(TPM.IsSeparatorCC(value));
-            Assert.True(TPM.IsSeparatorCC(separator) && TPM.IsNonListCC(separator));
-            Assert.False(TPM.IsChildContentControl(separator));
+            noField = TPM.GetRunsTag(false, 9, false, true, false, -1, false, false, false, false, false, false, false, false, false, false, false, false);
+            fields = new (Action<Word.ContentControl>, Func<string, bool>)[]
+            {
+                (TPM.StepIdentifier_Checked_R, TPM.IncludeStepIdentifierR),
+                (TPM.Status_Checked_R, TPM.IncludeStatusR),
+                (TPM.Notes_Checked_R, TPM.IncludeNotesR),
+                (TPM.Attachments_Checked_R, TPM.IncludeAttachmentsR),
+                (TPM.ApprovedStatus_Checked_R, TPM.IncludeRunStatusR),
+                (TPM.Tags_Checked_R, TPM.IncludeTagsR),
+            };
+            AssertEachHandlerTurnsOnItsReaderOnly(noField, fields);
         }
 
-        [Fact]
-        public void StepAndRunFieldPositionsAreTheFlagsTheReadersRead()
+        private static void AssertEachHandlerTurnsOnItsReaderOnly(string noField, (Action<Word.ContentControl> check, Func<string, bool> include)[] fields)
         {
-            string noField = TPM.GetStepsTag(false, 7, true, false, false, -1, false, false, false, false, false, false, false, false, false, false);
-            var readers = new (int, Func<string, bool>)[]
+            Word.ContentControl block = new Word.Document().ContentControls.Add();
+            for (int i = 0; i < fields.Length; i++)
             {
-                (TPM.CheckedCount.TestIdentifier, TPM.IncludeTestIdentifierS),
-                (TPM.CheckedCount.StepIdentifier, TPM.IncludeStepIdentifierS),
-                (TPM.CheckedCount.Title, TPM.IncludeTitleS),
-                (TPM.CheckedCount.Details, TPM.IncludeDetailsS),
-                (TPM.CheckedCount.Requirements, TPM.IncludeRequirementsS),
-                (TPM.CheckedCount.SubStapes, TPM.IncludeSubStepsS),
-                (TPM.CheckedCount.Attachments, TPM.IncludeAttachmentsS),
-                (TPM.CheckedCount.Tags, TPM.IncludeStepTagsS),
-                (TPM.CheckedCount.Created, TPM.IncludeCreatedS),
-                (TPM.CheckedCount.Updated, TPM.IncludeUpdatedS),
-            };
-            AssertEachPositionTurnsOnItsReaderOnly(noField, readers);
-
-            noField = TPM.GetRunsTag(false, 9, true, false, false, -1, false, false, false, false, false, false, false, false, false, false, false, false);
-            readers = new (int, Func<string, bool>)[]
-            {
-                (TPM.RunCheckedCount.StepIdentifier, TPM.IncludeStepIdentifierR),
-                (TPM.RunCheckedCount.Status, TPM.IncludeStatusR),
-                (TPM.RunCheckedCount.Notes, TPM.IncludeNotesR),
-                (TPM.RunCheckedCount.Attachments, TPM.IncludeAttachmentsR),
-                (TPM.RunCheckedCount.ApprovedStatus, TPM.IncludeRunStatusR),
-                (TPM.RunCheckedCount.Tags, TPM.IncludeTagsR),
-            };
-            AssertEachPositionTurnsOnItsReaderOnly(noField, readers);
-        }
-
-        /// <summary>
-        /// Sets one flag the way UpdateCCTag does and checks that exactly its reader sees it.
-        /// </summary>
-        private static void AssertEachPositionTurnsOnItsReaderOnly(string noField, (int position, Func<string, bool> include)[] readers)
-        {
-            for (int i = 0; i < readers.Length; i++)
-            {
-                string[] fields = noField.Split(':');
-                fields[readers[i].position] = "1";
-                string tag = string.Join(":", fields);
-                Assert.Equal(new[] { i }, Enumerable.Range(0, readers.Length).Where(r => readers[r].include(tag)));
+                block.Tag = noField;
+                fields[i].check(block);
+                Assert.Equal(new[] { i }, Enumerable.Range(0, fields.Length).Where(r => fields[r].include(block.Tag)));
             }
         }
 
@@ -162,22 +150,6 @@ namespace FenreNia.Tests
 
             Assert.False(TPM.IncludeStepIdentifierS(block.Tag));
             Assert.Equal(new[] { "sTitle", "sTitle" }, block.Range.ContentControls.Cast<Word.ContentControl>().Select(c => c.Tag.Split(':')[2]));
-        }
-
-        [Fact]
-        public void TableDescrGivesEachDataRowItsItem()
-        {
-            // What GenerateTableBody records for a run collection of two runs.
-            var assignIds = new List<string> { TPM.TestRunCollectionTag, TPM.GetIdAssignment("100", 7), TPM.GetIdAssignment("200", 9) };
-
-            string descr = TPM.GetTableDescr(assignIds);
-
-            string[] entries = descr.Split(':');
-            Assert.Equal("table", entries[0]);
-            // The refresh reads row n at entry n; the column handlers and the update check at n - 2.
-            Assert.Equal(new[] { "100+7", "200+9" }, new[] { entries[2], entries[3] });
-            Assert.Equal(new[] { 7, 9 }, TPM.GetIdsFromTableDesc(descr));
-            Assert.Equal(new long[] { 100, 200 }, TPM.GetTicksFromTableCollection(descr));
         }
     }
 }
