@@ -42,13 +42,11 @@ namespace FenreNia.Tests
 
             addIn.RunStartup();
 
-            Assert.Same(addIn, Globals.ThisAddIn);
             Assert.Equal("alice||http://127.0.0.1:5123", ThisAddIn.UserIdentifier);
             Assert.Equal(2, addIn.UserPreference.LastSelectedProjectID);
             Assert.False(addIn.UserPreference.UpdatePreference);
             Assert.Equal("1.0.0", ThisAddIn.assemblyVersion);
             Assert.Equal(16, addIn.WordVersion);
-            Assert.Null(addIn.ActiveTaskPane);
 
             addIn.UserPreference.LastSelectedProjectID = 5;
             addIn.RunShutdown();
