@@ -118,6 +118,7 @@ namespace FenreNia
         private void ThisAddIn_Shutdown(object sender, System.EventArgs e)
         {
             new AuthRepository().SaveUserPreferences(UserPreference);
+            BlockManager.DeleteTempFiles();
         }
 
         private void Application_DocumentOpen(Word.Document doc)
@@ -132,11 +133,12 @@ namespace FenreNia
         }
 
         /// <summary>
-        /// Each save records a version of the document's Ralbedor fields in the document itself.
+        /// Each save records a version of the document's Ralbedor fields in the document itself,
+        /// once the cache holds the values to compare.
         /// </summary>
         private void Application_DocumentBeforeSave(Word.Document doc, ref bool saveAsUI, ref bool cancel)
         {
-            if (RalbedorServicesManager.AuthenticationResults == null)
+            if (RalbedorServicesManager.AuthenticationResults == null || RalbedorCacheManager.CacheLoadStatus != CacheLoadStatus.Completed)
                 return;
             try
             {
@@ -162,7 +164,7 @@ namespace FenreNia
 
         /// <summary>
         /// The pane of a document, made hidden at its first use. The projects the document names
-        /// are added to the projects the cache loads.
+        /// are added to the projects the cache loads, and fetched at once when the load has finished.
         /// </summary>
         private CustomTaskPane GetTaskPane(Word.Document doc)
         {
@@ -180,7 +182,14 @@ namespace FenreNia
             List<int> projectIds = RalbedorHelper.DocOpened(doc);
             if (projectIds != null)
             {
-                projectIds.ForEach(id => RalbedorHelper.AddLoadedProjectId(id));
+                // Once the cache has loaded, nothing else fetches the projects of a document opened later.
+                bool cacheLoaded = RalbedorCacheManager.CacheLoadStatus == CacheLoadStatus.Completed;
+                projectIds.Where(id => !RalbedorHelper.CheckProjectsLoaded(id)).ToList().ForEach(id =>
+                {
+                    if (cacheLoaded)
+                        new RalbedorCacheLoader(null, null, false).ReloadProject(id, false);
+                    RalbedorHelper.AddLoadedProjectId(id);
+                });
             }
             container.RalbedorTaskPane.IsRalbeDorDoc = projectIds != null;
             container.RalbedorTaskPane.AddContentControlEvents(doc);
