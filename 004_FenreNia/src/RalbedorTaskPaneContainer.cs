@@ -423,7 +423,7 @@ namespace FenreNia
 
                 if (this.RalbedorTaskPane.pnlHistory.Visibility == Visibility.Collapsed && this.RalbedorTaskPane.pnlProjects.pnlRequirement.trvRequirementTree.SelectedItem != null)
                 {
-                    this.RalbedorTaskPane.pnlRequirementDetailSection.Visibility = isBlock ? Visibility.Visible : Visibility.Collapsed;
+                    this.RalbedorTaskPane.pnlRequirementDetailSection.Visibility = isRequirement ? Visibility.Visible : Visibility.Collapsed;
                 }
             }
             else if (!string.IsNullOrWhiteSpace(tag) && (tag.StartsWith("procedureralbedor") || tag.StartsWith("procedurecollectionralbedor") || tag.StartsWith("stepralbedor") || tag.StartsWith("stepcollectionralbedor") || tag.StartsWith("runcollectionralbedor") || tag.StartsWith("runralbedor")) && ralbedorTaskPane.pnlProjects.testEditor.Visibility == Visibility.Visible)
@@ -444,7 +444,9 @@ namespace FenreNia
 
                 if (this.RalbedorTaskPane.pnlHistory.Visibility == Visibility.Collapsed && this.RalbedorTaskPane.pnlProjects.pnlTestProcedure.trvProceduresTree.SelectedItem != null)
                 {
-                    this.RalbedorTaskPane.pnlTestProcessDetailSection.Visibility = isBlock ? Visibility.Visible : Visibility.Collapsed;
+                    // As ShowProcedureDetails: every procedure, step or run node has a detail, a label has none.
+                    TestProceduresViewModel selectedTest = this.RalbedorTaskPane.pnlProjects.pnlTestProcedure.SelectedItem;
+                    this.RalbedorTaskPane.pnlTestProcessDetailSection.Visibility = selectedTest != null && !selectedTest.IsGroup ? Visibility.Visible : Visibility.Collapsed;
                 }
             }
             // Returns to the tab that was active before the action. This is skipped while data is

@@ -460,6 +460,7 @@ namespace FenreNia.UserControls
                 // Set for every RequirementViewModel selection, so choosing a non-value node
                 // clears the flag.
                 ParentPanel.ParentPanel.ParentPanel.isVali = SelectedItem.IsRequirementVali;
+                ParentPanel.ParentPanel.ParentPanel.isRequirement = SelectedItem.IsRequirement;
             }
             else
             {
