@@ -213,6 +213,9 @@ namespace FenreNia
         //Toggle Document history tab and turn off Ralbedor task pane
         private void btnDocHistory_Click(object sender, RibbonControlEventArgs e)
         {
+            // The pane starts hidden; the toggles below are set after it shows.
+            Globals.ThisAddIn.ShowTaskPane();
+
             var customTaskPane = Globals.ThisAddIn.ActiveTaskPane;
             if (customTaskPane != null)//If there is already open task pane
             {
@@ -309,6 +312,9 @@ namespace FenreNia
 
         private void bttnHistoryValues_Click(object sender, RibbonControlEventArgs e)
         {
+            // The pane starts hidden; the toggles below are set after it shows.
+            Globals.ThisAddIn.ShowTaskPane();
+
             var customTaskPane = Globals.ThisAddIn.ActiveTaskPane;
             if (customTaskPane != null)
             {

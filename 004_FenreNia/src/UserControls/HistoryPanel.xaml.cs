@@ -17,13 +17,17 @@ namespace FenreNia.UserControls
             InitializeComponent();
         }
 
+        // The versions LoadDocumentVersions read; HistoryManager's copy follows the last document saved.
+        private DocumentVersion documentVersion;
+
         /// <summary>
         /// Reads the version log of the active document and lists its entries, newest first.
         /// </summary>
         public void LoadDocumentVersions()
         {
             HistoryManager.ReadDocumentVersionHistory(Globals.ThisAddIn.Application.ActiveDocument);
-            List<HistoryViewModel> versions = HistoryManager.DocumentVersion.DH
+            documentVersion = HistoryManager.DocumentVersion;
+            List<HistoryViewModel> versions = documentVersion.DH
                 .OrderByDescending(x => x.Updated)
                 .Select(x => new HistoryViewModel { ID = x.ID, Updated = x.Updated.ToString("g"), UpdatedBy = x.UpdatedBy })
                 .ToList();
@@ -37,7 +41,7 @@ namespace FenreNia.UserControls
         {
             HistoryViewModel version = cmbDocversions.SelectedItem as HistoryViewModel;
             valiObjectHistoryList.ItemsSource = version == null ? null
-                : HistoryManager.DocumentVersion.DH.FirstOrDefault(x => x.ID == version.ID)?.DOT;
+                : documentVersion.DH.FirstOrDefault(x => x.ID == version.ID)?.DOT;
         }
     }
 }
