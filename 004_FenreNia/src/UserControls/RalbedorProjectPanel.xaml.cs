@@ -1242,7 +1242,7 @@ namespace FenreNia.UserControls
         /// tab switch. The choice is saved in the user preferences that LoadProjects uses to
         /// restore it.
         /// </summary>
-        private void LoadProject()
+        internal void LoadProject()
         {
             if (cmbProjects.SelectedItem != null && cmbProjects.SelectedItem is ProjectListItem)
             {

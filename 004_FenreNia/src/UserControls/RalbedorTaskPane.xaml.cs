@@ -867,13 +867,19 @@ namespace FenreNia.UserControls
             }
         }
         /// <summary>
-        /// Same as ReloadAndRefreshALLValis, but the cache is never cleared beforehand.
+        /// Same as ReloadAndRefreshALLValis, but the cache is cleared beforehand only when no project
+        /// is chosen: the worker then reloads everything, so this becomes the full refresh.
         /// </summary>
         public void ReloadAndRefreshProjectValis(Microsoft.Office.Interop.Word.Document ralbedorTaskPaneDoc)
         {
             RefreshingDocumentValis = true;
             RemoveContentControlEvents(ralbedorTaskPaneDoc);
             pnlProjects.ChangeVisibility();
+            if (RalbedorHelper.CurrentProject == null)
+            {
+                RalbedorHelper.RefreshProject = false;
+                PreClearCache();
+            }
             ThreadPool.QueueUserWorkItem(BackgroundWorkerReloadAndRefreshVali_DoWork);
             ShowLoader(show: true, lblMsg: "Refreshing Valis/Analyses...");
         }
@@ -1324,7 +1330,7 @@ namespace FenreNia.UserControls
 
             UpdateAllCCs(ParentPanel.RalbedorTaskPaneDoc);
 
-            SynchronizationContext.Send(RefreshValiCompleted, null);
+            SynchronizationContext.Send(RefreshValiCompleted, true);
             SynchronizationContext.OperationCompleted();
         }
 
@@ -1373,8 +1379,8 @@ namespace FenreNia.UserControls
 
         /// <summary>
         /// The end step of every refresh worker, on the UI thread: the refresh flags are cleared,
-        /// the content-control events removed before the refresh are joined again and the loader
-        /// is hidden.
+        /// the content-control events removed before the refresh are joined again, the chosen
+        /// project's trees are built again after a reload (state true) and the loader is hidden.
         /// </summary>
         private void RefreshValiCompleted(object state)
         {
@@ -1382,6 +1388,10 @@ namespace FenreNia.UserControls
             RalbedorHelper.Refresh_clicked = false;
             RalbedorHelper.RefreshProject = false;
             AddContentControlEvents(ParentPanel.RalbedorTaskPaneDoc);
+            if (state is bool && (bool)state && pnlProjects.cmbProjects.SelectedItem != null)
+            {
+                pnlProjects.LoadProject();
+            }
             ShowLoader(false);
         }
 
@@ -1554,7 +1564,6 @@ namespace FenreNia.UserControls
             {
                 InsertionComplete(null);
             }
-            AddContentControlEvents(doc);
         }
 
         private void BackgroundWorker_InsertSpeci(object state)
@@ -1573,6 +1582,8 @@ namespace FenreNia.UserControls
         private void InsertionComplete(object state)
         {
             RalbedorHelper.Adding_Data_To_Doc = false;
+            // The events removed before an insert are joined once it has written the document.
+            AddContentControlEvents(ParentPanel.RalbedorTaskPaneDoc);
             ShowLoader(false);
         }
 
@@ -1604,7 +1615,6 @@ namespace FenreNia.UserControls
             {
                 InsertionComplete(null);
             }
-            this.AddContentControlEvents(doc);
         }
 
         private void BackgroundWorker_InsertSec(object state)
