@@ -219,8 +219,8 @@ namespace FenreNia.UserControls
                 System.Threading.Thread.Sleep(1000);
                 int id = (int)state;
                 // NotStarted ends the wait as well, since no progress will come from an idle
-                // loader.
-                while (RalbedorCacheManager.CacheLoadStatus != CacheLoadStatus.NotStarted && RalbedorCacheManager.CacheLoadStatus < CacheLoadStatus.Completed)
+                // loader, and so does Failed, after which only this panel's loader is taken down.
+                while (RalbedorCacheManager.CacheLoadStatus != CacheLoadStatus.NotStarted && RalbedorCacheManager.CacheLoadStatus != CacheLoadStatus.Failed && RalbedorCacheManager.CacheLoadStatus < CacheLoadStatus.Completed)
                 {
                     System.Threading.Thread.Sleep(1000);
                 }
@@ -236,6 +236,14 @@ namespace FenreNia.UserControls
                     RalbedorCacheLoader ralbedorCacheLoader = new RalbedorCacheLoader(BackgroundWorker_ProgressChanged, BackgroundWorker_RunWorkerCompleted, false);
                     ralbedorCacheLoader.ReloadAll(true);
                     SynchronizationContext.Send(ShowRequirement, id);
+                }
+                else if (RalbedorCacheManager.CacheLoadStatus == CacheLoadStatus.Failed)
+                {
+                    SynchronizationContext.Send(s =>
+                    {
+                        if (string.Compare(ParentPanel.ParentPanel.GetLoaderLabel(), "Loading Requirements") == 0 && !RalbedorHelper.Refresh_clicked)
+                            ParentPanel.ParentPanel.ShowLoader(false, null);
+                    }, null);
                 }
                 SynchronizationContext.OperationCompleted();
             }

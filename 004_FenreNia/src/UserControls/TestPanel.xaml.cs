@@ -327,14 +327,15 @@ namespace FenreNia.UserControls
                 int projectId = (int)state;
 
                 // Waits while the cache is loading. NotStarted stops the wait so the branch below
-                // can start the load itself; any status at or above the threshold ends the wait
-                // too.
+                // can start the load itself; Failed, or any status at or above the threshold, ends
+                // the wait too.
                 while (RalbedorCacheManager.CacheLoadStatus != CacheLoadStatus.NotStarted &&
+                       RalbedorCacheManager.CacheLoadStatus != CacheLoadStatus.Failed &&
                        RalbedorCacheManager.CacheLoadStatus < (CacheLoadStatus)140)
                     System.Threading.Thread.Sleep(1000);
 
-                // Only these two statuses redraw the tree. Failed, or any other status at or above
-                // the threshold, leaves the loader shown.
+                // Only these two statuses redraw the tree. Failed only takes down this panel's
+                // loader; any other status at or above the threshold leaves the loader shown.
                 if (RalbedorCacheManager.CacheLoadStatus == CacheLoadStatus.Completed || RalbedorCacheManager.CacheLoadStatus == CacheLoadStatus.RequirementSpecificationLoaded)
                 {
                     // Send blocks this pool thread until ShowTests has run on the UI thread,
@@ -350,6 +351,14 @@ namespace FenreNia.UserControls
                     loader.ReloadAll(true);
 
                     SynchronizationContext.Send(new SendOrPostCallback(ShowTests), projectId);
+                }
+                else if (RalbedorCacheManager.CacheLoadStatus == CacheLoadStatus.Failed)
+                {
+                    SynchronizationContext.Send(s =>
+                    {
+                        if (String.Compare(ParentPanel.ParentPanel.GetLoaderLabel(), "Loading Test Procedures", false) == 0 && !RalbedorHelper.Refresh_clicked)
+                            ParentPanel.ParentPanel.ShowLoader(false);
+                    }, null);
                 }
                 this.SynchronizationContext.OperationCompleted();
             }
