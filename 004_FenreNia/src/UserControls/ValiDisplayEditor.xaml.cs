@@ -633,10 +633,11 @@ namespace FenreNia.UserControls
 
             this.ResetBudgetCheckBoxes(false);
             this.ResetValueCheckBoxes(true);
-            // The selected fields are collected on the UI thread and passed to the worker as a
-            // string.
-            var check = this.GetValichecks();
-            System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(this.ValueOption_Thread), check);
+            // The value boxes are not loaded for a budget or chart field, so the field's own checks
+            // are read from its tag (without the budget's choices) and passed to the worker; value
+            // and unit when it has none.
+            var check = string.Join("-", this.CurrentContentControl.Tag.Split(':')[3].Split('-').Where(c => c != "showmargins" && c != "showworstcases"));
+            System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(this.ValueOption_Thread), check.Length > 0 ? check : "value-unit");
         }
 
         private void ValueOption_Thread(object state)
@@ -709,38 +710,14 @@ namespace FenreNia.UserControls
         {
             // Matching uses substrings of the '-'-joined list, for example "unit" is found in
             // "value-unit-".
-            if (checks.Contains("description"))
-            {
-                this.chkDescription.IsChecked = true;
-            }
-            if (checks.Contains("reference"))
-            {
-                this.chkReference.IsChecked = true;
-            }
-            if (checks.Contains("margins"))
-            {
-                this.chkMargin.IsChecked = true;
-            }
-            if (checks.Contains("unit"))
-            {
-                this.chkUnit.IsChecked = true;
-            }
-            if (checks.Contains("value"))
-            {
-                this.chkValue.IsChecked = true;
-            }
-            if (checks.Contains("formula"))
-            {
-                this.chkFormula.IsChecked = true;
-            }
-            if (checks.Contains("uniquename"))
-            {
-                this.chkUniqueName.IsChecked = true;
-            }
-            if (checks.Contains("shortname"))
-            {
-                this.chkShortName.IsChecked = true;
-            }
+            this.chkDescription.IsChecked = checks.Contains("description");
+            this.chkReference.IsChecked = checks.Contains("reference");
+            this.chkMargin.IsChecked = checks.Contains("margins");
+            this.chkUnit.IsChecked = checks.Contains("unit");
+            this.chkValue.IsChecked = checks.Contains("value");
+            this.chkFormula.IsChecked = checks.Contains("formula");
+            this.chkUniqueName.IsChecked = checks.Contains("uniquename");
+            this.chkShortName.IsChecked = checks.Contains("shortname");
         }
 
         private void UnbindValueEvents()
@@ -1092,10 +1069,12 @@ namespace FenreNia.UserControls
 
         private void UnlockVali_Checked(object sender, System.Windows.RoutedEventArgs e)
         {
+            CurrentContentControl.LockContents = false;
         }
 
         private void UnlockVali_Unchecked(object sender, System.Windows.RoutedEventArgs e)
         {
+            CurrentContentControl.LockContents = true;
         }
 
         private void Margin_Checked(object sender, System.Windows.RoutedEventArgs e)
