@@ -255,7 +255,7 @@ namespace FenreNia.Helpers
             vstoDocument.Range(valiControl.Range.End + 1, valiControl.Range.End + 1).Text = "\n";
 
             //assign unique tag for every vali, Tag contains vali id and checks to display(valiTableCheck).
-            valiControl.Tag = GetNewValiTag(vali.id.ToString(), "valibudget", "showmargins-showworstcases", "2", finaltable.MaxLevel, finaltable.MaxLevel);
+            valiControl.Tag = GetNewValiTag(vali.id.ToString(), "valibudget", (showmargins ? "showmargins-" : "") + (showworstcases ? "showworstcases" : ""), "2", finaltable.MaxLevel, finaltable.MaxLevel);
 
             // Collapse the range.
             Microsoft.Office.Interop.Word.Range headingTableRange = vstoDocument.Range(originalRange.End, originalRange.End);
@@ -338,6 +338,10 @@ namespace FenreNia.Helpers
                 table1.Rows[i].ID = finaltable.Rows[index].RowIdentifier;
                 index++;
             }
+
+            // The budget data always holds both column groups; the refresh drops those the tag
+            // leaves out.
+            TableManager.FunctionTableRefresh(valiControl, finaltable, table1, vstoDocument, true, true, finaltable.MaxLevel);
 
             //Set the cursor back
             sel.Move(WdUnits.wdCharacter, valiControl.Range.End - sel.Range.End + 2);
