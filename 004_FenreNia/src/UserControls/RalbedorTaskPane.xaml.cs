@@ -664,8 +664,9 @@ namespace FenreNia.UserControls
                         return image;
                     }
                     // With panelImage false, a GDI+ image is returned instead; callers cast the
-                    // object to the type they asked for.
-                    return System.Drawing.Image.FromStream(ms, true);
+                    // object to the type they asked for. It is a copy, as GDI+ needs the stream
+                    // for the life of an image read from it.
+                    return new System.Drawing.Bitmap(System.Drawing.Image.FromStream(ms, true));
                 }
             }
             catch (Exception exception)
