@@ -120,7 +120,7 @@ namespace FenreNia.Helpers
                     Excel.Chart tmpchart = xlshape.Chart;
                     bool hasLegend = chartblock.content_object.show_legend;
                     tmpchart.HasLegend = hasLegend;
-                    tmpchart.ApplyDataLabels(Excel.XlDataLabelsType.xlDataLabelsShowLabel, true, true, true, false, true, true, Type.Missing, Type.Missing, Type.Missing);
+                    ApplyLabelsAndTitle(tmpchart, chartblock);
                     // The checks string joins only the flags that are set, using "-". For example,
                     // a doughnut with labels but no slicing or legend gives "doughnut-labels".
                     // UpdateChart only tests whether each word is contained in the string.
@@ -145,8 +145,6 @@ namespace FenreNia.Helpers
                     // The tag is written before the paste. UpdateChart parses it right away, so
                     // this order must be kept.
                     chartControl.Tag = BlockManager.GetBlockTag(analysisID.ToString(), chartblock.id.ToString(), chartType.ToString(), chartchecks);
-                    tmpchart.HasTitle = true;
-                    tmpchart.ChartTitle.Text = chartblock.name == null ? string.Empty : chartblock.name;
                     xlshape.Copy();
                     chartControl.Range.Paste();
                     UpdateChart(currentDoc, chartControl, chartblock, chartType.ToString(), chartchecks);
@@ -165,6 +163,17 @@ namespace FenreNia.Helpers
             {
                 LoggingManager.Log.Fatal(ex.Message, ex);
             }
+        }
+
+        /// <summary>
+        /// The data labels and the block's name as title, given to a new chart by InsertChart and
+        /// RefreshChart before it is pasted.
+        /// </summary>
+        private static void ApplyLabelsAndTitle(Excel.Chart chart, Block chartblock)
+        {
+            chart.ApplyDataLabels(Excel.XlDataLabelsType.xlDataLabelsShowLabel, true, true, true, false, true, true, Type.Missing, Type.Missing, Type.Missing);
+            chart.HasTitle = true;
+            chart.ChartTitle.Text = chartblock.name == null ? string.Empty : chartblock.name;
         }
 
         /// <summary>
@@ -327,6 +336,7 @@ namespace FenreNia.Helpers
                     j++;
                 }
                 Excel.Shape xlshape = ws.Shapes.AddChart((Excel.XlChartType)(Office.XlChartType)Enum.Parse(typeof(Office.XlChartType), blockTag[6]));
+                ApplyLabelsAndTitle(xlshape.Chart, chartBlock);
 
                 // The old chart is removed only after the new one has been built, so a failure
                 // while building leaves the old chart in place.
