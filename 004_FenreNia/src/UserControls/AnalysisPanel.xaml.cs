@@ -109,26 +109,32 @@ namespace FenreNia.UserControls
             }
             if (analysis.valis != null && analysis.valis.Count > 0)
             {
-                foreach (int? vali in analysis.valis)
+                // Null entries and valis not in the cache are skipped.
+                foreach (int? vali in analysis.valis.Where(v => v != null))
                 {
-                    // Each vali id is read with .Value, so a null entry in the list throws and
-                    // stops the whole load.
                     int valiId = vali.Value;
                     AnalysisTreeNodeItem analysisValiBlockNode = new AnalysisTreeNodeItem();
                     Vali data = RalbedorCacheManager.GetVali(valiId);
-                    LoadAnalysisValiBlock(analysisValiBlockNode, data);
-                    analysisNode.Children.Add(analysisValiBlockNode);
+                    if (data != null)
+                    {
+                        LoadAnalysisValiBlock(analysisValiBlockNode, data);
+                        analysisNode.Children.Add(analysisValiBlockNode);
+                    }
                 }
             }
             if (analysis.textvalis != null && analysis.textvalis.Count > 0)
             {
-                // loop through each textvali id present on the analysis
-                foreach (int? vali in analysis.textvalis)
+                // loop through each textvali id present on the analysis, skipping null entries and
+                // text valis not in the cache
+                foreach (int? vali in analysis.textvalis.Where(v => v != null))
                 {
                     Ralbedor.DataAccess.Domain.TextVali dataTextVali = RalbedorCacheManager.GetTextVali(vali.Value);
                     AnalysisTreeNodeItem analysisTextValiBlockNode = new AnalysisTreeNodeItem();
-                    LoadAnalysisTextValiBlock(analysisTextValiBlockNode, dataTextVali);
-                    analysisNode.Children.Add(analysisTextValiBlockNode);
+                    if (dataTextVali != null)
+                    {
+                        LoadAnalysisTextValiBlock(analysisTextValiBlockNode, dataTextVali);
+                        analysisNode.Children.Add(analysisTextValiBlockNode);
+                    }
                 }
             }
 
@@ -190,8 +196,6 @@ namespace FenreNia.UserControls
         private void LoadAnalysisValiBlock(AnalysisTreeNodeItem analysisBlockNode, Vali vali)
         {
             analysisBlockNode.IsAnalysisVali = true;
-            // The vali is dereferenced without a null check, so an id missing from the cache
-            // throws here.
             analysisBlockNode.Id = vali.id;
             if (vali.name != null)
             {
