@@ -516,7 +516,8 @@ namespace FenreNia.UserControls
 
         /// <summary>
         /// The node's group gives its specification, and the group entry is then looked up inside
-        /// that specification. Any failure is logged, and the panels are left unchanged.
+        /// that specification. A section not found there (an empty entry, ID 0) and any failure
+        /// leave the selection and the panels unchanged; failures are logged.
         /// </summary>
         internal void ShowRequirementSectionDetails(RequirementViewModel section)
         {
@@ -524,20 +525,20 @@ namespace FenreNia.UserControls
             {
                 var specification = RalbedorCacheManager.GetRequirementGroup(section.NodeID).specification;
                 var groupEntry = RequirementManager.getSpecificationFromGroup(specification, section.NodeID);
-                if (groupEntry != null)
+                if (groupEntry.ID > 0)
                 {
                     _SelectedGroup = groupEntry;
                     ShowSectionDetails(groupEntry);
+                    pnlValiDetailSection.Visibility = Visibility.Collapsed;
+                    pnlMatrixDetailSection.Visibility = Visibility.Collapsed;
+                    pnlAnalysisDetailSection.Visibility = Visibility.Collapsed;
+                    pnlValiSection.Visibility = Visibility.Collapsed;
+                    txtNoItemSelected.Visibility = Visibility.Collapsed;
+                    pnlTestProcessDetailSection.Visibility = Visibility.Collapsed;
+                    pnlRequirementDetailSection.Visibility = Visibility.Collapsed;
+                    pnlSpecificationDetailSection.Visibility = Visibility.Collapsed;
+                    pnlSectionDetail.Visibility = Visibility.Visible;
                 }
-                pnlValiDetailSection.Visibility = Visibility.Collapsed;
-                pnlMatrixDetailSection.Visibility = Visibility.Collapsed;
-                pnlAnalysisDetailSection.Visibility = Visibility.Collapsed;
-                pnlValiSection.Visibility = Visibility.Collapsed;
-                txtNoItemSelected.Visibility = Visibility.Collapsed;
-                pnlTestProcessDetailSection.Visibility = Visibility.Collapsed;
-                pnlRequirementDetailSection.Visibility = Visibility.Collapsed;
-                pnlSpecificationDetailSection.Visibility = Visibility.Collapsed;
-                pnlSectionDetail.Visibility = Visibility.Visible;
             }
             catch (Exception ex)
             {

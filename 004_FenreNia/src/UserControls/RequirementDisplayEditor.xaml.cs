@@ -1797,7 +1797,7 @@ namespace FenreNia.UserControls
             int id = Convert.ToInt32(CurrentContentControl.Tag.Split(':')[1]);
             var gD = RequirementManager.getSpecificationFromGroup(groups.specification, id);
 
-            if (gD != null)
+            if (gD.ID > 0)
             {
                 this.CurrentContentControl.Tag = GetSectionTagValues(groups, id);
                 RequirementManager.UpdateSection(this.CurrentContentControl, gD, CurrentDocument);
