@@ -160,5 +160,28 @@ namespace FenreNia.Tests
             table.Descr = "template:637000000000000001:|{{identifier}}|";
             Assert.Equal(637000000000000001L, Call<long>("GetTicksFromTable", table));
         }
+
+        [Fact]
+        public void AColumnAddedToASpecificationTableFillsEachRowWithItsOwnRequirement()
+        {
+            ThisAddIn.UserIdentifier = "ann@example";
+            var document = new Word.Document();
+            document.Range(0, 0).Text = "Spec\r\r";
+            Word.Table table = Call<Word.Table>("InsertRequirementsTableInRange", document.Range(4, 4), document,
+                "Identifier\tR-12\tR-40", "Identifier\t");
+            // The refresh appended requirement 40's row after 12's, though 40 comes first in the
+            // specification.
+            table.Descr = "table:0:" + Call<string>("GetIdAssignment", "1", 12) + ":" + Call<string>("GetIdAssignment", "1", 40);
+            Word.ContentControl control = document.ContentControls.Add(Word.WdContentControlType.wdContentControlRichText, document.Range(0, table.Range.End));
+            // Table of identifiers and tags.
+            control.Tag = RequirementManager.GetSpecificationTag(3, false, true, true, false, false, false, false, false, false, false,
+                false, true, false, false, false, false, false, false, false, false, false, false, false, false, false, 0);
+
+            // As the tags builder gives them, in the specification's order.
+            var tags = new RequirementUpdateInfo { data = "tag-40\ttag-12\t", updates = "1\t1\t", requirementIds = "40\t12\t" };
+            RequirementManager.SpecificationChecked(control, document, new List<int> { 40, 12 }, null, tags, "Tags", "tags");
+
+            Assert.Equal(new[] { "Tags", "tag-12", "tag-40" }, new[] { 1, 2, 3 }.Select(row => table.Cell(row, 2).Range.Text.Replace("\r\a", "")));
+        }
     }
 }

@@ -858,20 +858,22 @@ namespace FenreNia.Helpers
                 Word.Column oColumn = AddColumn(table, tag, header, keyWord, false, true);
 
                 // Values are tab-separated with a trailing tab, so the final empty element is
-                // dropped. Rows beyond the column's cells are skipped.
+                // dropped. Segment N of the table's Descr names the requirement of row N (the
+                // refresh appends new requirements' rows at the end), and that row takes the value
+                // at the requirement's place in ids. Rows without an id segment are skipped.
                 string[] req = info.data.Split('\t').Reverse().Skip(1).Reverse().ToArray();
                 string[] viewupdated = info.updates.Split('\t');
                 string[] ids = info.requirementIds.Split('\t');
+                string[] segments = table.Descr.Split(':');
 
-                int i = 2;
-                foreach (string r in req)
+                for (int i = 2; i <= oColumn.Cells.Count && i < segments.Length; i++)
                 {
-                    if (i <= oColumn.Cells.Count)
+                    int k = segments[i].Contains('+') ? Array.IndexOf(ids, GetReqIdFromID(segments[i]).ToString()) : -1;
+                    if (k >= 0 && k < req.Length)
                     {
                         Word.Cell cell = oColumn.Cells[i];
-                        string data = RemoveCommaFromEnd(r);
+                        string data = RemoveCommaFromEnd(req[k]);
                         cell.Range.Text = $"{data}" ?? "";
-                        i++;
                     }
                 }
             }

@@ -586,8 +586,8 @@ namespace FenreNia.Helpers
             }
             if (isTable)
             {
-                // Rows are matched to requirements in the order of reqIds, the order the table
-                // was built in. Row 1 is the header, so row n takes reqIds[n-2].
+                // Row 1 is the header. Data row n takes the requirement that segment n of the
+                // table's Descr names, as the refresh matches them; rows without one are skipped.
                 Table table = null;
                 foreach (Table t in contentControl.Range.Tables)
                 {
@@ -602,14 +602,15 @@ namespace FenreNia.Helpers
                 if (table != null)
                 {
                     var column = AddColumn(table, tag, image, image, false, true);
+                    string[] segments = table.Descr.Split(':');
 
                     foreach (Cell currentCell in column.Cells)
                     {
                         int id;
                         var row = currentCell.RowIndex;
-                        if (row != 1)
+                        if (row != 1 && row < segments.Length && segments[row].Contains('+'))
                         {
-                            id = reqIds[row - 2];
+                            id = GetReqIdFromID(segments[row]);
                             var range = currentCell.Range;
                             // Every file whose object_id equals the requirement id is inserted
                             // into that cell.
