@@ -642,9 +642,22 @@ namespace FenreNia.Helpers
         /// table, or a template. Fields and tables are rewritten only when missing, stale (see
         /// UpdateAvailableFields) or forced. With apply-to-all (position 27) set, every other
         /// requirement control of this user takes the same settings with its own id and is
-        /// re-rendered as well.
+        /// re-rendered as well. Errors are logged and swallowed, as in UpdateSpecification, so a
+        /// refresh goes on with the other controls.
         /// </summary>
         public static void UpdateRequirement(Word.ContentControl cc, Requirements req, Word.Document doc, bool force = false)
+        {
+            try
+            {
+                UpdateRequirementContent(cc, req, doc, force);
+            }
+            catch (Exception ex)
+            {
+                LoggingManager.Log.Fatal(ex.Message, ex);
+            }
+        }
+
+        private static void UpdateRequirementContent(Word.ContentControl cc, Requirements req, Word.Document doc, bool force)
         {
             string tag = cc.Tag;
             string[] tagParts = tag.Split(':');
