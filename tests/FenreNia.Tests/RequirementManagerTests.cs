@@ -183,5 +183,20 @@ namespace FenreNia.Tests
 
             Assert.Equal(new[] { "Tags", "tag-12", "tag-40" }, new[] { 1, 2, 3 }.Select(row => table.Cell(row, 2).Range.Text.Replace("\r\a", "")));
         }
+
+        [Fact]
+        public void APlainTextTemplateGoesAfterTheLastFieldInsideTheRequirement()
+        {
+            var document = new Word.Document();
+            document.Range(0, 0).Text = "No comment";
+            Word.ContentControl field = document.ContentControls.Add(Word.WdContentControlType.wdContentControlRichText, document.Range(0, 10));
+            // As the requirement insertion wraps its fields: up to the last field's end mark.
+            Word.ContentControl requirement = document.ContentControls.Add(Word.WdContentControlType.wdContentControlRichText, document.Range(0, field.Range.End + 1));
+
+            Assert.Null(Call<Word.Table>("HandleTemplateTextInsertion", field.Range, document, "R-12 shall hold"));
+
+            Assert.Equal("No comment", field.Range.Text);
+            Assert.Equal("No commentR-12 shall hold", requirement.Range.Text);
+        }
     }
 }

@@ -335,8 +335,10 @@ namespace FenreNia.Helpers
             else if(!modifiedText.Contains("--- | ---"))
             {
                 // Text that contains a separator row but fails the table check is left out
-                // entirely rather than printed as raw markup.
-                rangeToInsert.Text = modifiedText ?? "";
+                // entirely rather than printed as raw markup. Plain text goes after the target
+                // range, as a table does, and leaves the range's own content alone.
+                Object textAt = rangeToInsert.End + 1;
+                currentDocument.Range(ref textAt, ref textAt).Text = modifiedText ?? "";
             }
 
             return null;

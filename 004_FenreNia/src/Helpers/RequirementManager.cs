@@ -685,6 +685,12 @@ namespace FenreNia.Helpers
                     ChangeSeparator(childCCs, keyWord, separator, format);
                 }
             };
+            // A plain-text template lies after the last field, where the list and table layouts
+            // have nothing but their tables, so it goes when the layout is no longer a template.
+            if (!IsTemplate(tag) && childCCs.Count > 0 && cc.Range.Tables.Count == 0 && childCCs.Last().Range.End + 1 < cc.Range.End)
+            {
+                doc.Range(childCCs.Last().Range.End + 1, cc.Range.End).Text = "";
+            }
             if (IsTemplate(tag))
             {
                 Word.Table templateTable = null;
@@ -702,8 +708,13 @@ namespace FenreNia.Helpers
                 {
                     RemoveFieldsForTable(childCCs, req, tag, "\t", 2, true);
                     RemoveTableForTemplate(cc);
-                    // The template goes after the last field, the verification compliance comment.
+                    // The template goes after the last field, the verification compliance comment,
+                    // in place of the plain-text template written there before.
                     Word.Range anchor = childCCs.Last().Range;
+                    if (anchor.End + 1 < cc.Range.End)
+                    {
+                        doc.Range(anchor.End + 1, cc.Range.End).Text = "";
+                    }
                     if (template.isUploaded)
                     {
                         InsertUploadedTemplateSpecification(template, new List<Requirements> { req }, anchor, doc, tag);
