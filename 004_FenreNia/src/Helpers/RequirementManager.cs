@@ -642,9 +642,22 @@ namespace FenreNia.Helpers
         /// table, or a template. Fields and tables are rewritten only when missing, stale (see
         /// UpdateAvailableFields) or forced. With apply-to-all (position 27) set, every other
         /// requirement control of this user takes the same settings with its own id and is
-        /// re-rendered as well.
+        /// re-rendered as well. Errors are logged and swallowed, as in UpdateSpecification, so a
+        /// refresh goes on with the other controls.
         /// </summary>
         public static void UpdateRequirement(Word.ContentControl cc, Requirements req, Word.Document doc, bool force = false)
+        {
+            try
+            {
+                UpdateRequirementContent(cc, req, doc, force);
+            }
+            catch (Exception ex)
+            {
+                LoggingManager.Log.Fatal(ex.Message, ex);
+            }
+        }
+
+        private static void UpdateRequirementContent(Word.ContentControl cc, Requirements req, Word.Document doc, bool force)
         {
             string tag = cc.Tag;
             string[] tagParts = tag.Split(':');
@@ -672,6 +685,12 @@ namespace FenreNia.Helpers
                     ChangeSeparator(childCCs, keyWord, separator, format);
                 }
             };
+            // A plain-text template lies after the last field, where the list and table layouts
+            // have nothing but their tables, so it goes when the layout is no longer a template.
+            if (!IsTemplate(tag) && childCCs.Count > 0 && cc.Range.Tables.Count == 0 && childCCs.Last().Range.End + 1 < cc.Range.End)
+            {
+                doc.Range(childCCs.Last().Range.End + 1, cc.Range.End).Text = "";
+            }
             if (IsTemplate(tag))
             {
                 Word.Table templateTable = null;
@@ -689,8 +708,13 @@ namespace FenreNia.Helpers
                 {
                     RemoveFieldsForTable(childCCs, req, tag, "\t", 2, true);
                     RemoveTableForTemplate(cc);
-                    // The template goes after the last field, the verification compliance comment.
+                    // The template goes after the last field, the verification compliance comment,
+                    // in place of the plain-text template written there before.
                     Word.Range anchor = childCCs.Last().Range;
+                    if (anchor.End + 1 < cc.Range.End)
+                    {
+                        doc.Range(anchor.End + 1, cc.Range.End).Text = "";
+                    }
                     if (template.isUploaded)
                     {
                         InsertUploadedTemplateSpecification(template, new List<Requirements> { req }, anchor, doc, tag);
