@@ -10,7 +10,7 @@ namespace FenreNia.Tests
 {
     /// <summary>
     /// The add-in's start as Word's runtime drives it, with no document open (a pane needs WPF). The add-in's
-    /// entry object can be made once per process, so one test covers the start and the shutdown.
+    /// entry object can be made once per process, so one test covers the start and the shutdown (preferences saved, block pictures deleted).
     /// </summary>
     public class ThisAddInTests : IDisposable
     {
@@ -49,8 +49,11 @@ namespace FenreNia.Tests
             Assert.Equal(16, addIn.WordVersion);
 
             addIn.UserPreference.LastSelectedProjectID = 5;
+            string blockPicture = Path.Combine(Directory.CreateDirectory(Path.Combine(appData, "valiBlocks")).FullName, "block.png");
+            File.WriteAllText(blockPicture, "");
             addIn.RunShutdown();
             Assert.Equal(5, repository.GetUserPreferences().LastSelectedProjectID);
+            Assert.False(File.Exists(blockPicture));
         }
 
         private sealed class HostItems : IServiceProvider
