@@ -343,15 +343,19 @@ namespace FenreNia.Helpers
                 //procedureListField contains all procedures which have been recently added to the server
                 if (procedureListField.Count > 0)
                 {
-                    // New procedures are inserted after the last non-list child control. Each
-                    // insertion returns the range to continue from, which keeps the sorted order.
-                    var lastCC = ccs.FindLast((ContentControl ee) => { return IsNonListCC(ee.Tag); });
+                    // New procedures are inserted after the last non-list child control left
+                    // after the removals above. Each insertion returns the range to continue
+                    // from, which keeps the sorted order; firstOnward starts each one past the
+                    // previous item's last control, as in InsertProcedureCollection.
+                    var lastCC = GetChildContentControls(contentControl).FindLast((ContentControl ee) => { return IsNonListCC(ee.Tag); });
                     var tempRange = lastCC.Range;
                     procedureListField.Sort((x, y) => x.id.CompareTo(y.id));
+                    firstOnward = true;
                     foreach (var procedreD in procedureListField)
                     {
                         tempRange = InsertIndividualProcedure(tempRange, procedreD, false);
                     }
+                    firstOnward = false;
                 }
             }
             else if (IsTable(tag))//Table Logic
@@ -371,6 +375,10 @@ namespace FenreNia.Helpers
                             table.Delete();
                         }
                     }
+                    // Rows are kept, removed and added against the given procedures. The
+                    // blanked list fields under the table keep the ids they had when the table
+                    // was made, so they say nothing of what the server holds now.
+                    idList = procedures.Select((ProcedureDetail ee) => { return ee.id; }).ToList();
                     var rowReqs = new List<int>();
                     foreach (Row row in tempTable.Rows)
                     {
@@ -408,19 +416,20 @@ namespace FenreNia.Helpers
                             }
                         }
                     }
-                    // Rows minus the header should equal the number of ids still in the control.
-                    // If not, ids that have no row are appended as new rows, and each gets a new
-                    // Descr assignment holding its current updated ticks.
+                    // Rows minus the header should equal the number of given procedures. If not,
+                    // procedures that have no row are appended as new rows, each with a new
+                    // Descr assignment, which keeps the Descr entry order matching the row order.
                     if ((tempTable.Rows.Count - 1) != idList.Count)
                     {
                         foreach (var id in idList.Where((int ee) => { return rowReqs.Contains(ee) == false; }))
                         {
                             var proField = RalbedorCacheManager.GetTestprocedure(id);
                             var rowField = tempTable.Rows.Add();
+                            // The assignment comes before the row is filled, as the fill reads the
+                            // row's entry. It holds no ticks yet, so the fill is not refused as
+                            // already up to date.
+                            tempTable.Descr = tempTable.Descr + ":" + GetIdAssignment("0", id);
                             UpdateSingleProcedure(doc, contentControl, proField, rowField.Index, ccs, tempTable);
-                            // The assignment is appended after the row is filled, which keeps the
-                            // Descr entry order matching the row order.
-                            tempTable.Descr = tempTable.Descr + ":" + GetIdAssignment(proField.updated.Ticks.ToString(), id);
                         }
                     }
                 }
@@ -443,9 +452,10 @@ namespace FenreNia.Helpers
                             table.Delete();
                         }
                     }
-                    // Rows are reconciled only for uploaded templates. Otherwise the template
-                    // table is left untouched apart from removing other tables.
-                    if (pref.isUploaded)
+                    // Rows are reconciled for the template table of an uploaded template and of
+                    // a written one with a table, whose Descr is made the same way. A written
+                    // template without a table leaves only text, which is left untouched.
+                    if (pref.isUploaded || tempTable != null)
                     {
                         var idASigns = tempTable.Descr.Split(':');
                         var rowTeplates = new List<int>();

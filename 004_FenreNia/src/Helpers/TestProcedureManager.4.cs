@@ -49,16 +49,19 @@ namespace FenreNia.Helpers {
                 }
 
                 if (missingRuns.Count > 0) {
-                    // New runs are inserted after the last child that carries a run id. FindLast
-                    // returns null when no child has an id, so this line needs at least one
-                    // existing run entry to work.
-                    Range lastRunRange = childContentControls.FindLast(c => GetIdFromRun(c.Tag) != -1).Range;
+                    // New runs are inserted after the last child left after the removals above
+                    // that carries a run id. FindLast returns null when no child has an id, so
+                    // this line needs at least one run entry left to work.
+                    Range lastRunRange = GetChildContentControls(contentControl).FindLast(c => GetIdFromRun(c.Tag) != -1).Range;
                     // The runs are appended in id order. Each insert returns the range to use as
-                    // the anchor for the next one.
+                    // the anchor for the next one, and firstOnward starts each run past the
+                    // previous one's last control, as in InsertRunCollection.
                     missingRuns.Sort((x, y) => x.id.CompareTo(y.id));
+                    firstOnward = true;
                     foreach (Ralbedor.DataAccess.Domain.TestRuns r in missingRuns) {
                         lastRunRange = InsertIndividualRun(lastRunRange, r, false);
                     }
+                    firstOnward = false;
                 }
             } else if (IsTable(ccTag)) {
                 if (contentControl.Range.Tables.Count > 0) {
@@ -75,6 +78,9 @@ namespace FenreNia.Helpers {
                         }
                     }
 
+                    // Rows are kept, removed and added against the given runs. The blanked list
+                    // fields under the table keep the ids they had when the table was made.
+                    includedRuns = runs.Select(x => x.id).ToList();
                     List<int> rowReqs = new List<int>();
                     foreach (Row row in table.Rows) {
                         if (row.Index != 1) {
@@ -88,9 +94,6 @@ namespace FenreNia.Helpers {
                             Ralbedor.DataAccess.Domain.TestRuns rowRun = RalbedorCacheManager.GetTestRun(rowId);
                             long? updated = rowRun?.updated.Ticks;
 
-                            // This test runs on the list as it was before any deletion. Because
-                            // includedRuns only changes in the list branch, in this branch it
-                            // still holds every id found among the child controls.
                             if (!includedRuns.Contains(rowId)) {
                                 List<string> descrs = table.Descr.Split(':').ToList();
                                 // The Descr entry is removed together with its row so that later
@@ -114,17 +117,17 @@ namespace FenreNia.Helpers {
                         }
                     }
 
-                    // Rows minus the header should equal the number of included runs. If they
-                    // differ, every included id that has no row yet gets a new row, and a matching
-                    // Descr entry holding the run's current ticks is appended.
+                    // Rows minus the header should equal the number of given runs. If they
+                    // differ, every given run that has no row yet gets a new row and a matching
+                    // Descr entry, which keeps Descr's order the same as the row order.
                     if ((table.Rows.Count - 1) != includedRuns.Count) {
                         foreach (int r in includedRuns.Where(x => rowReqs.Contains(x) == false)) {
                             Ralbedor.DataAccess.Domain.TestRuns run = RalbedorCacheManager.GetTestRun(r);
                             Row newRow = table.Rows.Add();
+                            // The entry comes before the row is filled, as the fill reads it. It
+                            // holds no ticks yet, so the fill is not refused as up to date.
+                            table.Descr = $"{table.Descr}:{GetIdAssignment("0", r)}";
                             UpdateSingleRun(doc, contentControl, run, newRow.Index, childContentControls, table);
-                            // The entry is appended after the row is filled, which keeps Descr's
-                            // order the same as the row order.
-                            table.Descr = $"{table.Descr}:{GetIdAssignment(run.updated.Ticks.ToString(), r)}";
                         }
                     }
                 }
@@ -144,9 +147,10 @@ namespace FenreNia.Helpers {
                             templateTable = table;
                         }
                     }
-                    // Rows are reconciled only for uploaded templates. New runs are not appended
-                    // to template tables here.
-                    if (temp.isUploaded) {
+                    // Rows are reconciled for the template table of an uploaded template and of
+                    // a written one with a table, whose Descr is made the same way. New runs are
+                    // not appended to template tables here.
+                    if (temp.isUploaded || templateTable != null) {
                         List<int> tableReqs = new List<int>();
                         // descrs is split once before the loop and is not refreshed after a row
                         // and its entry are removed. Later indexes in the same pass therefore read
@@ -413,13 +417,15 @@ namespace FenreNia.Helpers {
                 }
 
                 if (missingSteps.Count > 0) {
-                    Range lastStepRange = childContentControls.FindLast(c => GetIdFromStep(c.Tag) != -1).Range;
+                    Range lastStepRange = GetChildContentControls(contentControl).FindLast(c => GetIdFromStep(c.Tag) != -1).Range;
                     // Missing steps are sorted by identifier and appended one after another, each
-                    // after the range returned by the previous insert.
+                    // after the range returned by the previous insert and past its last control.
                     SortStepIdentifiers(missingSteps);
+                    firstOnward = true;
                     foreach (Ralbedor.DataAccess.Domain.TestSteps s in missingSteps) {
                         lastStepRange = InsertIndividualStep(lastStepRange, s, false);
                     }
+                    firstOnward = false;
                 }
             } else if (IsTable(ccTag)) {
                 if (contentControl.Range.Tables.Count > 0) {
@@ -433,6 +439,8 @@ namespace FenreNia.Helpers {
                         }
                     }
 
+                    // As for runs, rows are decided against the given steps.
+                    includedSteps = steps.Select(x => x.id).ToList();
                     List<int> rowReqs = new List<int>();
                     // Row N reads Descr entry N, with entry 0 as the header slot, and removed rows
                     // take their Descr entry with them, as in the run table.
@@ -463,8 +471,8 @@ namespace FenreNia.Helpers {
                         foreach (int s in includedSteps.Where(x => rowReqs.Contains(x) == false)) {
                             Ralbedor.DataAccess.Domain.TestSteps step = RalbedorCacheManager.GetTestStep(s);
                             Row newRow = table.Rows.Add();
+                            table.Descr = $"{table.Descr}:{GetIdAssignment("0", s)}";
                             UpdateSingleStep(doc, contentControl, step, newRow.Index, childContentControls, table);
-                            table.Descr = $"{table.Descr}:{GetIdAssignment(step.updated.Ticks.ToString(), s)}";
                         }
                     }
                 }
@@ -481,7 +489,7 @@ namespace FenreNia.Helpers {
                             templateTable = table;
                         }
                     }
-                    if (temp.isUploaded) {
+                    if (temp.isUploaded || templateTable != null) {
                         List<int> tableReqs = new List<int>();
                         string[] descrs = templateTable.Descr.Split(':');
                         foreach (Row row in templateTable.Rows) {
