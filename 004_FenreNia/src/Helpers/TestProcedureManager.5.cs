@@ -757,11 +757,11 @@ namespace FenreNia.Helpers
 
                                 else
                                 {
-                                    // With a single procedure only its ticks are stored, not an id
-                                    // assignment. FirstOrDefault returns null on an empty list,
-                                    // and the exception that follows is caught and logged, so
-                                    // Descr is left unset.
-                                    doc_table.Descr = string.Format("template:{0}:{1}", procedures.FirstOrDefault().updated.Ticks, tabHeader);
+                                    // A single procedure gets the same ticks+id assignment, which
+                                    // the refresh reads. FirstOrDefault returns null on an empty
+                                    // list, and the exception that follows is caught and logged,
+                                    // so Descr is left unset.
+                                    doc_table.Descr = string.Format("template:{0}:{1}", GetIdAssignment(procedures.FirstOrDefault().updated.Ticks.ToString(), procedures.FirstOrDefault().id), tabHeader);
                                 }
                             }
                             catch (Exception ex)

@@ -275,9 +275,9 @@ namespace FenreNia.Helpers
                                 }
                                 else
                                 {
-                                    //1 record
+                                    //1 record, with the same ticks+id assignment
                                     outermostTable.Descr = String.Format("{0}:{1}:{2}",
-                                       templateKW, steps.FirstOrDefault().updated.Ticks, runsIds);
+                                       templateKW, GetIdAssignment(steps.FirstOrDefault().updated.Ticks.ToString(), steps.FirstOrDefault().id), runsIds);
                                 }
                             }
                             catch (Exception e)
@@ -495,9 +495,9 @@ namespace FenreNia.Helpers
                                 }
                                 else
                                 {
-                                    //1 record
+                                    //1 record, with the same ticks+id assignment
                                     outermostTable.Descr = String.Format("{0}:{1}:{2}",
-                                       templateKW, run.FirstOrDefault().updated.Ticks, runsIds);
+                                       templateKW, GetIdAssignment(run.FirstOrDefault().updated.Ticks.ToString(), run.FirstOrDefault().id), runsIds);
                                 }
                             }
                             catch (Exception e)
