@@ -672,15 +672,15 @@ namespace FenreNia.Helpers
         private void LoadTestRunsInDetail(ProcedureDetail procedureDetail, TestProcedures procedure, List<TestRuns> testRuns)
         {
             procedureDetail.runs = new List<TestRuns>();
-            // Run ids with no matching run add a null entry, so consumers of runs must handle
-            // nulls.
+            // Run ids with no matching run are left out.
             List<int> runIds = procedure?.runs;
             if (runIds != null && runIds.Count > 0)
             {
                 foreach (var id in runIds)
                 {
                     TestRuns run = testRuns.FirstOrDefault(g => g.id == id);
-                    procedureDetail.runs.Add(run);
+                    if (run != null)
+                        procedureDetail.runs.Add(run);
                 }
             }
         }
@@ -715,9 +715,8 @@ namespace FenreNia.Helpers
             List<int> stepIds = procedure?.steps;
             if (stepIds != null && stepIds.Count > 0)
             {
-                // An id with no matching step yields null, and the parent filters on the next
-                // lines then throw.
-                List<TestSteps> selectedSteps = stepIds.Select(id => testSteps.FirstOrDefault(g => g.id == id)).ToList();
+                // An id with no matching step is left out.
+                List<TestSteps> selectedSteps = stepIds.Select(id => testSteps.FirstOrDefault(g => g.id == id)).Where(step => step != null).ToList();
                 List<TestSteps> topStepsWithOutChildren = selectedSteps.Where(step => step.parent == null).OrderBy(step => step.position).ToList();
                 List<TestSteps> topStepsWithChildren = selectedSteps.Where(step => step.parent != null).OrderBy(c => c.id).ToList();
                 topStepsWithOutChildren.ForEach(step =>
@@ -782,7 +781,11 @@ namespace FenreNia.Helpers
         private List<TestProcedures> LoadTestProedures(int? projectID, bool reloadProject)
         {
             List<TestProcedures> procedures = GetSelectedProjectsDetails<TestProcedures>(projectID, RalbedorServicesManager.GetTestProcedures);
-            return UpdateCacheStore(procedure => procedure.project, reloadProject, procedures, projectID);
+            // Only the fetched procedures are returned, not the merged cache list (the store may
+            // append the cached rows to the list it is given), so LoadTestData builds and adds
+            // the details of these procedures alone.
+            UpdateCacheStore(procedure => procedure.project, reloadProject, procedures.ToList(), projectID);
+            return procedures;
         }
 
         private List<TestSteps> LoadTestSteps(int? projectID, bool reloadProject)
