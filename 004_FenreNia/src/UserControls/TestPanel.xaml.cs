@@ -220,10 +220,10 @@ namespace FenreNia.UserControls
                         parentNode = nodes1.Children.Find(node1 => node1.ID == id);
                         if (parentNode == null && !found)
                         {
-                            // The result of the recursive call overwrites parentNode on each loop
-                            // pass, so a match found under an earlier sibling can be replaced by
-                            // null from a later one.
+                            // A match found under an earlier sibling ends the search, so a later
+                            // sibling can't replace it with null.
                             parentNode = findNode(nodes1.Children, id, found);
+                            found = parentNode != null;
                         }
                         else
                         {
