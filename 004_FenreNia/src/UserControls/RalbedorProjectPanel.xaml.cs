@@ -446,6 +446,8 @@ namespace FenreNia.UserControls
                 // Runs the layout radio handler once by hand after the three radios have been set
                 // from the tag.
                 this.testEditor.rb_Checked(null, null);
+                // The template combo shows the block's template, as in the requirement editor.
+                this.testEditor.LoadComboBox(TestProcedureManager.GetTemplateId(tag), false);
                 if (testProcedure != null || allTestProcedure != null)
                 {
                     this.testEditor.tbtestName.Text = testProcedure != null ? testProcedure.name : allTestProcedure.FirstOrDefault().name;

@@ -39,10 +39,28 @@ namespace FenreNia.UserControls
         /// </summary>
         protected SynchronizationContext SynchronizationContext { get; }
         /// <summary>
-        /// Walks two ParentPanel levels. ParentPanel must be assigned before this is read, or it
-        /// throws a NullReferenceException.
+        /// The page of the block being edited, from the items LoadEditTestsScreen set, in the
+        /// item's own project: a procedure or step opens the procedure's details, a run or runs
+        /// its runs. A collection of all procedures has no page.
         /// </summary>
-        public string ProcedureLinkURL => ParentPanel.ParentPanel.ProcedureLinkURL;
+        public string ProcedureLinkURL
+        {
+            get
+            {
+                string url = @"https://" + Ralbedor.Services.RalbedorServicesManager.DOMAIN.Trim() + "/project/";
+                if (testStep != null)
+                    return url + testStep.project + "/testing/" + testStep.test_procedure.id + "/details";
+                if (testRun != null)
+                    return url + testRun.project + "/testing/" + testRun.test_procedure.id + "/runs";
+                if (testProcedure != null)
+                    return url + testProcedure.project + "/testing/" + testProcedure.id + "/details";
+                if (testRunCollection != null)
+                    return url + testRunCollection[0].project + "/testing/" + testRunCollection[0].test_procedure.id + "/runs";
+                if (testStepCollection != null)
+                    return url + testStepCollection[0].project + "/testing/" + testStepCollection[0].test_procedure.id + "/details";
+                return string.Empty;
+            }
+        }
 
         //Property that points to document relative to panel
         private Document CurrentDocument => ParentPanel.ParentPanel.ParentPanel.RalbedorTaskPaneDoc;
