@@ -103,7 +103,7 @@ namespace Ralbedor.DataAccess
                 string settingPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), userFileName);
                 if (File.Exists(settingPath))
                 {
-                    string contents = File.ReadAllText(settingPath).Replace("\\r", "").Replace("\\n", "");
+                    string contents = File.ReadAllText(settingPath);
                     userObj = JsonConvert.DeserializeObject<UserPreferences>(contents);
                 }
             }
