@@ -18,19 +18,22 @@ namespace Ralbedor.Services
 
         public static void Clear()
         {
-            _cache.Clear();
+            lock (_sync)
+                _cache.Clear();
         }
 
         public static bool Exists<T>() where T : class
         {
             Type type = typeof(T);
-            return _cache.ContainsKey(type.Name);
+            lock (_sync)
+                return _cache.ContainsKey(type.Name);
         }
 
         public static bool Exists<T>(string key) where T : class
         {
             Type type = typeof(T);
-            return _cache.ContainsKey(type.Name + key);
+            lock (_sync)
+                return _cache.ContainsKey(type.Name + key);
         }
 
         /// <summary>
@@ -40,10 +43,13 @@ namespace Ralbedor.Services
         public static T Get<T>() where T : class
         {
             Type type = typeof(T);
-            if (!_cache.ContainsKey(type.Name))
-                throw new ApplicationException("An object of the desired type does not exist: " + type.Name);
+            lock (_sync)
+            {
+                if (!_cache.ContainsKey(type.Name))
+                    throw new ApplicationException("An object of the desired type does not exist: " + type.Name);
 
-            return (T)_cache[type.Name];
+                return (T)_cache[type.Name];
+            }
         }
 
         /// <summary>
@@ -52,10 +58,13 @@ namespace Ralbedor.Services
         public static T Get<T>(string key) where T : class
         {
             Type type = typeof(T);
-            if (!_cache.ContainsKey(type.Name + key))
-                return default(T);
+            lock (_sync)
+            {
+                if (!_cache.ContainsKey(type.Name + key))
+                    return default(T);
 
-            return (T)_cache[type.Name + key];
+                return (T)_cache[type.Name + key];
+            }
         }
 
         public static void Add<T>(T value) where T : class
@@ -69,13 +78,14 @@ namespace Ralbedor.Services
                     value.GetType().FullName,
                     type.FullName));
 
-            // Duplicate check runs before the lock. Dictionary.Add would also throw on a
-            // duplicate, but with a different exception type.
-            if (_cache.ContainsKey(type.Name))
-                throw new ApplicationException(String.Format("An object with key '{0}' already exists", type.Name));
-
+            // Dictionary.Add would also throw on a duplicate, but with a different exception type.
             lock (_sync)
+            {
+                if (_cache.ContainsKey(type.Name))
+                    throw new ApplicationException(String.Format("An object with key '{0}' already exists", type.Name));
+
                 _cache.Add(type.Name, value);
+            }
         }
 
         public static void Add<T>(T value, string key) where T : class
@@ -89,33 +99,39 @@ namespace Ralbedor.Services
 
             // Entries are stored under the type's short name followed by the key, so an Order with
             // key "42" lives under "Order42".
-            if (_cache.ContainsKey(type.Name + key))
-                throw new ApplicationException(String.Format("An object with key '{0}' already exists", type.Name + key));
-
             lock (_sync)
+            {
+                if (_cache.ContainsKey(type.Name + key))
+                    throw new ApplicationException(String.Format("An object with key '{0}' already exists", type.Name + key));
+
                 _cache.Add(type.Name + key, value);
+            }
         }
 
         public static void Remove<T>() where T : class
         {
             Type type = typeof(T);
 
-            if (!_cache.ContainsKey(type.Name))
-                throw new ApplicationException(string.Format("An object of type '{0}' does not exists in cache", type.Name));
-
             lock (_sync)
+            {
+                if (!_cache.ContainsKey(type.Name))
+                    throw new ApplicationException(string.Format("An object of type '{0}' does not exists in cache", type.Name));
+
                 _cache.Remove(type.Name);
+            }
         }
 
         public static void Remove<T>(string key) where T : class
         {
             Type type = typeof(T);
 
-            if (!_cache.ContainsKey(type.Name + key))
-                throw new ApplicationException(string.Format("An object with key '{0}' does not exists in cache", type.Name + key));
-
             lock (_sync)
+            {
+                if (!_cache.ContainsKey(type.Name + key))
+                    throw new ApplicationException(string.Format("An object with key '{0}' does not exists in cache", type.Name + key));
+
                 _cache.Remove(type.Name + key);
+            }
         }
     }
 }
