@@ -384,7 +384,7 @@ namespace FenreNia.Helpers
                         x++;
                     }
 
-                    if (changed == 0)
+                    if (changed == 0 && y == oldVali.CV.Count)
                     {
                         action = "No Change";
                         // On No Change, CV is copied from the old entry, so it is not empty and
