@@ -189,9 +189,8 @@ namespace FenreNia.Helpers
         /// </summary>
         public static void RefreshImage(Word.ContentControl blockControl, AnalysisDetail analysis, int blockId)
         {
-            // The early return needs both conditions. A null analysis with pictures present still
-            // continues and then throws at analysis.rows.
-            if (analysis == null && blockControl.Range.InlineShapes.Count <= 0)
+            // Without analysis data there is nothing to refresh, so existing pictures are kept.
+            if (analysis == null)
             {
                 return;
             }
