@@ -454,9 +454,9 @@ namespace FenreNia.Helpers
         private static void BackgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             RalbedorHelper.loadingProjects = false;
-            // After a cancelled load, queued callbacks are neither called nor cleared, so they
-            // stay queued and fire after the next successful load.
-            if (e.Cancelled)
+            // After a cancelled or failed load, queued callbacks are neither called nor cleared, so
+            // they stay queued and fire after the next successful load.
+            if (e.Cancelled || e.Error != null)
             {
                 CacheLoadStatus = CacheLoadStatus.Failed;
                 return;
