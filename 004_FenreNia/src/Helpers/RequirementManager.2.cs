@@ -156,7 +156,7 @@ namespace FenreNia.Helpers
                 int tableStart = -1;
                 Word.Table vTable = null;
                 Word.Table tableTable = null;
-                foreach (Word.Table t in requirementControl.Range.Tables)
+                foreach (Word.Table t in requirementControl.Range.Tables.Cast<Word.Table>().ToList())
                 {
                     if (GetTableName(t) == tableKW)
                     {
@@ -174,8 +174,6 @@ namespace FenreNia.Helpers
                         object f = Type.Missing;
                         object e = Type.Missing;
                         t.Range.Delete(ref f, ref e);
-                        // Deleting a table while enumerating Tables may shift the collection; name
-                        // checks on every loop rely on each table's Descr.
                         t.Delete();
                     }
                 }
@@ -230,7 +228,7 @@ namespace FenreNia.Helpers
                 int tableStart = -1;
                 Word.Table vTable = null;
                 Word.Table tableTable = null;
-                foreach (Word.Table t in requirementControl.Range.Tables)
+                foreach (Word.Table t in requirementControl.Range.Tables.Cast<Word.Table>().ToList())
                 {
                     if (GetTableName(t) == tableKW)
                     {
@@ -701,7 +699,7 @@ namespace FenreNia.Helpers
             List<int> vIds = requirement.verification_methods.Select(v => v.id).ToList();
             List<int> projectedVerificationMethods = new List<int>(); //Use this to capture ids to add to table
 
-            foreach (Word.Row r in tab.Rows)
+            foreach (Word.Row r in tab.Rows.Cast<Word.Row>().ToList())
             {
                 // Row 1 is the header, so row index r maps straight to Descr segment r. Segment 0
                 // is the table name, so the first data row (index 2) reads segment 2, which leaves
@@ -775,9 +773,8 @@ namespace FenreNia.Helpers
             //in the columns
             int columnInserted = FindColumn(keyWword, tab);
 
-            // The ticks segment is converted with ToInt32, so real DateTime ticks overflow and
-            // throw.
-            long tTicks = Convert.ToInt32(tab.Descr.Split(':').ToList()[1]);
+            // The ticks segment is converted with ToInt64, so real DateTime ticks fit.
+            long tTicks = Convert.ToInt64(tab.Descr.Split(':').ToList()[1]);
             long currentTicks = req.updated.Ticks;
             string[] ids = info.Ids.Split('\t');
             List<VerificationMethod> verificationMethods = req.verification_methods;
