@@ -260,11 +260,10 @@ namespace FenreNia.Helpers
             while (data.EndsWith(commaSeprator) || data.EndsWith(" "))
             {
                 data = data.TrimEnd();
-                if (data.Contains(commaSeprator.Trim()))
+                if (data.EndsWith(commaSeprator.Trim()))
                 {
-                    // Cuts at the last separator anywhere in the text, not only at the very end. A
-                    // trailing space after real content therefore also drops everything from the
-                    // last comma on.
+                    // Cuts only a separator at the very end of the text. A trailing space after
+                    // real content is trimmed and the content is kept.
                     data = data.Remove(data.LastIndexOf(commaSeprator.Trim()));
                 }
 
