@@ -192,7 +192,7 @@ namespace FenreNia.Helpers
         {
             string data = GetValuesForVerificationTable(requirement, tagtokens, seprator);
 
-            if (data == seprator) return "";
+            if (data == null || data == seprator) return "";
 
             // Remove all separator and trim hanging from the end check
             while (data.EndsWith(", \t") || data.EndsWith(" "))
