@@ -60,8 +60,8 @@ namespace FenreNia.Helpers
         /// <summary>
         /// Set once the first requirement of a specification has been inserted. It makes every
         /// later field, including the first field of the next requirement, skip one position past
-        /// the previous separator. It is reset at the start of a single insertion and when a
-        /// specification insertion fails.
+        /// the previous separator. It is reset at the start of a single insertion, after the
+        /// requirements of a specification are inserted, and when a specification insertion fails.
         /// </summary>
         private static bool firstRequirementOnward { get; set; } = false;
 
@@ -478,6 +478,7 @@ namespace FenreNia.Helpers
                     range = InsertRequirementForSpecOrSectionAtCurrenLocation(requirement.ID, range);
                     firstRequirementOnward = true;
                 }
+                firstRequirementOnward = false;
 
                 try
                 {
@@ -504,18 +505,21 @@ namespace FenreNia.Helpers
                 }
                 catch (Exception exp)
                 {
-                    currentSpecificationLength -= 1;
-                    object b = start;
-                    object d = currentSpecificationLength;
-                    var xzz = activeDoc.Range(ref b, ref d);
-                    LoggingManager.Log.Debug("END VALUE FOR SPECIFICATION $" + selectedSpec.Name + " +1");
-                }
-                catch
-                {
-                    currentSpecificationLength -= 1;
-                    object b = start;
-                    object d = currentSpecificationLength;
-                    var xzz = activeDoc.Range(ref b, ref d);
+                    try
+                    {
+                        currentSpecificationLength -= 1;
+                        object b = start;
+                        object d = currentSpecificationLength;
+                        var xzz = activeDoc.Range(ref b, ref d);
+                        LoggingManager.Log.Debug("END VALUE FOR SPECIFICATION $" + selectedSpec.Name + " +1");
+                    }
+                    catch
+                    {
+                        currentSpecificationLength -= 1;
+                        object b = start;
+                        object d = currentSpecificationLength;
+                        var xzz = activeDoc.Range(ref b, ref d);
+                    }
                 }
 
                 var ccs = activeDoc.ContentControls;
