@@ -44,8 +44,8 @@ namespace FenreNia.Helpers
             int testProcedureId = procedure.id;
             startRange = InsertFieldWithContentControls(activeDoc, startRange, pIdentifierKW, pIdentifierKW, pRunsKW, pTagsKW, procedure.name, updated, testProcedureId, isSingle);
             startRange = InsertFieldWithContentControls(activeDoc, startRange, pDescriptionKW, pIdentifierKW, pRunsKW, pTagsKW, procedure.description, updated, testProcedureId, isSingle);
-            startRange = InsertFieldWithContentControls(activeDoc, startRange, pStepsKW, pIdentifierKW, pRunsKW, pTagsKW, stepsNumber + procedure.steps.Count.ToString(), updated, testProcedureId, isSingle);
-            startRange = InsertFieldWithContentControls(activeDoc, startRange, pRunsKW, pIdentifierKW, pRunsKW, pTagsKW, runsNumber + procedure.runs.Count.ToString(), updated, testProcedureId, isSingle);
+            startRange = InsertFieldWithContentControls(activeDoc, startRange, pStepsKW, pIdentifierKW, pRunsKW, pTagsKW, stepsNumber + (procedure.steps?.Count.ToString() ?? "0"), updated, testProcedureId, isSingle);
+            startRange = InsertFieldWithContentControls(activeDoc, startRange, pRunsKW, pIdentifierKW, pRunsKW, pTagsKW, runsNumber + (procedure.runs?.Count.ToString() ?? "0"), updated, testProcedureId, isSingle);
 
             return startRange;
         }
