@@ -145,6 +145,23 @@ namespace FenreNia.Helpers
         private static string rTagsKW { get; } = "rTags";
         #endregion
 
+        // Ids of the hidden Word instances started by the insert methods.
+        private static readonly HashSet<int> startedWordIds = new HashSet<int>();
+
+        private static void RecordStartedWord(Process[] before)
+        {
+            var beforeIds = new HashSet<int>(before.Select(p => p.Id));
+            var current = Process.GetProcessesByName("WINWORD");
+            startedWordIds.IntersectWith(current.Select(p => p.Id));
+            foreach (Process p in current)
+            {
+                if (!beforeIds.Contains(p.Id))
+                {
+                    startedWordIds.Add(p.Id);
+                }
+            }
+        }
+
         private static void InsertUploadedTemplateS(TemplatePreferences template, List<TestSteps> steps,
            Range insertRange, Document document)
         {
@@ -156,28 +173,35 @@ namespace FenreNia.Helpers
 
             // Close the Word processes without a window.
             var wordProcesses = Process.GetProcessesByName("WINWORD");
-            // Every running WINWORD process whose main window title is empty is killed before a
-            // new hidden Word instance is started.
+            // Every WINWORD process started earlier by these insert methods whose main window
+            // title is empty is killed before a new hidden Word instance is started.
             if(wordProcesses != null && wordProcesses.Length > 0)
             {
-                var wordNoWindow = wordProcesses.Where(p => p.MainWindowTitle == "");
+                var wordNoWindow = wordProcesses.Where(p => startedWordIds.Contains(p.Id) && p.MainWindowTitle == "");
                 if(wordNoWindow != null)
                 { 
                     foreach(Process proc in wordNoWindow) 
                     { 
-                        proc.Kill(); 
+                        try
+                        {
+                            proc.Kill();
+                        }
+                        catch (Exception)
+                        {
+                            // A process that cannot be ended is left running.
+                        }
                     } 
                 }
             }
-
-            // A separate Word instance does the template work, so the user's open document is only
-            // touched by the final insert.
-            Application oWord = new Application();
 
             string templateFullPath3 = template.TemplateText;
 
             if (System.IO.File.Exists(templateFullPath3))
             {
+                // A separate Word instance does the template work, so the user's open document is
+                // only touched by the final insert.
+                Application oWord = new Application();
+                RecordStartedWord(wordProcesses);
                 try
                 {
                     object missing3 = System.Type.Missing;
@@ -401,22 +425,29 @@ namespace FenreNia.Helpers
             var wordProcesses = Process.GetProcessesByName("WINWORD");
             if (wordProcesses != null && wordProcesses.Length > 0)
             {
-                var wordNoWindow = wordProcesses.Where(p => p.MainWindowTitle == "");
+                var wordNoWindow = wordProcesses.Where(p => startedWordIds.Contains(p.Id) && p.MainWindowTitle == "");
                 if (wordNoWindow != null)
                 {
                     foreach (Process proc in wordNoWindow)
                     {
-                        proc.Kill();
+                        try
+                        {
+                            proc.Kill();
+                        }
+                        catch (Exception)
+                        {
+                            // A process that cannot be ended is left running.
+                        }
                     }
                 }
             }
-
-            Application oWord = new Application();
 
             string templateFullPath3 = template.TemplateText;
 
             if (System.IO.File.Exists(templateFullPath3))
             {
+                Application oWord = new Application();
+                RecordStartedWord(wordProcesses);
                 try
                 {
                     object missing3 = System.Type.Missing;
