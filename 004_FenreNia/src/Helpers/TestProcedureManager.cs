@@ -283,9 +283,9 @@ namespace FenreNia.Helpers
             if (IsNull(t))
                 return 0;
             var abc = GetTicksFromTableCollection(t.Descr);
-            // Reads field 1 of Descr directly as the ticks. A Descr with no ':' throws
-            // IndexOutOfRange, and a field that still carries "+id" fails TryParse and yields 0.
-            long.TryParse(t.Descr?.Split(':')[1], out long id);
+            // Takes the ticks of the first "<ticks>+<id>" assignment in Descr, or 0 if there is
+            // none.
+            long id = abc != null && abc.Count > 0 ? abc[0] : 0;
             return id;
         }
 
