@@ -244,11 +244,9 @@ namespace FenreNia
 
         public bool VersionUpdate(bool manualDownload)
         {
-            // Versions are compared by stripping the dots and reading the digits as one integer,
-            // e.g. "1.2.10" becomes 1210 and "1.3.0" becomes 130, so 1.3.0 counts as older.
-            // Comparison only holds while every part keeps the same digit count, and a non-numeric
-            // part throws FormatException.
-            int assemblyVersion = Convert.ToInt32(ThisAddIn.assemblyVersion.Replace(".",""));
+            // Versions are compared part by part as integers, e.g. "1.3.0" is newer than "1.2.10";
+            // a missing part counts as 0, and a non-numeric part throws FormatException.
+            string assemblyVersion = ThisAddIn.assemblyVersion;
             string latestVersion = RalbedorServicesManager.GetLatestVersion("/rest/plugins/word/windows/");
 
             // A blank reply is taken as a failed connection; the message appears only on a manual
@@ -259,7 +257,7 @@ namespace FenreNia
                     RalbedorHelper.ShowPromptMessage("Failed to connect, please try again later.");
                 return false;
             }
-            else if (Convert.ToInt32(latestVersion.Replace(".", "")) > assemblyVersion)
+            else if (CompareVersions(latestVersion, assemblyVersion) > 0)
             {
                 versionUpdate = new VersionUpdate();
                 // The dialog is owned by the current foreground window so it centres over it and
@@ -283,12 +281,28 @@ namespace FenreNia
             }
         }
 
+        private static int CompareVersions(string left, string right)
+        {
+            string[] leftParts = left.Split('.');
+            string[] rightParts = right.Split('.');
+            for (int i = 0; i < Math.Max(leftParts.Length, rightParts.Length); i++)
+            {
+                int a = i < leftParts.Length ? Convert.ToInt32(leftParts[i]) : 0;
+                int b = i < rightParts.Length ? Convert.ToInt32(rightParts[i]) : 0;
+                if (a != b)
+                    return a.CompareTo(b);
+            }
+            return 0;
+        }
+
         //Highlight updated Vali controls
         private void btnHighlight_Click(object sender, RibbonControlEventArgs e)
         {
-            // There is no null check here, so this throws if no task pane is active when the
-            // highlight button is clicked.
-            RalbedorTaskPaneContainer ralbedorContainer = Globals.ThisAddIn.ActiveTaskPane.Control as RalbedorTaskPaneContainer;
+            // Nothing is done when no task pane is active.
+            var customTaskPane = Globals.ThisAddIn.ActiveTaskPane;
+            if (customTaskPane == null)
+                return;
+            RalbedorTaskPaneContainer ralbedorContainer = customTaskPane.Control as RalbedorTaskPaneContainer;
 
             if (btnHighlight.Checked)
             {
