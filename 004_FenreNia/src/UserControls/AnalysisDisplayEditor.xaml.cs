@@ -275,8 +275,15 @@ namespace FenreNia.UserControls
         /// context, so the loader is hidden before this work item ends.
         /// </summary>
         void Update(object state) {
-            UpdateTableInfo updateTableInfo = (UpdateTableInfo)state;
-            UpdateTable(updateTableInfo.marginChecked, updateTableInfo.worstCasesChecked, ControlTableLevel);
+            try
+            {
+                UpdateTableInfo updateTableInfo = (UpdateTableInfo)state;
+                UpdateTable(updateTableInfo.marginChecked, updateTableInfo.worstCasesChecked, ControlTableLevel);
+            }
+            catch (Exception ex)
+            {
+                LoggingManager.Log.Fatal(ex.Message, ex);
+            }
 
             SynchronizationContext.Send(new SendOrPostCallback(UpdateDone), null);
 
@@ -424,7 +431,7 @@ namespace FenreNia.UserControls
             if (Int32.TryParse(TableLevel.Text, out value) && value >= 0 && value <= maximum)
             {
                 tablelevel = value;
-                UpdateTable(Convert.ToBoolean(dt[2]), Convert.ToBoolean(dt[3]), tablelevel);
+                UpdateTable(TagFlag(dt[2]), TagFlag(dt[3]), tablelevel);
             }
             else {
                 //Stop event from firing
@@ -434,6 +441,14 @@ namespace FenreNia.UserControls
                 TableLevel.Text = dt[5];
                 this.TableLevel.TextChanged += new System.Windows.Controls.TextChangedEventHandler(TableLevel_TextChanged);
             }
+        }
+
+        private static bool TagFlag(string field)
+        {
+            int number;
+            if (Int32.TryParse(field, out number))
+                return number != 0;
+            return Convert.ToBoolean(field);
         }
 
         private void Increase_Click(object sender, RoutedEventArgs e) {
