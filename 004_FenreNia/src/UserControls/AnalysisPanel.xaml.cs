@@ -246,7 +246,7 @@ namespace FenreNia.UserControls
             {
                 this.DataContext = _analysisTree;
             }
-            else
+            else if (_analysisTree != null)
             {
                 // The full tree is kept in _analysisTree, so clearing the search restores it
                 // without reloading.
