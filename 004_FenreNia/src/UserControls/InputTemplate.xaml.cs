@@ -175,6 +175,7 @@ namespace FenreNia.UserControls
             if (btnInputTemplateDialogOk.Content.ToString() == "_Update")
             {
                 int index = cmbTemplate.SelectedIndex;
+                if (templatePreferencesList[index].isUploaded && !string.IsNullOrEmpty(filePath)) templateText = filePath;
                 // The combo box and the list share indexes, so the selected index addresses the
                 // same item; only the text changes, and the name stays fixed in update mode.
                 templatePreferencesList[index].TemplateText = templateText;
@@ -270,6 +271,7 @@ namespace FenreNia.UserControls
                 // position and the ID is kept.
                 txtTemplateName.Focusable = false;
                 templateRadioLbl.Visibility = Visibility.Hidden;
+                filePath = "";
                 if (item.isUploaded)
                 {
                     rbUploadChecked(null, null);
