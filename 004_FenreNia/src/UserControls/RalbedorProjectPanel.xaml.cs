@@ -1196,8 +1196,8 @@ namespace FenreNia.UserControls
             {
                 // The id is marked as loading before the reload starts. If the same project is
                 // selected again meanwhile, Projects_SelectionChanged takes its early-return path
-                // instead of queuing a second load. On failure the id is removed again before the
-                // exception is rethrown.
+                // instead of queuing a second load. On failure the id is removed again, the error
+                // is logged and the loader state is reset on the UI context.
                 RalbedorHelper.AddLoadingProjectId(projectId);
                 RalbedorHelper.RefreshProject = true;
                 RalbedorHelper.loadingProjects = true;
@@ -1207,7 +1207,20 @@ namespace FenreNia.UserControls
             catch (Exception ex)
             {
                 RalbedorHelper.RemoveLoadingProjectId(projectId, false);
-                throw ex;
+                LoggingManager.Log.Error(ex.Message, ex);
+                SynchronizationContext.Send(_ =>
+                {
+                    if (RalbedorHelper.CountLoadingProjectIds() == 0)
+                    {
+                        RalbedorHelper.RefreshProject = false;
+                    }
+                    var selectedItem = cmbProjects.SelectedItem as ProjectListItem;
+                    if (selectedItem != null && selectedItem.ProjectID == projectId)
+                    {
+                        ParentPanel.ShowLoader(false, null);
+                    }
+                }, null);
+                return;
             }
             // Send blocks this pool thread until ProjectLoaded has run on the captured UI context,
             // so the loading-id bookkeeping there finishes before this work item ends. It is
@@ -1309,7 +1322,7 @@ namespace FenreNia.UserControls
             catch (Exception ex)
             {
                 LoggingManager.Log.Error(ex.Message, ex);
-                LoggingManager.Log.Debug("Image downloading failed result is " + e.Result);
+                LoggingManager.Log.Debug("Image downloading failed, error is " + e.Error);
                 this.Dispatcher.Invoke(() =>
                 {
                     if (valiEditor.CurrentVali != null)
