@@ -74,15 +74,20 @@ namespace FenreNia.UserControls
                         items.Add(item);
                     }
                     List<int> childIds = childNodes.Select(c => c.Id).ToList();
-                    // The loop ends only when AddNodesNew removes every child id; a label whose
-                    // parent chain never reaches a root node stays in childIds and the loop does
-                    // not exit.
+                    // The loop ends when AddNodesNew removes every child id; a label whose
+                    // parent chain never reaches a root node stays in childIds and the loop stops
+                    // once a pass places nothing.
                     while (childIds.Count > 0 )
                     {
                         // Narrows the working list to labels still unplaced, so each pass searches
                         // only what is left.
                         childNodes = childNodes.FindAll(c => childIds.FindIndex(id => c.Id == id) != -1);
+                        int remainingCount = childIds.Count;
                         AddNodesNew(items, childNodes, specifications, childIds);
+                        if (childIds.Count == remainingCount)
+                        {
+                            break;
+                        }
                     }
                     _requirementTree = new RequirementTreeViewModel(items.ToArray());
                     ParentPanel.ParentPanel.ShowValiDetails(false, false, -1);
