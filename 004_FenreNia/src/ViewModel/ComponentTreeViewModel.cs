@@ -195,9 +195,9 @@ namespace FenreNia.ViewModel
             List<ComponentViewModel> components = new List<ComponentViewModel>();
             foreach (var component in _components)
             {
-                // Name is not null-guarded here, so a component with a null name throws; an empty
+                // A component with a null name never matches; an empty
                 // searchText matches every named node.
-                var item = component.Search(x => x.Name.IndexOf(searchText, StringComparison.OrdinalIgnoreCase) >= 0);
+                var item = component.Search(x => x.Name != null && x.Name.IndexOf(searchText, StringComparison.OrdinalIgnoreCase) >= 0);
                 if (item != null)
                 {
                     components.Add(item);
