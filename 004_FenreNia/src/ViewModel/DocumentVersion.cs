@@ -130,9 +130,9 @@ namespace FenreNia.ViewModel
                         int i = 0;
                         foreach (System.Data.DataColumn itmCol in table.Columns)
                         {
-                            // Throws ArgumentOutOfRangeException when a row has fewer cells than
-                            // the table has columns.
-                            newRow[itmCol.ColumnName] = selectedRowCols[i];
+                            // Columns beyond a row's cell count are left empty.
+                            if (i < selectedRowCols.Count)
+                                newRow[itmCol.ColumnName] = selectedRowCols[i];
                             i++;
                         }
                         table.Rows.Add(newRow);
@@ -170,7 +170,8 @@ namespace FenreNia.ViewModel
                         int i = 0;
                         foreach (System.Data.DataColumn itmCol in table.Columns)
                         {
-                            newRow[itmCol.ColumnName] = selectedRowCols[i];
+                            if (i < selectedRowCols.Count)
+                                newRow[itmCol.ColumnName] = selectedRowCols[i];
                             i++;
                         }
                         table.Rows.Add(newRow);
