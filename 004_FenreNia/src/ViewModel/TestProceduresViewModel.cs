@@ -11,7 +11,7 @@ namespace FenreNia.ViewModel
     /// Filterable tree for the test procedure view; Search returns a pruned copy and leaves this
     /// tree unchanged.
     /// </summary>
-    public class TestProceduresViewModel
+    public class TestProceduresViewModel : INotifyPropertyChanged
     {
         readonly ReadOnlyCollection<TestProceduresViewModel> _children;
         readonly TestProceduresViewModel _parent;
