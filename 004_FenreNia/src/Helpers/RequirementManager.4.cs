@@ -359,7 +359,7 @@ namespace FenreNia.Helpers
         private static void VerificationsTableHandlerSpecification(Table tabVerifications, Document document, List<int> reqId, string separator, string tag)
         {
             List<int> rowReqs = new List<int>();
-            foreach (Row r in tabVerifications.Rows)
+            foreach (Row r in tabVerifications.Rows.Cast<Row>().ToList())
             {
                 if (r.Index != 1)
                 {
