@@ -662,23 +662,30 @@ namespace FenreNia.Helpers
 
             if (dProcesses != null && dProcesses.Length != 0)
             {
-                // Word processes with an empty main window title are killed before a fresh
-                // instance is started. This also hits any other windowless Word instance on the
-                // machine.
-                var linqProcess = dProcesses.Where(p => p.MainWindowTitle == "");
+                // Word processes started earlier by the insert methods and left with an empty main
+                // window title are killed before a fresh instance is started.
+                var linqProcess = dProcesses.Where(p => startedWordIds.Contains(p.Id) && p.MainWindowTitle == "");
 
                 if (linqProcess != null)
                 {
                     foreach (var process in linqProcess)
                     {
-                        process.Kill();
+                        try
+                        {
+                            process.Kill();
+                        }
+                        catch (Exception)
+                        {
+                            // A process that cannot be ended is left running.
+                        }
                     }
                 }
             }
-            Microsoft.Office.Interop.Word.Application dWordApplication = new Microsoft.Office.Interop.Word.Application();
             string templateLoc = template.TemplateText;
             if (File.Exists(templateLoc))
             {
+                Microsoft.Office.Interop.Word.Application dWordApplication = new Microsoft.Office.Interop.Word.Application();
+                RecordStartedWord(dProcesses);
                 try
                 {
                     // Prep a documnet //
