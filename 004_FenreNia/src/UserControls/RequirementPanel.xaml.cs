@@ -441,7 +441,7 @@ namespace FenreNia.UserControls
             {
                 this.DataContext = _requirementTree;
             }
-            else
+            else if (_requirementTree != null)
             {
                 this.DataContext = _requirementTree.Search(searchTextBox.Text);
             }

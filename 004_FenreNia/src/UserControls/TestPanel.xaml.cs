@@ -40,8 +40,8 @@ namespace FenreNia.UserControls
         private void searchTextBox_TextChanged(object sender, TextChangedEventArgs e)
         {
             // An empty or whitespace query shows the full tree; otherwise the search result
-            // becomes the DataContext. This throws if the tree has not been built yet.
-            DataContext = string.IsNullOrWhiteSpace(searchTextBox.Text) ? _tree : _tree.Search(searchTextBox.Text); ;
+            // becomes the DataContext. Before the tree is built there is nothing to search.
+            DataContext = string.IsNullOrWhiteSpace(searchTextBox.Text) ? _tree : _tree?.Search(searchTextBox.Text); ;
         }
 
         private void TreeView_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
