@@ -137,6 +137,10 @@ namespace FenreNia.Tests
             Assert.Equal("Test - T, Analysis - A, ", methods("1:1"));
             Assert.Equal("T, A, ", methods("0:1"));
             Assert.Equal("Test, Analysis, ", methods("1:0"));
+
+            // The list field drops only the trailing separator and space, never the last method.
+            requirement.verification_methods[1].method.name = "Analysis ";
+            Assert.Equal("Methods: Test, Analysis", Call<string>("RemoveSeparatorAtEnd", "Methods: " + methods("1:0"), ", "));
         }
 
         [Fact]
@@ -148,6 +152,8 @@ namespace FenreNia.Tests
                 false, false, false, true, true, false, false, true, true, false, false, false, false, false, false, 0).Split(':');
             string headers = Call<string>("GetTableHeads", tag, true) + Call<string>("GetHeadersForVerificationTable", null, tag, true);
             Assert.Equal("Section\tIdentifier\tText\tUpdated\tMethods\tStatus\tCloseout Reference\t", headers);
+            // A requirement without verification methods gets empty verification cells.
+            Assert.Equal("", Call<string>("GetValuesForVerificationTable2", new Requirements(), tag, ", \t"));
             Assert.Equal("Identifier\tText\tUpdated\t", Call<string>("GetTableHeads", tag, false));
 
             var document = new Word.Document();
