@@ -113,10 +113,10 @@ namespace FenreNia
                 RalbedorHelper.RefreshProject = true;
                 // The current project comes from the project combo box; SelectedItem may be null
                 // when nothing is picked, which leaves CurrentProject null.
-                RalbedorHelper.CurrentProject = (UserControls.ProjectListItem)((RalbedorTaskPaneContainer)ralbedorContainer).RalbedorTaskPane.pnlProjects.cmbProjects.SelectedItem;
+                RalbedorHelper.CurrentProject = (UserControls.ProjectListItem)ralbedorContainer.RalbedorTaskPane.pnlProjects.cmbProjects.SelectedItem;
 
-                ((RalbedorTaskPaneContainer)customTaskPane.Control).RalbedorTaskPane.ReloadAndRefreshProjectValis(((RalbedorTaskPaneContainer)customTaskPane.Control).RalbedorTaskPaneDoc);
-                ((RalbedorTaskPaneContainer)customTaskPane.Control).RalbedorTaskPane.ShowDocumentVersionHistory(false);
+                ralbedorContainer.RalbedorTaskPane.ReloadAndRefreshProjectValis(ralbedorContainer.RalbedorTaskPaneDoc);
+                ralbedorContainer.RalbedorTaskPane.ShowDocumentVersionHistory(false);
             }
         }
 
