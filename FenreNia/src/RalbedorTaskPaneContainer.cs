@@ -184,7 +184,7 @@ namespace FenreNia
                         var writtenBlock = writtenAnalysis?.rows.Find(x => x.columns.Any(y => y.block.id == blockid))?.columns.Find(t => t.block.id == blockid).block;
                         // Only blocks of type 60 or 80 open the analysis editor. Any other type
                         // leaves the pane unchanged.
-                        if (writtenAnalysis != null && writtenBlock != null && (writtenBlock.block_type == 60 || writtenBlock.block_type == 80))
+                        if (writtenAnalysis != null && writtenBlock != null && (writtenBlock.block_type == (int)BLOCK_TYPES.CHART || writtenBlock.block_type == (int)BLOCK_TYPES.TABLE))
                         {
                             this.RalbedorTaskPane.pnlProjects.LoadEditAnalysisScreen(couc, writtenAnalysis, writtenBlock);
                             ralbedorTaskPane.pnlProjects.cmbProjects.Visibility = Visibility.Collapsed;
