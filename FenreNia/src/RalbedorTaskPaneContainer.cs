@@ -76,14 +76,14 @@ namespace FenreNia
         public void vali_OnEnter(Microsoft.Office.Interop.Word.ContentControl ContentControl)
         {
             string tag = ContentControl.Tag;
-            ContentControl couc = ContentControl;
+            ContentControl fieldControl = ContentControl;
             // Child and separator controls sit inside a linked field. Both the tag and the control
             // are swapped for the parent's, so the editor binds to the outer field rather than the
             // inner piece.
             if (RequirementManager.IsChildContentControl(tag) || RequirementManager.IsSeparatorCC(tag))
             {
                 tag = RequirementManager.GetParentContentControlTag(ContentControl);
-                couc = RequirementManager.GetParentContentControl(ContentControl);
+                fieldControl = RequirementManager.GetParentContentControl(ContentControl);
             }
 
             // Editor heights are refreshed before any editor is shown, so an editor opened now
@@ -100,24 +100,24 @@ namespace FenreNia
                 if (!(ralbedorTaskPane.pnlProjects.valiEditor.Visibility == Visibility.Visible &&
                       tag == ralbedorTaskPane.pnlProjects.valiEditor.CurrentContentControl.Tag))
                 {
-                    string[] arrStuff = tag.Split(':');
-                    if (arrStuff.Length >= 3)
+                    string[] tagParts = tag.Split(':');
+                    if (tagParts.Length >= 3)
                     {
                         Vali writtenVali = null;
                         TextVali writtenTextVali = null;
 
                         // A kind of "textvali" reads from the text-value cache and every other
                         // kind reads from the value cache. Exactly one of the two lookups runs.
-                        if (arrStuff[2] != "textvali")
-                            writtenVali = RalbedorCacheManager.GetVali(arrStuff[1]);
-                        if (arrStuff[2].Equals("textvali"))
-                            writtenTextVali = RalbedorCacheManager.GetTextVali(arrStuff[1]);
+                        if (tagParts[2] != "textvali")
+                            writtenVali = RalbedorCacheManager.GetVali(tagParts[1]);
+                        if (tagParts[2].Equals("textvali"))
+                            writtenTextVali = RalbedorCacheManager.GetTextVali(tagParts[1]);
 
                         // A cache miss leaves the pane untouched rather than opening an empty
                         // editor.
                         if (writtenVali != null || writtenTextVali != null)
                         {
-                            ralbedorTaskPane.pnlProjects.LoadEditValiScreen(couc, writtenVali, writtenTextVali, arrStuff[2], arrStuff[3]);
+                            ralbedorTaskPane.pnlProjects.LoadEditValiScreen(fieldControl, writtenVali, writtenTextVali, tagParts[2], tagParts[3]);
 
                             ralbedorTaskPane.ShowHideValiDetails(true);
                             ralbedorTaskPane.pnlProjects.cmbProjects.Visibility = Visibility.Collapsed;
@@ -140,14 +140,14 @@ namespace FenreNia
                 if (!(ralbedorTaskPane.pnlProjects.matrixEditor.Visibility == Visibility.Visible &&
                       tag == ralbedorTaskPane.pnlProjects.matrixEditor.CurrentContentControl.Tag))
                 {
-                    string[] arrStuff = tag.Split(':');
-                    if (arrStuff.Length >= 3)
+                    string[] tagParts = tag.Split(':');
+                    if (tagParts.Length >= 3)
                     {
-                        var writtenMatrix = RalbedorCacheManager.GetMatrix(arrStuff[1]);
+                        var writtenMatrix = RalbedorCacheManager.GetMatrix(tagParts[1]);
 
                         if (writtenMatrix != null)
                         {
-                            ralbedorTaskPane.pnlProjects.LoadEditMatrixScreen(couc, writtenMatrix);
+                            ralbedorTaskPane.pnlProjects.LoadEditMatrixScreen(fieldControl, writtenMatrix);
                             ralbedorTaskPane.pnlProjects.cmbProjects.Visibility = Visibility.Collapsed;
                             ralbedorTaskPane.pnlProjects.tbProjectsSelectedVali.Visibility = Visibility.Visible;
 
@@ -170,14 +170,14 @@ namespace FenreNia
                 if (!(ralbedorTaskPane.pnlProjects.AnalysisEditor.Visibility == Visibility.Visible &&
                       tag == ralbedorTaskPane.pnlProjects.AnalysisEditor.CurrentContentControl.Tag))
                 {
-                    string[] arrStuff = tag.Split(':');
-                    if (arrStuff.Length >= 2)
+                    string[] tagParts = tag.Split(':');
+                    if (tagParts.Length >= 2)
                     {
                         // The id field packs the project and block ids with an underscore, e.g.
                         // "12_345" gives project "12" and block 345. Convert.ToInt32 throws if the
                         // part after the underscore is not a number.
-                        var projectId = arrStuff[1].Split('_')[0];
-                        int blockid = Convert.ToInt32(arrStuff[1].Split('_')[1]);
+                        var projectId = tagParts[1].Split('_')[0];
+                        int blockid = Convert.ToInt32(tagParts[1].Split('_')[1]);
                         var writtenAnalysis = Helpers.RalbedorCacheManager.GetProjectAnalysisDetails(projectId);
                         // Finds the first row that has a column holding the block, then that
                         // column's block. If the analysis is missing, the result is null.
@@ -186,7 +186,7 @@ namespace FenreNia
                         // leaves the pane unchanged.
                         if (writtenAnalysis != null && writtenBlock != null && (writtenBlock.block_type == (int)BLOCK_TYPES.CHART || writtenBlock.block_type == (int)BLOCK_TYPES.TABLE))
                         {
-                            this.RalbedorTaskPane.pnlProjects.LoadEditAnalysisScreen(couc, writtenAnalysis, writtenBlock);
+                            this.RalbedorTaskPane.pnlProjects.LoadEditAnalysisScreen(fieldControl, writtenAnalysis, writtenBlock);
                             ralbedorTaskPane.pnlProjects.cmbProjects.Visibility = Visibility.Collapsed;
                             ralbedorTaskPane.pnlProjects.tbProjectsSelectedVali.Visibility = Visibility.Visible;
                             ralbedorTaskPane.pnlAnalysisDetailSection.Visibility = Visibility.Collapsed;
@@ -207,8 +207,8 @@ namespace FenreNia
                 if (!(ralbedorTaskPane.pnlProjects.requirementEditor.Visibility == Visibility.Visible &&
                       tag == ralbedorTaskPane.pnlProjects.requirementEditor.CurrentContentControl.Tag))
                 {
-                    string[] arrStuff = tag.Split(':');
-                    if (arrStuff.Length >= 3)
+                    string[] tagParts = tag.Split(':');
+                    if (tagParts.Length >= 3)
                     {
                         SpecificationDetail writtenSpecification = null;
                         Requirements writtenRequirement = null;
@@ -216,17 +216,17 @@ namespace FenreNia
                         // The prefix picks the lookup. Specification and section ids are parsed as
                         // integers, while requirement ids go to the cache as strings.
                         if (tag.StartsWith("specificationralbedor"))
-                            writtenSpecification = RalbedorCacheManager.GetSpecification(Convert.ToInt32(arrStuff[1]));
+                            writtenSpecification = RalbedorCacheManager.GetSpecification(Convert.ToInt32(tagParts[1]));
                         else if (tag.StartsWith("sectionralbedor"))
-                            writtenGroup = RalbedorCacheManager.GetRequirementGroup(Convert.ToInt32(arrStuff[1]));
+                            writtenGroup = RalbedorCacheManager.GetRequirementGroup(Convert.ToInt32(tagParts[1]));
                         else
-                            writtenRequirement = RalbedorCacheManager.GetRequirement(arrStuff[1]);
+                            writtenRequirement = RalbedorCacheManager.GetRequirement(tagParts[1]);
 
                         // An object whose id is not positive is treated the same as a missing one,
                         // and no editor opens.
                         if ((writtenSpecification != null && writtenSpecification.ID > 0) || (writtenRequirement != null && writtenRequirement.id > 0) || (writtenGroup != null && writtenGroup.id > 0))
                         {
-                            this.RalbedorTaskPane.pnlProjects.LoadEditRequirementScreen(couc, writtenSpecification, writtenRequirement, writtenGroup);
+                            this.RalbedorTaskPane.pnlProjects.LoadEditRequirementScreen(fieldControl, writtenSpecification, writtenRequirement, writtenGroup);
 
                             this.RalbedorTaskPane.pnlProjects.cmbProjects.Visibility = Visibility.Collapsed;
                             this.RalbedorTaskPane.pnlProjects.tbProjectsSelectedVali.Visibility = Visibility.Visible;
@@ -254,8 +254,8 @@ namespace FenreNia
                 if (!(ralbedorTaskPane.pnlProjects.testEditor.Visibility == Visibility.Visible &&
                       tag == ralbedorTaskPane.pnlProjects.testEditor.CurrentContentControl.Tag))
                 {
-                    string[] arrStuff = tag.Split(':');
-                    if (arrStuff.Length >= 3)
+                    string[] tagParts = tag.Split(':');
+                    if (tagParts.Length >= 3)
                     {
                         ProcedureDetail writtenProcedure = null;
                         TestSteps writtenStep = null;
@@ -266,17 +266,17 @@ namespace FenreNia
                         // For the run and step collection tags, the id is a procedure id. The
                         // parent procedure is fetched and its runs or steps list is taken.
                         if (tag.StartsWith("procedureralbedor"))
-                            writtenProcedure = RalbedorCacheManager.GetTestprocedure(Convert.ToInt32(arrStuff[1]));
+                            writtenProcedure = RalbedorCacheManager.GetTestprocedure(Convert.ToInt32(tagParts[1]));
                         else if (tag.StartsWith("procedurecollectionralbedor"))
-                            writtenProcedures = RalbedorCacheManager.GetTestprocedures(Convert.ToInt32(arrStuff[1]));
+                            writtenProcedures = RalbedorCacheManager.GetTestprocedures(Convert.ToInt32(tagParts[1]));
                         else if (tag.StartsWith("runcollectionralbedor"))
-                            writtenRuns = RalbedorCacheManager.GetTestprocedure(Convert.ToInt32(arrStuff[1])).runs;
+                            writtenRuns = RalbedorCacheManager.GetTestprocedure(Convert.ToInt32(tagParts[1])).runs;
                         else if (tag.StartsWith("stepcollectionralbedor"))
-                            writtenSteps = RalbedorCacheManager.GetTestprocedure(Convert.ToInt32(arrStuff[1])).steps;
+                            writtenSteps = RalbedorCacheManager.GetTestprocedure(Convert.ToInt32(tagParts[1])).steps;
                         else if (tag.StartsWith("runralbedor"))
-                            writtenRun = RalbedorCacheManager.GetTestRun(Convert.ToInt32(arrStuff[1]));
+                            writtenRun = RalbedorCacheManager.GetTestRun(Convert.ToInt32(tagParts[1]));
                         else if (tag.StartsWith("stepralbedor"))
-                            writtenStep = RalbedorCacheManager.GetTestStep(Convert.ToInt32(arrStuff[1]));
+                            writtenStep = RalbedorCacheManager.GetTestStep(Convert.ToInt32(tagParts[1]));
 
                         // An empty procedure, run or step collection counts as not found, and the
                         // test editor stays closed.
@@ -287,7 +287,7 @@ namespace FenreNia
                             this.RalbedorTaskPane.pnlProjects.matrixEditor.Visibility = Visibility.Collapsed;
                             this.RalbedorTaskPane.pnlProjects.valiEditor.Visibility = Visibility.Collapsed;
                             this.RalbedorTaskPane.pnlProjects.requirementEditor.Visibility = Visibility.Collapsed;
-                            this.RalbedorTaskPane.pnlProjects.LoadEditTestsScreen(couc, writtenProcedure, writtenStep, writtenRun, writtenSteps, writtenRuns, writtenProcedures);
+                            this.RalbedorTaskPane.pnlProjects.LoadEditTestsScreen(fieldControl, writtenProcedure, writtenStep, writtenRun, writtenSteps, writtenRuns, writtenProcedures);
                             this.RalbedorTaskPane.pnlProjects.testEditor.Visibility = Visibility.Visible;
                             this.RalbedorTaskPane.pnlProjects.pnlTestProcedure.Visibility = Visibility.Collapsed;
                             this.RalbedorTaskPane.pnlProjects.cmbProjects.Visibility = Visibility.Collapsed;
