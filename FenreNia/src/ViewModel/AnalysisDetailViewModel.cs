@@ -36,12 +36,12 @@ namespace FenreNia.ViewModel
         private static BitmapImage _analysesValiImg = new BitmapImage(new Uri("pack://application:,,,/FenreNia;component/Resources/vali.png"));
         private static BitmapImage _analysesTextValiImg = new BitmapImage(new Uri("pack://application:,,,/FenreNia;component/Resources/textvali.png"));
 
-        public AnalysisDetailViewModel(AnalysisTreeNodeItem component) : this(component, null)
+        public AnalysisDetailViewModel(AnalysisTreeNodeItem analysis) : this(analysis, null)
         {
         }
-        AnalysisDetailViewModel(AnalysisTreeNodeItem component, AnalysisDetailViewModel parent)
+        AnalysisDetailViewModel(AnalysisTreeNodeItem analysis, AnalysisDetailViewModel parent)
         {
-            _Analyses = component;
+            _Analyses = analysis;
             _parent = parent;
 
             _children =

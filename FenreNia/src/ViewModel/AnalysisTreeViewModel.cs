@@ -149,8 +149,8 @@ namespace FenreNia.ViewModel
         /// </summary>
         void VerifyMatchingAnalysesEnumerator()
         {
-            var newEnumerator = FindMatches(_searchText);
-            _matchingAnalysisEnumerator = newEnumerator.GetEnumerator();
+            var matches = FindMatches(_searchText);
+            _matchingAnalysisEnumerator = matches.GetEnumerator();
 
             if (!_matchingAnalysisEnumerator.MoveNext())
                 RalbedorHelper.ShowPromptMessage("No matching names were found.");

@@ -132,15 +132,15 @@ namespace FenreNia.ViewModel
 
             // When there are no matches this is null, because Current is read after a false
             // MoveNext on the new iterator.
-            var currentMeaning = _matchingComponentEnumerator.Current;
+            var component = _matchingComponentEnumerator.Current;
 
-            if (currentMeaning == null)
+            if (component == null)
                 return;
-            if (currentMeaning.Parent != null)
-                currentMeaning.Parent.IsExpanded = true;
+            if (component.Parent != null)
+                component.Parent.IsExpanded = true;
 
 
-            currentMeaning.IsSelected = true;
+            component.IsSelected = true;
         }
 
 
@@ -150,8 +150,8 @@ namespace FenreNia.ViewModel
         /// </summary>
         void VerifyMatchingComponentEnumerator()
         {
-            var newEnumerator = FindMatches(_searchText);
-            _matchingComponentEnumerator = newEnumerator.GetEnumerator();
+            var matches = FindMatches(_searchText);
+            _matchingComponentEnumerator = matches.GetEnumerator();
 
             if (!_matchingComponentEnumerator.MoveNext())
                 MessageBox.Show("No matching names were found.", "Try Again", MessageBoxButton.OK, MessageBoxImage.Asterisk);

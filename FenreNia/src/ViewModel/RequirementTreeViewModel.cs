@@ -156,9 +156,9 @@ namespace FenreNia.ViewModel
         IEnumerable<RequirementViewModel> FindMatches(string searchText)
         {
 
-            foreach (var requirements in this._requirements)
+            foreach (var requirement in this._requirements)
             {
-                foreach (var match in this.FindMatches(searchText, requirements))
+                foreach (var match in this.FindMatches(searchText, requirement))
                 {
                     yield return match;
                 }

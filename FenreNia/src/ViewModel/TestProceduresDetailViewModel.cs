@@ -18,12 +18,12 @@ namespace FenreNia.ViewModel
         bool _isSelected;
 
 
-        public TestProceduresDetailViewModel(TestProceduresTreeNodeItem requirement) : this(requirement, null)
+        public TestProceduresDetailViewModel(TestProceduresTreeNodeItem testProcedure) : this(testProcedure, null)
         {
         }
-        TestProceduresDetailViewModel(TestProceduresTreeNodeItem requirement, TestProceduresDetailViewModel parent)
+        TestProceduresDetailViewModel(TestProceduresTreeNodeItem testProcedure, TestProceduresDetailViewModel parent)
         {
-            _testProcedure = requirement;
+            _testProcedure = testProcedure;
             _parent = parent;
 
             // Recurses over every child at construction, so a deep tree costs one view model per

@@ -42,21 +42,21 @@ namespace FenreNia.ViewModel
 		IEnumerator<TestProceduresViewModel> _matchingTestProcedureEnumerator;
 		string _searchText = string.Empty;
 
-		public TestProceduresTreeViewModel(TestProceduresTreeNodeItem[] TestProcedures)
+		public TestProceduresTreeViewModel(TestProceduresTreeNodeItem[] testProcedures)
 		{
 			this._testProcedures =
 				new ReadOnlyCollection<TestProceduresViewModel>
-					((from TestProcedure in TestProcedures
-					  select new TestProceduresViewModel(TestProcedure))
+					((from testProcedure in testProcedures
+					  select new TestProceduresViewModel(testProcedure))
 					 .ToList());
 
 			this._searchCommand = new SearchTestProceduresTreeCommand(this);
 		}
-		public TestProceduresTreeViewModel(List<TestProceduresViewModel> TestProcedures)
+		public TestProceduresTreeViewModel(List<TestProceduresViewModel> testProcedures)
 		{
 			_testProcedures =
 				new ReadOnlyCollection<TestProceduresViewModel>
-					(TestProcedures);
+					(testProcedures);
 
 			this._searchCommand = new SearchTestProceduresTreeCommand(this);
 		}
@@ -109,18 +109,18 @@ namespace FenreNia.ViewModel
 				this.VerifyMatchingTestProceduresEnumerator();
 			}
 
-			TestProceduresViewModel TestProcedure = this._matchingTestProcedureEnumerator.Current;
-			if (TestProcedure == null)
+			TestProceduresViewModel testProcedure = this._matchingTestProcedureEnumerator.Current;
+			if (testProcedure == null)
 			{
 				return;
 			}
 
-			if (TestProcedure.Parent != null)
+			if (testProcedure.Parent != null)
 			{
-				TestProcedure.Parent.IsExpanded = true;
+				testProcedure.Parent.IsExpanded = true;
 			}
 
-			TestProcedure.IsSelected = true;
+			testProcedure.IsSelected = true;
 		}
 
 		/// <summary>
@@ -145,9 +145,9 @@ namespace FenreNia.ViewModel
 		IEnumerable<TestProceduresViewModel> FindMatches(string searchText)
 		{
 
-			foreach (var TestProcedures in this._testProcedures)
+			foreach (var testProcedure in this._testProcedures)
 			{
-				foreach (var match in this.FindMatches(searchText, TestProcedures))
+				foreach (var match in this.FindMatches(searchText, testProcedure))
 				{
 					yield return match;
 				}
@@ -181,9 +181,9 @@ namespace FenreNia.ViewModel
 		{
 			var matchTestProcedures = new List<TestProceduresViewModel>();
 
-			foreach (var TestProcedures in _testProcedures)
+			foreach (var testProcedure in _testProcedures)
 			{
-				var matchTestProcedure = TestProcedures.Search(x => { return x.Name.IndexOf(searchText, System.StringComparison.OrdinalIgnoreCase) >= 0; });
+				var matchTestProcedure = testProcedure.Search(x => { return x.Name.IndexOf(searchText, System.StringComparison.OrdinalIgnoreCase) >= 0; });
 
 				if (matchTestProcedure != null)
 				{

@@ -19,12 +19,12 @@ namespace FenreNia.ViewModel
         bool _isExpanded;
         bool _isSelected;
 
-        public TestProceduresViewModel(TestProceduresTreeNodeItem rootRequirement)
-            : this(rootRequirement, null)
+        public TestProceduresViewModel(TestProceduresTreeNodeItem rootTestProcedure)
+            : this(rootTestProcedure, null)
         {
             // This assignment runs after the chained constructor and replaces the detail view
             // model it built with a fresh one for the same node.
-            _rootTestProcedure = new TestProceduresDetailViewModel(rootRequirement);
+            _rootTestProcedure = new TestProceduresDetailViewModel(rootTestProcedure);
         }
 
         TestProceduresViewModel(TestProceduresTreeNodeItem testProcedure, TestProceduresViewModel parent)
