@@ -260,13 +260,13 @@ namespace Ralbedor.Services
         /// <returns></returns>
         public static AnalysisDetail GetAPIResponse(string apiPath)
         {
-            AnalysisDetail lstResponse = new AnalysisDetail();
+            AnalysisDetail result = new AnalysisDetail();
             try
             {
                 if (AuthenticationResults == null || AuthenticationResults.IsExpired)
                 {
                     LoggingManager.Log.Error("User not authenticated or session expired.");
-                    return lstResponse;
+                    return result;
                 }
                 ServicePointManager.Expect100Continue = true;
                 ServicePointManager.SecurityProtocol = SECURITY_PROTOCOLS;
@@ -283,7 +283,7 @@ namespace Ralbedor.Services
                 // list version.
                 if (responseTask.Result.IsSuccessStatusCode)
                 {
-                    lstResponse = httpResponseMessage.Content.ReadAsAsync<AnalysisDetail>().Result;
+                    result = httpResponseMessage.Content.ReadAsAsync<AnalysisDetail>().Result;
                 }
             }
             catch (Exception ex)
@@ -292,7 +292,7 @@ namespace Ralbedor.Services
                 throw ex;
             }
 
-            return lstResponse;
+            return result;
         }
 
         /// <summary>
@@ -327,13 +327,13 @@ namespace Ralbedor.Services
         {
             // Follows the same pattern as the single-object read: an empty object when there is no
             // session or the request fails, and a rethrow on exceptions.
-            BreakDownChart lstResponse = new BreakDownChart();
+            BreakDownChart result = new BreakDownChart();
             try
             {
                 if (AuthenticationResults == null || AuthenticationResults.IsExpired)
                 {
                     LoggingManager.Log.Error("User not authenticated or session expired.");
-                    return lstResponse;
+                    return result;
                 }
                 ServicePointManager.Expect100Continue = true;
                 ServicePointManager.SecurityProtocol = SECURITY_PROTOCOLS;
@@ -348,7 +348,7 @@ namespace Ralbedor.Services
                 var httpResponseMessage = responseTask.Result;
                 if (responseTask.Result.IsSuccessStatusCode)
                 {
-                    lstResponse = httpResponseMessage.Content.ReadAsAsync<BreakDownChart>().Result;
+                    result = httpResponseMessage.Content.ReadAsAsync<BreakDownChart>().Result;
                 }
             }
             catch (Exception ex)
@@ -357,7 +357,7 @@ namespace Ralbedor.Services
                 throw ex;
             }
 
-            return lstResponse;
+            return result;
         }
 
         /// <summary>
@@ -366,13 +366,13 @@ namespace Ralbedor.Services
         /// <returns></returns>
         public static Value GetBudget(string apiPath)
         {
-            Value lstResponse = new Value();
+            Value result = new Value();
             try
             {
                 if (AuthenticationResults == null || AuthenticationResults.IsExpired)
                 {
                     LoggingManager.Log.Error("User not authenticated or session expired.");
-                    return lstResponse;
+                    return result;
                 }
 
                 ServicePointManager.Expect100Continue = true;
@@ -394,7 +394,7 @@ namespace Ralbedor.Services
                 var httpResponseMessage = responseTask.Result;
                 if (responseTask.Result.IsSuccessStatusCode)
                 {
-                    lstResponse = httpResponseMessage.Content.ReadAsAsync<Value>().Result;
+                    result = httpResponseMessage.Content.ReadAsAsync<Value>().Result;
                 }
             }
             catch (Exception ex)
@@ -403,7 +403,7 @@ namespace Ralbedor.Services
                 throw ex;
             }
 
-            return lstResponse;
+            return result;
         }
 
         /// <summary>
@@ -510,7 +510,7 @@ namespace Ralbedor.Services
         {
             // This is the only call without a session check. With no session, the header line
             // below throws a null reference, which is logged, and an empty string is returned.
-            String lstResponse = String.Empty;
+            String result = String.Empty;
             try
             {
                 ServicePointManager.Expect100Continue = true;
@@ -529,7 +529,7 @@ namespace Ralbedor.Services
                     string content = httpResponseMessage.Content.ReadAsStringAsync().Result;
                     // The body is a JSON string such as "\"1.2.3\"", and removing the quotes gives
                     // 1.2.3.
-                    lstResponse = content.Replace("\"", ""); ;
+                    result = content.Replace("\"", ""); ;
                 } 
             }
             catch (Exception ex)
@@ -539,7 +539,7 @@ namespace Ralbedor.Services
                 LoggingManager.Log.Fatal(ex.Message, ex);
             }
             
-            return lstResponse;
+            return result;
         }
 
         /// <summary>
@@ -912,13 +912,13 @@ namespace Ralbedor.Services
         {
             // Reads a single ValiHistory from a full path given by the caller, with the same
             // empty-on-failure rules as GetBudget.
-            ValiHistory lstResponse = new ValiHistory();
+            ValiHistory result = new ValiHistory();
             try
             {
                 if (AuthenticationResults == null || AuthenticationResults.IsExpired)
                 {
                     LoggingManager.Log.Error("User not authenticated or session expired.");
-                    return lstResponse;
+                    return result;
                 }
 
                 ServicePointManager.Expect100Continue = true;
@@ -935,7 +935,7 @@ namespace Ralbedor.Services
                 var httpResponseMessage = responseTask.Result;
                 if (responseTask.Result.IsSuccessStatusCode)
                 {
-                    lstResponse = httpResponseMessage.Content.ReadAsAsync<ValiHistory>().Result;
+                    result = httpResponseMessage.Content.ReadAsAsync<ValiHistory>().Result;
                 }
             }
             catch (Exception ex)
@@ -944,7 +944,7 @@ namespace Ralbedor.Services
                 throw ex;
             }
 
-            return lstResponse;
+            return result;
         }
 
         /// <summary>
