@@ -350,9 +350,9 @@ namespace FenreNia.Helpers
             // start to the new end.
             range.Text = text.Trim() ?? "";
             int fieldEnd = range.End;
-            object temp2 = start;
-            object temp1 = fieldEnd;
-            Word.Range fieldRange = doc.Range(ref temp2, ref temp1);
+            object fieldRangeStart = start;
+            object fieldRangeEnd = fieldEnd;
+            Word.Range fieldRange = doc.Range(ref fieldRangeStart, ref fieldRangeEnd);
 
             var ccs1 = doc.ContentControls;
             int t1 = 0;
@@ -398,10 +398,10 @@ namespace FenreNia.Helpers
             var ccs = doc.ContentControls;
             int t = 0;
             object u = range1;
-            Word.ContentControl contentControl2 = ccs.Add((Word.WdContentControlType)t, ref u);
+            Word.ContentControl separatorControl = ccs.Add((Word.WdContentControlType)t, ref u);
             // The separator tag carries the field text, so SeparatorParentFieldHasText can tell
             // whether a break is needed.
-            contentControl2.Tag = GetSeperatorCCTag(text, keyword, reqID);
+            separatorControl.Tag = GetSeperatorCCTag(text, keyword, reqID);
 
             if (contentControl.ParentContentControl != null && contentControl.ParentContentControl.Tag != null)
             {
@@ -413,28 +413,28 @@ namespace FenreNia.Helpers
 
             // A break is added only after fields that have content, so empty fields leave no blank
             // lines.
-            if (SeparatorParentFieldHasText(contentControl2.Tag))
+            if (SeparatorParentFieldHasText(separatorControl.Tag))
             {
-                contentControl2.Range.Text = "​";
+                separatorControl.Range.Text = "​";
 
                 // In single mode the text field gets no break after it. Every other field with
                 // content gets one.
-                if (GetFieldFromTag(contentControl2.Tag) != RequirementManager.textKW || !isSingleRequirementClicked)
+                if (GetFieldFromTag(separatorControl.Tag) != RequirementManager.textKW || !isSingleRequirementClicked)
                 {
                     if (format == 1)
                     {
                         // "\v" is Word's manual line break, which keeps the fields in one
                         // paragraph. Other formats join fields inline with " | ".
-                        contentControl2.Range.Text += "\v";
+                        separatorControl.Range.Text += "\v";
                     }
                     else
                     {
-                        contentControl2.Range.Text += " | ";
+                        separatorControl.Range.Text += " | ";
                     }
                 }
             }
-            contentControl2.Appearance = Word.WdContentControlAppearance.wdContentControlHidden;
-            return contentControl2.Range;
+            separatorControl.Appearance = Word.WdContentControlAppearance.wdContentControlHidden;
+            return separatorControl.Range;
         }
 
         /// <summary>
@@ -471,7 +471,7 @@ namespace FenreNia.Helpers
                     });
                 }
 
-                var ss = DateTime.Now.Ticks;
+                var insertStartTicks = DateTime.Now.Ticks;
                 foreach (var requirement in requirements)
                 {
                     // Each requirement continues from the previous one's returned separator range.
@@ -482,8 +482,8 @@ namespace FenreNia.Helpers
 
                 try
                 {
-                    var ee = DateTime.Now.Ticks;
-                    var diff = new TimeSpan(ee - ss);
+                    var insertEndTicks = DateTime.Now.Ticks;
+                    var diff = new TimeSpan(insertEndTicks - insertStartTicks);
                     LoggingManager.Log.Debug($"Time -> insert {requirements.Count} -> is {diff.TotalSeconds} sec");
                 }
                 catch
@@ -499,7 +499,7 @@ namespace FenreNia.Helpers
                     currentSpecificationLength += 2;
                     object b = start;
                     object d = currentSpecificationLength;
-                    var xzz = activeDoc.Range(ref b, ref d);
+                    var probeRange = activeDoc.Range(ref b, ref d);
 
                     LoggingManager.Log.Debug("END VALUE FOR SPECIFICATION $" + selectedSpec.Name + " +2");
                 }
@@ -510,7 +510,7 @@ namespace FenreNia.Helpers
                         currentSpecificationLength -= 1;
                         object b = start;
                         object d = currentSpecificationLength;
-                        var xzz = activeDoc.Range(ref b, ref d);
+                        var probeRange = activeDoc.Range(ref b, ref d);
                         LoggingManager.Log.Debug("END VALUE FOR SPECIFICATION $" + selectedSpec.Name + " +1");
                     }
                     catch
@@ -518,7 +518,7 @@ namespace FenreNia.Helpers
                         currentSpecificationLength -= 1;
                         object b = start;
                         object d = currentSpecificationLength;
-                        var xzz = activeDoc.Range(ref b, ref d);
+                        var probeRange = activeDoc.Range(ref b, ref d);
                     }
                 }
 
@@ -562,19 +562,19 @@ namespace FenreNia.Helpers
             {
                 // Position 1 holds the id for all three tag kinds. For sections it is the group
                 // id, so the project is found through its specification.
-                int identifier = Convert.ToInt32(data[1]);
+                int id = Convert.ToInt32(data[1]);
                 if (tag.StartsWith("specificationralbedor"))
                 {
-                    projectId = RalbedorCacheManager.GetSpecification(Convert.ToInt32(identifier))?.ProjectId ?? 0;
+                    projectId = RalbedorCacheManager.GetSpecification(Convert.ToInt32(id))?.ProjectId ?? 0;
                 }
                 if (tag.StartsWith("sectionralbedor"))
                 {
-                    int specID = RalbedorCacheManager.GetRequirementGroup(identifier)?.specification ?? 0;
+                    int specID = RalbedorCacheManager.GetRequirementGroup(id)?.specification ?? 0;
                     projectId = RalbedorCacheManager.GetSpecification(specID)?.ProjectId ?? 0;
                 }
                 if (tag.StartsWith("requirementralbedor"))
                 {
-                    projectId = RalbedorCacheManager.GetRequirement(identifier)?.project ?? 0;
+                    projectId = RalbedorCacheManager.GetRequirement(id)?.project ?? 0;
                 }
             }
             return projectId;
