@@ -18,14 +18,14 @@ namespace FenreNia.Helpers
                 separatorIdentifierControl.Range.Text = " - ";
                 separatorIdentifierControl.Tag = GetSeperatorCCTag(data, identifier, reqId);
             }
-            Word.ContentControl idetifierControl = FindChildCCForSpeciSection(childCCs, identifier, reqId);
-            if (idetifierControl != null)
+            Word.ContentControl identifierControl = FindChildCCForSpeciSection(childCCs, identifier, reqId);
+            if (identifierControl != null)
             {
-                var idetifierCTags = idetifierControl.Tag.Split(':');
+                var identifierTags = identifierControl.Tag.Split(':');
                 // Format 4 marks the identifier as shown with a title. FormatDiffer checks for
                 // this same value when the title is included.
-                idetifierCTags[3] = "4";
-                idetifierControl.Tag = string.Join(":", idetifierCTags);
+                identifierTags[3] = "4";
+                identifierControl.Tag = string.Join(":", identifierTags);
             }
         }
 
@@ -210,9 +210,9 @@ namespace FenreNia.Helpers
                         if (lastUpdateControl != null && requirementControl.Range.End - lastUpdateControl.Range.End > 1)
                         {
                             Word.Document d = Globals.ThisAddIn.Application.ActiveDocument;
-                            object end = tableStart;
-                            object start = vTable.Range.Start - 1;
-                            Word.Range r = d.Range(ref end, ref start);
+                            object start = tableStart;
+                            object end = vTable.Range.Start - 1;
+                            Word.Range r = d.Range(ref start, ref end);
                             string t = r.Text;
                             r.Text = t;
                         }
@@ -277,9 +277,9 @@ namespace FenreNia.Helpers
                         if (lastUpdateControl != null && requirementControl.Range.End - lastUpdateControl.Range.End > 1)
                         {
                             Word.Document d = Globals.ThisAddIn.Application.ActiveDocument;
-                            object end = tableStart;
-                            object start = vTable.Range.Start - 1;
-                            Word.Range r = d.Range(ref end, ref start);
+                            object start = tableStart;
+                            object end = vTable.Range.Start - 1;
+                            Word.Range r = d.Range(ref start, ref end);
                             string t = r.Text;
                             r.Text = t;
                         }
@@ -434,10 +434,10 @@ namespace FenreNia.Helpers
         {
             if (tag != null)
             {
-                string[] temp = tag.Split(':');
+                string[] parts = tag.Split(':');
                 // Index 2 is the keyword in both child and separator tags. A tag with fewer than
                 // three parts throws here.
-                return temp[2];
+                return parts[2];
             }
             return null;
         }
@@ -767,11 +767,11 @@ namespace FenreNia.Helpers
             }
         }
 
-        private static void UpdateVeriTableColumn(Word.Document doc, Word.Table tab, VerificationUpdateInfo info, Requirements req, string keyWword)
+        private static void UpdateVeriTableColumn(Word.Document doc, Word.Table tab, VerificationUpdateInfo info, Requirements req, string keyWord)
         {
             //Table descriptor string captures order of requirements as well as their last updated property
             //in the columns
-            int columnInserted = FindColumn(keyWword, tab);
+            int columnInserted = FindColumn(keyWord, tab);
 
             // The ticks segment is converted with ToInt64, so real DateTime ticks fit.
             long tTicks = Convert.ToInt64(tab.Descr.Split(':').ToList()[1]);
@@ -858,7 +858,7 @@ namespace FenreNia.Helpers
                 // dropped. Segment N of the table's Descr names the requirement of row N (the
                 // refresh appends new requirements' rows at the end), and that row takes the value
                 // at the requirement's place in ids. Rows without an id segment are skipped.
-                string[] req = info.data.Split('\t').Reverse().Skip(1).Reverse().ToArray();
+                string[] values = info.data.Split('\t').Reverse().Skip(1).Reverse().ToArray();
                 string[] viewupdated = info.updates.Split('\t');
                 string[] ids = info.requirementIds.Split('\t');
                 string[] segments = table.Descr.Split(':');
@@ -866,10 +866,10 @@ namespace FenreNia.Helpers
                 for (int i = 2; i <= oColumn.Cells.Count && i < segments.Length; i++)
                 {
                     int k = segments[i].Contains('+') ? Array.IndexOf(ids, GetReqIdFromID(segments[i]).ToString()) : -1;
-                    if (k >= 0 && k < req.Length)
+                    if (k >= 0 && k < values.Length)
                     {
                         Word.Cell cell = oColumn.Cells[i];
-                        string data = RemoveCommaFromEnd(req[k]);
+                        string data = RemoveCommaFromEnd(values[k]);
                         cell.Range.Text = $"{data}" ?? "";
                     }
                 }
@@ -880,16 +880,16 @@ namespace FenreNia.Helpers
         {
             Word.Column oColumn = AddColumn(table, tag, header, keyWord, true, false);
 
-            string[] req = requirementUpdateInfo.data.Split('\t').Reverse().Skip(1).Reverse().ToArray();
+            string[] values = requirementUpdateInfo.data.Split('\t').Reverse().Skip(1).Reverse().ToArray();
             string[] veriupdated = requirementUpdateInfo.updates.Split('\t');
 
             int i = 2;
-            foreach (string r in req)
+            foreach (string value in values)
             {
 
                 // There is no bound check here, so more values than data rows throws.
                 Word.Cell cell = oColumn.Cells[i];
-                cell.Range.Text = $"{r}" ?? "";
+                cell.Range.Text = $"{value}" ?? "";
                 string update = veriupdated[i - 2];
                 Word.Cell newCell = oColumn.Cells[i];
 

@@ -595,10 +595,10 @@ namespace FenreNia.Helpers
         private static Microsoft.Office.Interop.Word.Table InsertRequirementsTableInRange(Object range, Microsoft.Office.Interop.Word.Document currentDocument, string tableValues, string header)
         {
             Object seperator = Microsoft.Office.Interop.Word.WdTableFieldSeparator.wdSeparateByTabs;
-            Object begin = 1;
+            Object numRows = 1;
             // This value goes in the NumColumns position. The header ends in a tab, so the tab
             // count equals the column count, e.g. "Identifier\tTitle\t" gives 2.
-            Object numRows = header.ToString().Count(t => t == '\t');
+            Object numColumns = header.ToString().Count(t => t == '\t');
             Object missing = Type.Missing;
 
             Microsoft.Office.Interop.Word.Range rangeToInsert = (Microsoft.Office.Interop.Word.Range)range;
@@ -611,7 +611,7 @@ namespace FenreNia.Helpers
 
             try
             {
-                Microsoft.Office.Interop.Word.Table table = rangeToInsert.ConvertToTable(ref seperator, ref begin, ref numRows, ref missing,
+                Microsoft.Office.Interop.Word.Table table = rangeToInsert.ConvertToTable(ref seperator, ref numRows, ref numColumns, ref missing,
                         ref missing, ref missing, ref missing, ref missing, ref missing, ref missing,
                         ref missing, ref missing, ref missing, ref missing, ref missing, ref missing);
                 table.Range.Font.Reset();
@@ -672,12 +672,12 @@ namespace FenreNia.Helpers
 
             if (requirement.children != null && requirement.children.Count > 0)
             {
-                foreach (int parentId in requirement.children)
+                foreach (int childId in requirement.children)
                 {
                     // Same comma rule as for parents: matching is by value against the first id.
-                    if (parentId != requirement.children.First())
+                    if (childId != requirement.children.First())
                         data += ", ";
-                    Ralbedor.DataAccess.Domain.Requirements childRequirement = RalbedorCacheManager.GetRequirement(parentId);
+                    Ralbedor.DataAccess.Domain.Requirements childRequirement = RalbedorCacheManager.GetRequirement(childId);
                     data += childRequirement.identifier;
                 }
                 if (!isTable) result += "Children: ";

@@ -581,8 +581,8 @@ namespace FenreNia.Helpers
                 ExtendedTagValue += GetCreatedValue(requirement, isTable, separator);
             }
 
-            var lu = Convert.ToBoolean(Convert.ToInt32(tagtokens[16]));
-            if (lu)
+            var lastUpdated = Convert.ToBoolean(Convert.ToInt32(tagtokens[16]));
+            if (lastUpdated)
             {
                 ExtendedTagValue += GetLastUpdatedValue(requirement, isTable, separator);
             }
@@ -657,9 +657,9 @@ namespace FenreNia.Helpers
         /// their descendants. When the ID is absent everywhere, the result is a new, empty
         /// GroupDetail, not null.
         /// </summary>
-        public static GroupDetail getSpecificationFromGroup(int groupID, int nodeID)
+        public static GroupDetail getSpecificationFromGroup(int specificationId, int nodeID)
         {
-            List<GroupDetail> groups = RalbedorCacheManager.GetSpecification(groupID).RequirementGroups;
+            List<GroupDetail> groups = RalbedorCacheManager.GetSpecification(specificationId).RequirementGroups;
             // Top-level groups are checked here because findSection matches only child groups.
             GroupDetail group = groups.FirstOrDefault(q => q.ID == nodeID);
             if (group == null)
