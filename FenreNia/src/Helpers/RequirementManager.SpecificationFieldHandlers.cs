@@ -70,7 +70,7 @@ namespace FenreNia.Helpers
             }
         }
 
-        private static void AddVeriModifiedCCs(List<ContentControl> childCCs, List<ContentControl> CCs, string separator, string tag, bool isFirst)
+        private static void AddVeriMethodsCCs(List<ContentControl> childCCs, List<ContentControl> CCs, string separator, string tag, bool isFirst)
         {
             foreach (ContentControl contentControl in CCs)
             {
@@ -90,8 +90,8 @@ namespace FenreNia.Helpers
                 var newRange = currentDocument.Range(index, index);
                 // A null result from the value getter makes the text end in ": ".
                 // RemoveSeparatorAtEnd then strips that trailing space, leaving e.g. "Methods:".
-                var modifications = GetMethodsValue(req, tag, ", ")?.data;
-                string data = $"{methodsKW}: {modifications}";
+                var methods = GetMethodsValue(req, tag, ", ")?.data;
+                string data = $"{methodsKW}: {methods}";
                 data = RemoveSeparatorAtEnd(data, ", ");
                 InsertFieldWithContentControls(currentDocument, newRange, data, req.updated, id, veriMethodsKw, separator, false);
             }
@@ -142,8 +142,8 @@ namespace FenreNia.Helpers
                 }
                 var req = RalbedorCacheManager.GetRequirement(id);
                 var newRange = currentDocument.Range(index, index);
-                var closures = GetCloseoutValue(req, tag, ", ")?.data;
-                string data = $"{closeoutKW}: {closures}";
+                var closeouts = GetCloseoutValue(req, tag, ", ")?.data;
+                string data = $"{closeoutKW}: {closeouts}";
                 data = RemoveSeparatorAtEnd(data, ", ");
                 InsertFieldWithContentControls(currentDocument, newRange, data, req.updated, id, veriClosetKw, separator, false);
             }
@@ -314,13 +314,13 @@ namespace FenreNia.Helpers
                 // abbreviation option changes. So existing method controls are rewritten in place.
                 if (keyword == veriMethodsKw)
                 {
-                    foreach (var contentControls in AllSameChildCC)
+                    foreach (var contentControl in AllSameChildCC)
                     {
 
-                        var req = RalbedorCacheManager.GetRequirement(GetReqIdFromChildTag(contentControls.Tag));
-                        var modifications = methodsKW + ": " + GetMethodsValue(req, tag, ", ")?.data;
-                        modifications = RemoveSeparatorAtEnd(modifications, ", ");
-                        contentControls.Range.Text = modifications;
+                        var req = RalbedorCacheManager.GetRequirement(GetReqIdFromChildTag(contentControl.Tag));
+                        var methodsText = methodsKW + ": " + GetMethodsValue(req, tag, ", ")?.data;
+                        methodsText = RemoveSeparatorAtEnd(methodsText, ", ");
+                        contentControl.Range.Text = methodsText;
                     }
                 }
             }
@@ -727,7 +727,7 @@ namespace FenreNia.Helpers
             var tag = contentControl.Tag;
             // The return value is ignored here.
             TableContainsVerificationItems(tag);
-            SpecificationChecked(contentControl, currentDocument, reqIds, AddVeriModifiedCCs, GetMethodsValueS(reqIds, tag, '\t'.ToString()), methodsKW, veriMethodsKw);
+            SpecificationChecked(contentControl, currentDocument, reqIds, AddVeriMethodsCCs, GetMethodsValueS(reqIds, tag, '\t'.ToString()), methodsKW, veriMethodsKw);
         }
 
         /// <summary>
@@ -759,8 +759,8 @@ namespace FenreNia.Helpers
         /// </summary>
         public static void SpecificationAbbUnChecked(ContentControl contentControl, Document currentDocument, List<int> reqIds)
         {
-            var tags = contentControl.Tag;
-            var includeMethods = IncludeMethods(tags);
+            var tag = contentControl.Tag;
+            var includeMethods = IncludeMethods(tag);
             if (includeMethods)
             {
                 SpecificationMethodsChecked(contentControl, currentDocument, reqIds);

@@ -44,15 +44,15 @@ namespace FenreNia.Helpers
                     {
                         // The separator is looked up under the identifier keyword, because it sits
                         // after the identifier field for this requirement.
-                        var lastTitleCC = FindChildSepratorCCForSpeciSection(childCCs, RequirementManager.identifier, req.id);
+                        var identifierSeparatorCC = FindChildSepratorCCForSpeciSection(childCCs, RequirementManager.identifier, req.id);
                         // When the identifier is not shown, the separator control between
                         // identifier and title that still holds a '-' is replaced by a line break.
                         // Its tag is rebuilt around a zero-width space, so later lookups still
                         // find it by requirement id.
-                        if (lastTitleCC != null && lastTitleCC.Range.Text.Contains('-'))
+                        if (identifierSeparatorCC != null && identifierSeparatorCC.Range.Text.Contains('-'))
                         {
-                            lastTitleCC.Range.Text = "\v";
-                            lastTitleCC.Tag = GetSeperatorCCTag("\u200B", RequirementManager.identifier, req.id);
+                            identifierSeparatorCC.Range.Text = "\v";
+                            identifierSeparatorCC.Tag = GetSeperatorCCTag("\u200B", RequirementManager.identifier, req.id);
                         }
                     }
                 }
@@ -64,11 +64,11 @@ namespace FenreNia.Helpers
         /// </summary>
         private static void ListTextFieldHandler(List<ContentControl> childCCs)
         {
-            var titlesCCs = GetAllSameChildCC(childCCs, RequirementManager.textKW);
+            var textCCs = GetAllSameChildCC(childCCs, RequirementManager.textKW);
             // Last() throws on an empty sequence, so this handler assumes at least one text child
             // control exists. Only the separator of the last requirement's text field is turned
             // into a line break.
-            var lastChildCCReqId = Convert.ToInt32(GetReqIdFromChildTag(titlesCCs.Last().Tag));
+            var lastChildCCReqId = Convert.ToInt32(GetReqIdFromChildTag(textCCs.Last().Tag));
             var sepratorCC = FindChildSepratorCCForSpeciSection(childCCs, RequirementManager.textKW, lastChildCCReqId);
             sepratorCC.Range.Text = "\v";
 
@@ -541,15 +541,15 @@ namespace FenreNia.Helpers
                 var currentDocument = application.ActiveDocument;                
                 // The insertion point is a collapsed range two characters before the control's
                 // start, so the new field lands ahead of it.
-                Object missingObj = item.Range.Start - 2;
-                Microsoft.Office.Interop.Word.Range cellRange = currentDocument.Range(ref missingObj, ref missingObj);
+                Object insertPosition = item.Range.Start - 2;
+                Microsoft.Office.Interop.Word.Range insertRange = currentDocument.Range(ref insertPosition, ref insertPosition);
 
 
                 // An empty identifier is written as a zero-width space, so the field and its
                 // content control still exist and can be found and refilled later.
                 string insertedText = req.identifier.Length > 0 ? req.identifier : "\u200B";
 
-                InsertFieldWithContentControls(currentDocument, cellRange, insertedText, req.updated, reqId, RequirementManager.identifier, separator: separator);
+                InsertFieldWithContentControls(currentDocument, insertRange, insertedText, req.updated, reqId, RequirementManager.identifier, separator: separator);
                 if (IncludeIdentifier(tag) && req.identifier.Length > 0)
                 {
                     CheckIdentifierTitle(childCCs, req.identifier, req.id, true);
@@ -560,11 +560,11 @@ namespace FenreNia.Helpers
                     {
                         // The same cleanup as in the title handlers runs here, but it is gated on
                         // the title being excluded rather than the identifier.
-                        var lastTitleCC = FindChildSepratorCCForSpeciSection(childCCs, RequirementManager.identifier, req.id);
-                        if (lastTitleCC != null && lastTitleCC.Range.Text.Contains('-'))
+                        var identifierSeparatorCC = FindChildSepratorCCForSpeciSection(childCCs, RequirementManager.identifier, req.id);
+                        if (identifierSeparatorCC != null && identifierSeparatorCC.Range.Text.Contains('-'))
                         {
-                            lastTitleCC.Range.Text = "\v";
-                            lastTitleCC.Tag = GetSeperatorCCTag("\u200B", RequirementManager.identifier, req.id);
+                            identifierSeparatorCC.Range.Text = "\v";
+                            identifierSeparatorCC.Tag = GetSeperatorCCTag("\u200B", RequirementManager.identifier, req.id);
                         }
                     }
                 }
@@ -589,13 +589,13 @@ namespace FenreNia.Helpers
                 // the anchor there is a separator control.
                 if (isFirst) addPosition = item.Range.Start - 2; else { addPosition = item.Range.End; reqId = GetReqIdFromSeparatorTag(item.Tag); }
                 var req = RalbedorCacheManager.GetRequirement(reqId);
-                Object missingObj = addPosition;
-                Microsoft.Office.Interop.Word.Range cellRange = currentDocument.Range(ref missingObj, ref missingObj);
+                Object insertPosition = addPosition;
+                Microsoft.Office.Interop.Word.Range insertRange = currentDocument.Range(ref insertPosition, ref insertPosition);
 
                 // A missing or empty title becomes a zero-width placeholder for the same reason.
                 string insertedText = req.title?.Length > 0 ? req.title : "\u200B";
 
-                InsertFieldWithContentControls(currentDocument, cellRange, insertedText, req.updated, reqId, RequirementManager.title, separator: separator);
+                InsertFieldWithContentControls(currentDocument, insertRange, insertedText, req.updated, reqId, RequirementManager.title, separator: separator);
                 // The identifier and title are joined only when a real title was inserted. The
                 // zero-width placeholder counts as no title.
                 if (IncludeIdentifier(tag) && req.identifier.Length > 0 && insertedText.Length > 0 && insertedText != "\u200B")
@@ -606,11 +606,11 @@ namespace FenreNia.Helpers
                 {
                     if (!IncludeIdentifier(tag))
                     {
-                        var lastTitleCC = FindChildSepratorCCForSpeciSection(childCCs, RequirementManager.identifier, req.id);
-                        if (lastTitleCC != null && lastTitleCC.Range.Text.Contains('-'))
+                        var identifierSeparatorCC = FindChildSepratorCCForSpeciSection(childCCs, RequirementManager.identifier, req.id);
+                        if (identifierSeparatorCC != null && identifierSeparatorCC.Range.Text.Contains('-'))
                         {
-                            lastTitleCC.Range.Text = "\v";
-                            lastTitleCC.Tag = GetSeperatorCCTag("\u200B", RequirementManager.identifier, req.id);
+                            identifierSeparatorCC.Range.Text = "\v";
+                            identifierSeparatorCC.Tag = GetSeperatorCCTag("\u200B", RequirementManager.identifier, req.id);
                         }
                     }
                 }
@@ -630,13 +630,13 @@ namespace FenreNia.Helpers
                 int addPosition = 0;
                 if (isFirst) addPosition = item.Range.Start - 2; else { addPosition = item.Range.End; reqId = GetReqIdFromSeparatorTag(item.Tag); }
                 var req = RalbedorCacheManager.GetRequirement(reqId);
-                Object missingObj = addPosition;
-                Microsoft.Office.Interop.Word.Range cellRange = currentDocument.Range(ref missingObj, ref missingObj);
+                Object insertPosition = addPosition;
+                Microsoft.Office.Interop.Word.Range insertRange = currentDocument.Range(ref insertPosition, ref insertPosition);
 
                 string insertedText = req.text.Length > 0 ? req.text : "\u200B";
 
                 Microsoft.Office.Interop.Word.Range insertedTextRange = InsertFieldWithContentControls(currentDocument, 
-                    cellRange, insertedText, req.updated, reqId, RequirementManager.textKW, separator: separator);
+                    insertRange, insertedText, req.updated, reqId, RequirementManager.textKW, separator: separator);
                 // Once a real text value is inserted, the range handed back is overwritten with a
                 // zero-width space followed by a vertical tab. Word renders the vertical tab as a
                 // manual line break, so the next field starts on its own line. The zero-width
@@ -661,14 +661,14 @@ namespace FenreNia.Helpers
                 int addPosition = item.Range.Start - 2;
                 if (isFirst) addPosition = item.Range.Start - 2; else { addPosition = item.Range.End; reqId = GetReqIdFromSeparatorTag(item.Tag); }
                 var req = RalbedorCacheManager.GetRequirement(reqId);
-                Object missingObj = addPosition;
-                Microsoft.Office.Interop.Word.Range cellRange = currentDocument.Range(ref missingObj, ref missingObj);
+                Object insertPosition = addPosition;
+                Microsoft.Office.Interop.Word.Range insertRange = currentDocument.Range(ref insertPosition, ref insertPosition);
 
                 // The placeholder is used when the comment is null or empty; otherwise the text
                 // carries the "Rationale: " prefix.
                 string insertedText = req.comment?.Length > 0 ? "Rationale: " + req.comment : "\u200B";
 
-                InsertFieldWithContentControls(currentDocument, cellRange, insertedText, req.updated, reqId, RequirementManager.rationale, separator: separator);
+                InsertFieldWithContentControls(currentDocument, insertRange, insertedText, req.updated, reqId, RequirementManager.rationale, separator: separator);
             }
         }
 
@@ -682,8 +682,8 @@ namespace FenreNia.Helpers
                 int addPosition = item.Range.Start - 2;
                 if (isFirst) addPosition = item.Range.Start - 2; else { addPosition = item.Range.End; reqId = GetReqIdFromSeparatorTag(item.Tag); }
                 var req = RalbedorCacheManager.GetRequirement(reqId);
-                Object missingObj = addPosition;                    
-                Microsoft.Office.Interop.Word.Range cellRange = currentDocument.Range(ref missingObj, ref missingObj);
+                Object insertPosition = addPosition;                    
+                Microsoft.Office.Interop.Word.Range insertRange = currentDocument.Range(ref insertPosition, ref insertPosition);
 
                 string insertedText = "\u200B";
                 // A null group, or one not greater than zero, means no section is looked up, and
@@ -695,7 +695,7 @@ namespace FenreNia.Helpers
 
                     insertedText = !string.IsNullOrWhiteSpace(reqGroup.name) ? "Section: " + reqGroup.name : "\u200B";
                 }
-                InsertFieldWithContentControls(currentDocument, cellRange, insertedText, req.updated, reqId, RequirementManager.section, separator: separator);
+                InsertFieldWithContentControls(currentDocument, insertRange, insertedText, req.updated, reqId, RequirementManager.section, separator: separator);
             }
         }
 
@@ -709,8 +709,8 @@ namespace FenreNia.Helpers
                 int addPosition = item.Range.Start - 2;
                 if (isFirst) addPosition = item.Range.Start - 2; else { addPosition = item.Range.End; reqId = GetReqIdFromSeparatorTag(item.Tag); }
                 var req = RalbedorCacheManager.GetRequirement(reqId);
-                Object missingObj = addPosition;
-                Microsoft.Office.Interop.Word.Range cellRange = currentDocument.Range(ref missingObj, ref missingObj);
+                Object insertPosition = addPosition;
+                Microsoft.Office.Interop.Word.Range insertRange = currentDocument.Range(ref insertPosition, ref insertPosition);
 
                 // The string stays empty when there are no parents, and the field then receives
                 // the zero-width placeholder instead of a bare "Parents: " label.
@@ -732,7 +732,7 @@ namespace FenreNia.Helpers
 
                 string parentsText = !string.IsNullOrWhiteSpace(parentsString) ? "Parents: " + parentsString : "\u200B";
 
-                InsertFieldWithContentControls(currentDocument, cellRange, parentsText, req.updated, reqId, RequirementManager.parents, separator: separator);
+                InsertFieldWithContentControls(currentDocument, insertRange, parentsText, req.updated, reqId, RequirementManager.parents, separator: separator);
             }
         }
 
@@ -746,8 +746,8 @@ namespace FenreNia.Helpers
                 int addPosition = item.Range.Start - 2;
                 if (isFirst) addPosition = item.Range.Start - 2; else { addPosition = item.Range.End; reqId = GetReqIdFromSeparatorTag(item.Tag); }
                 var req = RalbedorCacheManager.GetRequirement(reqId);
-                Object missingObj = addPosition;
-                Microsoft.Office.Interop.Word.Range cellRange = currentDocument.Range(ref missingObj, ref missingObj);
+                Object insertPosition = addPosition;
+                Microsoft.Office.Interop.Word.Range insertRange = currentDocument.Range(ref insertPosition, ref insertPosition);
 
                 // The same joining rule applies to children: ids are resolved to identifiers,
                 // joined by ", ", and the placeholder is used when nothing results.
@@ -767,7 +767,7 @@ namespace FenreNia.Helpers
                 }
                 string childrenText = !string.IsNullOrWhiteSpace(childrenString) ? "Children: " + childrenString : "\u200B";
 
-                InsertFieldWithContentControls(currentDocument, cellRange, childrenText, req.updated, reqId, RequirementManager.children, separator: separator);
+                InsertFieldWithContentControls(currentDocument, insertRange, childrenText, req.updated, reqId, RequirementManager.children, separator: separator);
             }
         }
         private static void AddTagsCCs(List<ContentControl> childCCs, List<ContentControl> CCs, string separator, string tag, bool isFirst)
@@ -780,8 +780,8 @@ namespace FenreNia.Helpers
                 int addPosition = item.Range.Start - 2;
                 if (isFirst) addPosition = item.Range.Start - 2; else { addPosition = item.Range.End; reqId = GetReqIdFromSeparatorTag(item.Tag); }
                 var req = RalbedorCacheManager.GetRequirement(reqId);
-                Object missingObj = addPosition;
-                Microsoft.Office.Interop.Word.Range cellRange = currentDocument.Range(ref missingObj, ref missingObj);
+                Object insertPosition = addPosition;
+                Microsoft.Office.Interop.Word.Range insertRange = currentDocument.Range(ref insertPosition, ref insertPosition);
 
                 // Each tag is wrapped in double quotes and joined by ", ", e.g. "Tags: \"x\",
                 // \"y\"". An empty result is written as the placeholder.
@@ -799,7 +799,7 @@ namespace FenreNia.Helpers
                     
                 }
                 string tagsText = !string.IsNullOrWhiteSpace(tagsString) ? "Tags: " + tagsString : "\u200B";
-                InsertFieldWithContentControls(currentDocument, cellRange, tagsText, req.updated, reqId, RequirementManager.tags, separator: separator);
+                InsertFieldWithContentControls(currentDocument, insertRange, tagsText, req.updated, reqId, RequirementManager.tags, separator: separator);
             }
         }
     }

@@ -100,15 +100,15 @@ namespace FenreNia.Helpers
             // Drops the last element after splitting, because every value the *ValueS builders
             // append ends in a tab, leaving an empty final piece. For example, "a\tb\t" splits to
             // ["a","b",""] and becomes ["a","b"].
-            string[] ary = requirementUpdateInfo.data.Split('\t').Reverse().Skip(1).Reverse().ToArray(); //Spliting the string 
+            string[] values = requirementUpdateInfo.data.Split('\t').Reverse().Skip(1).Reverse().ToArray(); //Spliting the string 
             string[] updates = requirementUpdateInfo.updates.Split('\t'); //Spliting the string 
             var reqIds = requirementUpdateInfo.requirementIds.Split('\t');
             // Row 1 of the table is the header, so the data rows start at index 2. This means
-            // updates[counter - 2] lines up with ary[counter - 2].
+            // updates[counter - 2] lines up with values[counter - 2].
             int counter = 2;
-            foreach (var item in ary)
+            foreach (var item in values)
             {
-                // Cells are addressed as Rows.Count grows. If ary has more items than the column
+                // Cells are addressed as Rows.Count grows. If values has more items than the column
                 // has rows below the header, the COM call throws.
                 column.Cells[counter].Range.Text = item ?? "";
                 var update = updates[counter - 2];
@@ -351,12 +351,12 @@ namespace FenreNia.Helpers
         }
 
         /// <summary>
-        /// Syncs the verification table rows with reqId. It deletes rows for requirements that are
+        /// Syncs the verification table rows with reqIds. It deletes rows for requirements that are
         /// no longer listed, refreshes stale rows, and appends missing ones. Descr holds one
         /// ':'-separated tick/id entry per row, and entry N maps to row N, with entry 0 kept for
         /// the header row.
         /// </summary>
-        private static void VerificationsTableHandlerSpecification(Table tabVerifications, Document document, List<int> reqId, string separator, string tag)
+        private static void VerificationsTableHandlerSpecification(Table tabVerifications, Document document, List<int> reqIds, string separator, string tag)
         {
             List<int> rowReqs = new List<int>();
             foreach (Row r in tabVerifications.Rows.Cast<Row>().ToList())
@@ -366,15 +366,15 @@ namespace FenreNia.Helpers
                     // Descr is split again for every row because deletions and refreshes earlier
                     // in the loop change it.
                     string[] descrs = tabVerifications.Descr.Split((":").ToCharArray());
-                    long descr = GetTickFromID(descrs[r.Index]);
+                    long rowTicks = GetTickFromID(descrs[r.Index]);
                     int rId = GetReqIdFromID(descrs[r.Index]);
-                    if (!reqId.Contains(rId))
+                    if (!reqIds.Contains(rId))
                     {
-                        List<string> dd = tabVerifications.Descr.Split((":").ToCharArray()).ToList();
+                        List<string> segments = tabVerifications.Descr.Split((":").ToCharArray()).ToList();
                         // The Descr entry is removed before the row itself so that entry indexes
                         // keep matching row indexes after Word renumbers the rows.
-                        dd.RemoveAt(r.Index);
-                        tabVerifications.Descr = String.Join(":", dd);
+                        segments.RemoveAt(r.Index);
+                        tabVerifications.Descr = String.Join(":", segments);
                         r.Delete();
                     }
                     else
@@ -384,7 +384,7 @@ namespace FenreNia.Helpers
                         // A row is rewritten when the requirement changed after the stored tick
                         // and Refresh was clicked, or always when TimeStamp was clicked. Its Descr
                         // entry is then replaced with the new tick.
-                        if (((req?.updated.Ticks) > descr && RalbedorHelper.Refresh_clicked) || RalbedorHelper.TimeStamp_clicked)
+                        if (((req?.updated.Ticks) > rowTicks && RalbedorHelper.Refresh_clicked) || RalbedorHelper.TimeStamp_clicked)
                         {
                             UpdateVeriTable(tabVerifications, r, req, tag);
                             tabVerifications.Descr = tabVerifications.Descr.Replace(descrs[r.Index], GetIdAssignment((req.updated.Ticks).ToString(), req.id));
@@ -394,9 +394,9 @@ namespace FenreNia.Helpers
             }
             // Rows - 1 leaves out the header. The ids that have no row yet are appended only when
             // the counts differ.
-            if (tabVerifications.Rows.Count - 1 != reqId.Count)
+            if (tabVerifications.Rows.Count - 1 != reqIds.Count)
             {
-                foreach (int r in reqId.Where(x => !rowReqs.Contains(x)))
+                foreach (int r in reqIds.Where(x => !rowReqs.Contains(x)))
                 {
                     var req = RalbedorCacheManager.GetRequirement(r);
                     Row row = tabVerifications.Rows.Add();
@@ -525,7 +525,7 @@ namespace FenreNia.Helpers
         public static void SpecificationListChecked(ContentControl contentControl, Document currentDocument, List<int> reqIds)
         {
             string tag = contentControl.Tag;
-            string[] ary = contentControl.Tag.Split(':');
+            string[] tagTokens = contentControl.Tag.Split(':');
             List<ContentControl> childCCs = GetChildContentControls(contentControl);
             // "\x0B" is Word's manual line break, which lets field values break lines without
             // starting new paragraphs.
@@ -701,7 +701,7 @@ namespace FenreNia.Helpers
                 else
                 {
                     childCCs = GetChildContentControls(contentControl);
-                    AddCCInSpecification(new CallBack(AddVeriModifiedCCs), childCCs, tag, format, separator, methodsKW, veriMethodsKw);
+                    AddCCInSpecification(new CallBack(AddVeriMethodsCCs), childCCs, tag, format, separator, methodsKW, veriMethodsKw);
                 }
             }
             if (IncludeComponents(tag))
@@ -801,7 +801,7 @@ namespace FenreNia.Helpers
                 }
             }
 
-            var onlyData = CheckSpecificationSectionVerificationHeader(reqIds, ary).Split('\t').ToList().Find(e => e != "");
+            var onlyData = CheckSpecificationSectionVerificationHeader(reqIds, tagTokens).Split('\t').ToList().Find(e => e != "");
         }
 
         /// <summary>
