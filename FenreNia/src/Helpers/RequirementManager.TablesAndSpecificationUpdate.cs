@@ -46,7 +46,7 @@ namespace FenreNia.Helpers
                 var cc = childCCs.Find(c => IsChildContentControl(c.Tag) && GetFieldFromTag(c.Tag) == veriComplianceCmtKw);
                 if (cc != null)
                 {
-                    object fromBorder = Microsoft.Office.Interop.Word.WdTableFieldSeparator.wdSeparateByTabs;
+                    object fieldSeparator = Microsoft.Office.Interop.Word.WdTableFieldSeparator.wdSeparateByTabs;
 
                     // The header ends each column name with a tab, so the tab count is the column
                     // count. For example, "Id\tTitle\t" gives 2 columns.
@@ -99,7 +99,7 @@ namespace FenreNia.Helpers
 
                     // Each tab in the text becomes a cell boundary, so the text must hold exactly
                     // rows × columns cells for the values to line up with the headers.
-                    Microsoft.Office.Interop.Word.Table tab = rng.ConvertToTable(ref fromBorder, ref rows, ref columns);
+                    Microsoft.Office.Interop.Word.Table tab = rng.ConvertToTable(ref fieldSeparator, ref rows, ref columns);
                     tab.Range.Font.Reset();
                     tab.Borders.InsideLineStyle = Microsoft.Office.Interop.Word.WdLineStyle.wdLineStyleSingle;
                     tab.Borders.OutsideLineStyle = Microsoft.Office.Interop.Word.WdLineStyle.wdLineStyleSingle;

@@ -375,13 +375,13 @@ namespace FenreNia.Helpers
             // This holds only requirements that have verification methods, each with its first
             // method's updated time. It is indexed by the same row offset as `reqs`.
             var verification_modified = reqs.FindAll(c => c.verification_methods != null && c.verification_methods.Count > 0).Select(w => w.verification_methods.FirstOrDefault().updated).ToArray() ;
-            var verification = new List<string>();
+            var assignments = new List<string>();
             foreach (var row in t.Rows)
             {
                 // Row 1 is the header row. Data row n maps to index n - 2 in both lists.
                 if (((Row)row).Index != 1)
                 {
-                    verification.Add(GetIdAssignment(verification_modified[((Row)row).Index - 2].Ticks.ToString(), reqs[((Row)row).Index - 2].id));
+                    assignments.Add(GetIdAssignment(verification_modified[((Row)row).Index - 2].Ticks.ToString(), reqs[((Row)row).Index - 2].id));
                 }
 
 
@@ -389,7 +389,7 @@ namespace FenreNia.Helpers
 
             // The result has the form "verification:0:" followed by one colon-joined assignment
             // per data row.
-            return "verification" + ':' + 0 + ':' + string.Join(":", verification);
+            return "verification" + ':' + 0 + ':' + string.Join(":", assignments);
         }
 
         /// <summary>
@@ -518,33 +518,33 @@ namespace FenreNia.Helpers
             }
             if (templateText.Contains(GetReplacementString(parentsKW)))
             {
-                var tagValue = string.Empty;
+                var parentsValue = string.Empty;
                 foreach (var parent in requirement.parents)
                 {
                     // A comma goes before every item that is not equal to the first one. For
                     // example, tags ["a","b"] give "\"a\", \"b\"".
                     if (parent != requirement.parents.First())
                     {
-                        tagValue = tagValue + ", ";
+                        parentsValue = parentsValue + ", ";
                     }
                     var req = RalbedorCacheManager.GetRequirement(parent);
-                    tagValue = tagValue + req.identifier;
+                    parentsValue = parentsValue + req.identifier;
                 }
-                modifiedText = modifiedText.Replace(GetReplacementString(parentsKW), tagValue);
+                modifiedText = modifiedText.Replace(GetReplacementString(parentsKW), parentsValue);
             }
             if (templateText.Contains(GetReplacementString(childrenKW)))
             {
-                var tagValue = string.Empty;
+                var childrenValue = string.Empty;
                 foreach (var child in requirement.children)
                 {
                     if (child != requirement.children.First())
                     {
-                        tagValue = tagValue + ", ";
+                        childrenValue = childrenValue + ", ";
                     }
                     var req = RalbedorCacheManager.GetRequirement(child);
-                    tagValue = tagValue + req.identifier;
+                    childrenValue = childrenValue + req.identifier;
                 }
-                modifiedText = modifiedText.Replace(GetReplacementString(childrenKW), tagValue);
+                modifiedText = modifiedText.Replace(GetReplacementString(childrenKW), childrenValue);
             }
             if (templateText.Contains(GetReplacementString(tagsKW)))
             {
