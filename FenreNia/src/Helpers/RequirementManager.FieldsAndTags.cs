@@ -812,7 +812,7 @@ namespace FenreNia.Helpers
             var headsArray = ccHeads.Split('\t');
             string localKeyword = keyWord == last_updated ? updated : keyWord;
             // Not found gives -1 + 1 = 0. last_updated is looked up under the updated heading.
-            return Convert.ToInt32(headsArray.ToList().FindIndex(key => key.ToString().ToLower() == localKeyword.ToString().ToLower())) + 1;
+            return headsArray.ToList().FindIndex(key => key.ToLower() == localKeyword.ToLower()) + 1;
         }
 
         private static Word.Column AddColumn(Word.Table table, string tag, string header, string keyWord, bool isVerificationTable, bool isSpecificationOrSection)

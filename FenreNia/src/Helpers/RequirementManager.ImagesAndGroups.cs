@@ -224,8 +224,7 @@ namespace FenreNia.Helpers
                 return string.Concat(Enumerable.Repeat(seprator, GetHeadersForVerificationTable(null, tagtokens, true).Count(c => c == '\t')));
 
             List<VerificationMethod> verification = requirement.verification_methods.OrderBy(v => v.id).ToList();
-            string[] tagsString = tagtokens;
-            string tag = string.Join(":", tagsString);
+            string tag = string.Join(":", tagtokens);
 
             // The method column is only reserved here: a bare separator keeps the later cells
             // aligned with their heads.
@@ -598,7 +597,7 @@ namespace FenreNia.Helpers
             Object numRows = 1;
             // This value goes in the NumColumns position. The header ends in a tab, so the tab
             // count equals the column count, e.g. "Identifier\tTitle\t" gives 2.
-            Object numColumns = header.ToString().Count(t => t == '\t');
+            Object numColumns = header.Count(t => t == '\t');
             Object missing = Type.Missing;
 
             Microsoft.Office.Interop.Word.Range rangeToInsert = (Microsoft.Office.Interop.Word.Range)range;

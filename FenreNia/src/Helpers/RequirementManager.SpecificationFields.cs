@@ -68,7 +68,7 @@ namespace FenreNia.Helpers
             // Last() throws on an empty sequence, so this handler assumes at least one text child
             // control exists. Only the separator of the last requirement's text field is turned
             // into a line break.
-            var lastChildCCReqId = Convert.ToInt32(GetReqIdFromChildTag(textCCs.Last().Tag));
+            var lastChildCCReqId = GetReqIdFromChildTag(textCCs.Last().Tag);
             var sepratorCC = FindChildSepratorCCForSpeciSection(childCCs, RequirementManager.textKW, lastChildCCReqId);
             sepratorCC.Range.Text = "\v";
 

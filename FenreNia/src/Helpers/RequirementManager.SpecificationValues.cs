@@ -785,7 +785,7 @@ namespace FenreNia.Helpers
             {
                 var reqId = GetReqIdFromChildTag(lastCC.Tag);
                 var field = GetFieldFromTag(lastCC.Tag);
-                var ccSeprator = FindChildSepratorCCForSpeciSection(childCCs, field, Convert.ToInt32(reqId));
+                var ccSeprator = FindChildSepratorCCForSpeciSection(childCCs, field, reqId);
                 if (ccSeprator != null)
                 {
                     ccSeprator.Range.Text = "\u200B";

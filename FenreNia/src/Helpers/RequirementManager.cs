@@ -565,7 +565,7 @@ namespace FenreNia.Helpers
                 int id = Convert.ToInt32(data[1]);
                 if (tag.StartsWith("specificationralbedor"))
                 {
-                    projectId = RalbedorCacheManager.GetSpecification(Convert.ToInt32(id))?.ProjectId ?? 0;
+                    projectId = RalbedorCacheManager.GetSpecification(id)?.ProjectId ?? 0;
                 }
                 if (tag.StartsWith("sectionralbedor"))
                 {
