@@ -267,11 +267,10 @@ namespace FenreNia.Helpers
                 range = activeDoc.Range(ref b, ref d);
 
                 var ccs = activeDoc.ContentControls;
-                int t = 0;
                 object u = range;
                 // Type 0 is the rich-text content control type, the only type that can contain
                 // nested controls.
-                var contentControl = ccs.Add((Word.WdContentControlType)t, ref u);
+                var contentControl = ccs.Add(Word.WdContentControlType.wdContentControlRichText, ref u);
 
                 // Positional flags: list, identifier and text are on and everything else is off.
                 // Template id 0 means no template.
@@ -355,9 +354,8 @@ namespace FenreNia.Helpers
             Word.Range fieldRange = doc.Range(ref fieldRangeStart, ref fieldRangeEnd);
 
             var ccs1 = doc.ContentControls;
-            int t1 = 0;
             object u1 = fieldRange;
-            Word.ContentControl contentControl = ccs1.Add((Word.WdContentControlType)t1, ref u1);
+            Word.ContentControl contentControl = ccs1.Add(Word.WdContentControlType.wdContentControlRichText, ref u1);
 
             // The child tag records the requirement's updated time, keyword, format and id.
             // Refresh compares it to decide whether the field is stale.
@@ -396,9 +394,8 @@ namespace FenreNia.Helpers
             Word.Range range1 = doc.Range(ref o2, ref o1);
 
             var ccs = doc.ContentControls;
-            int t = 0;
             object u = range1;
-            Word.ContentControl separatorControl = ccs.Add((Word.WdContentControlType)t, ref u);
+            Word.ContentControl separatorControl = ccs.Add(Word.WdContentControlType.wdContentControlRichText, ref u);
             // The separator tag carries the field text, so SeparatorParentFieldHasText can tell
             // whether a break is needed.
             separatorControl.Tag = GetSeperatorCCTag(text, keyword, reqID);
@@ -523,11 +520,10 @@ namespace FenreNia.Helpers
                 }
 
                 var ccs = activeDoc.ContentControls;
-                int t = 0;
                 object specStart = start;
                 object specEnd = currentSpecificationLength;
                 object u = activeDoc.Range(ref specStart, ref specEnd);
-                var specificationCC = ccs.Add((Word.WdContentControlType)t, ref u);
+                var specificationCC = ccs.Add(Word.WdContentControlType.wdContentControlRichText, ref u);
                 // Flags: list, identifier and text are on. The id is the specification id, not a
                 // requirement id.
                 specificationCC.Tag = GetSpecificationTag(selectedSpec.ID, true, false, true, false, true, false, false, false, false, false, false, false, false, false, false, false,
