@@ -624,51 +624,51 @@ namespace FenreNia.Helpers
         /// </summary>
         public static bool IncludeTestIdentifierS(string tag)
         {
-            return (!IsNull(tag) ) ? ConvertToBool(TagSplit(tag)[6]) : false;
+            return (!IsNull(tag) ) ? ConvertToBool(TagSplit(tag)[CheckedCount.TestIdentifier]) : false;
         }
 
         public static bool IncludeStepIdentifierS(string tag)
         {
-            return (!IsNull(tag)) ? ConvertToBool(TagSplit(tag)[7]) : false;
+            return (!IsNull(tag)) ? ConvertToBool(TagSplit(tag)[CheckedCount.StepIdentifier]) : false;
         }
 
         public static bool IncludeTitleS(string tag)
         {
-            return (!IsNull(tag)) ? ConvertToBool(TagSplit(tag)[8]) : false;
+            return (!IsNull(tag)) ? ConvertToBool(TagSplit(tag)[CheckedCount.Title]) : false;
         }
 
         public static bool IncludeDetailsS(string tag)
         {
-            return (!IsNull(tag)) ? ConvertToBool(TagSplit(tag)[9]) : false;
+            return (!IsNull(tag)) ? ConvertToBool(TagSplit(tag)[CheckedCount.Details]) : false;
         }
 
         public static bool IncludeRequirementsS(string tag)
         {
-            return (!IsNull(tag)) ? ConvertToBool(TagSplit(tag)[10]) : false;
+            return (!IsNull(tag)) ? ConvertToBool(TagSplit(tag)[CheckedCount.Requirements]) : false;
         }
 
         public static bool IncludeSubStepsS(string tag)
         {
-            return (!IsNull(tag)) ? ConvertToBool(TagSplit(tag)[11]) : false;
+            return (!IsNull(tag)) ? ConvertToBool(TagSplit(tag)[CheckedCount.SubStapes]) : false;
         }
 
         public static bool IncludeAttachmentsS(string tag)
         {
-            return (!IsNull(tag)) ? ConvertToBool(TagSplit(tag)[12]) : false;
+            return (!IsNull(tag)) ? ConvertToBool(TagSplit(tag)[CheckedCount.Attachments]) : false;
         }
 
         public static bool IncludeStepTagsS(string tag)
         {
-            return (!IsNull(tag)) ? ConvertToBool(TagSplit(tag)[13]) : false;
+            return (!IsNull(tag)) ? ConvertToBool(TagSplit(tag)[CheckedCount.Tags]) : false;
         }
 
         public static bool IncludeCreatedS(string tag)
         {
-            return (!IsNull(tag)) ? ConvertToBool(TagSplit(tag)[14]) : false;
+            return (!IsNull(tag)) ? ConvertToBool(TagSplit(tag)[CheckedCount.Created]) : false;
         }
         public static bool IncludeUpdatedS(string tag)
         {
-            return (!IsNull(tag)) ? ConvertToBool(TagSplit(tag)[15]) : false;
+            return (!IsNull(tag)) ? ConvertToBool(TagSplit(tag)[CheckedCount.Updated]) : false;
         }
 
         #endregion

@@ -158,28 +158,28 @@ namespace FenreNia.Helpers
         {
             // The flag is cleared before the content is removed, so the tag reflects the hidden
             // state even if the deletion fails.
-            UpdateCCTag(currentContentControl, 0, 17);
+            UpdateCCTag(currentContentControl, 0, RunCheckedCount.Tags);
             RunUnChecked(currentContentControl, rTagsKW, TagsKW);
         }
 
         internal static void ApprovedStatus_Unchecked_R(ContentControl currentContentControl)
         {
-            UpdateCCTag(currentContentControl, 0, 16);
+            UpdateCCTag(currentContentControl, 0, RunCheckedCount.ApprovedStatus);
             RunUnChecked(currentContentControl, rApprovedStatusKW, ApprovedStatusKW);
         }
         internal static void Attachments_Unchecked_R(ContentControl currentContentControl)
         {
-            UpdateCCTag(currentContentControl, 0, 15);
+            UpdateCCTag(currentContentControl, 0, RunCheckedCount.Attachments);
             RunUnChecked(currentContentControl, rAttachmentsKW, AttachmentsKW);
         }
         internal static void Status_Unchecked_R(ContentControl currentContentControl)
         {
-            UpdateCCTag(currentContentControl, 0, 13);
+            UpdateCCTag(currentContentControl, 0, RunCheckedCount.Status);
             RunUnChecked(currentContentControl, rStatusKW, StatusKW);
         }
         internal static void Notes_Unchecked_R(ContentControl currentContentControl)
         {
-            UpdateCCTag(currentContentControl, 0, 14);
+            UpdateCCTag(currentContentControl, 0, RunCheckedCount.Notes);
             RunUnChecked(currentContentControl, rNotesKW, NotesKW);
         }
         internal static void Requirements_Unchecked_R(ContentControl currentContentControl)
@@ -199,7 +199,7 @@ namespace FenreNia.Helpers
         }
         internal static void StepIdentifier_Unchecked_R(ContentControl currentContentControl)
         {
-            UpdateCCTag(currentContentControl, 0, 9);
+            UpdateCCTag(currentContentControl, 0, RunCheckedCount.StepIdentifier);
             RunUnChecked(currentContentControl, rSIdentifierKW, TSIdentifierKW);
         }
         internal static void TestIdentifier_Unchecked_R(ContentControl currentContentControl)

@@ -490,7 +490,7 @@ namespace FenreNia.Helpers
         public static bool IncludeStepIdentifierR(string tag)
         {
             if (IsNull(tag)) return false;
-            return ConvertToBool(TagSplit(tag)[9]);
+            return ConvertToBool(TagSplit(tag)[RunCheckedCount.StepIdentifier]);
         }
 
         //check if include tester
@@ -518,31 +518,31 @@ namespace FenreNia.Helpers
         public static bool IncludeStatusR(string tag)
         {
             if (IsNull(tag)) return false;
-            return ConvertToBool(TagSplit(tag)[13]);
+            return ConvertToBool(TagSplit(tag)[RunCheckedCount.Status]);
         }
         //check if include notes
         public static bool IncludeNotesR(string tag)
         {
             if (IsNull(tag)) return false;
-            return ConvertToBool(TagSplit(tag)[14]);
+            return ConvertToBool(TagSplit(tag)[RunCheckedCount.Notes]);
         }
         //check if include attachments
         public static bool IncludeAttachmentsR(string tag)
         {
             if (IsNull(tag)) return false;
-            return ConvertToBool(TagSplit(tag)[15]);
+            return ConvertToBool(TagSplit(tag)[RunCheckedCount.Attachments]);
         }
         //check if include approved status
         public static bool IncludeRunStatusR(string tag)
         {
             if (IsNull(tag)) return false;
-            return ConvertToBool(TagSplit(tag)[16]);
+            return ConvertToBool(TagSplit(tag)[RunCheckedCount.ApprovedStatus]);
         }
         //check if include tags
         public static bool IncludeTagsR(string tag)
         {
             if (IsNull(tag)) return false;
-            return ConvertToBool(TagSplit(tag)[17]);
+            return ConvertToBool(TagSplit(tag)[RunCheckedCount.Tags]);
         }
 
         private static void InsertRunCollection(List<TestRuns> testRunCollection)
