@@ -218,7 +218,7 @@ namespace FenreNia.Helpers
                     textvalis = LoadTextValiDetails();
                     if (BackgroundLoading)
                     {
-                        this.backgroundWorker.ReportProgress(30);
+                        this.backgroundWorker.ReportProgress((int)CacheLoadStatus.ProjectAnalysisValiLoaded);
                     }
                 }
                 if (!backgroundWorker.CancellationPending)
@@ -336,7 +336,7 @@ namespace FenreNia.Helpers
             {
                 // 110 is above 100. Progress values here run from 10 to 140, so a handler that
                 // expects a percentage has to scale or clamp them.
-                this.backgroundWorker.ReportProgress(110);
+                this.backgroundWorker.ReportProgress((int)CacheLoadStatus.ProjectCollectionSpecificationsLoaded);
             }
         }
 
@@ -384,7 +384,7 @@ namespace FenreNia.Helpers
             UpdateCacheStore(specificationView => specificationView.ProjectId, reloadProject, specificationsViewList, projectID);
             if (BackgroundLoading)
             {
-                this.backgroundWorker.ReportProgress(100);
+                this.backgroundWorker.ReportProgress((int)CacheLoadStatus.ProjectSpecificationsLabelLoaded);
             };
         }
         private void LoadSpecification(SpecificationDetail specificationDetail, Specifications specification, List<Specifications> specifications, List<Groups> groups, List<Requirements> requirements)
@@ -542,7 +542,7 @@ namespace FenreNia.Helpers
             }
             if (BackgroundLoading)
             {
-                this.backgroundWorker.ReportProgress(80);
+                this.backgroundWorker.ReportProgress((int)CacheLoadStatus.ProjectGroupSpecificationsLoaded);
             }
 
             return groups;
@@ -577,7 +577,7 @@ namespace FenreNia.Helpers
             }
             if (BackgroundLoading)
             {
-                this.backgroundWorker.ReportProgress(90);
+                this.backgroundWorker.ReportProgress((int)CacheLoadStatus.ProjectJSONSpecificationsLoaded);
             }
 
             return requirements;
@@ -603,7 +603,7 @@ namespace FenreNia.Helpers
             UpdateCacheStore(procedureDetail => procedureDetail.project, reloadProject, procedureDetails, projectID);
             if (BackgroundLoading)
             {
-                this.backgroundWorker.ReportProgress(140);
+                this.backgroundWorker.ReportProgress((int)CacheLoadStatus.ProjectProceduresLabelLoaded);
             }
         }
         /// <summary>
@@ -794,7 +794,7 @@ namespace FenreNia.Helpers
             steps = UpdateCacheStore(step => step.project, reloadProject, steps, projectID);
             if (BackgroundLoading)
             {
-                this.backgroundWorker.ReportProgress(130);
+                this.backgroundWorker.ReportProgress((int)CacheLoadStatus.ProjectTestStepsLoaded);
             }
             return steps;
         }
@@ -805,7 +805,7 @@ namespace FenreNia.Helpers
             runs = UpdateCacheStore(run => run.project, reloadProject, runs, projectID);     
             if (BackgroundLoading)
             {
-                this.backgroundWorker.ReportProgress(120);
+                this.backgroundWorker.ReportProgress((int)CacheLoadStatus.ProjectTestRunsLoaded);
             }
             return runs;
         }
@@ -821,7 +821,7 @@ namespace FenreNia.Helpers
             LoadSpecificationDetails(groups, requirements, projectID, reloadProject);
             if (BackgroundLoading)
             {
-                this.backgroundWorker.ReportProgress(110);
+                this.backgroundWorker.ReportProgress((int)CacheLoadStatus.ProjectCollectionSpecificationsLoaded);
             }
         }
         private void LoadSpecificationLabelDetailsInBackGround(int? projectID, bool reloadProject)
@@ -829,7 +829,7 @@ namespace FenreNia.Helpers
             LoadSpecificationLabelDetails(projectID, reloadProject);
             if (BackgroundLoading)
             {
-                this.backgroundWorker.ReportProgress(100);
+                this.backgroundWorker.ReportProgress((int)CacheLoadStatus.ProjectSpecificationsLabelLoaded);
             };
         }
         private void LoadAnalysisDetailsInBackGround(List<Analysis> analyses, List<Vali> valis)
@@ -837,7 +837,7 @@ namespace FenreNia.Helpers
             LoadAnalysesDetails(analyses);
             if (BackgroundLoading)
             {
-                this.backgroundWorker.ReportProgress(70);
+                this.backgroundWorker.ReportProgress((int)CacheLoadStatus.ProjectAnalysisDetailsLoaded);
             }
         }
         /// <summary>
@@ -877,7 +877,7 @@ namespace FenreNia.Helpers
             List<Workspace> workSpaces = RalbedorServicesManager.GetWorkSpaces();
             if (BackgroundLoading)
             {
-                this.backgroundWorker.ReportProgress(10);
+                this.backgroundWorker.ReportProgress((int)CacheLoadStatus.ProjectManagersLoaded);
             }
             List<Project> projects = RalbedorServicesManager.GetProjects();
             ProjectWorkspace projectWorkspace = new ProjectWorkspace();
@@ -915,7 +915,7 @@ namespace FenreNia.Helpers
             }
             if (BackgroundLoading)
             {
-                this.backgroundWorker.ReportProgress(20);
+                this.backgroundWorker.ReportProgress((int)CacheLoadStatus.ProjectsLoaded);
             }
         }
 
@@ -948,7 +948,7 @@ namespace FenreNia.Helpers
             }
             if (BackgroundLoading)
             {
-                this.backgroundWorker.ReportProgress(60);
+                this.backgroundWorker.ReportProgress((int)CacheLoadStatus.ProjectAnalysisLoaded);
             }
             return analyses;
         }
@@ -1055,7 +1055,7 @@ namespace FenreNia.Helpers
             AddDataToCacheStore(componentsViewList);
             if (BackgroundLoading)
             {
-                this.backgroundWorker.ReportProgress(50);
+                this.backgroundWorker.ReportProgress((int)CacheLoadStatus.ProjectComponentsLoaded);
             }
         }
         private void LoadComponentDetailsForProject(List<Vali> valis, List<TextVali> textvalis, List<Matrix> matrices, int ProjectID, bool reloadProject)
@@ -1071,7 +1071,7 @@ namespace FenreNia.Helpers
             UpdateCacheStore(componentView => componentView.ProjectID, reloadProject, componentsViewList, ProjectID);     
             if (BackgroundLoading)
             {
-                this.backgroundWorker.ReportProgress(50);
+                this.backgroundWorker.ReportProgress((int)CacheLoadStatus.ProjectComponentsLoaded);
             }
 
         }
