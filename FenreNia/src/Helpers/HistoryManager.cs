@@ -456,7 +456,7 @@ namespace FenreNia.Helpers
             }
 
             // Blocks of any other type are not recorded as tables.
-            if (block.block_type != 80) // 80 is tabular block
+            if (block.block_type != (int)BLOCK_TYPES.TABLE)
             {
                 return;
             }
