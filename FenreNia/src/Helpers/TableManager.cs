@@ -45,7 +45,7 @@ namespace FenreNia.Helpers
                 insertRange.InsertParagraphAfter();
                 // Two paragraph marks are inserted so the content control wraps the second, empty
                 // paragraph and leaves a separating paragraph above it.
-                object blockRange = (object)insertRange.Paragraphs[2].Range;
+                object blockRange = insertRange.Paragraphs[2].Range;
                 insertRange.SetRange(insertRange.End, insertRange.End);
                 blockContainer = currentDoc.ContentControls.Add(
                     Microsoft.Office.Interop.Word.WdContentControlType.wdContentControlRepeatingSection, ref blockRange);
@@ -61,8 +61,8 @@ namespace FenreNia.Helpers
                 blockContainer.Tag = BlockManager.GetBlockTag(analysisId.ToString(), tableblock.id.ToString(), showMargins ? "true" : "false", hasWorstCase ? "true" : "false", fnTable.MaxLevel, fnTable.MaxLevel);
 
                 object oseparator = Microsoft.Office.Interop.Word.WdTableFieldSeparator.wdSeparateByTabs;
-                object orows = (object)fnTable.TableRowCount;
-                object ocolumns = (object)fnTable.TableColumnCount;
+                object orows = fnTable.TableRowCount;
+                object ocolumns = fnTable.TableColumnCount;
 
 
 
@@ -78,7 +78,7 @@ namespace FenreNia.Helpers
                 blockTable.Borders.OutsideLineStyle = Microsoft.Office.Interop.Word.WdLineStyle.wdLineStyleSingle;
                 // Moves the cursor two characters past the end of the control so typing after
                 // insertion lands outside the locked block.
-                currentSel.Move(Microsoft.Office.Interop.Word.WdUnits.wdCharacter, (int)(blockContainer.Range.End - currentSel.Range.End + 2));
+                currentSel.Move(Microsoft.Office.Interop.Word.WdUnits.wdCharacter, blockContainer.Range.End - currentSel.Range.End + 2);
                 for (var i = 1; i <= fnTable.Headers.Count; i++)
                 {
                     blockTable.Rows[i].Range.Font.Bold = 1;
@@ -163,8 +163,8 @@ namespace FenreNia.Helpers
                 blockControl.Tag = BlockManager.GetBlockTag(analysisId.ToString(), tableblock.id.ToString());
 
                 object oseparator = Microsoft.Office.Interop.Word.WdTableFieldSeparator.wdSeparateByTabs;
-                object orows = (object)manualtablecontent.rows.Count;
-                object ocolumns = (object)manualtablecontent.columns.Count;
+                object orows = manualtablecontent.rows.Count;
+                object ocolumns = manualtablecontent.columns.Count;
 
                 contentrange.Text = stringToInsert.ToString();
 
@@ -189,7 +189,7 @@ namespace FenreNia.Helpers
                 oTable.AutoFitBehavior(Microsoft.Office.Interop.Word.WdAutoFitBehavior.wdAutoFitContent);
 
 
-                currentSel.Move(Microsoft.Office.Interop.Word.WdUnits.wdCharacter, (int)(blockControl.Range.End - currentSel.Range.End + 2));
+                currentSel.Move(Microsoft.Office.Interop.Word.WdUnits.wdCharacter, blockControl.Range.End - currentSel.Range.End + 2);
 
 
                 for (int i = 1; i <= manualtablecontent.number_header_rows; i++)
@@ -521,7 +521,7 @@ namespace FenreNia.Helpers
                 // level, which is written back unchanged.
                 FunctionTableRefresh(blockcontrol, fnTable, blocktable, currentdoc, showMarginsA, hasWorstCaseA, Convert.ToInt32(parts[3]));
 
-                blockcontrol.Tag = BlockManager.GetBlockTag(analysisID.ToString(), tableblock.id.ToString(), showMarginsA & showMargins ? "true" : "false", hasWorstCaseA & showWorstCase ? "true" : "false", Convert.ToInt32(parts[3]), Convert.ToInt32(parts[4]));
+                blockcontrol.Tag = BlockManager.GetBlockTag(analysisID, tableblock.id.ToString(), showMarginsA & showMargins ? "true" : "false", hasWorstCaseA & showWorstCase ? "true" : "false", Convert.ToInt32(parts[3]), Convert.ToInt32(parts[4]));
             }
             else if (tableblock.content_object.function == null && tableblock.content_object.rows != null && tableblock.content_object.rows.Count > 0 && tableblock.content_object.columns != null && tableblock.content_object.columns.Count > 0)
             {
@@ -608,7 +608,7 @@ namespace FenreNia.Helpers
                 bool hasMargin = tableblock.content_object.function.variables.Find(x => x.variable == "show_margins").boolean;
                 bool hasWorstCase = tableblock.content_object.function.variables.Find(x => x.variable == "show_worst_case").boolean;
                 var analysisID = blockcontrol.Tag.Split(':')[1].Split('_')[0];
-                blockcontrol.Tag = BlockManager.GetBlockTag(analysisID.ToString(), tableblock.id.ToString(), hasMargin & showMargins ? "true" : "false", hasWorstCase & showWorstCase ? "true" : "false", 0, 0);
+                blockcontrol.Tag = BlockManager.GetBlockTag(analysisID, tableblock.id.ToString(), hasMargin & showMargins ? "true" : "false", hasWorstCase & showWorstCase ? "true" : "false", 0, 0);
 
 
                 if (blocktable.Rows.Count != numberofmanualrows || blocktable.Columns.Count != numberofmanualcolumns)

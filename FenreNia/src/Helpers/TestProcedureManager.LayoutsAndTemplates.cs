@@ -472,7 +472,7 @@ namespace FenreNia.Helpers
             object defaultType = 1;
             // The column count is the number of tabs in the header. A header "A\tB\tC" gives 2.
             // This assumes the header ends with a trailing tab, one per column.
-            object numColumns = header.ToString().Count(t => t == '\t');
+            object numColumns = header.Count(t => t == '\t');
             object missing = Type.Missing;
             Range insertRange = (Range)range;
             // Insertion starts one position past the end of the given range.

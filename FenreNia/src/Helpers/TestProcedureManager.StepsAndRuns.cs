@@ -209,7 +209,7 @@ namespace FenreNia.Helpers
             {
                 // Null and empty attachment names are dropped before joining, so the list never
                 // shows ", ," gaps.
-                IEnumerable<string> fileName = p.attachments.Where(a => a != null && a.ToString() != "");
+                IEnumerable<string> fileName = p.attachments.Where(a => a != null && a != "");
 
                 string st = string.Join(", ", fileName);
 
@@ -862,7 +862,7 @@ namespace FenreNia.Helpers
             {
                 // Despite the name, this lists the titles of the procedure's steps, fetched from
                 // the cache by procedure id.
-                IEnumerable<string> stepIdentifiers = RalbedorCacheManager.GetTestprocedure((int)r.test_procedure.id).steps.Select(s => s.title);
+                IEnumerable<string> stepIdentifiers = RalbedorCacheManager.GetTestprocedure(r.test_procedure.id).steps.Select(s => s.title);
                 string st = string.Join(", ", stepIdentifiers);
                 return st;
             }

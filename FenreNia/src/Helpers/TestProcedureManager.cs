@@ -453,11 +453,10 @@ namespace FenreNia.Helpers
             // The header ends with a tab, so the split leaves a trailing empty entry. An unmatched
             // keyword gives index -1, so the column order becomes 0.
             List<string> header = (isProcedure ? GetTableHeaderP(tag) : isRun ? GetTableHeaderR(tag) : isStep ? GetTableHeaderS(tag) : "").Split('\t').ToList();
-            var nike = header.FindIndex(key => key.ToString().ToLower() == keyWord.ToString().ToLower());
+            var nike = header.FindIndex(key => key.ToLower() == keyWord.ToLower());
             // The result converts to Word's 1-based position. For example, a key at list index 2
             // gives column 3.
-            var test = Convert.ToInt32(nike) + 1;
-            return test;
+            return nike + 1;
         }
         private static Word::Column AddColumn(Word::Table table, string tag, string header, string keyWord, bool isProcedure, bool isRun, bool isStep)
         {

@@ -849,7 +849,7 @@ namespace FenreNia.Helpers
                                     string t1 = insertValue.ToString().Replace("**", "^");
                                     //if the formula exists add the field code without inserting it to the document
                                     Microsoft.Office.Interop.Word.Field unitField = null;
-                                    if (!((bool)textExists))
+                                    if (!textExists)
                                     {
                                         unitField = currentDoc.Fields.Add(range, ref fieldType, ref insertValue);
                                         if (currentFormat == "Quotes")
@@ -864,13 +864,13 @@ namespace FenreNia.Helpers
                                     currentDoc.OMaths.Add(range); //The range is selected to set the Omath
 
                                     //only last child control can get the result
-                                    Microsoft.Office.Interop.Word.OMath test = (Microsoft.Office.Interop.Word.OMath)valiControl.Range.OMaths[1];
+                                    Microsoft.Office.Interop.Word.OMath test = valiControl.Range.OMaths[1];
                                     t1 = RalbedorHelper.GetOmathString(t1);
                                     test.Range.Text = t1;
 
-                                    Microsoft.Office.Interop.Word.OMath test2 = (Microsoft.Office.Interop.Word.OMath)valiControl.Range.OMaths[1];
+                                    Microsoft.Office.Interop.Word.OMath test2 = valiControl.Range.OMaths[1];
                                     test2.BuildUp();
-                                    if (!((bool)textExists))
+                                    if (!textExists)
                                     {
                                         // The temporary field was only needed to give the math a
                                         // starting position when there was no text before it.
