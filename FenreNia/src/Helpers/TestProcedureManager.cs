@@ -48,57 +48,57 @@ namespace FenreNia.Helpers
         }
         public static string GetTableHeaderS(string tag)
         {
-            string headerHello = "";
+            string header = "";
             if (IncludeTestIdentifierS(tag))
-                headerHello += TPIndetifierKW + Tab;
+                header += TPIndetifierKW + Tab;
             if (IncludeStepIdentifierS(tag))
-                headerHello += TSIdentifierKW + Tab;
+                header += TSIdentifierKW + Tab;
             if (IncludeTitleS(tag))
-                headerHello += TitleKW + Tab;
+                header += TitleKW + Tab;
             if (IncludeDetailsS(tag))
-                headerHello += TextKW + Tab;
+                header += TextKW + Tab;
             if (IncludeRequirementsS(tag))
-                headerHello += RequirementsKW + Tab;
+                header += RequirementsKW + Tab;
             if (IncludeSubStepsS(tag))
-                headerHello += SubStepsKW + Tab;
+                header += SubStepsKW + Tab;
             if (IncludeAttachmentsS(tag))
-                headerHello += AttachmentsKW + Tab;
+                header += AttachmentsKW + Tab;
             if (IncludeStepTagsS(tag))
-                headerHello += TagsKW + Tab;
+                header += TagsKW + Tab;
             if (IncludeCreatedS(tag))
-                headerHello += CreatedKW + Tab;
+                header += CreatedKW + Tab;
             if (IncludeUpdatedS(tag))
-                headerHello += UpdatedKW + Tab;
-            return headerHello;
+                header += UpdatedKW + Tab;
+            return header;
         }
         public static string GetTableHeaderR(string tag)
         {
-            string headerHello = "";
+            string header = "";
             if (IncludeNameR(tag))
-                headerHello += NameKW + Tab;
+                header += NameKW + Tab;
             if (IncludeUUTR(tag))
-                headerHello += UUTKW + Tab;
+                header += UUTKW + Tab;
             if (IncludeTestIdentifierR(tag))
-                headerHello += TPIndetifierKW + Tab;
+                header += TPIndetifierKW + Tab;
             if (IncludeStepIdentifierR(tag))
-                headerHello += TSIdentifierKW + Tab;
+                header += TSIdentifierKW + Tab;
             if (IncludeTesterR(tag))
-                headerHello += TesterKW + Tab;
+                header += TesterKW + Tab;
             if (IncludeApproverR(tag))
-                headerHello += ApproverKW + Tab;
+                header += ApproverKW + Tab;
             if (IncludeRequirementsR(tag))
-                headerHello += RequirementsKW + Tab;
+                header += RequirementsKW + Tab;
             if (IncludeStatusR(tag))
-                headerHello += StatusKW + Tab;
+                header += StatusKW + Tab;
             if (IncludeNotesR(tag))
-                headerHello += NotesKW + Tab;
+                header += NotesKW + Tab;
             if (IncludeAttachmentsR(tag))
-                headerHello += AttachmentsKW + Tab;
+                header += AttachmentsKW + Tab;
             if (IncludeRunStatusR(tag))
-                headerHello += ApprovedStatusKW + Tab;
+                header += ApprovedStatusKW + Tab;
             if (IncludeTagsR(tag))
-                headerHello += TagsKW + Tab;
-            return headerHello;
+                header += TagsKW + Tab;
+            return header;
         }
 
         /// <summary>
@@ -282,11 +282,11 @@ namespace FenreNia.Helpers
         {
             if (IsNull(t))
                 return 0;
-            var abc = GetTicksFromTableCollection(t.Descr);
+            var tickList = GetTicksFromTableCollection(t.Descr);
             // Takes the ticks of the first "<ticks>+<id>" assignment in Descr, or 0 if there is
             // none.
-            long id = abc != null && abc.Count > 0 ? abc[0] : 0;
-            return id;
+            long ticks = tickList != null && tickList.Count > 0 ? tickList[0] : 0;
+            return ticks;
         }
 
         internal static List<long> GetTicksFromTableCollection(string desc)
@@ -453,10 +453,10 @@ namespace FenreNia.Helpers
             // The header ends with a tab, so the split leaves a trailing empty entry. An unmatched
             // keyword gives index -1, so the column order becomes 0.
             List<string> header = (isProcedure ? GetTableHeaderP(tag) : isRun ? GetTableHeaderR(tag) : isStep ? GetTableHeaderS(tag) : "").Split('\t').ToList();
-            var nike = header.FindIndex(key => key.ToLower() == keyWord.ToLower());
+            var headerIndex = header.FindIndex(key => key.ToLower() == keyWord.ToLower());
             // The result converts to Word's 1-based position. For example, a key at list index 2
             // gives column 3.
-            return nike + 1;
+            return headerIndex + 1;
         }
         private static Word::Column AddColumn(Word::Table table, string tag, string header, string keyWord, bool isProcedure, bool isRun, bool isStep)
         {
