@@ -194,9 +194,9 @@ namespace FenreNia.Helpers
                 }
             }
 
-            string templateFullPath3 = template.TemplateText;
+            string templatePath = template.TemplateText;
 
-            if (System.IO.File.Exists(templateFullPath3))
+            if (System.IO.File.Exists(templatePath))
             {
                 // A separate Word instance does the template work, so the user's open document is
                 // only touched by the final insert.
@@ -204,7 +204,7 @@ namespace FenreNia.Helpers
                 RecordStartedWord(wordProcesses);
                 try
                 {
-                    object missing3 = System.Type.Missing;
+                    object typeMissing = System.Type.Missing;
                     // A fixed working file under the roaming application data "temp" folder is
                     // shared by every call of both insert methods.
                     string wordTemplatePath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "temp");
@@ -221,13 +221,13 @@ namespace FenreNia.Helpers
                     if (!System.IO.File.Exists(fullPathWordTemplateTemporal))
                     {
                         //we need to save the file as doc
-                        Microsoft.Office.Interop.Word._Document oDoc3 = new Microsoft.Office.Interop.Word.Document();
+                        Microsoft.Office.Interop.Word._Document emptyDoc = new Microsoft.Office.Interop.Word.Document();
 
-                        object oSaveAsFile3 = fullPathWordTemplateTemporal;
-                        oDoc3.SaveAs2(ref oSaveAsFile3, ref missing3, ref missing3, ref missing3, ref missing3, ref missing3,
-                           ref missing3, ref missing3, ref missing3, ref missing3, ref missing3, ref missing3,
-                           ref missing3, ref missing3, ref missing3, ref missing3);
-                        oDoc3.Close(ref missing3, ref missing3, ref missing3);
+                        object saveAsPath = fullPathWordTemplateTemporal;
+                        emptyDoc.SaveAs2(ref saveAsPath, ref typeMissing, ref typeMissing, ref typeMissing, ref typeMissing, ref typeMissing,
+                           ref typeMissing, ref typeMissing, ref typeMissing, ref typeMissing, ref typeMissing, ref typeMissing,
+                           ref typeMissing, ref typeMissing, ref typeMissing, ref typeMissing);
+                        emptyDoc.Close(ref typeMissing, ref typeMissing, ref typeMissing);
                     }
                     
 
@@ -235,7 +235,7 @@ namespace FenreNia.Helpers
                     object visible = false;
                     object oMissing = System.Reflection.Missing.Value;
                     // The working file is opened writable and hidden in the separate instance.
-                    Microsoft.Office.Interop.Word.Document docs2 = oWord.Documents.Open(fullPathWordTemplateTemporal, ref oMissing, ref readOnly, 
+                    Microsoft.Office.Interop.Word.Document workingDoc = oWord.Documents.Open(fullPathWordTemplateTemporal, ref oMissing, ref readOnly, 
                         ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref visible, 
                         ref oMissing, ref oMissing, ref oMissing, ref oMissing);
 
@@ -243,23 +243,23 @@ namespace FenreNia.Helpers
                     {
                         //we open the document with the test procedured template
                         //also remove all content just to make sure we are using a clean doc
-                        docs2.Range(ref oMissing, ref oMissing).Delete();
+                        workingDoc.Range(ref oMissing, ref oMissing).Delete();
 
                         //insert the tempalte into the doc file
-                        docs2.Range(ref oMissing, ref oMissing).InsertFile(templateFullPath3, ref missing, ref missing, ref missing, ref missing);
+                        workingDoc.Range(ref oMissing, ref oMissing).InsertFile(templatePath, ref missing, ref missing, ref missing, ref missing);
                         // Saved right away so the file on disk holds the inserted template even if
                         // table filling fails.
-                        docs2.Save();
+                        workingDoc.Save();
 
-                        Tables tables3 = docs2.Tables;
+                        Tables tables = workingDoc.Tables;
 
                         // Only a template with exactly one table is filled. Otherwise the count is
                         // logged, and the unfilled template content is still inserted below.
-                        if(tables3.Count == 1)
+                        if(tables.Count == 1)
                         {
                             Table outermostTable = null;
                             // With exactly one table, this loop simply takes that table.
-                            foreach (Table table in tables3)
+                            foreach (Table table in tables)
                             {
                                 outermostTable = table;
                             }
@@ -277,7 +277,7 @@ namespace FenreNia.Helpers
                             try
                             {
                                 //add id to the test procedure
-                                string runsIds = outermostTable.Rows[2].Range.Text;
+                                string templateRowText = outermostTable.Rows[2].Range.Text;
 
                                 if (steps.Count > 1)
                                 {
@@ -295,13 +295,13 @@ namespace FenreNia.Helpers
                                     // The row 2 text is read before any placeholder in it is
                                     // replaced, so the description ends with the raw template row
                                     // text.
-                                    outermostTable.Descr = String.Format("{0}:{1}:{2}", templateKW, stepIds, runsIds);
+                                    outermostTable.Descr = String.Format("{0}:{1}:{2}", templateKW, stepIds, templateRowText);
                                 }
                                 else
                                 {
                                     //1 record, with the same ticks+id assignment
                                     outermostTable.Descr = String.Format("{0}:{1}:{2}",
-                                       templateKW, GetIdAssignment(steps.FirstOrDefault().updated.Ticks.ToString(), steps.FirstOrDefault().id), runsIds);
+                                       templateKW, GetIdAssignment(steps.FirstOrDefault().updated.Ticks.ToString(), steps.FirstOrDefault().id), templateRowText);
                                 }
                             }
                             catch (Exception e)
@@ -311,7 +311,7 @@ namespace FenreNia.Helpers
                                 LoggingManager.Log.Fatal($"Table desc failed{e.Message}");
                             }
 
-                            docs2.Save();
+                            workingDoc.Save();
 
                             //PATCH: If we have more than 1 record we are going to copy and paste the text
                             //to every row. #1 because of an issue with the template builder which
@@ -324,7 +324,7 @@ namespace FenreNia.Helpers
                             Row templateRow = outermostTable.Rows[2];
                             // Word Cells collections are 1-based, so the column counter starts at
                             // 1 and moves with the cells of the template row.
-                            int rct = 1;
+                            int index = 1;
 
                             // This copy has to run before the replacement loop below, because that
                             // loop overwrites row 2 and the placeholders would be lost. With one
@@ -339,36 +339,36 @@ namespace FenreNia.Helpers
                                     for (int i = 3; i <= outermostTable.Rows.Count; i++)
                                     {
                                         Row rc = outermostTable.Rows[i];
-                                        rc.Cells[rct].Range.Text = cell.Range.Text;
+                                        rc.Cells[index].Range.Text = cell.Range.Text;
                                     }
 
-                                    rct++;
+                                    index++;
                                 }
                             }
 
                             // The counter is reset and counts rows from 1. Row 1 is the header and
                             // is skipped, and row n is filled from record n - 2. Example: row 2
                             // uses steps[0] and row 5 uses steps[3].
-                            rct = 0;
+                            index = 0;
                             foreach (Row row in outermostTable.Rows)
                             {
-                                rct++;
-                                if (rct != 1)
+                                index++;
+                                if (index != 1)
                                 {
                                     foreach (Cell cell in row.Cells)
                                     {
                                         // Each cell is handed the record for its row. Cells
                                         // without placeholders are left unchanged.
-                                        ReplaceTemplateTagsS(cell, steps[rct - 2], docs2);
+                                        ReplaceTemplateTagsS(cell, steps[index - 2], workingDoc);
                                     }
                                 }
                             }
 
-                            docs2.Save();
+                            workingDoc.Save();
                         }
                         else
                         {
-                            LoggingManager.Log.Fatal("Table insertion failed: count " + tables3.Count);
+                            LoggingManager.Log.Fatal("Table insertion failed: count " + tables.Count);
                         }
                     }
                     catch (Exception err)
@@ -378,7 +378,7 @@ namespace FenreNia.Helpers
                         LoggingManager.Log.Fatal(err.Message, err);
                     }
 
-                    docs2.Close(ref missing, ref missing, ref missing);
+                    workingDoc.Close(ref missing, ref missing, ref missing);
 
                     // The user's document is activated again before the insert, because Word work
                     // was done in the separate instance.
@@ -403,18 +403,18 @@ namespace FenreNia.Helpers
         /// Rewrites a cell only when its text contains both "{{" and "}}". Setting Range.Text
         /// replaces the whole cell content with the processed text.
         /// </summary>
-        private static void ReplaceTemplateTagsS(Cell cell, TestSteps steps, Document tempDoc)
+        private static void ReplaceTemplateTagsS(Cell cell, TestSteps step, Document tempDoc)
         {
             Range range = cell.Range;
             if (range != null && !string.IsNullOrEmpty(range.Text) && range.Text.Contains("{{") &&
                 range.Text.Contains("}}"))
             {
-                string content = ModifyTemplateTextS(steps, range.Text);
+                string content = ModifyTemplateTextS(step, range.Text);
                 range.Text = content;
             }
         }
 
-        private static void InsertUploadedTemplateR(TemplatePreferences template, List<TestRuns> run,
+        private static void InsertUploadedTemplateR(TemplatePreferences template, List<TestRuns> runs,
            Range insertRange, Document document)
         {
             object missing = System.Reflection.Missing.Value;
@@ -442,15 +442,15 @@ namespace FenreNia.Helpers
                 }
             }
 
-            string templateFullPath3 = template.TemplateText;
+            string templatePath = template.TemplateText;
 
-            if (System.IO.File.Exists(templateFullPath3))
+            if (System.IO.File.Exists(templatePath))
             {
                 Application oWord = new Application();
                 RecordStartedWord(wordProcesses);
                 try
                 {
-                    object missing3 = System.Type.Missing;
+                    object typeMissing = System.Type.Missing;
                     string wordTemplatePath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "temp");
 
                     string fullPathWordTemplateTemporal = System.IO.Path.Combine(wordTemplatePath, "dgffd.doc");
@@ -463,19 +463,19 @@ namespace FenreNia.Helpers
                     if (!System.IO.File.Exists(fullPathWordTemplateTemporal))
                     {
                         //we need to save the file as doc
-                        Microsoft.Office.Interop.Word._Document oDoc3 = new Microsoft.Office.Interop.Word.Document();
+                        Microsoft.Office.Interop.Word._Document emptyDoc = new Microsoft.Office.Interop.Word.Document();
 
-                        object oSaveAsFile3 = fullPathWordTemplateTemporal;
-                        oDoc3.SaveAs2(ref oSaveAsFile3, ref missing3, ref missing3, ref missing3, ref missing3, ref missing3,
-                           ref missing3, ref missing3, ref missing3, ref missing3, ref missing3, ref missing3,
-                           ref missing3, ref missing3, ref missing3, ref missing3);
-                        oDoc3.Close(ref missing3, ref missing3, ref missing3);
+                        object saveAsPath = fullPathWordTemplateTemporal;
+                        emptyDoc.SaveAs2(ref saveAsPath, ref typeMissing, ref typeMissing, ref typeMissing, ref typeMissing, ref typeMissing,
+                           ref typeMissing, ref typeMissing, ref typeMissing, ref typeMissing, ref typeMissing, ref typeMissing,
+                           ref typeMissing, ref typeMissing, ref typeMissing, ref typeMissing);
+                        emptyDoc.Close(ref typeMissing, ref typeMissing, ref typeMissing);
                     }
 
                     object readOnly = false;
                     object visible = false;
                     object oMissing = System.Reflection.Missing.Value;
-                    Microsoft.Office.Interop.Word.Document docs2 = oWord.Documents.Open(fullPathWordTemplateTemporal, ref oMissing, ref readOnly,
+                    Microsoft.Office.Interop.Word.Document workingDoc = oWord.Documents.Open(fullPathWordTemplateTemporal, ref oMissing, ref readOnly,
                         ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref visible,
                         ref oMissing, ref oMissing, ref oMissing, ref oMissing);
 
@@ -483,24 +483,24 @@ namespace FenreNia.Helpers
                     {
                         //we open the document with the test procedured template
                         //also remove all content just to make sure we are using a clean doc
-                        docs2.Range(ref oMissing, ref oMissing).Delete();
+                        workingDoc.Range(ref oMissing, ref oMissing).Delete();
 
                         //insert the tempalte into the doc file
-                        docs2.Range(ref oMissing, ref oMissing).InsertFile(templateFullPath3, ref missing, ref missing, ref missing, ref missing);
-                        docs2.Save();
+                        workingDoc.Range(ref oMissing, ref oMissing).InsertFile(templatePath, ref missing, ref missing, ref missing, ref missing);
+                        workingDoc.Save();
 
-                        Tables tables3 = docs2.Tables;
+                        Tables tables = workingDoc.Tables;
 
-                        if (tables3.Count == 1)
+                        if (tables.Count == 1)
                         {
                             Table outermostTable = null;
-                            foreach (Table table in tables3)
+                            foreach (Table table in tables)
                             {
                                 outermostTable = table;
                             }
 
                             //add rows for each of the runs to test.
-                            for (int i = 1; i < run.Count; i++)
+                            for (int i = 1; i < runs.Count; i++)
                             {
                                 outermostTable?.Rows.Add(ref oMissing);
                             }
@@ -509,26 +509,26 @@ namespace FenreNia.Helpers
                             try
                             {
                                 //add id to the test procedure
-                                string runsIds = outermostTable.Rows[2].Range.Text;
+                                string templateRowText = outermostTable.Rows[2].Range.Text;
 
-                                if (run.Count > 1)
+                                if (runs.Count > 1)
                                 {
-                                    // The sorted list replaces run, so rows are filled in id order
+                                    // The sorted list replaces runs, so rows are filled in id order
                                     // as well.
-                                    run = run.OrderBy(o => o.id).ToList();
+                                    runs = runs.OrderBy(o => o.id).ToList();
 
                                     // Same description format as for steps: "template:<one
                                     // GetIdAssignment entry per run>:<raw row 2 text>".
-                                    string stepIds = string.Join(":",
-                                       run.Select(r => GetIdAssignment(r.updated.Ticks.ToString(), r.id)));
+                                    string runIds = string.Join(":",
+                                       runs.Select(r => GetIdAssignment(r.updated.Ticks.ToString(), r.id)));
 
-                                    outermostTable.Descr = String.Format("{0}:{1}:{2}", templateKW, stepIds, runsIds);
+                                    outermostTable.Descr = String.Format("{0}:{1}:{2}", templateKW, runIds, templateRowText);
                                 }
                                 else
                                 {
                                     //1 record, with the same ticks+id assignment
                                     outermostTable.Descr = String.Format("{0}:{1}:{2}",
-                                       templateKW, GetIdAssignment(run.FirstOrDefault().updated.Ticks.ToString(), run.FirstOrDefault().id), runsIds);
+                                       templateKW, GetIdAssignment(runs.FirstOrDefault().updated.Ticks.ToString(), runs.FirstOrDefault().id), templateRowText);
                                 }
                             }
                             catch (Exception e)
@@ -536,7 +536,7 @@ namespace FenreNia.Helpers
                                 LoggingManager.Log.Fatal($"Table desc failed{e.Message}");
                             }
 
-                            docs2.Save();
+                            workingDoc.Save();
 
                             //PATCH: If we have more than 1 record we are going to copy and paste the text
                             //to every row. #1 because of an issue with the template builder which
@@ -547,9 +547,9 @@ namespace FenreNia.Helpers
                             //old special code Style templates. 
 
                             Row templateRow = outermostTable.Rows[2];
-                            int rct = 1;
+                            int index = 1;
 
-                            if (run.Count > 1)
+                            if (runs.Count > 1)
                             {
                                 foreach (Cell cell in templateRow.Cells)
                                 {
@@ -558,33 +558,33 @@ namespace FenreNia.Helpers
                                     for (int i = 3; i <= outermostTable.Rows.Count; i++)
                                     {
                                         Row rc = outermostTable.Rows[i];
-                                        rc.Cells[rct].Range.Text = cell.Range.Text;
+                                        rc.Cells[index].Range.Text = cell.Range.Text;
                                     }
 
-                                    rct++;
+                                    index++;
                                 }
                             }
 
-                            rct = 0;
+                            index = 0;
                             foreach (Row row in outermostTable.Rows)
                             {
-                                rct++;
-                                if (rct != 1)
+                                index++;
+                                if (index != 1)
                                 {
                                     foreach (Cell cell in row.Cells)
                                     {
-                                        // Row n (n >= 2) is filled from run[n - 2]; row 1 is the
+                                        // Row n (n >= 2) is filled from runs[n - 2]; row 1 is the
                                         // header.
-                                        ReplaceTemplateTagsR(cell, run[rct - 2], docs2);
+                                        ReplaceTemplateTagsR(cell, runs[index - 2], workingDoc);
                                     }
                                 }
                             }
 
-                            docs2.Save();
+                            workingDoc.Save();
                         }
                         else
                         {
-                            LoggingManager.Log.Fatal("Table insertion failed: count " + tables3.Count);
+                            LoggingManager.Log.Fatal("Table insertion failed: count " + tables.Count);
                         }
                     }
                     catch (Exception err)
@@ -593,7 +593,7 @@ namespace FenreNia.Helpers
                     }
 
                     // Closed before inserting so the saved file can be read by InsertFile.
-                    docs2.Close(ref missing, ref missing, ref missing);
+                    workingDoc.Close(ref missing, ref missing, ref missing);
 
                     document.Activate();
                     subLocation.InsertFile(fullPathWordTemplateTemporal, ref missing, ref missing, ref missing, ref missing);
@@ -612,13 +612,13 @@ namespace FenreNia.Helpers
         /// Same rule as for steps: only cells that hold both "{{" and "}}" are rewritten, and the
         /// whole cell text is replaced.
         /// </summary>
-        private static void ReplaceTemplateTagsR(Cell cell, TestRuns runs, Document tempDoc)
+        private static void ReplaceTemplateTagsR(Cell cell, TestRuns run, Document tempDoc)
         {
             Range range = cell.Range;
             if (range != null && !string.IsNullOrEmpty(range.Text) && range.Text.Contains("{{") &&
                 range.Text.Contains("}}"))
             {
-                string content = ModifyTemplateTextR(runs, range.Text);
+                string content = ModifyTemplateTextR(run, range.Text);
                 range.Text = content;
             }
         }

@@ -689,10 +689,10 @@ namespace FenreNia.Helpers
                 try
                 {
                     // Prep a documnet //
-                    string CSLA_DIR = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "temp");
-                    string tempFile = CSLA_DIR + "\\dgffd.doc";
-                    if (!Directory.Exists(CSLA_DIR))
-                        Directory.CreateDirectory(CSLA_DIR);
+                    string tempFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "temp");
+                    string tempFile = tempFolder + "\\dgffd.doc";
+                    if (!Directory.Exists(tempFolder))
+                        Directory.CreateDirectory(tempFolder);
                     // A blank temp document is created only once and then reused. Each run clears
                     // it and refills it from the template file.
                     if (!File.Exists(tempFile))
@@ -751,15 +751,15 @@ namespace FenreNia.Helpers
 
                                 // Row 2 is read before any tag is replaced, so the text stored in
                                 // Descr keeps the raw placeholder text of the template row.
-                                string tabHeader = doc_table.Rows[2].Range.Text;
+                                string templateRowText = doc_table.Rows[2].Range.Text;
                                 if (procedures.Count > 1)
                                 {
                                     // Sorting by id means the ticks written into Descr and the
                                     // rows filled below both follow ascending id order.
                                     procedures = procedures.OrderBy(o => o.id).ToList();
-                                    var add = string.Join(":", procedures.Select(r => GetIdAssignment(r.updated.Ticks.ToString(), r.id)));
+                                    var assignments = string.Join(":", procedures.Select(r => GetIdAssignment(r.updated.Ticks.ToString(), r.id)));
 
-                                    doc_table.Descr = "template:" + add + ":" + tabHeader;
+                                    doc_table.Descr = "template:" + assignments + ":" + templateRowText;
                                 }
 
                                 else
@@ -768,7 +768,7 @@ namespace FenreNia.Helpers
                                     // the refresh reads. FirstOrDefault returns null on an empty
                                     // list, and the exception that follows is caught and logged,
                                     // so Descr is left unset.
-                                    doc_table.Descr = string.Format("template:{0}:{1}", GetIdAssignment(procedures.FirstOrDefault().updated.Ticks.ToString(), procedures.FirstOrDefault().id), tabHeader);
+                                    doc_table.Descr = string.Format("template:{0}:{1}", GetIdAssignment(procedures.FirstOrDefault().updated.Ticks.ToString(), procedures.FirstOrDefault().id), templateRowText);
                                 }
                             }
                             catch (Exception ex)
@@ -846,14 +846,14 @@ namespace FenreNia.Helpers
 
 
 
-        private static void ReplaceTemplateTagsP(Microsoft.Office.Interop.Word.Cell cell, ProcedureDetail procedures, Microsoft.Office.Interop.Word.Document tempDoc)
+        private static void ReplaceTemplateTagsP(Microsoft.Office.Interop.Word.Cell cell, ProcedureDetail procedure, Microsoft.Office.Interop.Word.Document tempDoc)
         {
             Microsoft.Office.Interop.Word.Range range = cell.Range;
             // Only cells that contain both "{{" and "}}" are rewritten.
             if (range != null && !string.IsNullOrEmpty(range.Text) && range.Text.Contains("{{") && range.Text.Contains("}}"))
             {
-                string tex = ModifyTemplateTextP(procedures, range.Text);
-                range.Text = tex;
+                string content = ModifyTemplateTextP(procedure, range.Text);
+                range.Text = content;
             }
         }
 
