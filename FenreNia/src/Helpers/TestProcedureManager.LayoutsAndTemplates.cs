@@ -579,7 +579,7 @@ namespace FenreNia.Helpers
                     rangeToInsert.Text = "\u200B";
                 string rowValues = "";
                 object defaultType = 1;
-                object header = 2;
+                object numColumns = 2;
                 object seperatorType;
                 Range insertRange;
                 for (int j = 0; j < lines.Length; j++)
@@ -592,7 +592,7 @@ namespace FenreNia.Helpers
 
                         // The column count comes from the last non-separator line read, so every
                         // line should have the same number of cells.
-                        header = rows.Length;
+                        numColumns = rows.Length;
                         for (int i = 0; i < rows.Length; i++)
                         {
                             string rowValue = rows[i].Trim();
@@ -618,7 +618,7 @@ namespace FenreNia.Helpers
                 try
                 {
                     object missing = Type.Missing;
-                    Table table = insertRange.ConvertToTable(ref seperatorType, ref defaultType, ref header, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing);
+                    Table table = insertRange.ConvertToTable(ref seperatorType, ref defaultType, ref numColumns, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing);
                     table.Borders.InsideLineStyle = WdLineStyle.wdLineStyleSingle;
                     table.Borders.OutsideLineStyle = WdLineStyle.wdLineStyleSingle;
 

@@ -145,7 +145,7 @@ namespace FenreNia.Helpers
             }
             else
             {
-                List<ContentControl> sameCs = GetAllSameSepCC(childCCs, keyword);
+                List<ContentControl> separators = GetAllSameSepCC(childCCs, keyword);
                 foreach (var s in sameCCs)
                 {
                     int id = GetIdFromChildTag(s.Tag);
@@ -161,9 +161,9 @@ namespace FenreNia.Helpers
                     // was.
                     if (value.Length > 0)
                     {
-                        ContentControl countSep = FindChildSepratorCC(sameCs, keyword, id);
-                        countSep.Range.Text = Zero_Width_Char ?? "";
-                        countSep.Range.Text += Tab_Vertical;
+                        ContentControl separator = FindChildSepratorCC(separators, keyword, id);
+                        separator.Range.Text = Zero_Width_Char ?? "";
+                        separator.Range.Text += Tab_Vertical;
                     }
                 }
             }

@@ -457,7 +457,7 @@ namespace FenreNia.Helpers
                     // template without a table leaves only text, which is left untouched.
                     if (pref.isUploaded || tempTable != null)
                     {
-                        var idASigns = tempTable.Descr.Split(':');
+                        var assignIds = tempTable.Descr.Split(':');
                         var rowTeplates = new List<int>();
                         foreach (Row row in tempTable.Rows)
                         {
@@ -465,11 +465,11 @@ namespace FenreNia.Helpers
                             {
                                 // In a template table Descr has no leading entry before the
                                 // assignments. Row 2, the first data row, therefore reads
-                                // idASigns[1], i.e. row.Index - 1. This differs from the plain
+                                // assignIds[1], i.e. row.Index - 1. This differs from the plain
                                 // table branch, which reads assignIds[row.Index].
                                 int descStart = row.Index - 1;
-                                var tickField = GetTickFromAssignID(idASigns[descStart]);
-                                var idField = GetIdFromAssignID(idASigns[descStart]);
+                                var tickField = GetTickFromAssignID(assignIds[descStart]);
+                                var idField = GetIdFromAssignID(assignIds[descStart]);
                                 ProcedureDetail proField;
                                 if (!idList.Contains(idField))
                                 {
