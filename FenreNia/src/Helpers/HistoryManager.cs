@@ -357,11 +357,11 @@ namespace FenreNia.Helpers
                     int changed = 0;
                     int x = 0;
                     int y = 0;
-                    foreach (List<int> ar in obj.cells)
+                    foreach (List<int> rowValiIds in obj.cells)
                     {
-                        foreach (int a in ar)
+                        foreach (int valiId in rowValiIds)
                         {
-                            Vali matrixValue = RalbedorCacheManager.GetVali(a);
+                            Vali matrixValue = RalbedorCacheManager.GetVali(valiId);
 
                             // Cells are compared by position in row-major order against the stored
                             // flat list. In a 2x2 matrix, y runs 0 to 3 across both rows. A cell
@@ -415,13 +415,13 @@ namespace FenreNia.Helpers
             if (mtv.CV.Count == 0)
             {
                 int row = 0;
-                foreach (List<int> ar in obj.cells)
+                foreach (List<int> rowValiIds in obj.cells)
                 {
                     int column = 0;
-                    foreach (int a in ar)
+                    foreach (int valiId in rowValiIds)
                     {
-                        Vali matrixValue = RalbedorCacheManager.GetVali(a);
-                        MatrixValis arr = new MatrixValis { id = a.ToString(), rowId = row, colId = column, name = matrixValue.name, formula = matrixValue.formula, value = matrixValue.value};
+                        Vali matrixValue = RalbedorCacheManager.GetVali(valiId);
+                        MatrixValis arr = new MatrixValis { id = valiId.ToString(), rowId = row, colId = column, name = matrixValue.name, formula = matrixValue.formula, value = matrixValue.value};
 
                         mtv.CV.Add(arr);
 

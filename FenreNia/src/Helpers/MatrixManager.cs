@@ -260,15 +260,15 @@ namespace FenreNia.Helpers
             stringBuilderFormulas = stringBuilderFormulas.Append("(");
             stringBuilderIntvalue = stringBuilderIntvalue.Append("(");
             stringBuilderValues = stringBuilderValues.Append("(");
-            foreach (List<int> vAliId in matrix.cells)
+            foreach (List<int> rowValiIds in matrix.cells)
             {
-                foreach (int vali in vAliId)
+                foreach (int valiId in rowValiIds)
                 {
-                    var vOBJ = RalbedorCacheManager.GetVali(vali);
-                    stringBuilderName = stringBuilderName.Append(vOBJ.shortname);
-                    stringBuilderFormulas = stringBuilderFormulas.Append(vOBJ.formula);
-                    stringBuilderIntvalue = stringBuilderIntvalue.Append(vOBJ.value);
-                    stringBuilderValues = stringBuilderValues.Append(vOBJ.value + " " + matrix.unit);
+                    var vali = RalbedorCacheManager.GetVali(valiId);
+                    stringBuilderName = stringBuilderName.Append(vali.shortname);
+                    stringBuilderFormulas = stringBuilderFormulas.Append(vali.formula);
+                    stringBuilderIntvalue = stringBuilderIntvalue.Append(vali.value);
+                    stringBuilderValues = stringBuilderValues.Append(vali.value + " " + matrix.unit);
                     stringBuilderName = stringBuilderName.Append("&");
                     stringBuilderFormulas = stringBuilderFormulas.Append("&");
                     stringBuilderIntvalue = stringBuilderIntvalue.Append("&");

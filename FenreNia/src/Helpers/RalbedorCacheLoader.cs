@@ -360,14 +360,14 @@ namespace FenreNia.Helpers
         /// </summary>
         private List<SpecificationLabel> GetSelectedProjectsSpecificationLabels(int? projectID)
         {
-            List<SpecificationLabel> valis = new List<SpecificationLabel>();
+            List<SpecificationLabel> labels = new List<SpecificationLabel>();
             if (projectID != null)
                 return RalbedorServicesManager.GetSpecificationLabels(projectID.Value);
             RalbedorHelper.GetLoadedProjectsIds().ForEach(id =>
             {
-                valis.AddRange(RalbedorServicesManager.GetSpecificationLabels(id));
+                labels.AddRange(RalbedorServicesManager.GetSpecificationLabels(id));
             });
-            return valis;
+            return labels;
         }
 
         private void LoadSpecificationLabelDetails(int? projectID, bool reloadProject)
@@ -997,12 +997,12 @@ namespace FenreNia.Helpers
         {
             if (projectID != null)
                 return func(projectID);
-            List<T> valis = new List<T>();
+            List<T> details = new List<T>();
             RalbedorHelper.GetLoadedProjectsIds().ForEach(id =>
             {
-                valis.AddRange(func(id));
+                details.AddRange(func(id));
             });
-            return valis;
+            return details;
         }
 
         private List<Matrix> LoadMatrixDetails(int? projectID)
@@ -1034,12 +1034,12 @@ namespace FenreNia.Helpers
         /// </summary>
         private List<Components> GetSelectedProjectsComponentDetails()
         {
-            List<Components> valis = new List<Components>();
+            List<Components> components = new List<Components>();
             RalbedorHelper.GetLoadedProjectsIds().ForEach(id =>
             {
-                valis.AddRange(RalbedorServicesManager.GetComponents(id));
+                components.AddRange(RalbedorServicesManager.GetComponents(id));
             });
-            return valis;
+            return components;
         }
 
         private void LoadComponentDetails(List<Vali> valis, List<TextVali> textvalis , List<Matrix> matrices)

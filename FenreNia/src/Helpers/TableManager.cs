@@ -353,10 +353,10 @@ namespace FenreNia.Helpers
                     if (shouldShowColumn)
                     {
                         currentcolindex++;
-                        // temp is the number of columns already inserted to the left of headerCol.
+                        // insertedToLeft is the number of columns already inserted to the left of headerCol.
                         // It shifts the index back so it can be compared with marginCols and
                         // worstCaseCols, which were recorded before any inserts.
-                        int temp = orderedHeaderRowsIndices.Count(x => x < headerCol);
+                        int insertedToLeft = orderedHeaderRowsIndices.Count(x => x < headerCol);
                         // A column beyond the current width is appended at the end.
                         // orderedHeaderRowsIndices remembers it so later header rows do not add it
                         // again.
@@ -377,8 +377,8 @@ namespace FenreNia.Helpers
                             // current one only when no existing column at that position already
                             // holds that kind.
                             if (
-                                (showMargins && marginHeaderRowsIndices.Contains(headerCol) && ((columnValue.Contains("margin") || string.IsNullOrWhiteSpace(columnValue)) && !marginCols.Contains(currentcolindex - temp))) ||
-                                (showWorstCase && worstCaseHeaderRowsIndices.Contains(headerCol) && (columnValue.Contains("worst case") || string.IsNullOrWhiteSpace(columnValue)) && !worstCaseCols.Contains(currentcolindex - temp))
+                                (showMargins && marginHeaderRowsIndices.Contains(headerCol) && ((columnValue.Contains("margin") || string.IsNullOrWhiteSpace(columnValue)) && !marginCols.Contains(currentcolindex - insertedToLeft))) ||
+                                (showWorstCase && worstCaseHeaderRowsIndices.Contains(headerCol) && (columnValue.Contains("worst case") || string.IsNullOrWhiteSpace(columnValue)) && !worstCaseCols.Contains(currentcolindex - insertedToLeft))
                             )
                             {
                                 object lastColumn = blocktable.Columns[currentcolindex];

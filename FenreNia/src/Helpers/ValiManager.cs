@@ -846,7 +846,7 @@ namespace FenreNia.Helpers
                                 // and built up so the exponent is shown as a superscript.
                                 if (insertValue.ToString().Contains("**") || insertValue.ToString().Contains("^"))
                                 {
-                                    string t1 = insertValue.ToString().Replace("**", "^");
+                                    string unitText = insertValue.ToString().Replace("**", "^");
                                     //if the formula exists add the field code without inserting it to the document
                                     Microsoft.Office.Interop.Word.Field unitField = null;
                                     if (!textExists)
@@ -864,12 +864,12 @@ namespace FenreNia.Helpers
                                     currentDoc.OMaths.Add(range); //The range is selected to set the Omath
 
                                     //only last child control can get the result
-                                    Microsoft.Office.Interop.Word.OMath test = valiControl.Range.OMaths[1];
-                                    t1 = RalbedorHelper.GetOmathString(t1);
-                                    test.Range.Text = t1;
+                                    Microsoft.Office.Interop.Word.OMath unitMath = valiControl.Range.OMaths[1];
+                                    unitText = RalbedorHelper.GetOmathString(unitText);
+                                    unitMath.Range.Text = unitText;
 
-                                    Microsoft.Office.Interop.Word.OMath test2 = valiControl.Range.OMaths[1];
-                                    test2.BuildUp();
+                                    Microsoft.Office.Interop.Word.OMath unitMathToBuild = valiControl.Range.OMaths[1];
+                                    unitMathToBuild.BuildUp();
                                     if (!textExists)
                                     {
                                         // The temporary field was only needed to give the math a
