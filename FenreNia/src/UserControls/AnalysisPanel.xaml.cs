@@ -149,7 +149,7 @@ namespace FenreNia.UserControls
         /// </summary>
         private bool IsValidBlockDisplayType(Block block)
         {
-            return block.block_type == 0x3c || block.block_type == 0x50 || block.block_type == 0x14;
+            return block.block_type == (int)BLOCK_TYPES.CHART || block.block_type == (int)BLOCK_TYPES.TABLE || block.block_type == (int)BLOCK_TYPES.IMAGE;
         }
 
         /// <summary>
@@ -182,13 +182,11 @@ namespace FenreNia.UserControls
             }
             if (string.IsNullOrEmpty(analysisBlockNode.Name))
             {
-                // These values are the decimal forms of the hex constants in
-                // IsValidBlockDisplayType: 60 is 0x3c, 80 is 0x50 and 20 is 0x14.
-                if (block.block_type == 60)
+                if (block.block_type == (int)BLOCK_TYPES.CHART)
                     analysisBlockNode.Name = "Chart";
-                else if (block.block_type == 80)
+                else if (block.block_type == (int)BLOCK_TYPES.TABLE)
                     analysisBlockNode.Name = "Table";
-                else if (block.block_type == 20)
+                else if (block.block_type == (int)BLOCK_TYPES.IMAGE)
                     analysisBlockNode.Name = "Image";
             }
         }

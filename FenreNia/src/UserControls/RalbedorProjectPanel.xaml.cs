@@ -679,11 +679,11 @@ namespace FenreNia.UserControls
             }
             // block_type 80 opens the table screen and 60 the chart screen. For any other type the
             // editor is collapsed and both include boxes are disabled.
-            if (block.block_type == 80)
+            if (block.block_type == (int)BLOCK_TYPES.TABLE)
             {
                 LoadAnalysisTableScreen(ContentControl, block);
             }
-            else if (block.block_type == 60)
+            else if (block.block_type == (int)BLOCK_TYPES.CHART)
             {
                 LoadAnalysisChartScreen(ContentControl, block);
             }

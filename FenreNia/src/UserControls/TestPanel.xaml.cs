@@ -80,7 +80,7 @@ namespace FenreNia.UserControls
                     var CacheLStatus = RalbedorCacheManager.CacheLoadStatus;
                     // The tree is still built from whatever the cache holds now, so a partly
                     // loaded cache gives a partial tree that is rebuilt once polling ends.
-                    if (CacheLStatus < (CacheLoadStatus)140)
+                    if (CacheLStatus < CacheLoadStatus.ProjectProceduresLabelLoaded)
                     {
                         // Polls on a pool thread so the UI thread is not blocked while the cache
                         // finishes; the loader stays shown until ShowTests runs.
@@ -331,7 +331,7 @@ namespace FenreNia.UserControls
                 // the wait too.
                 while (RalbedorCacheManager.CacheLoadStatus != CacheLoadStatus.NotStarted &&
                        RalbedorCacheManager.CacheLoadStatus != CacheLoadStatus.Failed &&
-                       RalbedorCacheManager.CacheLoadStatus < (CacheLoadStatus)140)
+                       RalbedorCacheManager.CacheLoadStatus < CacheLoadStatus.ProjectProceduresLabelLoaded)
                     System.Threading.Thread.Sleep(1000);
 
                 // Only these two statuses redraw the tree. Failed only takes down this panel's
