@@ -163,7 +163,7 @@ namespace FenreNia.UserControls
             analysisBlockNode.Id = block.id;
             if (block.name != null)
             {
-                analysisBlockNode.Name = block.name.ToString();
+                analysisBlockNode.Name = block.name;
             }
             if (block.content_object != null)
             {

@@ -202,7 +202,7 @@ namespace FenreNia.UserControls
                 }
                 // "**" in the unit is shown as "^". For example, value 9.81 with unit "m/s**2"
                 // shows as "9.81 m/s^2".
-                this.valiEditor.tbvalue.Text = vali.value + " " + vali.unit.ToString().Replace("**", "^");
+                this.valiEditor.tbvalue.Text = vali.value + " " + vali.unit.Replace("**", "^");
                 this.valiEditor.CurrentVali = vali;
                 if (contentControlTagTokens != null && contentControlTagTokens.Length >= 3)
                 {
@@ -773,7 +773,7 @@ namespace FenreNia.UserControls
 
             this.requirementEditor.rbTemplate.IsChecked = Convert.ToBoolean(Convert.ToInt32(contentControlTagTokens[28]));
             // Token 29 is passed to LoadComboBox as an integer.
-            this.requirementEditor.LoadComboBox(Convert.ToInt32(Convert.ToInt32(contentControlTagTokens[29])),false);
+            this.requirementEditor.LoadComboBox(Convert.ToInt32(contentControlTagTokens[29]),false);
             // Both event sets were unbound at the start, and only one is rebound. Requirement
             // handlers are rebound for a single requirement; specification handlers for a whole
             // specification or a section.

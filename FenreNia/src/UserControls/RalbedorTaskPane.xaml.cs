@@ -502,7 +502,7 @@ namespace FenreNia.UserControls
                 }
                 // Power notation in units is shown with a caret. For example, value 3.5 with unit
                 // "m**2" shows "3.5 m^2"; a null value shows nothing.
-                tbvalue.Text = vali.value == null ? string.Empty : vali.value.ToString() + " " + vali.unit.ToString().Replace("**", "^");
+                tbvalue.Text = vali.value == null ? string.Empty : vali.value + " " + vali.unit.Replace("**", "^");
 
             }
             if (textvali != null && vali == null)

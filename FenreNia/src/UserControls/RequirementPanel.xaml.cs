@@ -265,7 +265,7 @@ namespace FenreNia.UserControls
         /// </summary>
         private static void BackgroundWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
-            RalbedorCacheManager.CacheLoadStatus = (CacheLoadStatus)Convert.ToInt32(e.ProgressPercentage);
+            RalbedorCacheManager.CacheLoadStatus = (CacheLoadStatus)e.ProgressPercentage;
         }
 
         private static void BackgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)

@@ -338,7 +338,7 @@ namespace FenreNia.UserControls
 
             // The null-conditional passes a null Tag through to function when there is no current
             // control. Split would then throw if function returned null.
-            if (function((string)CurrentContentControl?.Tag).Split('\t').Length == 2)
+            if (function(CurrentContentControl?.Tag).Split('\t').Length == 2)
             {
                 // Delegates compare equal by target and method. Building new RoutedEventHandlers
                 // from the same method lets the -= lines below remove the handlers that BindEvents
