@@ -673,8 +673,7 @@ namespace FenreNia.UserControls
                 // Only the text before the first colon of the first value's title is shown, so
                 // "mass:total" shows "mass".
                 string[] parts = blockvali[0].title.Split(':');
-                string shrt = parts[0];
-                this.AnalysisEditor.tbBlockValiName.Text = shrt;
+                this.AnalysisEditor.tbBlockValiName.Text = parts[0];
 
             }
             // block_type 80 opens the table screen and 60 the chart screen. For any other type the

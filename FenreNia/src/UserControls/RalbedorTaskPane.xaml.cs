@@ -1085,8 +1085,7 @@ namespace FenreNia.UserControls
             {
                 // The vali name is the part of the first value's title before the first colon. For
                 // example, "Stress: max" shows "Stress".
-                string result = RalbedorHelper.GetValues(block.content_object.function.value)[0].title.Split(':')[0];
-                tbBlockValiName.Text = result;
+                tbBlockValiName.Text = RalbedorHelper.GetValues(block.content_object.function.value)[0].title.Split(':')[0];
 
                 // Find returns null when a flag is missing, and reading .boolean then throws; the
                 // catch logs it and leaves both labels collapsed.

@@ -86,8 +86,7 @@ namespace FenreNia.UserControls
             {
                 // A baseline's time is fixed, so the text box cannot be focused and Now is hidden.
                 txtSpecifictime.Focusable = false;
-                var timeStamp = historyValuesViewModelItems[index].Timestamp.ToString("yyyy'-'MM'-'dd'T'HH':'mm");
-                txtSpecifictime.Text = timeStamp;
+                txtSpecifictime.Text = historyValuesViewModelItems[index].Timestamp.ToString("yyyy'-'MM'-'dd'T'HH':'mm");
                 btnNow.Visibility = Visibility.Hidden;
             }
         }
