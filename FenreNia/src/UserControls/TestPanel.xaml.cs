@@ -77,10 +77,10 @@ namespace FenreNia.UserControls
                 if (!ProceduresLoaded)
                 {
                     projectID = projectId;
-                    var CacheLStatus = RalbedorCacheManager.CacheLoadStatus;
+                    var cacheStatus = RalbedorCacheManager.CacheLoadStatus;
                     // The tree is still built from whatever the cache holds now, so a partly
                     // loaded cache gives a partial tree that is rebuilt once polling ends.
-                    if (CacheLStatus < CacheLoadStatus.ProjectProceduresLabelLoaded)
+                    if (cacheStatus < CacheLoadStatus.ProjectProceduresLabelLoaded)
                     {
                         // Polls on a pool thread so the UI thread is not blocked while the cache
                         // finishes; the loader stays shown until ShowTests runs.
@@ -118,7 +118,7 @@ namespace FenreNia.UserControls
 
                     var procedures = RalbedorCacheManager.GetTestprocedures(projectId);
                     var unlabelledProcedures = procedures.FindAll(s => s.labels == null || s.labels.Count <= 0);
-                    var labelledProceduljres = procedures.FindAll(s => s.labels?.Count > 0);
+                    var labelledProcedures = procedures.FindAll(s => s.labels?.Count > 0);
                     var runs = RalbedorCacheManager.GetTestRuns(projectId);
                     var steps = RalbedorCacheManager.GetTestSteps(projectId);
 
@@ -141,7 +141,7 @@ namespace FenreNia.UserControls
                         tree.Add(newProcedure);
                     }
 
-                    foreach (var procedure in labelledProceduljres)
+                    foreach (var procedure in labelledProcedures)
                     {
                         // Only group nodes are searched, so a procedure is never attached under
                         // another procedure. Only the first label is used; a procedure with
@@ -157,7 +157,7 @@ namespace FenreNia.UserControls
                     DataContext = _tree;
                     // Only a Completed cache marks the procedures as loaded; after a partial load,
                     // a later call rebuilds the whole tree instead of skipping it.
-                    ProceduresLoaded = (CacheLStatus == CacheLoadStatus.Completed);
+                    ProceduresLoaded = (cacheStatus == CacheLoadStatus.Completed);
 
                     // With no procedures, the panel's empty message replaces the parent's "no item
                     // selected" text.
@@ -213,16 +213,16 @@ namespace FenreNia.UserControls
             var parentNode = nodes.Find(node => node.ID == id);
             if (parentNode == null)
             {
-                foreach (var nodes1 in nodes)
+                foreach (var node in nodes)
                 {
                     if (!found)
                     {
-                        parentNode = nodes1.Children.Find(node1 => node1.ID == id);
+                        parentNode = node.Children.Find(node1 => node1.ID == id);
                         if (parentNode == null && !found)
                         {
                             // A match found under an earlier sibling ends the search, so a later
                             // sibling can't replace it with null.
-                            parentNode = findNode(nodes1.Children, id, found);
+                            parentNode = findNode(node.Children, id, found);
                             found = parentNode != null;
                         }
                         else

@@ -1766,10 +1766,10 @@ namespace FenreNia.UserControls
 
         /// <summary>
         /// Rebuilds the combo items with a blank entry first, followed by the cached templates.
-        /// selectedIndex is compared with TemplateID, not with a list position. When no entry has
+        /// templateId is compared with TemplateID, not with a list position. When no entry has
         /// that ID, FindIndex returns -1 and the combo shows no selection.
         /// </summary>
-        public void LoadComboBox(int selectedIndex = 0, bool onChange = false)
+        public void LoadComboBox(int templateId = 0, bool onChange = false)
         {
             // Cleared first, so the list is always rebuilt from the cache on each call.
             templatePreferencesList.Clear();
@@ -1796,7 +1796,7 @@ namespace FenreNia.UserControls
             cmbTemplate.ItemsSource = null;
             cmbTemplate.ItemsSource = templatePreferencesList;
             cmbTemplate.DisplayMemberPath = "TemplateName";
-            cmbTemplate.SelectedIndex = templatePreferencesList.FindIndex(template => template.TemplateID == selectedIndex);
+            cmbTemplate.SelectedIndex = templatePreferencesList.FindIndex(template => template.TemplateID == templateId);
             // Always re-enabled at the end, whatever the value was on entry.
             handleSelection = true;
         }
@@ -1811,13 +1811,13 @@ namespace FenreNia.UserControls
             List<TemplatePreferences> templatesList = RalbedorCacheManager.GetCachedTemplatePreferences();
             if (templatesList != null && templatesList.Count > 0)
             {
-                int checkEmptyTemplates = templatesList.FindIndex(x => x.TemplateID == 0);
+                int emptyTemplateIndex = templatesList.FindIndex(x => x.TemplateID == 0);
 
-                if (checkEmptyTemplates >= 0)
+                if (emptyTemplateIndex >= 0)
                 {
                     // RemoveAt acts on the list object the cache returned, not on a copy made
                     // here.
-                    templatesList.RemoveAt(checkEmptyTemplates);
+                    templatesList.RemoveAt(emptyTemplateIndex);
                 }
             }
             return templatesList;
