@@ -1509,10 +1509,10 @@ namespace FenreNia.UserControls
 
         /// <summary>
         /// Rebuilds the template list, with a blank entry always at index 0, ahead of the cached
-        /// templates. selectedIndex is matched against TemplateID, not against a list position.
+        /// templates. templateId is matched against TemplateID, not against a list position.
         /// When no entry has that id, FindIndex gives -1 and the combo shows no selection.
         /// </summary>
-        public void LoadComboBox(int selectedIndex = 0 , bool onChange = false)
+        public void LoadComboBox(int templateId = 0 , bool onChange = false)
         {
             // Cleared first, so the Count check below always passes and the list is rebuilt from
             // the cache on every call.
@@ -1520,7 +1520,7 @@ namespace FenreNia.UserControls
 
             if (templatePreferencesList.Count < 1)
             {
-                var getTemplates = GetTemplatePreferences();
+                var cachedTemplates = GetTemplatePreferences();
 
                 // The blank entry lets the combo show "no template". Code reading SelectedValue
                 // gets this entry, not null, while it is selected.
@@ -1530,9 +1530,9 @@ namespace FenreNia.UserControls
                     TemplateText = ""
                 });
 
-                if (getTemplates != null)
+                if (cachedTemplates != null)
                 {
-                    templatePreferencesList.AddRange(getTemplates);
+                    templatePreferencesList.AddRange(cachedTemplates);
                 }
             }
             // onChange suppresses the selection handlers while ItemsSource and SelectedIndex are
@@ -1546,7 +1546,7 @@ namespace FenreNia.UserControls
             cmbTemplate.ItemsSource = null;
             cmbTemplate.ItemsSource = templatePreferencesList;
             cmbTemplate.DisplayMemberPath = "TemplateName";
-            cmbTemplate.SelectedIndex = templatePreferencesList.FindIndex(template => template.TemplateID == selectedIndex);
+            cmbTemplate.SelectedIndex = templatePreferencesList.FindIndex(template => template.TemplateID == templateId);
             // Always ends enabled, whatever the value was before the call.
             handleSelection = true;
         }
@@ -1627,8 +1627,8 @@ namespace FenreNia.UserControls
                 {
                     // Field 1 of the Tag is the requirement id, kept so that each control still
                     // points at its own requirement.
-                    var split = control.Tag.Split(':')[1];
-                    control.Tag = RequirementManager.GetRequirementTag(Convert.ToInt32(split), rbInline.IsChecked.Value, rbList.IsChecked.Value, rbTable.IsChecked.Value, chkIdentifier.IsChecked.Value, chkTitle.IsChecked.Value, chkText.IsChecked.Value, chkRationale.IsChecked.Value, chkImage.IsChecked.Value, chkSpecification.IsChecked.Value, chkSection.IsChecked.Value, chkParents.IsChecked.Value, chkChildren.IsChecked.Value, chkTags.IsChecked.Value, chkCreated.IsChecked.Value, chkLastUpdated.IsChecked.Value, chkVerMethods.IsChecked.Value, chkVerMethodsAbbrs.IsChecked.Value, chkComponent.IsChecked.Value, chkCloseoutRef.IsChecked.Value, chkStatus.IsChecked.Value, chkVerComments.IsChecked.Value, false, chkCompliance.IsChecked.Value, chkComplianceComment.IsChecked.Value, false, chkApplyChangesAll.IsChecked.Value, rbTemplate.IsChecked.Value , ((TemplatePreferences)cmbTemplate.SelectedValue).TemplateID);
+                    var requirementId = control.Tag.Split(':')[1];
+                    control.Tag = RequirementManager.GetRequirementTag(Convert.ToInt32(requirementId), rbInline.IsChecked.Value, rbList.IsChecked.Value, rbTable.IsChecked.Value, chkIdentifier.IsChecked.Value, chkTitle.IsChecked.Value, chkText.IsChecked.Value, chkRationale.IsChecked.Value, chkImage.IsChecked.Value, chkSpecification.IsChecked.Value, chkSection.IsChecked.Value, chkParents.IsChecked.Value, chkChildren.IsChecked.Value, chkTags.IsChecked.Value, chkCreated.IsChecked.Value, chkLastUpdated.IsChecked.Value, chkVerMethods.IsChecked.Value, chkVerMethodsAbbrs.IsChecked.Value, chkComponent.IsChecked.Value, chkCloseoutRef.IsChecked.Value, chkStatus.IsChecked.Value, chkVerComments.IsChecked.Value, false, chkCompliance.IsChecked.Value, chkComplianceComment.IsChecked.Value, false, chkApplyChangesAll.IsChecked.Value, rbTemplate.IsChecked.Value , ((TemplatePreferences)cmbTemplate.SelectedValue).TemplateID);
                 }
             }
 
@@ -1679,9 +1679,9 @@ namespace FenreNia.UserControls
                     // Then steps one character past the control end. Example: control end 120 and
                     // selection end 100 give a move of 21, to 121. A selection already at the end
                     // moves 1.
-                    var j = this.CurrentContentControl.Range.End - selection.End;
-                    j = j > 0 ? j + 1 : 1;
-                    count = j;
+                    var offset = this.CurrentContentControl.Range.End - selection.End;
+                    offset = offset > 0 ? offset + 1 : 1;
+                    count = offset;
                     selection.Move(ref wdUnits, ref count);
                 }
             }
@@ -1795,12 +1795,12 @@ namespace FenreNia.UserControls
         {
 
             int id = Convert.ToInt32(CurrentContentControl.Tag.Split(':')[1]);
-            var gD = RequirementManager.getSpecificationFromGroup(groups.specification, id);
+            var groupEntry = RequirementManager.getSpecificationFromGroup(groups.specification, id);
 
-            if (gD.ID > 0)
+            if (groupEntry.ID > 0)
             {
                 this.CurrentContentControl.Tag = GetSectionTagValues(groups, id);
-                RequirementManager.UpdateSection(this.CurrentContentControl, gD, CurrentDocument);
+                RequirementManager.UpdateSection(this.CurrentContentControl, groupEntry, CurrentDocument);
             }
         }
 

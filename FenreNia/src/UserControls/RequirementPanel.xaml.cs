@@ -51,12 +51,12 @@ namespace FenreNia.UserControls
                         ThreadPool.QueueUserWorkItem(new WaitCallback(checkCacheStatus), projectId);
                         ParentPanel.ParentPanel.ShowLoader(true, "Loading Requirements");
                     }
-                    var allChildNodes = RalbedorCacheManager.GetSpecificationLabels(projectId);
-                    var rootNodes = allChildNodes.FindAll(spec => spec.Parent == null);
+                    var allLabels = RalbedorCacheManager.GetSpecificationLabels(projectId);
+                    var rootNodes = allLabels.FindAll(spec => spec.Parent == null);
                     rootNodes = rootNodes.OrderBy(x => x.Name).ToList();
                     // Children are ordered by id for matching only; display order comes from the
                     // name sorts inside AddNodesNew.
-                    var childNodes = allChildNodes.FindAll(spec => spec.Parent != null).OrderBy(x => x.Id).ToList();
+                    var childNodes = allLabels.FindAll(spec => spec.Parent != null).OrderBy(x => x.Id).ToList();
                     var specifications = RalbedorCacheManager.GetProjectSpecification(projectId);
                     specifications = specifications.OrderBy(x => x.Name).ToList();
                     List<RequirementTreeNodeItem> items = new List<RequirementTreeNodeItem>();
