@@ -217,15 +217,15 @@ namespace FenreNia.UserControls
                 this.valiEditor.rdBreakDownChart.Visibility = Visibility.Collapsed;
                 this.valiEditor.rdHistoryChart.Visibility = Visibility.Collapsed;
                 var budget = RalbedorCacheManager.GetBudget(vali.id);
-                // isRowSeriesNull is true when the budget has at least one row or one series. Only
+                // hasRowsOrSeries is true when the budget has at least one row or one series. Only
                 // then are the budget option and its checkboxes shown.
-                var isRowSeriesNull = false;
+                var hasRowsOrSeries = false;
                 if ((budget.rows != null && budget.rows.Count > 0) || (budget.series != null && budget.series.Count > 0))
                 {
-                    isRowSeriesNull = true;
+                    hasRowsOrSeries = true;
                 }
-                this.valiEditor.rdBudget.Visibility = isRowSeriesNull ? Visibility.Visible : Visibility.Collapsed;
-                this.valiEditor.Budgetchkboxes.Visibility = isRowSeriesNull ? Visibility.Visible : Visibility.Collapsed;
+                this.valiEditor.rdBudget.Visibility = hasRowsOrSeries ? Visibility.Visible : Visibility.Collapsed;
+                this.valiEditor.Budgetchkboxes.Visibility = hasRowsOrSeries ? Visibility.Visible : Visibility.Collapsed;
                 var breakdown = RalbedorCacheManager.GetBreakDownChart(vali.id);
                 if (breakdown.series != null && breakdown.series.Count > 0)
                     this.valiEditor.rdBreakDownChart.Visibility = Visibility.Visible;
@@ -266,13 +266,13 @@ namespace FenreNia.UserControls
             if (textvali != null || vali != null)
             {
                 this.valiEditor.separaerField.Text = ValiManager.GetSeparatorFromValiTag(ContentControl.Tag);
-                string indentation = contentControlTagTokens[8];
+                string fieldWrapping = contentControlTagTokens[8];
 
-                if (indentation == "1")
+                if (fieldWrapping == "1")
                 {
                     this.valiEditor.rbFieldQuotes.IsChecked = true;
                 }
-                else if (indentation == "2")
+                else if (fieldWrapping == "2")
                 {
                     this.valiEditor.rbFieldBracket.IsChecked = true;
                 }
@@ -467,8 +467,8 @@ namespace FenreNia.UserControls
                     // Step and run sections show "procedure name.item name", with the procedure
                     // looked up in the cache by id.
                     var procedureID = testStep != null ? testStep.test_procedure?.id : testStepCollection.FirstOrDefault().test_procedure?.id;
-                    var proecedure = RalbedorCacheManager.GetTestprocedure((int)procedureID);
-                    this.testEditor.tbtestName.Text = proecedure.name + "." + (testStep != null ? testStep.title : testStepCollection.FirstOrDefault().title);
+                    var procedure = RalbedorCacheManager.GetTestprocedure((int)procedureID);
+                    this.testEditor.tbtestName.Text = procedure.name + "." + (testStep != null ? testStep.title : testStepCollection.FirstOrDefault().title);
                     this.testEditor.TSteps.Visibility = Visibility.Visible;
                     this.testEditor.sCheckbox.Visibility = Visibility.Visible;
                     this.testEditor.chkTestIdentifier.IsChecked = TestProcedureManager.IncludeTestIdentifierS(tag);
@@ -485,8 +485,8 @@ namespace FenreNia.UserControls
                 }
                 if (testRun != null || testRunCollection != null)
                 {
-                    var proecedure = RalbedorCacheManager.GetTestprocedure((testRun != null ? testRun.test_procedure : testRunCollection.FirstOrDefault().test_procedure).id);
-                    this.testEditor.tbtestName.Text = proecedure.name + "." + (testRun != null ? testRun.name : testRunCollection.FirstOrDefault().name);
+                    var procedure = RalbedorCacheManager.GetTestprocedure((testRun != null ? testRun.test_procedure : testRunCollection.FirstOrDefault().test_procedure).id);
+                    this.testEditor.tbtestName.Text = procedure.name + "." + (testRun != null ? testRun.name : testRunCollection.FirstOrDefault().name);
                     this.testEditor.Trun.Visibility = Visibility.Visible;
                     this.testEditor.rCheckbox.Visibility = Visibility.Visible;
                     this.testEditor.chkName.IsChecked = TestProcedureManager.IncludeNameR(tag);
@@ -813,11 +813,11 @@ namespace FenreNia.UserControls
             string[] contentControlTagTokens = chartControl.Tag.Split(':');
             // Token 7 is an option string tested by substring. A string containing "legend" and
             // "labels" but not "slice" ticks legend and labels and leaves slice off.
-            var charttype = contentControlTagTokens[7];
+            var chartOptions = contentControlTagTokens[7];
             // All chart panels are hidden first, so only the ones switched on below for this chart
             // type stay visible.
             HideAllChartPanels();
-            if (charttype.Contains("legend"))
+            if (chartOptions.Contains("legend"))
             {
                 this.AnalysisEditor.chkLegend.IsChecked = true;
             }
@@ -830,7 +830,7 @@ namespace FenreNia.UserControls
 
 
                 this.AnalysisEditor.PieScreen.Visibility = Visibility.Visible;
-                if (charttype.Contains("doughnut"))
+                if (chartOptions.Contains("doughnut"))
                 {
                     this.AnalysisEditor.chkDoughnut.IsChecked = true; ;
 
@@ -840,7 +840,7 @@ namespace FenreNia.UserControls
                     this.AnalysisEditor.chkDoughnut.IsChecked = false;
 
                 }
-                if (charttype.Contains("slice"))
+                if (chartOptions.Contains("slice"))
                 {
                     this.AnalysisEditor.chkSlice.IsChecked = true;
                 }
@@ -848,7 +848,7 @@ namespace FenreNia.UserControls
                 {
                     this.AnalysisEditor.chkSlice.IsChecked = false;
                 }
-                if (charttype.Contains("labels"))
+                if (chartOptions.Contains("labels"))
                 {
                     this.AnalysisEditor.chkLabels.IsChecked = true;
                 }
@@ -862,7 +862,7 @@ namespace FenreNia.UserControls
                 this.AnalysisEditor.BarScreen.Visibility = Visibility.Visible;
                 // Vertical is the default. It is chosen when the options contain '1', are blank,
                 // or are exactly "legend". Horizontal is chosen when they contain '2'.
-                if (charttype.Contains('1') || string.IsNullOrWhiteSpace(charttype) || charttype=="legend")
+                if (chartOptions.Contains('1') || string.IsNullOrWhiteSpace(chartOptions) || chartOptions=="legend")
                 {
                     this.AnalysisEditor.rdVertical.IsChecked = true;
                 }
@@ -870,7 +870,7 @@ namespace FenreNia.UserControls
                 {
                     this.AnalysisEditor.rdVertical.IsChecked = false;
                 }
-                if (charttype.Contains('2'))
+                if (chartOptions.Contains('2'))
                 {
                     this.AnalysisEditor.rdHorizontal.IsChecked = true;
                 }

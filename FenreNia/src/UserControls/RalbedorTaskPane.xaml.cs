@@ -220,16 +220,16 @@ namespace FenreNia.UserControls
         /// Insertion uses the _Selected* fields set by the preceding Show*Details call, not the
         /// view models themselves.
         /// </summary>
-        public void AddByDoubleClick(ComponentViewModel selectedItem, AnalysisViewModel selectedItem2, RequirementViewModel selectedItem3)
+        public void AddByDoubleClick(ComponentViewModel componentItem, AnalysisViewModel analysisItem, RequirementViewModel requirementItem)
         {
-            if (selectedItem != null)
+            if (componentItem != null)
             {
-                if (selectedItem.IsVali || selectedItem.IsTextVali)
+                if (componentItem.IsVali || componentItem.IsTextVali)
                 {
                     ValiManager.AddValiAtCurrentLocation(_SelectedVali, _SelectedTextVali, ParentPanel.RalbedorTaskPaneDoc);
                 }
 
-                if (selectedItem.IsMatrix)
+                if (componentItem.IsMatrix)
                 {
                     if (_SelectedMatrix != null)
                     {
@@ -239,20 +239,20 @@ namespace FenreNia.UserControls
                 }
             }
 
-            if (selectedItem2 != null)
+            if (analysisItem != null)
             {
-                if (selectedItem2.IsBlock)
+                if (analysisItem.IsBlock)
                 {
                     AnalysisManager.InsertBlockAtCurrentLocation(_SelectedBlock, _SelectedBlock.block_type, _SelectedAnalysisID);
                 }
-                if (selectedItem2.IsAnalysisVali || selectedItem2.IsAnalysisTextVali)
+                if (analysisItem.IsAnalysisVali || analysisItem.IsAnalysisTextVali)
                 {
                     ValiManager.AddValiAtCurrentLocation(_SelectedVali, _SelectedTextVali, ParentPanel.RalbedorTaskPaneDoc);
                 }
             }
-            if (selectedItem3 != null)
+            if (requirementItem != null)
             {
-                if (selectedItem3.IsRequirementVali)
+                if (requirementItem.IsRequirementVali)
                 {
                     ValiManager.AddValiAtCurrentLocation(_SelectedVali, _SelectedTextVali, ParentPanel.RalbedorTaskPaneDoc);
 
@@ -1741,9 +1741,9 @@ namespace FenreNia.UserControls
         /// ContainerFromItem on the TreeView finds only root-level items. For a nested node it
         /// returns null and nothing is unselected.
         /// </summary>
-        public void UnSelectTreeNode(System.Windows.Controls.TreeView item)
+        public void UnSelectTreeNode(System.Windows.Controls.TreeView tree)
         {
-            System.Windows.Controls.TreeViewItem treeItem = (System.Windows.Controls.TreeViewItem)(item.ItemContainerGenerator.ContainerFromItem(item.SelectedItem));
+            System.Windows.Controls.TreeViewItem treeItem = (System.Windows.Controls.TreeViewItem)(tree.ItemContainerGenerator.ContainerFromItem(tree.SelectedItem));
             if (treeItem != null)
                 treeItem.IsSelected = false;
         }
