@@ -204,7 +204,7 @@ namespace FenreNia.UserControls
 
                     var application = Globals.ThisAddIn.Application;
                     Word.Selection currentSelection = application.Selection;
-                    var NLines = 0;
+                    var charactersToMove = 0;
 
                     // First brings the selection end back inside the control's range.
                     if (application.Selection.End > CurrentContentControl.Range.End)
@@ -217,16 +217,16 @@ namespace FenreNia.UserControls
                             application.Selection.Move(Word.WdUnits.wdCharacter, CurrentContentControl.Range.Start - application.Selection.End);
                     }
                     // Then moves past the control. With range end 120 and selection end 100,
-                    // NLines is 21 and the selection lands one character after the end. When the
+                    // charactersToMove is 21 and the selection lands one character after the end. When the
                     // selection already sits at the end, it moves just 1.
-                    NLines = CurrentContentControl.Range.End - application.Selection.End;
-                    NLines = (NLines > 0 ? NLines + 1 : 1);
+                    charactersToMove = CurrentContentControl.Range.End - application.Selection.End;
+                    charactersToMove = (charactersToMove > 0 ? charactersToMove + 1 : 1);
                     //this is an extra line to ensure that we get the snapshot divided from the next control.
                     if (CurrentBlock.block_type == Convert.ToInt32(BLOCK_TYPES.TABLE))
                     {
-                        NLines += 1;
+                        charactersToMove += 1;
                     }
-                    currentSelection.Move(Word.WdUnits.wdCharacter, NLines);
+                    currentSelection.Move(Word.WdUnits.wdCharacter, charactersToMove);
 
                 }
             }
@@ -379,15 +379,15 @@ namespace FenreNia.UserControls
             }
             //We should ensure that we take the distinct values for the pretag;
 
-            var step1 = string.Join("-",pretag.Split('-').Distinct().ToArray());
+            var options = string.Join("-",pretag.Split('-').Distinct().ToArray());
 
             if (CurrentContentControl != null)
             {
-                ChartManager.UpdateChart(CurrentDocument, CurrentContentControl, CurrentBlock, dt[6], step1);
+                ChartManager.UpdateChart(CurrentDocument, CurrentContentControl, CurrentBlock, dt[6], options);
             }
             // The stored tag keeps the dt[1] parts and dt[6], so later calls can split it the same
             // way.
-            CurrentContentControl.Tag = BlockManager.GetBlockTag(dt[1].Split('_')[0], dt[1].Split('_')[1], dt[6], step1);
+            CurrentContentControl.Tag = BlockManager.GetBlockTag(dt[1].Split('_')[0], dt[1].Split('_')[1], dt[6], options);
         }
 
         private void BarVertical_Checked(object sender, RoutedEventArgs e)

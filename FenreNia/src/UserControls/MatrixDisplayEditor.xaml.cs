@@ -144,25 +144,25 @@ namespace FenreNia.UserControls
             {
                 if (ParentPanel.CheckTag(this.CurrentContentControl))
                 {
-                    var activeWindow = Globals.ThisAddIn.Application.Selection;
+                    var selection = Globals.ThisAddIn.Application.Selection;
                     int offset;
                     // If the cursor is past the control, it moves back to the control's end. If
                     // the control starts after the cursor, it moves to just inside the start.
-                    if (activeWindow.End > this.CurrentContentControl.Range.End)
+                    if (selection.End > this.CurrentContentControl.Range.End)
                     {
-                        activeWindow.Move(WdUnits.wdCharacter, this.CurrentContentControl.Range.End - activeWindow.End);
+                        selection.Move(WdUnits.wdCharacter, this.CurrentContentControl.Range.End - selection.End);
                     }
-                    else if (this.CurrentContentControl.Range.Start > activeWindow.End)
+                    else if (this.CurrentContentControl.Range.Start > selection.End)
                     {
-                        activeWindow.Move(WdUnits.wdCharacter, this.CurrentContentControl.Range.Start - activeWindow.End + 1);
+                        selection.Move(WdUnits.wdCharacter, this.CurrentContentControl.Range.Start - selection.End + 1);
                     }
 
                     // This moves the cursor one character past the control's end so typing does
                     // not land inside it. For example, when the end is 40 and the cursor is at 40,
                     // the offset is 0, so the cursor moves 1 to 41.
-                    offset = this.CurrentContentControl.Range.End - activeWindow.End;
+                    offset = this.CurrentContentControl.Range.End - selection.End;
                     offset = offset > 0 ? offset + 1 : 1;
-                    activeWindow.Move(WdUnits.wdCharacter, offset);
+                    selection.Move(WdUnits.wdCharacter, offset);
                 }
 
             }

@@ -395,13 +395,13 @@ namespace FenreNia.UserControls
             // An empty string passed in (from SavePreference) leaves the list unchanged and only
             // re-renders.
             var ValiCheckArray = ValiCheck.Split('-').Distinct().ToArray();
-            string FVCheckValue = string.Join("-", ValiCheckArray);
+            string joinedChecks = string.Join("-", ValiCheckArray);
 
             if (this.CurrentContentControl != null)
             {
                 // The current rounding is sent with every update, so changing any field re-renders
                 // the value with the decimals chosen last.
-                ValiManager.UpdateVali(CurrentDocument, this.CurrentContentControl, this.CurrentVali, CurrentTextVali, Tag[2], FVCheckValue, roundoff, Convert.ToInt32(Tag[5]));
+                ValiManager.UpdateVali(CurrentDocument, this.CurrentContentControl, this.CurrentVali, CurrentTextVali, Tag[2], joinedChecks, roundoff, Convert.ToInt32(Tag[5]));
                 // On worker threads the unlock is applied in UpdateVali_ThreadComplete instead, on
                 // the UI thread.
                 if (isThread == false)
