@@ -580,7 +580,7 @@ namespace FenreNia.UserControls
                     object tebp1;
                     // This doc.Range call only probes whether the end position exists; its result
                     // is discarded, and only an exception matters. For example, content ending at
-                    // 120 gives tempEnd 121, then 123 is tried, and on failure 122 is used.
+                    // 120 gives tempEnd 121, then 123 is tried, and on failure 122, then 121.
                     try
                     {
                         tempEnd = tempEnd + 2;
@@ -591,19 +591,22 @@ namespace FenreNia.UserControls
                     }
                     catch (Exception)
                     {
-                        tempEnd = tempEnd - 1;
-                        tebp = tempStart;
-                        tebp1 = tempEnd;
-                        doc.Range(ref tebp, ref tebp1);
-                        LoggingManager.Log.Debug("END VALUE FOR GROUP/SECTION +1");
-                    }
-                    catch
-                    {
-                        tempEnd = tempEnd - 1;
-                        tebp = tempStart;
-                        tebp1 = tempEnd;
-                        doc.Range(ref tebp, ref tebp1);
-                        LoggingManager.Log.Debug("END VALUE FOR GROUP/SECTION +0");
+                        try
+                        {
+                            tempEnd = tempEnd - 1;
+                            tebp = tempStart;
+                            tebp1 = tempEnd;
+                            doc.Range(ref tebp, ref tebp1);
+                            LoggingManager.Log.Debug("END VALUE FOR GROUP/SECTION +1");
+                        }
+                        catch
+                        {
+                            tempEnd = tempEnd - 1;
+                            tebp = tempStart;
+                            tebp1 = tempEnd;
+                            doc.Range(ref tebp, ref tebp1);
+                            LoggingManager.Log.Debug("END VALUE FOR GROUP/SECTION +0");
+                        }
                     }
 
                     // The control spans from the original caret to the probed end, so the heading
