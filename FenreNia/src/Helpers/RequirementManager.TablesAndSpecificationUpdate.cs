@@ -22,8 +22,6 @@ namespace FenreNia.Helpers
 {
     public partial class RequirementManager
     {
-        private static readonly HashSet<int> startedWordProcessIds = new HashSet<int>();
-
         private static string GetText(string text)
         {
             // Strips line breaks, tabs and other control characters so that a value cannot split a
@@ -378,28 +376,25 @@ namespace FenreNia.Helpers
             object missing = System.Reflection.Missing.Value;
             object insertPosition = insertRange.End + 1;
             Microsoft.Office.Interop.Word.Range range = document.Range(ref insertPosition, ref insertPosition);
-            // Word processes that this method started and that still have an empty main window
+            // Word processes that the template inserts started and that still have an empty main window
             // title are ended before a new instance is started.
             Process[] wordProcesses = Process.GetProcessesByName("WINWORD");
             if (wordProcesses != null && wordProcesses.Length != 0)
             {
-                var hiddenProcesses = wordProcesses.Where(p => p.MainWindowTitle == "" && startedWordProcessIds.Contains(p.Id)).ToList();
+                var hiddenProcesses = wordProcesses.Where(p => p.MainWindowTitle == "" && TestProcedureManager.startedWordIds.Contains(p.Id)).ToList();
                 if (hiddenProcesses != null)
                 {
                     foreach (Process process in hiddenProcesses)
                     {
                         process.Kill();
-                        startedWordProcessIds.Remove(process.Id);
                     }
                 }
             }
             string templatePath = template.TemplateText;
             if (File.Exists(templatePath))
             {
-                List<int> existingWordIds = Process.GetProcessesByName("WINWORD").Select(p => p.Id).ToList();
                 Microsoft.Office.Interop.Word.Application wordApp = new Microsoft.Office.Interop.Word.Application();
-                List<int> newWordIds = Process.GetProcessesByName("WINWORD").Select(p => p.Id).Where(id => !existingWordIds.Contains(id)).ToList();
-                startedWordProcessIds.UnionWith(newWordIds);
+                TestProcedureManager.RecordStartedWord(wordProcesses);
                 try
                 {
                     string tempFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "temp");
@@ -517,7 +512,6 @@ namespace FenreNia.Helpers
                     LoggingManager.Log.Fatal(ex.Message, ex);
                 }
                 ((Microsoft.Office.Interop.Word._Application)wordApp).Quit();
-                startedWordProcessIds.ExceptWith(newWordIds);
                 GC.Collect();
             }
         }

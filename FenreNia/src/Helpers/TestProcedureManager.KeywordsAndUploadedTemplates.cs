@@ -145,10 +145,11 @@ namespace FenreNia.Helpers
         private static string rTagsKW { get; } = "rTags";
         #endregion
 
-        // Ids of the hidden Word instances started by the insert methods.
-        private static readonly HashSet<int> startedWordIds = new HashSet<int>();
+        // Ids of the hidden Word instances started by the template insert methods, the
+        // requirement manager's included.
+        internal static readonly HashSet<int> startedWordIds = new HashSet<int>();
 
-        private static void RecordStartedWord(Process[] before)
+        internal static void RecordStartedWord(Process[] before)
         {
             var beforeIds = new HashSet<int>(before.Select(p => p.Id));
             var current = Process.GetProcessesByName("WINWORD");
