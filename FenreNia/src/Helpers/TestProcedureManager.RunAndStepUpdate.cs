@@ -82,7 +82,9 @@ namespace FenreNia.Helpers {
                     // fields under the table keep the ids they had when the table was made.
                     includedRuns = runs.Select(x => x.id).ToList();
                     List<int> rowReqs = new List<int>();
-                    foreach (Row row in table.Rows) {
+                    // A copy is walked, as deleting a row from the live collection skips the
+                    // row after it.
+                    foreach (Row row in table.Rows.Cast<Row>().ToList()) {
                         if (row.Index != 1) {
                             // The table's Descr holds ':'-separated entries, and entry N belongs
                             // to row N. Entry 0 is the header slot, so row 2 reads descrArr[2].
@@ -152,12 +154,11 @@ namespace FenreNia.Helpers {
                     // not appended to template tables here.
                     if (temp.isUploaded || templateTable != null) {
                         List<int> tableReqs = new List<int>();
-                        // descrs is split once before the loop and is not refreshed after a row
-                        // and its entry are removed. Later indexes in the same pass therefore read
-                        // from the array as it was before the removal.
-                        string[] descrs = templateTable.Descr.Split(':');
-                        foreach (Row row in templateTable.Rows) {
+                        foreach (Row row in templateTable.Rows.Cast<Row>().ToList()) {
                             if (row.Index != 1) {
+                                // descrs is split again on every row, as a removed row takes its
+                                // entry out of Descr.
+                                string[] descrs = templateTable.Descr.Split(':');
                                 // Here Descr is indexed with row.Index - 1, one lower than the
                                 // data-table branch. So for template tables the entry for row 2 is
                                 // descrs[1].
@@ -444,7 +445,7 @@ namespace FenreNia.Helpers {
                     List<int> rowReqs = new List<int>();
                     // Row N reads Descr entry N, with entry 0 as the header slot, and removed rows
                     // take their Descr entry with them, as in the run table.
-                    foreach (Row row in table.Rows) {
+                    foreach (Row row in table.Rows.Cast<Row>().ToList()) {
                         if (row.Index != 1) {
                             string[] descrArr = table.Descr.Split(':');
                             long rowTick = GetTickFromAssignID(descrArr[row.Index]);
@@ -491,11 +492,11 @@ namespace FenreNia.Helpers {
                     }
                     if (temp.isUploaded || templateTable != null) {
                         List<int> tableReqs = new List<int>();
-                        string[] descrs = templateTable.Descr.Split(':');
-                        foreach (Row row in templateTable.Rows) {
+                        foreach (Row row in templateTable.Rows.Cast<Row>().ToList()) {
                             if (row.Index != 1) {
                                 // As for runs, template Descr entries are offset by one from the
-                                // row index, and descrs is not re-split after a removal.
+                                // row index, and descrs is split again on every row.
+                                string[] descrs = templateTable.Descr.Split(':');
                                 int index = row.Index - 1;
                                 long rowTick = GetTickFromAssignID(descrs[index]);
                                 int rowId = GetIdFromAssignID(descrs[index]);

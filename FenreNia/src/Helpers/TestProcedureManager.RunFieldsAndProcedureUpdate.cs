@@ -380,7 +380,9 @@ namespace FenreNia.Helpers
                     // was made, so they say nothing of what the server holds now.
                     idList = procedures.Select((ProcedureDetail ee) => { return ee.id; }).ToList();
                     var rowReqs = new List<int>();
-                    foreach (Row row in tempTable.Rows)
+                    // A copy is walked, as deleting a row from the live collection skips the
+                    // row after it.
+                    foreach (Row row in tempTable.Rows.Cast<Row>().ToList())
                     {
                         if (row.Index != 1)
                         {
@@ -457,12 +459,14 @@ namespace FenreNia.Helpers
                     // template without a table leaves only text, which is left untouched.
                     if (pref.isUploaded || tempTable != null)
                     {
-                        var assignIds = tempTable.Descr.Split(':');
                         var rowTeplates = new List<int>();
-                        foreach (Row row in tempTable.Rows)
+                        foreach (Row row in tempTable.Rows.Cast<Row>().ToList())
                         {
                             if (row.Index != 1)
                             {
+                                // Split again on every row, as a deleted row takes its entry
+                                // out of Descr.
+                                var assignIds = tempTable.Descr.Split(':');
                                 // In a template table Descr has no leading entry before the
                                 // assignments. Row 2, the first data row, therefore reads
                                 // assignIds[1], i.e. row.Index - 1. This differs from the plain
