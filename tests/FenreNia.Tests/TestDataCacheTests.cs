@@ -2,6 +2,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using FenreNia.Helpers;
+using FenreNia.ViewModel;
+using Ralbedor.Services;
 using Ralbedor.DataAccess.Domain;
 using Xunit;
 
@@ -32,6 +34,27 @@ namespace FenreNia.Tests
 
             Assert.Equal(new[] { 5 }, detail.runs.Select(r => r.id));
             Assert.Equal(new[] { "1", "1.1" }, detail.steps.Select(s => s.testIdentifier));
+        }
+
+        [Fact]
+        public void AFullLoadReplacesTheCachedListThatAProjectLoadAddsTo()
+        {
+            MethodInfo update = typeof(RalbedorCacheLoader).GetMethod("UpdateCacheStore", BindingFlags.NonPublic | BindingFlags.Instance)
+                .MakeGenericMethod(typeof(ComponentDetail));
+            var loader = new RalbedorCacheLoader(null, null, false);
+            System.Func<ComponentDetail, int?> project = c => c.ProjectID;
+            System.Func<int, int?, object> load = (id, projectId) => update.Invoke(loader, new object[]
+                { project, false, new List<ComponentDetail> { new ComponentDetail { ID = id, ProjectID = 5 } }, projectId });
+            string key = typeof(ComponentDetail).ToString();
+            if (RalbedorCacheStore.Exists<List<ComponentDetail>>(key))
+                RalbedorCacheStore.Remove<List<ComponentDetail>>(key);
+
+            load(1, null);
+            load(2, 5);
+            Assert.Equal(new[] { 2, 1 }, RalbedorCacheStore.Get<List<ComponentDetail>>(key).Select(c => c.ID));
+            // The same projects loaded in full again.
+            load(1, null);
+            Assert.Equal(new[] { 1 }, RalbedorCacheStore.Get<List<ComponentDetail>>(key).Select(c => c.ID));
         }
     }
 }

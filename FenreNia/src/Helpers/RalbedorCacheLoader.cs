@@ -102,8 +102,7 @@ namespace FenreNia.Helpers
                 List<Vali> valis = LoadValiDetails();
                 List<TextVali> textvalis = LoadTextValiDetails();
                 List<Matrix> matrices = LoadMatrixDetails();
-                // Components for all loaded projects are combined with any cached component list
-                // by AddDataToCacheStore, not replaced.
+                // Components for all loaded projects replace the cached component list.
                 LoadComponentDetails(valis, textvalis, matrices);                
                 List<Analysis> analysses = LoadAnalysis();
                 if (analysses != null && analysses.Count > 0)
@@ -115,8 +114,8 @@ namespace FenreNia.Helpers
                 LoadTags();
                 List<Groups> groups = LoadGroupDetails();
                 List<Requirements> requirements = LoadRequirementDetails();
-                // A null project id with reload false appends the new specification and label
-                // lists to whatever is already cached under those type keys.
+                // A null project id with reload false replaces the specification and label lists
+                // cached under those type keys.
                 LoadSpecificationDetailsInBackGroundNew(groups, requirements, null, false);
                 List<TestRuns> testRuns = null;
                 List<TestSteps> testSteps = null;
@@ -254,8 +253,8 @@ namespace FenreNia.Helpers
                 }
                 if (!backgroundWorker.CancellationPending)
                 {
-                    // On this path specifications are always appended with reload false, unlike
-                    // ReloadAll, which goes through the wrappers that also report progress.
+                    // On this path specifications are loaded with reload false without the
+                    // wrappers that ReloadAll goes through, which also report progress.
                     LoadSpecificationDetails(groups, requirements);
                 }
 
@@ -610,7 +609,8 @@ namespace FenreNia.Helpers
         /// With reloadProject true, the cached list for T must already exist, or oldData is null
         /// and RemoveAll throws. For example, a cache of project 5 and project 7 rows, reloaded for
         /// 7, keeps the project 5 rows and appends the fresh project 7 rows. With false, the new
-        /// rows are merged without removing any, so repeated full loads accumulate duplicates.
+        /// rows are merged without removing any, unless no project id is given: a full load
+        /// fetches every loaded project again, so it replaces the cached list.
         /// </summary>
         private List<T> UpdateCacheStore<T>(Func<T, int?> getProjectId, bool reloadProject, List<T> newData, int? projectID)
         {
@@ -627,6 +627,10 @@ namespace FenreNia.Helpers
             }
             else
             {
+                if (projectID == null && RalbedorCacheStore.Exists<List<T>>(typeof(T).ToString()))
+                {
+                    RalbedorCacheStore.Remove<List<T>>(typeof(T).ToString());
+                }
                 return AddDataToCacheStore(newData);
             }
         }
@@ -1052,7 +1056,7 @@ namespace FenreNia.Helpers
                 LoadComponent(componentView, component, components, valis, textvalis, matrices);
                 componentsViewList.Add(componentView);
             }
-            AddDataToCacheStore(componentsViewList);
+            UpdateCacheStore(componentView => componentView.ProjectID, false, componentsViewList, null);
             if (BackgroundLoading)
             {
                 this.backgroundWorker.ReportProgress((int)CacheLoadStatus.ProjectComponentsLoaded);
