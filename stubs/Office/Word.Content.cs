@@ -385,7 +385,11 @@ namespace Microsoft.Office.Interop.Word
 
         public InlineShape this[int Index] => Selected[Index - 1];
 
-        public IEnumerator GetEnumerator() => Selected.GetEnumerator();
+        /// <summary>Walks the live collection by position, as Word does, so deleting the current shape skips the next.</summary>
+        public IEnumerator GetEnumerator()
+        {
+            for (int i = 0; i < Count; i++) yield return Selected[i];
+        }
 
         /// <summary>Puts the picture in a file in place of the range given, or of the collection's range.</summary>
         public InlineShape AddPicture(string FileName, object LinkToFile = null, object SaveWithDocument = null, object Range = null) =>

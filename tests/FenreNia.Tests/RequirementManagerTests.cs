@@ -181,6 +181,36 @@ namespace FenreNia.Tests
         }
 
         [Fact]
+        public void EachVerificationTableRowRecordsItsOwnRequirementsMethodTime()
+        {
+            var document = new Word.Document();
+            document.Range(0, 0).Text = "Spec\r\r";
+            Word.Table table = Call<Word.Table>("InsertRequirementsTableInRange", document.Range(4, 4), document, "Methods\t\tT", "Methods\t");
+            var methodUpdated = new System.DateTime(2021, 1, 1);
+            var requirements = new List<Requirements>
+            {
+                new Requirements { id = 5 },
+                new Requirements { id = 6, verification_methods = new List<VerificationMethod> { new VerificationMethod { updated = methodUpdated } } },
+            };
+
+            Assert.Equal("verification:0:" + Call<string>("GetIdAssignment", "0", 5) + ":" + Call<string>("GetIdAssignment", methodUpdated.Ticks.ToString(), 6),
+                Call<string>("StoreReqIdVerificationSpecification", table, requirements));
+        }
+
+        [Fact]
+        public void ClearingAFieldRemovesEveryPicture()
+        {
+            var document = new Word.Document();
+            document.Range(0, 0).Text = "abc";
+            document.Range(0, 1).InlineShapes.AddPicture("a.png");
+            document.Range(1, 2).InlineShapes.AddPicture("b.png");
+
+            Call<object>("DeleteInlineShapes", document.Range(0, 3));
+
+            Assert.Equal(0, document.Content.InlineShapes.Count);
+        }
+
+        [Fact]
         public void AColumnAddedToASpecificationTableFillsEachRowWithItsOwnRequirement()
         {
             ThisAddIn.UserIdentifier = "ann@example";

@@ -194,7 +194,8 @@ namespace FenreNia.Helpers
             {
                 return;
             }
-            foreach (Word.InlineShape current in blockControl.Range.InlineShapes)
+            // A copy is walked, as deleting a picture from the live collection skips the one after it.
+            foreach (Word.InlineShape current in blockControl.Range.InlineShapes.Cast<Word.InlineShape>().ToList())
             {
                 current.Delete();
             }

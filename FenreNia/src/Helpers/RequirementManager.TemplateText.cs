@@ -112,8 +112,8 @@ namespace FenreNia.Helpers
 
         private static void DeleteInlineShapes(Range r)
         {
-            // InlineShapes are deleted one by one while the collection is being enumerated.
-            foreach (InlineShape image in r.InlineShapes)
+            // A copy is walked, as deleting a shape from the live collection skips the one after it.
+            foreach (InlineShape image in r.InlineShapes.Cast<InlineShape>().ToList())
                 image.Delete();
         }
 
@@ -372,9 +372,9 @@ namespace FenreNia.Helpers
 
         private static string StoreReqIdVerificationSpecification(Word.Table t, List<Requirements> reqs)
         {
-            // This holds only requirements that have verification methods, each with its first
-            // method's updated time. It is indexed by the same row offset as `reqs`.
-            var verification_modified = reqs.FindAll(c => c.verification_methods != null && c.verification_methods.Count > 0).Select(w => w.verification_methods.FirstOrDefault().updated).ToArray() ;
+            // Each requirement's first verification method's updated time, or no time for a
+            // requirement without methods. It is indexed by the same row offset as `reqs`.
+            var verification_modified = reqs.Select(w => w.verification_methods?.FirstOrDefault()?.updated ?? default(DateTime)).ToArray() ;
             var assignments = new List<string>();
             foreach (var row in t.Rows)
             {
