@@ -101,7 +101,7 @@ namespace FenreNia
                       tag == ralbedorTaskPane.pnlProjects.valiEditor.CurrentContentControl.Tag))
                 {
                     string[] tagParts = tag.Split(':');
-                    if (tagParts.Length >= 3)
+                    if (tagParts.Length >= 4)
                     {
                         Vali writtenVali = null;
                         TextVali writtenTextVali = null;
@@ -264,15 +264,16 @@ namespace FenreNia
                         List<TestRuns> writtenRuns = null;
                         List<ProcedureDetail> writtenProcedures = null;
                         // For the run and step collection tags, the id is a procedure id. The
-                        // parent procedure is fetched and its runs or steps list is taken.
+                        // parent procedure is fetched and its runs or steps list is taken; a
+                        // procedure not in the cache gives no list.
                         if (tag.StartsWith("procedureralbedor"))
                             writtenProcedure = RalbedorCacheManager.GetTestprocedure(Convert.ToInt32(tagParts[1]));
                         else if (tag.StartsWith("procedurecollectionralbedor"))
                             writtenProcedures = RalbedorCacheManager.GetTestprocedures(Convert.ToInt32(tagParts[1]));
                         else if (tag.StartsWith("runcollectionralbedor"))
-                            writtenRuns = RalbedorCacheManager.GetTestprocedure(Convert.ToInt32(tagParts[1])).runs;
+                            writtenRuns = RalbedorCacheManager.GetTestprocedure(Convert.ToInt32(tagParts[1]))?.runs;
                         else if (tag.StartsWith("stepcollectionralbedor"))
-                            writtenSteps = RalbedorCacheManager.GetTestprocedure(Convert.ToInt32(tagParts[1])).steps;
+                            writtenSteps = RalbedorCacheManager.GetTestprocedure(Convert.ToInt32(tagParts[1]))?.steps;
                         else if (tag.StartsWith("runralbedor"))
                             writtenRun = RalbedorCacheManager.GetTestRun(Convert.ToInt32(tagParts[1]));
                         else if (tag.StartsWith("stepralbedor"))

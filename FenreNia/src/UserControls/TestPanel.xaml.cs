@@ -92,7 +92,7 @@ namespace FenreNia.UserControls
                     //Load the top number labels
                     var topLabels = labels.FindAll(l => !l.Parent.HasValue);
                     //Load the Sub labels
-                    var subLabels = labels.FindAll(l => l.Parent.HasValue).OrderBy(s => s.ID);
+                    var subLabels = labels.FindAll(l => l.Parent.HasValue).OrderBy(s => s.ID).ToList();
 
                     foreach (var label in topLabels)
                     {
@@ -101,11 +101,13 @@ namespace FenreNia.UserControls
                         tree.Add(newLabelItem);
                     }
 
-                    // Sub labels are ordered by ID so a parent is already in the tree before its
-                    // children are attached; a parent with a higher ID than its child is not
-                    // found, and findNode returns null.
-                    foreach (var label in subLabels)
+                    // Sub labels are taken in ID order, each as soon as its parent is in the tree,
+                    // so a parent with a higher ID than its child is placed first. A label whose
+                    // parent is never found goes to the top level.
+                    while (subLabels.Count > 0)
                     {
+                        var label = subLabels.Find(l => findNode(tree, l.Parent.Value, false) != null) ?? subLabels[0];
+                        subLabels.Remove(label);
                         // Searches top labels and every nested level, because a sub label's parent
                         // may itself be a sub label.
                         var parentLabel = findNode(tree, label.Parent.Value, false);
@@ -113,7 +115,7 @@ namespace FenreNia.UserControls
                         LoadTestTreeLabelNodes(newLabelItem, label);
 
 
-                        parentLabel.Children.Add(newLabelItem);
+                        (parentLabel?.Children ?? tree).Add(newLabelItem);
                     }
 
                     var procedures = RalbedorCacheManager.GetTestprocedures(projectId);
@@ -145,11 +147,12 @@ namespace FenreNia.UserControls
                     {
                         // Only group nodes are searched, so a procedure is never attached under
                         // another procedure. Only the first label is used; a procedure with
-                        // several labels appears once.
+                        // several labels appears once, and one whose label is not found goes to
+                        // the top level like an unlabelled one.
                         var parentLabel = findNode(tree.FindAll(n => n.IsGroup), procedure.labels.FirstOrDefault(), false);
                         var newProcedure = new TestProceduresTreeNodeItem();
                         LoadTestsTreeProcedureNodes(newProcedure, procedure, steps, runs);
-                        parentLabel.Children.Add(newProcedure);
+                        (parentLabel?.Children ?? tree).Add(newProcedure);
 
                     }
                     ParentPanel.ParentPanel.ShowValiDetails(false, false, -1);

@@ -555,10 +555,13 @@ namespace FenreNia.UserControls
             {
                 LoggingManager.Log.Debug("cc is null");
             }
-            // The level shown is taken from tag index 5 as the table insert left it.
-            var tags = CurrentContentControl.Tag.Split(':');
+            else
+            {
+                // The level shown is taken from tag index 5 as the table insert left it.
+                var tags = CurrentContentControl.Tag.Split(':');
 
-            TableLevel.Text = tags[5];
+                TableLevel.Text = tags[5];
+            }
             // Reattached only after the text is set, which pairs with the detach in
             // Budget_Checked.
             this.TableLevel.TextChanged += new System.Windows.Controls.TextChangedEventHandler(this.TableLevel_TextChanged);
