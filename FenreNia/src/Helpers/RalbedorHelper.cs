@@ -264,6 +264,8 @@ namespace FenreNia.Helpers
         {
             Microsoft.Office.Interop.Word.Document doc = Globals.ThisAddIn.Application.ActiveDocument;
             Microsoft.Office.Core.DocumentProperties cdp = doc.CustomDocumentProperties;
+            // The list starts from this document's own ids, not those of a document used before.
+            docProjectsIds = DocOpened(doc) ?? new List<int>();
             //delete if already exists
             foreach (Microsoft.Office.Core.DocumentProperty prop in cdp)
             {
@@ -296,11 +298,12 @@ namespace FenreNia.Helpers
             {
                 loadedProjectsIds.Clear();
             }
+            // A document without the property has no ids of its own.
+            docProjectsIds = new List<int>();
             foreach (Microsoft.Office.Core.DocumentProperty prop in cdp)
             {
                 if (prop.Name == projectsIdsProp)
                 {
-                   // If the property is missing, docProjectsIds keeps its previous value.
                    docProjectsIds = JsonConvert.DeserializeObject<List<int>>(prop.Value.ToString());
                 }
 

@@ -734,31 +734,44 @@ namespace FenreNia.Helpers
                             {
                                 // The formula image is rendered on a separate STA thread because
                                 // WPF controls need one. Join makes this method wait for the file
-                                // before it uses it.
+                                // before it uses it, and a failure there is thrown again here, so
+                                // the catch below writes the formula as text.
                                 string result = Ralbedor.Services.RalbedorServicesManager.GetMathjaxPng(null, apistring);
 
                                 RalbedorTaskPane taskPane = null;
+                                Exception renderError = null;
                                 Thread thread = new Thread(
                                         ()
                                         =>
                                     {
-                                        taskPane = new RalbedorTaskPane();
-                                        Image resultimage = (Image)taskPane.GetFormulaImage(result, false);
-                                        if (resultimage != null)
+                                        try
                                         {
-                                            string path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-                                            // The image always goes to the same path in the user's
-                                            // application data folder and is deleted after it is
-                                            // inserted.
-                                            filepath = Path.Combine(path, "valiformula.png");
-                                            resultimage.Save(filepath);
-                                            Thread.CurrentThread.GetApartmentState();
+                                            taskPane = new RalbedorTaskPane();
+                                            Image resultimage = (Image)taskPane.GetFormulaImage(result, false);
+                                            if (resultimage != null)
+                                            {
+                                                string path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+                                                // The image always goes to the same path in the user's
+                                                // application data folder and is deleted after it is
+                                                // inserted.
+                                                filepath = Path.Combine(path, "valiformula.png");
+                                                resultimage.Save(filepath);
+                                                Thread.CurrentThread.GetApartmentState();
+                                            }
+                                        }
+                                        catch (Exception error)
+                                        {
+                                            renderError = error;
                                         }
                                     });
 
                                 thread.SetApartmentState(ApartmentState.STA);
                                 thread.Start();
                                 thread.Join();
+                                if (renderError != null)
+                                {
+                                    throw renderError;
+                                }
 
                                 //Add the insert text next to start of the name code
                                 if (textExists)

@@ -105,9 +105,7 @@ namespace FenreNia.ViewModel
 
         /// <summary>
         /// Builds a grid with one column per distinct colId in first-seen order and one row per
-        /// distinct rowId. Cells are placed by position, not by colId: for a row with cells listed
-        /// col 2 then col 1, the first value lands in column "2" only if that column came first
-        /// overall.
+        /// distinct rowId, each cell under the column of its colId.
         /// </summary>
         public System.Data.DataTable CurrentValues
         {
@@ -125,15 +123,12 @@ namespace FenreNia.ViewModel
                     }
                     foreach (var row in CV.Select(x=>x.rowId).Distinct())
                     {
-                        var selectedRowCols = CV.Where(x => x.rowId == row).Select(x => x.value).ToList();
+                        var selectedRowCols = CV.Where(x => x.rowId == row).ToList();
                         var newRow = table.NewRow();
-                        int i = 0;
-                        foreach (System.Data.DataColumn itmCol in table.Columns)
+                        foreach (var valiCell in selectedRowCols)
                         {
-                            // Columns beyond a row's cell count are left empty.
-                            if (i < selectedRowCols.Count)
-                                newRow[itmCol.ColumnName] = selectedRowCols[i];
-                            i++;
+                            // Each cell goes under its own column; columns the row has no cell for are left empty.
+                            newRow[valiCell.colId.ToString()] = valiCell.value;
                         }
                         table.Rows.Add(newRow);
                     }
@@ -165,14 +160,11 @@ namespace FenreNia.ViewModel
                     }
                     foreach (var row in PV.Select(x => x.rowId).Distinct())
                     {
-                        var selectedRowCols = PV.Where(x => x.rowId == row).Select(x => x.value).ToList();
+                        var selectedRowCols = PV.Where(x => x.rowId == row).ToList();
                         var newRow = table.NewRow();
-                        int i = 0;
-                        foreach (System.Data.DataColumn itmCol in table.Columns)
+                        foreach (var valiCell in selectedRowCols)
                         {
-                            if (i < selectedRowCols.Count)
-                                newRow[itmCol.ColumnName] = selectedRowCols[i];
-                            i++;
+                            newRow[valiCell.colId.ToString()] = valiCell.value;
                         }
                         table.Rows.Add(newRow);
                     }
