@@ -87,8 +87,8 @@ namespace FenreNia.Helpers
         public static bool IsDocumentCompatible()
         {
             float version;
-            float.TryParse(Globals.ThisAddIn.Application.Version, out version);
-            // If the version string fails to parse, version stays 0. For example, "16.0" becomes
+            float.TryParse(Globals.ThisAddIn.Application.Version, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out version);
+            // Word writes its version with a dot in every culture. For example, "16.0" becomes
             // 16 and is compared with the active document's CompatibilityMode.
             return version == Globals.ThisAddIn.Application.ActiveDocument.CompatibilityMode;
         }

@@ -241,7 +241,7 @@ namespace FenreNia.UserControls
 
             if (analysisItem != null)
             {
-                if (analysisItem.IsBlock)
+                if (analysisItem.IsBlock && _SelectedBlock != null)
                 {
                     AnalysisManager.InsertBlockAtCurrentLocation(_SelectedBlock, _SelectedBlock.block_type, _SelectedAnalysisID);
                 }
@@ -1431,8 +1431,8 @@ namespace FenreNia.UserControls
 
         private void AddAnalysis_Click(object sender, RoutedEventArgs e)
         {
-            // The project ID is stored in the document properties only when a block is selected
-            // and the project ID is positive.
+            // Nothing is inserted unless a block is selected; the project ID is stored in the
+            // document properties only when it is positive.
             if (_SelectedBlock != null)
             {
                 int projectId = RalbedorHelper.CurrentProject.ProjectID;
@@ -1440,8 +1440,8 @@ namespace FenreNia.UserControls
                 {
                     RalbedorHelper.AddProjectIdInDocProp(projectId);
                 }
+                AnalysisManager.InsertBlockAtCurrentLocation(_SelectedBlock, _SelectedBlock.block_type, _SelectedAnalysisID);
             }
-            AnalysisManager.InsertBlockAtCurrentLocation(_SelectedBlock, _SelectedBlock.block_type, _SelectedAnalysisID);
         }
 
         private void CloseValiDetail(object sender, RoutedEventArgs e)
